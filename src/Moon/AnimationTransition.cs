@@ -1,0 +1,66 @@
+namespace Moon
+{
+    [System.Serializable]
+    public class AnimationTransition : System.ICloneable
+    {
+        public MoonAnimation TargetAnimation;
+        public MoonAnimation TransitionAnimation;
+
+        public float Duration;
+        public float CrossfadeFromSourceDuration;
+        public float CrossfadeToTargetDuration;
+        /// <summary>
+        /// FormerlySerializedAs keeps data saved under the old field name, so assets written before
+        /// the rename still load into this field. Removing the attribute drops those stored values.
+        /// </summary>
+        [UnityEngine.Serialization.FormerlySerializedAs("HasExitTime")]
+        public bool HasExitRange;
+
+        /// <summary>
+        /// Assets saved with the old ExitNormalizedTime field load their value here as the start of
+        /// the range.
+        /// </summary>
+        [UnityEngine.Serialization.FormerlySerializedAs("ExitNormalizedTime")]
+        public float ExitRangeBegin;
+        public float ExitRangeEnd;
+
+        public float TargetNormalizedStartTime;
+
+        /// <summary>
+        /// NonSerialized keeps this fold state out of saved assets, so every load starts it as
+        /// false.
+        /// </summary>
+        [System.NonSerialized]
+        [UnityEngine.HideInInspector]
+        public bool IsFolded;
+
+        public object Clone()
+        {
+            return null;
+        }
+
+        public static class AnimationTransitionClipBoard
+        {
+            private static AnimationTransition m_resgisteredTransition;
+
+            public static void SaveTransition(AnimationTransition transition) { }
+
+            public static AnimationTransition GetTransition()
+            {
+                return default;
+            }
+
+            public static bool ContainsTransition
+            {
+                get
+                {
+                    return default;
+                }
+            }
+
+            public static void Clear()
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,361 @@
+using System.Collections.Generic;
+using Moon;
+using UnityEngine;
+using UnityEngine.Profiling;
+
+public partial class AnimationTester : MonoBehaviour
+{
+    public interface IToogleGroup
+    {
+        string ToogleName { get; }
+        bool IsEnabled { get; }
+        void Toogle();
+    }
+
+    public interface IToogleGroupWithChildren : IToogleGroup
+    {
+        IToogleGroup[] GetChildren();
+    }
+
+    [System.Serializable]
+    public class AnimationTestEntry : IToogleGroup
+    {
+        public int CurrentAnimationIndex { get; set; }
+        public MoonAnimator Animator;
+        public List<MoonAnimation> Animations;
+        /// <summary>
+        /// Requires Animator and its inner Animator to be assigned; both GetChildren and ToogleName
+        /// read through this chain.
+        /// </summary>
+        public Transform Transform => Animator.Animator.transform;
+        private IActiveAnimation m_activeAnimation;
+        private int m_index;
+
+        public void PlayNextAnimation(int amountOfLayers)
+        {
+        }
+
+        public void Interrupt()
+        {
+            Animator.Interrupt();
+        }
+
+        public string ToogleName => Animator.Animator.name;
+        public bool IsEnabled { get; private set; } = true;
+        public void Toogle()
+        {
+            IsEnabled = !IsEnabled;
+        }
+
+        private void OnEnable()
+        {
+        }
+
+        private void OnDisable()
+        {
+        }
+    }
+
+    [System.Serializable]
+    public class Group : IToogleGroupWithChildren
+    {
+        public Transform Transform;
+        public string Name;
+        public List<AnimationTestEntry> Entries;
+        public List<Group> SubGroups;
+        public string ToogleName => Name;
+        public bool IsEnabled { get; }
+        public void Toogle()
+        {
+            // Toggling a group only toggles its subgroups, recursively; its own entries are never
+            // toggled here, and IsEnabled has no setter, so it keeps its default of false.
+            foreach (var scGroup in SubGroups)
+            {
+                scGroup.Toogle();
+            }
+        }
+
+        public IToogleGroup[] GetChildren()
+        {
+            // Instance IDs of the direct children are snapshotted once so each lookup below is a
+            // plain array search. With no children the array is empty and the result is empty.
+            var childGOs = new int[Transform.childCount];
+            for (int i = 0; i < childGOs.Length; i++)
+                childGOs[i] = Transform.GetChild(i).gameObject.GetInstanceID();
+
+            var children = new List<IToogleGroup>();
+            foreach (var entry in Entries)
+            {
+                // Only entries whose object is a direct child of this group's Transform are
+                // returned; deeper descendants and objects elsewhere are skipped. Entries come
+                // first, then subgroups, each in list order.
+                var idx = System.Array.IndexOf(childGOs, entry.Transform.gameObject.GetInstanceID());
+                if (idx >= 0)
+                    children.Add(entry);
+            }
+            foreach (var entry in SubGroups)
+            {
+                var idx = System.Array.IndexOf(childGOs, entry.Transform.gameObject.GetInstanceID());
+                if (idx >= 0)
+                    children.Add(entry);
+            }
+
+            return children.ToArray();
+        }
+
+        public void PlayNext(int amountOfLayers)
+        {
+            foreach (var entry in Entries)
+            {
+                entry.PlayNextAnimation(amountOfLayers);
+            }
+        }
+
+        public void Interrupt()
+        {
+            foreach (var entry in Entries)
+            {
+                entry.Interrupt();
+            }
+        }
+    }
+
+    public List<AnimationTestEntry> Entries;
+    public Group RootGroup;
+    public int ChangesPerSec;
+    private int m_amountOfLayers;
+    protected float m_timer;
+    private IHierarchyUiElement m_uiRoot;
+    private IIntUiElement m_changesPerSecElement;
+    private IIntUiElement m_layersElement;
+    private Vector2 m_scroll;
+    private bool m_show;
+
+    /// <summary>
+    /// With ChangesPerSec at zero this is float division, so the interval becomes positive infinity
+    /// rather than throwing.
+    /// </summary>
+    private float ChangeAnimationInterval => 1f / ChangesPerSec;
+
+    protected void Awake()
+    {
+    }
+
+    protected void Update()
+    {
+    }
+
+    private void PlayNext(int amountOfLayers)
+    {
+    }
+
+    [ContextMenu("PrintNumberOfBones")]
+    public void PrintNumberOfBones()
+    {
+    }
+
+    public int HierarchySize(Transform transform)
+    {
+        // Counts every descendant but not the root itself: a root with two children, one of which
+        // has three children, gives 2 + 3 = 5.
+        int count = transform.childCount;
+
+        foreach (Transform child in transform)
+        {
+            count += HierarchySize(child);
+        }
+
+        return count;
+    }
+
+    [ContextMenu("Duplicate")]
+    public void DuplicateEntries()
+    {
+    }
+
+    [ContextMenu("Populate")]
+    public void PopulateEntries()
+    {
+    }
+
+    [ContextMenu("Update groups")]
+    public void UpdateGroups()
+    {
+    }
+
+    private void InitUiElements()
+    {
+    }
+
+    protected void OnGUI()
+    {
+    }
+}
+
+[System.Serializable]
+public class MoonAnimationAssociation
+{
+    public List<AnimationAssociationEntry> Entries;
+
+    [System.Serializable]
+    public class AnimationAssociationEntry
+    {
+        public MoonAnimation Source;
+        public MoonAnimation Associated;
+    }
+
+    public bool IsInitialized { get; private set; }
+
+    private void OnAnimationPlayedOnSource(IAnimation animation, IActiveAnimation activeAnimation, int priority,
+        System.Func<bool> continueCondition)
+    {
+        // Animations that are not MoonAnimation, or have no entry, are ignored, so only mapped
+        // sources are mirrored.
+        if
+        (animation is MoonAnimation casted
+         && m_entriesDictionary.TryGetValue(casted, out var associatedMoonAnimation))
+        {
+            // The associated animation is passed with a null active animation, since no active
+            // instance exists for it yet; priority and continue condition are forwarded unchanged.
+            m_associatedAnimationReturned(associatedMoonAnimation, null, priority, continueCondition);
+        }
+    }
+
+    private void OnAnimationStoppedOnSource(IAnimation animation, IActiveAnimation activeAnimation)
+    {
+        if
+        (animation is MoonAnimation casted
+         && m_entriesDictionary.TryGetValue(casted, out var associatedMoonAnimation))
+        {
+            m_associatedAnimationStopped(associatedMoonAnimation, null);
+        }
+    }
+
+    private void OnVectorSet(VectorAnimationParameter parameter, Vector3 value)
+    {
+        if
+        (parameter.IAnimation is MoonAnimation casted
+         && m_entriesDictionary.TryGetValue(casted, out var associatedMoonAnimation))
+        {
+            associatedMoonAnimation.Vector = value;
+        }
+    }
+
+    private void OnFloatSet(FloatAnimationParameter parameter, float value)
+    {
+        if
+        (parameter.IAnimation is MoonAnimation casted
+         && m_entriesDictionary.TryGetValue(casted, out var associatedMoonAnimation))
+        {
+            associatedMoonAnimation.Float = value;
+        }
+    }
+
+    public void Init(MoonAnimator sourceAnimator,
+        System.Action<MoonAnimation, IActiveAnimation, int, System.Func<bool>> associatedAnimationReturned,
+        MoonAnimator matchingAnimator, [System.Runtime.InteropServices.Optional] System.Action<MoonAnimation, IActiveAnimation> associatedAnimationStopped)
+    {
+        // Init runs at most once; later calls keep the first animators and callbacks, even after
+        // Reset.
+        if (IsInitialized)
+            return;
+        IsInitialized = true;
+        m_sourceAnimator = sourceAnimator;
+        m_matchingAnimator = matchingAnimator;
+        // Null callbacks become no-op delegates so the event handlers can invoke them without null
+        // checks.
+        m_associatedAnimationReturned = associatedAnimationReturned ?? ((a, b, i, t) => { });
+        m_associatedAnimationStopped = associatedAnimationStopped ?? ((a, b) => { });
+
+        sourceAnimator.AnimationPlayed += OnAnimationPlayedOnSource;
+        sourceAnimator.AnimationStopped += OnAnimationStoppedOnSource;
+
+        // Source parameter hooks are set per entry before the dictionary is built; a parameter set
+        // in between finds no mapping and is dropped.
+        foreach (var entry in Entries)
+        {
+            entry.Source.SetOnVectorSet(OnVectorSet);
+            entry.Source.SetOnFloatSet(OnFloatSet);
+        }
+
+        CreateDictionary();
+    }
+
+    public void Reset()
+    {
+        // Does nothing before Init. It unsubscribes the animator events but leaves IsInitialized
+        // set and the per-animation parameter hooks in place.
+        if (m_sourceAnimator == null)
+            return;
+        m_sourceAnimator.AnimationPlayed -= OnAnimationPlayedOnSource;
+        m_sourceAnimator.AnimationStopped -= OnAnimationStoppedOnSource;
+    }
+
+    private void CreateDictionary()
+    {
+        m_entriesDictionary.Clear();
+        // Indexer assignment lets a later entry with the same Source overwrite an earlier one
+        // instead of throwing.
+        foreach (var entry in Entries)
+            m_entriesDictionary[entry.Source] = entry.Associated;
+    }
+
+    private readonly Dictionary<MoonAnimation, MoonAnimation> m_entriesDictionary = new Dictionary<MoonAnimation, MoonAnimation>();
+    private MoonAnimator m_sourceAnimator;
+    private MoonAnimator m_matchingAnimator;
+    private System.Action<MoonAnimation, IActiveAnimation, int, System.Func<bool>> m_associatedAnimationReturned;
+    private System.Action<MoonAnimation, IActiveAnimation> m_associatedAnimationStopped;
+
+    public static void SyncAnimations(IActiveAnimation source, IActiveAnimation slave)
+    {
+        void Sync(IActiveAnimation s, IActiveAnimation sl)
+        {
+            sl.CurrentTime = s.CurrentTime;
+            sl.Normalized = s.Normalized;
+            sl.Speed = s.Speed;
+            sl.Priority = s.Priority;
+        }
+
+        // Continuous animations are synced directly; a type mismatch between source and slave
+        // falls through to the blended check.
+        if (source is ActiveContinuousAnimation sourceCasted &&
+            slave is ActiveContinuousAnimation slaveCasted)
+        {
+            Sync(sourceCasted, slaveCasted);
+            return;
+        }
+
+        if (source is ActiveBlendedAnimation sourceBlended &&
+            slave is ActiveBlendedAnimation slaveBlended &&
+            sourceBlended.ActiveAnimations is IList<MoonAnimator.ActiveBlendedAnimation.ActiveAnimationContainer>
+                sourceList &&
+            slaveBlended.ActiveAnimations is IList<MoonAnimator.ActiveBlendedAnimation.ActiveAnimationContainer>
+                slaveList
+            && sourceList.Count == slaveList.Count)
+        {
+            for (int i = 0; i < sourceList.Count; i++)
+            {
+                Sync(sourceList[i], slaveList[i]);
+            }
+        }
+    }
+}
+
+public class PlayAnimation : MonoBehaviour {
+    public MoonAnimator Animator;
+    public MoonAnimation Animation;
+    public int Priority;
+    IActiveAnimation m_activeAnimation;
+
+    protected void OnEnable()
+    {
+        // The handle is kept so OnDisable stops exactly the instance this enable started.
+        m_activeAnimation = Animator.PlayAnimation(Animation, Priority);
+    }
+
+    protected void OnDisable()
+    {
+        // Assumes OnEnable ran and PlayAnimation returned a handle; a null result throws here.
+        m_activeAnimation.Stop();
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using UnityEngine;
+
+partial class AnimationTester
+{
+    public interface IIntUiElement
+    {
+        string Name { get; }
+        Action<int> Setter { get; }
+        Func<int> Getter { get; }
+        void Draw();
+    }
+    
+    public class IntElement : IIntUiElement
+    {
+        /// <summary>
+        /// Default bounds of 1 to 10 for the drawn value.
+        /// </summary>
+        private int m_min = 1;
+        private int m_max = 10;
+        public string Name { get; }
+        public Action<int> Setter { get; }
+        public Func<int> Getter { get; }
+
+        public void Draw()
+        {
+        }
+    }
+}
