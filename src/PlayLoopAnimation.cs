@@ -41,7 +41,7 @@ public class PlayLoopAnimation : MonoBehaviour, ISuspendable, IUpdateHandler {
         MoonUpdater.Instance.RemoveIfExists(this);
 
         if (m_anim != null) {
-            Animator.StopAnimation(m_anim);
+            m_anim.RequestStop();
             m_anim = null;
         }
     }
@@ -59,7 +59,7 @@ public class PlayLoopAnimation : MonoBehaviour, ISuspendable, IUpdateHandler {
             MoonUpdater.Instance.RemoveIfExists(this);
 
             if (m_anim != null) {
-                Animator.StopAnimation(m_anim);
+                m_anim.RequestStop();
                 m_anim = null;
             }
 
@@ -71,7 +71,7 @@ public class PlayLoopAnimation : MonoBehaviour, ISuspendable, IUpdateHandler {
                 m_anim.SetContextData("PlayLoopAnimation");
                 // Lets the animator end playback once the Animation reference is cleared or
                 // destroyed.
-                m_anim.SetShouldStopCondition(() => !Animation);
+                m_anim.ContinueCondition = () => Animation;
                 MoonUpdater.Instance.Add(this);
             }
         }

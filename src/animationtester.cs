@@ -27,7 +27,7 @@ public partial class AnimationTester : MonoBehaviour
         /// Requires Animator and its inner Animator to be assigned; both GetChildren and ToogleName
         /// read through this chain.
         /// </summary>
-        public Transform Transform => Animator.Animator.transform;
+        public Transform Transform => Animator.UnityAnimator.transform;
         private IActiveAnimation m_activeAnimation;
         private int m_index;
 
@@ -37,10 +37,10 @@ public partial class AnimationTester : MonoBehaviour
 
         public void Interrupt()
         {
-            Animator.Interrupt();
+            Animator.Clear();
         }
 
-        public string ToogleName => Animator.Animator.name;
+        public string ToogleName => Animator.UnityAnimator.name;
         public bool IsEnabled { get; private set; } = true;
         public void Toogle()
         {
@@ -267,8 +267,8 @@ public class MoonAnimationAssociation
         m_associatedAnimationReturned = associatedAnimationReturned ?? ((a, b, i, t) => { });
         m_associatedAnimationStopped = associatedAnimationStopped ?? ((a, b) => { });
 
-        sourceAnimator.AnimationPlayed += OnAnimationPlayedOnSource;
-        sourceAnimator.AnimationStopped += OnAnimationStoppedOnSource;
+        sourceAnimator.OnPlayAnimation += OnAnimationPlayedOnSource;
+        sourceAnimator.OnStopAnimation += OnAnimationStoppedOnSource;
 
         // Source parameter hooks are set per entry before the dictionary is built; a parameter set
         // in between finds no mapping and is dropped.
@@ -287,8 +287,8 @@ public class MoonAnimationAssociation
         // set and the per-animation parameter hooks in place.
         if (m_sourceAnimator == null)
             return;
-        m_sourceAnimator.AnimationPlayed -= OnAnimationPlayedOnSource;
-        m_sourceAnimator.AnimationStopped -= OnAnimationStoppedOnSource;
+        m_sourceAnimator.OnPlayAnimation -= OnAnimationPlayedOnSource;
+        m_sourceAnimator.OnStopAnimation -= OnAnimationStoppedOnSource;
     }
 
     private void CreateDictionary()
@@ -310,8 +310,8 @@ public class MoonAnimationAssociation
     {
         void Sync(IActiveAnimation s, IActiveAnimation sl)
         {
-            sl.CurrentTime = s.CurrentTime;
-            sl.Normalized = s.Normalized;
+            sl.Time = s.Time;
+            sl.NormalizedTime = s.NormalizedTime;
             sl.Speed = s.Speed;
             sl.Priority = s.Priority;
         }
@@ -350,12 +350,12 @@ public class PlayAnimation : MonoBehaviour {
     protected void OnEnable()
     {
         // The handle is kept so OnDisable stops exactly the instance this enable started.
-        m_activeAnimation = Animator.PlayAnimation(Animation, Priority);
+        m_activeAnimation = Animator.Play(Animation, Priority);
     }
 
     protected void OnDisable()
     {
         // Assumes OnEnable ran and PlayAnimation returned a handle; a null result throws here.
-        m_activeAnimation.Stop();
+        m_activeAnimation.RequestStop();
     }
 }

@@ -23,7 +23,7 @@ namespace Moon {
                     m_activeAnimation = Animator.PlayAnimation(Animation, 0.25f, 0, 0);
                 }
             } else if (m_activeAnimation != null) {
-                Animator.StopAnimation(m_activeAnimation);
+                m_activeAnimation.RequestStop();
                 m_activeAnimation = null;
             }
         }

@@ -13,6 +13,11 @@ namespace Moon {
         public string Name;
 
         /// <summary>
+        /// The animation whose value this parameter carries, if any.
+        /// </summary>
+        public IAnimation IAnimation { get; set; }
+
+        /// <summary>
         /// Copies Name once and keeps it; later changes to Name are not seen by this method.
         /// </summary>
         public string GetCachedName() {

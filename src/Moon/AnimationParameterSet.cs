@@ -34,6 +34,11 @@ namespace Moon {
         public Dictionary<string, AnimationParameter.Instance> Parameters => m_parameters;
 
         /// <summary>
+        /// Sampled by the animator after every evaluation of its graph.
+        /// </summary>
+        public List<RootMotionSampleRequest> RootMotionSampleRequests { get; } = new List<RootMotionSampleRequest>();
+
+        /// <summary>
         /// Only float and vector instances are checked, so parameters of any other instance type
         /// are never returned.
         /// </summary>
@@ -79,7 +84,7 @@ namespace Moon {
             return GetOrAddParameterInstance(parameter).TargetValue;
         }
 
-        private FloatAnimationParameter.Instance GetOrAddParameterInstance(FloatAnimationParameter parameter) {
+        public FloatAnimationParameter.Instance GetOrAddParameterInstance(FloatAnimationParameter parameter) {
             var name = parameter.GetCachedName();
             // A name already used by a vector instance fails this check, and the new float
             // instance replaces it in the dictionary; the old one stays in the list and keeps

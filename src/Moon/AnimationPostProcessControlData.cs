@@ -10,5 +10,9 @@ namespace Moon
 	public class AnimationPostProcessControlData
 	{
 		public Transform Target;
+		/// <summary>
+		/// The first set of control values; a postprocess reads the components it needs.
+		/// </summary>
+		public Vector4 Params0;
 	}
 }

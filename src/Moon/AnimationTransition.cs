@@ -27,6 +27,19 @@ namespace Moon
         public float TargetNormalizedStartTime;
 
         /// <summary>
+        /// Where the transition animation is placed relative to its end when the crossfade starts.
+        /// </summary>
+        public float TransitionEndOffsetTime;
+
+        /// <summary>
+        /// Only a transition with an animation of its own needs the animated crossfade.
+        /// </summary>
+        public bool IsAnimatedTransitonRequired()
+        {
+            return TransitionAnimation != null;
+        }
+
+        /// <summary>
         /// NonSerialized keeps this fold state out of saved assets, so every load starts it as
         /// false.
         /// </summary>

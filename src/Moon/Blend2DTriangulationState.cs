@@ -10,5 +10,11 @@ namespace Moon
     public class Blend2DTriangulationState
     {
         public Blend2DTriangleState[] Triangles;
+
+        /// <summary>
+        /// Valid-input index of the first corner of the current triangle; its corners are the
+        /// inputs tri, tri + 1 and tri + 2.
+        /// </summary>
+        public int tri;
     }
 }

@@ -33,10 +33,12 @@ namespace Moon
 		/// it.
 		/// </summary>
 		[Range(0.1f, 10f)]
-		public float Speed;
+		public float Speed = 1f;
 
-		public override int BlendTreeSize { get; }
-		public float ClampedSpeed { get; }
+		public override int BlendTreeSize => 1;
+		public float ClampedSpeed => Mathf.Clamp(Speed, 0.1f, 10f);
+
+		public override float GetSpeed(AnimationParameterSet parameterSet) => ClampedSpeed;
 
 
 		public override void CollectParameters(AnimationParameterSet parameterSet)
@@ -45,12 +47,12 @@ namespace Moon
 
 		public override float GetDuration(AnimationParameterSet parameterSet)
 		{
-			return default;
+			return Clip != null ? Clip.length : c_default_Missing_Clip_Duration;
 		}
 
 		public override float GetFrameRate(AnimationParameterSet parameterSet)
 		{
-			return default;
+			return Clip != null ? Clip.frameRate : c_default_Frame_Rate;
 		}
 
 		public override bool IsInfiniteDuration()
@@ -60,7 +62,7 @@ namespace Moon
 
 		public override bool IsLooping()
 		{
-			return default;
+			return Clip != null && Clip.isLooping;
 		}
 
 		public override void PrepareRootMotionEvaluation()

@@ -15,7 +15,17 @@ namespace Moon
         /// Use the animation that has the highest weight, then the second highest etc... down until the first child with a weight above zero
         /// that does not already have a weight above zero in any blend above it.
         /// </summary>
-        Nearest
+        Nearest,
+
+        /// <summary>
+        /// Use a weighted blend of the inputs around the parameter point (the 2D form of Smooth).
+        /// </summary>
+        Interpolate,
+
+        /// <summary>
+        /// Use only the input closest to the parameter point (the 2D form of Nearest).
+        /// </summary>
+        ClosestPoint
     }
 
     /// <summary>

@@ -49,5 +49,17 @@ namespace Moon
         float? CroffadeTimeOverride { get; set; }
 
         float Weight { get; set; }
+
+        int Priority { get; set; }
+
+        /// <summary>
+        /// False once the animation has left its animator.
+        /// </summary>
+        bool IsActive { get; }
+
+        /// <summary>
+        /// A note of who plays the animation, for debugging.
+        /// </summary>
+        void SetContextData(string contextData);
     }
 }

@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Playables;
 using System.Runtime.CompilerServices;
 
 namespace Moon
@@ -47,5 +48,24 @@ namespace Moon
         float SimpleCrossFadeDuration { get; }
 
         float AdditiveWeightMultiplier { get; }
+
+        int Id { get; }
+
+        int BlendTreeSize { get; }
+
+        /// <summary>
+        /// The first instance starts one frame in, skipping the clip's first frame.
+        /// </summary>
+        bool OmitFirstFrame { get; }
+
+        float GetFrameRate(AnimationParameterSet parameterSet);
+
+        float GetSpeed(AnimationParameterSet parameterSet);
+
+        float GetStartTime(AnimationParameterSet parameterSet);
+
+        bool Unsafe_IsValidAndInitialized();
+
+        MoonAnimator.AnimationInstance CreateInstance(PlayableGraph graph, float StartTime, MoonAnimator animator);
     }
 }

@@ -45,6 +45,10 @@ namespace Moon
         /// The last local direction
         /// </summary>
         Vector3 m_lastLocalDirection;
+        /// <summary>
+        /// The joint positions worked out by the backward pass, read by the forward pass
+        /// </summary>
+        Vector3[] m_jointPositions;
 
         // SET UP AND RESET 
 
@@ -172,7 +176,7 @@ namespace Moon
                     ref var joint = ref Joints[i];
                     // Each joint is placed from its parent's new position, so the order from root
                     // to tip matters; the root never moves.
-                    joint.Transform.position = Joints[i - 1].Transform.position + (direction * joint.SegmentLength);
+                    joint.Transform.position = Joints[i - 1].Transform.position + (direction * Joints[i - 1].SegmentLength);
                 }
             }
             else
@@ -298,6 +302,52 @@ namespace Moon
             // This is saved for the next call's singularity test, which compares the direction
             // between frames.
             m_lastLocalDirection = LocalDirection;
+        }
+
+        /// <summary>
+        /// The backward reaching pass: puts the tip on the target and pulls each joint before it,
+        /// back to the one after the root, to its segment length along its line to the next joint.
+        /// The root stays where it is, since the forward pass puts it back there anyway.
+        /// </summary>
+        /// <param name="ignoreTolerance">True to run the pass even when the tip is already within Tolerance of the target.</param>
+        private void SolveBackward(bool ignoreTolerance = false)
+        {
+            int last = Joints.Length - 1;
+            if (!ignoreTolerance && Vector3.Distance(Joints[last].Transform.position, TargetPosition) <= Tolerance) return;
+
+            if (m_jointPositions == null || m_jointPositions.Length != Joints.Length)
+                m_jointPositions = new Vector3[Joints.Length];
+
+            // The positions are only worked out here; writing them to the transforms tip first
+            // would drag the already placed children along with each parent.
+            m_jointPositions[last] = TargetPosition;
+            for (int i = last - 1; i > 0; --i)
+            {
+                Vector3 direction = (Joints[i].Transform.position - m_jointPositions[i + 1]).normalized;
+                m_jointPositions[i] = m_jointPositions[i + 1] + direction * Joints[i].SegmentLength;
+            }
+        }
+
+        /// <summary>
+        /// The forward reaching pass: from the fixed root, places each joint at its segment length
+        /// along its line to where the backward pass put it, and writes the positions to the
+        /// joints from root to tip.
+        /// </summary>
+        /// <param name="ignoreTolerance">True to run the pass even when the tip is already within Tolerance of the target.</param>
+        private void SolveForward(bool ignoreTolerance = false)
+        {
+            int last = Joints.Length - 1;
+            if (!ignoreTolerance && Vector3.Distance(Joints[last].Transform.position, TargetPosition) <= Tolerance) return;
+
+            m_jointPositions[0] = Joints[0].Transform.position;
+            for (int i = 1; i <= last; ++i)
+            {
+                Vector3 direction = (m_jointPositions[i] - m_jointPositions[i - 1]).normalized;
+                m_jointPositions[i] = m_jointPositions[i - 1] + direction * Joints[i - 1].SegmentLength;
+                // Root to tip, so a parent moved here carries its children, which are then set
+                // in their turn.
+                Joints[i].Transform.position = m_jointPositions[i];
+            }
         }
 
         // HELPERS

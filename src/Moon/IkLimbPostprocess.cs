@@ -44,6 +44,9 @@ namespace Moon
         [Tooltip("Rotate foot to ground")]
         public float AlignFootToGround;
 
+        [Tooltip("Direction from the anchor toward the limb's end point")]
+        public Vector3 EndPointLocalSpaceNormal;
+
         int m_layerMask;
 
         RootMotion.FinalIK.LimbIK m_solver;

@@ -3,6 +3,7 @@ using Moon;
 using Moon.AnimationSystem;
 using Moon.Debugging;
 using UnityEngine;
+using UnityEngine.Playables;
 
 namespace Moon
 {
@@ -91,13 +92,70 @@ namespace Moon
         [SerializeField]
         private AnimationTransition m_defaultTransitionIn;
 
-        private float AdditiveWeightInternal { get; }
-        private MoonAnimatorDefinition AnimatorDefinitionInternal { get; }
+        [SerializeField]
+        private bool m_omitFirstFrame;
 
+        private float AdditiveWeightInternal => AdditiveWeightMultiplier;
+        private MoonAnimatorDefinition AnimatorDefinitionInternal => AnimatorDefinition;
+
+        float IAnimation.AdditiveWeightMultiplier => AdditiveWeightInternal;
+        MoonAnimatorDefinition IAnimation.AnimatorDefinition => AnimatorDefinitionInternal;
+
+        public int Id => GetInstanceID();
+        public bool OmitFirstFrame => m_omitFirstFrame;
+
+        public virtual float GetSpeed(AnimationParameterSet parameterSet) => 1f;
+        public virtual float GetStartTime(AnimationParameterSet parameterSet) => 0f;
+
+        /// <summary>
+        /// False once the asset is destroyed; kinds with required data check it too.
+        /// </summary>
+        public virtual bool Unsafe_IsValidAndInitialized() => this != null;
+
+        public MoonAnimator.AnimationInstance CreateInstance(PlayableGraph graph, float StartTime, MoonAnimator animator)
+        {
+            return MoonAnimator.AnimationInstance.Create(this, graph, StartTime, animator);
+        }
+
+        /// <summary>
+        /// The root motion at a normalized time of the animation, also handed out as position and
+        /// rotation.
+        /// </summary>
+        public RootMotionSample Do_EvaluateRootMotion(float normalizedTime, AnimationParameterSet parameterSet, out Vector3 position, out Quaternion rotation)
+        {
+            PrepareRootMotionEvaluation();
+            var sample = EvaluateRootMotion(normalizedTime * GetDuration(parameterSet), parameterSet);
+            position = sample.Position;
+            rotation = sample.Rotation;
+            return sample;
+        }
+
+        /// <summary>
+        /// The first of Transitions to the target whose exit range holds the time, or one with no
+        /// exit range; without one, the target's default transition in when it uses it.
+        /// </summary>
         public AnimationTransition GetTransition(IAnimation targetAnimation, float currentNormalizedTime)
         {
-            return default;
+            if (Transitions != null)
+                foreach (var transition in Transitions)
+                    if (transition.TargetAnimation == (object)targetAnimation && (!transition.HasExitRange
+                        || (currentNormalizedTime >= transition.ExitRangeBegin && currentNormalizedTime <= transition.ExitRangeEnd)))
+                        return transition;
+
+            return targetAnimation.UseDefaultTransitionIn ? targetAnimation.DefaultTransitionIn : null;
         }
+
+        private Action<VectorAnimationParameter, Vector3> m_onVectorSet;
+        private Action<FloatAnimationParameter, float> m_onFloatSet;
+
+        /// <summary>
+        /// The vector and float values the animation is driven with.
+        /// </summary>
+        public Vector3 Vector { get; set; }
+        public float Float { get; set; }
+
+        public void SetOnVectorSet(Action<VectorAnimationParameter, Vector3> onVectorSet) => m_onVectorSet = onVectorSet;
+        public void SetOnFloatSet(Action<FloatAnimationParameter, float> onFloatSet) => m_onFloatSet = onFloatSet;
 
         /// <summary>
         /// Null when no animator definition is assigned, so callers must handle a missing rig.

@@ -14,7 +14,7 @@ namespace Moon
 {
     public partial class MoonAnimator : Suspendable, IAnimator, IRecordable
     {
-        private class ActiveAnimation : IActiveAnimation
+        private class ActiveAnimation : ActiveContinuousAnimation
         {
             internal MoonAnimator m_animator;
             internal IAnimation m_animation;
@@ -27,17 +27,18 @@ namespace Moon
             internal bool m_startedPlaying;
             private bool m_stopRequested;
             private bool m_orphaned;
+            private string m_contextData;
 
             private int m_priority;
             private float m_speed;
             private float m_time;
             private float? m_crossfadeTimeOverride;
-            private bool m_isFinished;
+            internal bool m_isFinished;
             private float m_weight;
 
 
             public IAnimation Animation => m_animation;
-            public int Priority => m_priority;
+            public int Priority { get => m_priority; set => m_priority = value; }
             public float Speed { get => m_speed; set => m_speed = value; }
             public float Time { get => m_time; set => m_time = value; }
 
@@ -61,6 +62,7 @@ namespace Moon
             public Action OnStoppedPlaying { get => m_onStoppedPlaying; set => m_onStoppedPlaying = value; }
             public bool StopRequested => m_stopRequested;
             public bool IsOrphaned => m_orphaned;
+            public bool IsActive => !m_orphaned;
 
             public float? CroffadeTimeOverride { get => m_crossfadeTimeOverride; set => m_crossfadeTimeOverride = value; }
             public float Weight { get => m_weight; set => m_weight = value; }
@@ -131,6 +133,11 @@ namespace Moon
                     return false;
                 }
 
+                if (m_stopRequested)
+                {
+                    return false;
+                }
+
                 // m_animator is cleared by OnRemovedFromAnimator, so a null animator means the
                 // owning layer has already dropped this entry.
                 if (m_orphaned == false && m_animator == null)
@@ -144,6 +151,11 @@ namespace Moon
             public void RequestStop()
             {
                 m_stopRequested = true;
+            }
+
+            public void SetContextData(string contextData)
+            {
+                m_contextData = contextData;
             }
 
             public void Orphan()
@@ -181,7 +193,7 @@ namespace Moon
                 // GetOrCreate adds the Weight parameter to the animator's set if it is absent, so
                 // this read never fails. Values outside the range are clamped, for example 1.4
                 // becomes 1 and -0.2 becomes 0.
-                m_weight = m_animator.m_parameterSet.GetOrCreateFloatParameter(MoonAnimatorParameterDefinition.Weight.Instance).Value;
+                m_weight = m_animator.m_parameterSet.GetOrAddParameterInstance(MoonAnimatorParameterDefinition.Weight.Instance).Value;
                 m_weight = Mathf.Clamp(m_weight, 0, 1);
 
                 if (!m_startedPlaying)
@@ -230,6 +242,8 @@ namespace Moon
             public AnimationTransition Transition;
             public float? CrossfadeTimeOverride;
 
+            private bool m_initialized => Target != null;
+
             /// <summary>
             /// A lazily created shared instance. SimpleCrossfadeInstance writes the current
             /// Transition into it every OnPrepare, so its state is only meaningful during that
@@ -265,6 +279,16 @@ namespace Moon
             public override void PrepareRootMotionEvaluation() { }
             public override RootMotionSample EvaluateRootMotion(float time, AnimationParameterSet parameterSet) =>
                 new RootMotionSample();
+        }
+
+        /// <summary>
+        /// An active animation made of several animations played together, one container each.
+        /// </summary>
+        public static class ActiveBlendedAnimation
+        {
+            public interface ActiveAnimationContainer : IActiveAnimation
+            {
+            }
         }
 
         public enum AnimationInstanceType
@@ -313,6 +337,38 @@ namespace Moon
             public abstract void OnPostPrepare(float weight);
             public abstract void ShiftTime(float deltaTime);
             #endregion
+
+            protected AnimationInstance(IAnimation animation, PlayableGraph playableGraph)
+            {
+                Animation = animation;
+                PlayableGraph = playableGraph;
+            }
+
+            /// <summary>
+            /// Builds the node kind of the animation, prepared for the animator. A crossfade's time
+            /// is its target's, so the start time is only applied to the other kinds.
+            /// </summary>
+            public static AnimationInstance Create(IAnimation animation, PlayableGraph graph, float startTime, MoonAnimator animator)
+            {
+                AnimationInstance instance = animation switch
+                {
+                    CrossfadeAnimation crossfade when crossfade.Transition != null && crossfade.Transition.IsAnimatedTransitonRequired()
+                        => new AnimatedCrossfadeInstance(crossfade, graph, animator),
+                    CrossfadeAnimation crossfade => new SimpleCrossfadeInstance(crossfade, graph, animator),
+                    ClipAnimation clip => new ClipInstance(clip, graph),
+                    BlendAnimation blend => new BlendInstance(blend, graph, animator),
+                    BlendAnimation2D blend2D => new Blend2DInstance(blend2D, graph, animator),
+                    DirectBlendAnimation directBlend => new DirectBlendInstance(directBlend, graph, animator),
+                    LayeredAnimation layered => new LayeredInstance(layered, graph, animator),
+                    _ => throw new ArgumentException("Unknown animation kind: " + animation),
+                };
+
+                instance.PrepareForAnimator(animator);
+                if (!(animation is CrossfadeAnimation))
+                    instance.Time = startTime;
+
+                return instance;
+            }
 
             /// <summary>
             /// Does nothing for an instance that is already detached, because Animator is null
@@ -496,6 +552,13 @@ namespace Moon
             private ClipAnimation m_clipAnimation;
             private float m_previousTime;
 
+            public ClipInstance(ClipAnimation animation, PlayableGraph graph) : base(animation, graph)
+            {
+                m_clipAnimation = animation;
+                ClipLength = animation.GetDuration(null);
+                m_clipPlayable = AnimationClipPlayable.Create(graph, animation.Clip);
+            }
+
             public override void OnDestroy()
             {
                 if (m_clipPlayable.IsValid())
@@ -523,7 +586,7 @@ namespace Moon
             }
             public override float SingleLoopDuration => ClipLength;
 
-            public AnimationClip Clip => m_clipAnimation.UnsafeCurrentAnimationClip;
+            public AnimationClip Clip => m_clipAnimation.Clip;
 
             public override AnimationInstanceType Type => AnimationInstanceType.Clip;
 
@@ -539,6 +602,14 @@ namespace Moon
             public override void PrepareForAnimator(MoonAnimator animator)
             {
                 base.PrepareForAnimator(animator);
+            }
+
+            /// <summary>
+            /// A non-looping clip has finished once its time reaches the clip's end.
+            /// </summary>
+            public override bool FinishedPlaying(float tolerance = 0.001f)
+            {
+                return !m_clipAnimation.IsLooping() && Time >= ClipLength - tolerance;
             }
             /// <summary>
             /// Tracks the last sampled time for event ranges. Negative steps beyond the tolerance
@@ -589,6 +660,33 @@ namespace Moon
 
             public override AnimationInstanceType Type => AnimationInstanceType.Blend;
 
+            /// <summary>
+            /// Creates an instance for each valid input. The mixer is later leased for the blend
+            /// node of the parameter's current value, so the first update keeps it.
+            /// </summary>
+            public BlendInstance(BlendAnimation animation, PlayableGraph graph, MoonAnimator animator) : base(animation, graph)
+            {
+                BlendAnimation = animation;
+                ValidInputs = animation.ValidInputs;
+                ValidInputCount = ValidInputs.Length;
+                HasValidInput = ValidInputCount > 0;
+
+                InputInstances = new MoonAnimator.AnimationInstance[ValidInputCount];
+                for (var i = 0; i < ValidInputCount; i++)
+                {
+                    InputInstances[i] = ValidInputs[i].Animation.CreateInstance(graph, 0f, animator);
+                }
+
+                if (animation.Parameter != null)
+                {
+                    m_param = animator.ParameterSet.GetOrAddParameterInstance(animation.Parameter);
+                    BlendAnimation.ComputeCurrentBlendNodes(ValidInputs, GetEffectiveParameterValue(), animation.Mode, out m_currentBlendWeight, out m_currentBlendNodeIndex);
+                }
+
+                if (HasValidInput)
+                    UpdateSingleLoopDuration();
+            }
+
             // [NR] - Used for Optimization
             public bool IsChannelRelevant(int i)
             {
@@ -630,14 +728,14 @@ namespace Moon
             // [NR] - Allocation related change: mixers are leased from a shared pool.
             private void LeaseOrCreateMixerPlayable(MoonAnimator animator)
             {
-                m_mixerPlayable = MoonAnimator.AnimationMixerPool.Lease((animator.Definition, m_currentBlendNodeIndex));
+                MoonAnimator.AnimationMixerPool.TryLease((animator.Definition, m_currentBlendNodeIndex), out m_mixerPlayable);
 
                 if (!m_mixerPlayable.IsValid())
                 {
                     // LeaseOrCreate is only the fallback when the plain lease returned an invalid
                     // playable. The input count is set explicitly because a created mixer has
                     // none.
-                    m_mixerPlayable = MoonAnimator.AnimationMixerPool.LeaseOrCreate(animator.Definition, (animator.Definition, m_currentBlendNodeIndex), PlayableGraph, ValidInputCount);
+                    m_mixerPlayable = m_mixerPlayable.LeaseOrCreate(animator.Definition, m_currentBlendNodeIndex, PlayableGraph);
                     m_mixerPlayable.SetInputCount(ValidInputCount);
                 }
             }
@@ -646,12 +744,13 @@ namespace Moon
             {
                 if (m_mixerPlayable.IsValid())
                 {
-                    MoonAnimator.AnimationMixerPool.TryReturn((animator.Definition, m_currentBlendNodeIndex), PlayableGraph, m_mixerPlayable);
+                    if (!MoonAnimator.AnimationMixerPool.TryReturn((animator.Definition, m_currentBlendNodeIndex), m_mixerPlayable))
+                        m_mixerPlayable.Destroy();
                 }
 
                 // After returning, the field is reset to the pool's empty value so IsValid()
                 // reports false and a later call does not return it twice.
-                m_mixerPlayable = MoonAnimator.AnimationMixerPool.Reset();
+                m_mixerPlayable = m_mixerPlayable.Reset();
             }
 
             public override void OnRetunedToPool(MoonAnimator animator)
@@ -796,7 +895,7 @@ namespace Moon
                 {
                     // Routing must run before speeds and weights, since both read the mixer that
                     // UpdateBlendingInfo may just have swapped.
-                    m_param = Animator.ParameterSet.GetOrCreateFloatParameter(BlendAnimation.Parameter.Definition);
+                    m_param = Animator.ParameterSet.GetOrAddParameterInstance(BlendAnimation.Parameter);
                     UpdateBlendingInfo();
                     UpdateInputSpeeds();
                     var changed = UpdateInputWeights();
@@ -817,7 +916,7 @@ namespace Moon
 
             public string GetParameterName()
             {
-                return m_param != null ? ("<b>" + m_param.Definition.Name + "</b> ") : "";
+                return m_param != null ? ("<b>" + m_param.Parameter.Name + "</b> ") : "";
             }
 
             // [NR] - Updates bounds of each transition & updates interpolation progress for each transition
@@ -962,6 +1061,21 @@ namespace Moon
             private AnimationLayerMixerPlayable m_layerMixerPlayable;
             private AnimationInstance[] m_inputInstances;
             private LayeredAnimation.Input[] m_validInputs;
+
+            /// <summary>
+            /// Creates an instance for each valid input; each one becomes a layer of the mixer.
+            /// </summary>
+            public LayeredInstance(LayeredAnimation animation, PlayableGraph graph, MoonAnimator animator) : base(animation, graph)
+            {
+                m_layeredAnimation = animation;
+                m_validInputs = animation.ValidInputs;
+
+                m_inputInstances = new AnimationInstance[m_validInputs.Length];
+                for (var i = 0; i < m_validInputs.Length; i++)
+                {
+                    m_inputInstances[i] = m_validInputs[i].Animation.CreateInstance(graph, 0f, animator);
+                }
+            }
 
             public bool HasValidInput => m_validInputs.Length > 0;
             public int ValidInputCount => m_validInputs.Length;
@@ -1177,6 +1291,29 @@ namespace Moon
             private float[] m_currentBlendWeights;
             private int m_activeBlendNodesCount;
             private BlendAnimation2D.Input[] m_validInputs;
+
+            /// <summary>
+            /// Creates an instance for each valid input, binds the blend's parameters to the
+            /// animator's set and picks the inputs the mixer starts with for their current values.
+            /// </summary>
+            public Blend2DInstance(BlendAnimation2D animation, PlayableGraph graph, MoonAnimator animator) : base(animation, graph)
+            {
+                m_blendAnimation = animation;
+                m_validInputs = animation.ValidInputs;
+
+                m_inputInstances = new AnimationInstance[m_validInputs.Length];
+                for (var i = 0; i < m_validInputs.Length; i++)
+                {
+                    m_inputInstances[i] = m_validInputs[i].Animation.CreateInstance(graph, 0f, animator);
+                }
+
+                m_currentBlendNodeIndices = new int[m_validInputs.Length > 0 ? m_validInputs.Length : 1];
+                m_currentBlendWeights = new float[m_currentBlendNodeIndices.Length];
+
+                animation.CollectParameters(animator.ParameterSet);
+                animation.Update(m_mixerPlayable);
+                UpdateBlendingInfo();
+            }
 
             public bool HasValidInput => m_validInputs.Length > 0;
             public int ValidInputCount => m_validInputs.Length;
@@ -1463,6 +1600,24 @@ namespace Moon
             private AnimationLayerMixerPlayable m_mixerPlayable;
             private AnimationInstance[] m_inputInstances;
             private int m_validInputCount;
+
+            /// <summary>
+            /// Creates an instance for each valid input and binds the inputs' weight parameters to
+            /// the animator's set.
+            /// </summary>
+            public DirectBlendInstance(DirectBlendAnimation animation, PlayableGraph graph, MoonAnimator animator) : base(animation, graph)
+            {
+                m_blendAnimation = animation;
+                m_validInputCount = animation.ValidInputCount;
+
+                m_inputInstances = new AnimationInstance[m_validInputCount];
+                for (var i = 0; i < m_validInputCount; i++)
+                {
+                    m_inputInstances[i] = animation.inputs[i].Animation.CreateInstance(graph, 0f, animator);
+                }
+
+                animation.CollectParameters(animator.ParameterSet);
+            }
 
             public bool HasValidInput => m_validInputCount > 0;
             public int ValidInputCount => m_validInputCount;
@@ -1760,6 +1915,36 @@ namespace Moon
             public AnimationInstance SourceAnimationInstance => m_source;
             public AnimationInstance TargetAnimationInstance => m_target;
 
+            public SimpleCrossfadeInstance(IAnimation crossfade, PlayableGraph graph, MoonAnimator animator) : base(crossfade, graph)
+            {
+                var animation = (CrossfadeAnimation)crossfade;
+                m_animation = animation;
+                Definition = animator.Definition;
+                m_source = animation.Source;
+                m_target = animation.Target;
+                m_crossfadeDuration = animation.CrossfadeTimeOverride ?? 0f;
+            }
+
+            /// <summary>
+            /// Moves the weight from the source port to the target port over the crossfade
+            /// duration, then drops the source.
+            /// </summary>
+            private void HandleCrossfade(float deltaTime)
+            {
+                m_currentTime += deltaTime;
+
+                if (m_source != null && m_currentTime >= m_crossfadeDuration)
+                {
+                    m_mixerPlayable.DisconnectInput(0);
+                    m_source.Release();
+                    m_source = null;
+                }
+
+                var sourceWeight = m_source != null ? Mathf.Clamp01(SourceWeight) : 0f;
+                m_mixerPlayable.SetInputWeight(0, sourceWeight);
+                m_mixerPlayable.SetInputWeight(1, 1f - sourceWeight);
+            }
+
             /// <summary>
             /// The target weight stays at 0 until m_currentTime passes the target's duration, then
             /// rises by one per m_crossfadeDuration. A zero crossfade duration divides by zero.
@@ -1932,6 +2117,61 @@ namespace Moon
             public AnimationInstance TransitionAnimationInstance { get; private set; }
             public AnimationInstance TargetAnimationInstance { get; private set; }
 
+            public AnimatedCrossfadeInstance(IAnimation crossfade, PlayableGraph graph, MoonAnimator animator) : base(crossfade, graph)
+            {
+                var animation = (CrossfadeAnimation)crossfade;
+                m_animation = animation;
+                Definition = animator.Definition;
+                SourceAnimationInstance = animation.Source;
+                TargetAnimationInstance = animation.Target;
+                TransitionAnimationInstance = animation.Transition.TransitionAnimation.CreateInstance(graph, 0f, animator);
+                m_durationIn = animation.Transition.CrossfadeFromSourceDuration;
+                m_durationOut = animation.Transition.CrossfadeToTargetDuration;
+                m_targetNormalizedTime = animation.Transition.TargetNormalizedStartTime;
+                m_currentState = State.Source;
+                SetState(State.Source);
+            }
+
+            /// <summary>
+            /// Steps the states: the source fades into the transition over the in-duration, the
+            /// transition plays until the out-duration before its end, then fades into the target.
+            /// </summary>
+            private void HandleCrossfade(float deltaTime)
+            {
+                m_currentStateTime += deltaTime;
+
+                switch (m_currentState)
+                {
+                    case State.Source:
+                    case State.SourceToTransition:
+                        if (m_currentStateTime >= m_durationIn)
+                        {
+                            m_currentState = State.Transition;
+                            m_currentStateTime = 0f;
+                        }
+                        break;
+
+                    case State.Transition:
+                        if (TransitionAnimationInstance == null || TransitionAnimationInstance.Time >= TransitionAnimationInstance.Duration - m_durationOut)
+                        {
+                            m_currentState = State.TransitionToTarget;
+                            m_currentStateTime = 0f;
+                        }
+                        break;
+
+                    case State.TransitionToTarget:
+                        if (m_currentStateTime >= m_durationOut)
+                            m_currentState = State.Target;
+                        break;
+                }
+
+                var sourceWeight = SourceAnimationInstance != null ? Mathf.Clamp01(SourceWeight) : 0f;
+                var targetWeight = Mathf.Clamp01(TargetWeight);
+                m_mixerPlayable.SetInputWeight(0, sourceWeight);
+                m_mixerPlayable.SetInputWeight(1, TransitionAnimationInstance != null ? Mathf.Clamp01(TransitionWeight) * (1f - sourceWeight) : 0f);
+                m_mixerPlayable.SetInputWeight(2, TransitionAnimationInstance != null ? targetWeight : 1f - sourceWeight);
+            }
+
             public float TargetWeight
             {
                 get
@@ -2036,7 +2276,7 @@ namespace Moon
                     case State.Source:
 
                         // From Source directly to Transition without a transition animation
-                        if (TransitionAnimationInstance != null && Definition.Transition.IsAnimatedTransitonRequired())
+                        if (TransitionAnimationInstance != null && m_animation.Transition.IsAnimatedTransitonRequired())
                             TransitionAnimationInstance.Time = TransitionAnimationInstance.Duration + m_animation.Transition.TransitionEndOffsetTime;
                         else
                             TargetAnimationInstance.Time = TargetAnimationInstance.Duration * m_targetNormalizedTime;
@@ -2047,7 +2287,7 @@ namespace Moon
                         break;
 
                     case State.SourceToTransition:
-                        if (TransitionAnimationInstance != null && Definition.Transition.IsAnimatedTransitonRequired())
+                        if (TransitionAnimationInstance != null && m_animation.Transition.IsAnimatedTransitonRequired())
                             TransitionAnimationInstance.Time = TransitionAnimationInstance.Duration + m_animation.Transition.TransitionEndOffsetTime;
                         else
                             TargetAnimationInstance.Time = TargetAnimationInstance.Duration * m_targetNormalizedTime;
@@ -2056,7 +2296,7 @@ namespace Moon
                         break;
 
                     case State.Transition:
-                        if (TransitionAnimationInstance != null && Definition.Transition.IsAnimatedTransitonRequired())
+                        if (TransitionAnimationInstance != null && m_animation.Transition.IsAnimatedTransitonRequired())
                             TransitionAnimationInstance.Time = TransitionAnimationInstance.Duration + m_animation.Transition.TransitionEndOffsetTime;
                         else
                             TargetAnimationInstance.Time = TargetAnimationInstance.Duration * m_targetNormalizedTime;
@@ -2297,6 +2537,13 @@ namespace Moon
             public string Name => m_definition.Name;
             public MoonAnimatorLayerDefinition Definition => m_definition;
 
+            public Layer(MoonAnimator animator, MoonAnimatorLayerDefinition definition)
+            {
+                m_animator = animator;
+                m_definition = definition;
+                m_weight = 1f;
+            }
+
             public string GetInfo()
             {
                 var message = "";
@@ -2334,6 +2581,7 @@ namespace Moon
                     newActiveAnimation.m_animator = this.m_animator;
                     newActiveAnimation.m_startedPlaying = false;
                     newActiveAnimation.m_animation = animation;
+                    newActiveAnimation.Priority = priority;
                     newActiveAnimation.ContinueCondition = continueCondition;
                     newActiveAnimation.OnStartedPlaying = null;
                     newActiveAnimation.OnStoppedPlaying = onStoppedPlaying;
@@ -2383,6 +2631,13 @@ namespace Moon
                 // IAnimation does.
                 var topologyChanged = newActiveAnimation != m_currentActiveAnimation;
 
+                // An unchanged winner keeps what the layer plays.
+                if (!topologyChanged)
+                {
+                    AdvanceCurrentInstance(deltaTime);
+                    return false;
+                }
+
                 var newBlendDuration = 0f;
 
                 if (topologyChanged)
@@ -2428,9 +2683,9 @@ namespace Moon
                                 animToPlay = new CrossfadeAnimation
                                 {
                                     Source = m_currentAnimationInstance,
-                                    Target = m_transitionTargetAnimationInstance,
-                                    Transition = Definition.Transition,
-                                    CrossfadeTimeOverride = newActiveAnimation.CroffadeTimeOverride,
+                                    Target = newActiveAnimation.InstantiateAnimation(m_animator.PlayableGraph, m_animator),
+                                    Transition = m_currentActiveAnimation?.Animation.GetTransition(newActiveAnimation.Animation, m_currentAnimationInstance.NormalizedTime) ?? Definition.Transition,
+                                    CrossfadeTimeOverride = newBlendDuration,
                                 };
                             }
                         }
@@ -2440,6 +2695,7 @@ namespace Moon
                         // When every active animation has gone, the layer keeps its last
                         // transition target, so the pose holds rather than snapping to nothing.
                         animToPlay = m_transitionTargetAnimation;
+                        newBlendDuration = m_blendDuration;
                     }
                 }
 
@@ -2449,27 +2705,55 @@ namespace Moon
                 var animChanged = !(m_transitionTargetAnimation == animToPlay && m_blendDuration == newBlendDuration);
                 if (animChanged)
                 {
-                    if (m_transitionTargetAnimation != null)
+                    // A crossfade keeps the current instance as its source; any other change
+                    // replaces it.
+                    if (m_currentAnimationInstance != null && !(animToPlay is CrossfadeAnimation))
                     {
-                        if (m_transitionTargetAnimationInstance != null)
-                        {
-                            // The previous target instance is destroyed before being replaced,
-                            // which returns its playables to their pools. Without this, each
-                            // change of animation would leave a subtree behind in the graph.
-                            m_animator.DestroyAnimationInstance(m_transitionTargetAnimationInstance);
-                        }
+                        // The previous instance is destroyed before being replaced, which
+                        // returns its playables to their pools. Without this, each change of
+                        // animation would leave a subtree behind in the graph.
+                        m_animator.DestroyAnimationInstance(m_currentAnimationInstance);
                     }
 
                     m_transitionTargetAnimation = animToPlay;
                     m_blendDuration = newBlendDuration;
-                    // New instances always start at time 0 here. Any start time stored on the
-                    // ActiveAnimation is not applied on this path.
-                    m_transitionTargetAnimationInstance = m_transitionTargetAnimation.CreateInstance(m_animator.PlayableGraph, 0, m_animator);
+                    // A crossfade is built around instances that exist already; an animation is
+                    // instantiated through its ActiveAnimation, at its start time.
+                    m_transitionTargetAnimationInstance = animToPlay is CrossfadeAnimation || newActiveAnimation == null
+                        ? m_transitionTargetAnimation.CreateInstance(m_animator.PlayableGraph, 0, m_animator)
+                        : newActiveAnimation.InstantiateAnimation(m_animator.PlayableGraph, m_animator);
 
                     m_currentActiveAnimation = newActiveAnimation;
+                    m_currentAnimationInstance = m_transitionTargetAnimationInstance;
+                    m_currentAnimation = m_transitionTargetAnimation;
                 }
 
+                AdvanceCurrentInstance(deltaTime);
+
                 return topologyChanged;
+            }
+
+            /// <summary>
+            /// Steps the current instance one frame. A non-looping animation that has played to its
+            /// end is finished and stopped, unless it keeps its last frame.
+            /// </summary>
+            private void AdvanceCurrentInstance(float deltaTime)
+            {
+                if (m_currentAnimationInstance == null)
+                    return;
+
+                m_currentAnimationInstance.OnPrepare(deltaTime);
+                m_currentAnimationInstance.OnPostPrepare(m_weight);
+                m_currentAnimationInstance.OnProcessEvents(deltaTime);
+
+                var activeAnimation = m_currentActiveAnimation;
+                if (activeAnimation == null || activeAnimation.IsFinished || activeAnimation.Animation.IsLooping()
+                    || !m_currentAnimationInstance.FinishedPlaying())
+                    return;
+
+                activeAnimation.m_isFinished = true;
+                if (!(activeAnimation.Animation is ClipAnimation clip && clip.KeepLastFrame))
+                    activeAnimation.RequestStop();
             }
 
             public IActiveAnimation GetActiveAnimation(IAnimation animation)
@@ -2616,6 +2900,7 @@ namespace Moon
             private void StopAnimation(ActiveAnimation animation)
             {
                 animation.OnRemovedFromAnimator();
+                m_animator.OnStoppedPlayingAnimation(animation);
             }
         }
 
@@ -3021,12 +3306,12 @@ namespace Moon
 
         private readonly List<AnimationPostprocessMetadata> m_postprocessChain = new List<AnimationPostprocessMetadata>();
         public AnimationPostprocessGroupManager PostprocessGroupManager => m_postprocessGroupManager;
-        private readonly AnimationPostprocessGroupManager m_postprocessGroupManager;
+        private readonly AnimationPostprocessGroupManager m_postprocessGroupManager = new AnimationPostprocessGroupManager();
 
         private AnimationMixerPlayable m_proxyOutput;
         private AnimationLayerMixerPlayable m_layerMixer;
 
-        private readonly AnimationParameterSet m_parameterSet;
+        private readonly AnimationParameterSet m_parameterSet = new AnimationParameterSet();
         public AnimationParameterSet ParameterSet => m_parameterSet;
 
         public bool HasAnimationsPlaying
@@ -3048,7 +3333,7 @@ namespace Moon
         }
 
         public List<Layer> Layers => m_layers;
-        private readonly List<Layer> m_layers;
+        private readonly List<Layer> m_layers = new List<Layer>();
 
         public Layer BaseLayer => GetLayer(MoonAnimatorLayerName.BaseLayer);
 
@@ -3121,35 +3406,37 @@ namespace Moon
 
         public float GetParameterValue(FloatAnimationParameter parameter)
         {
-            var value = m_parameterSet.PlayableParameters.GetFloat(parameter.Definition.PropertyName, parameter.Definition.DefaultValue);
+            var value = m_parameterSet.GetValue(parameter);
             return value;
         }
 
         public FloatAnimationParameter.Instance GetParameterInstance(FloatAnimationParameter parameter)
         {
-            var value = m_parameterSet.GetOrCreateFloatParameter(parameter.Definition);
+            var value = m_parameterSet.GetOrAddParameterInstance(parameter);
             return value;
         }
 
         public float GetParameterValueNoBlend(FloatAnimationParameter parameter)
         {
-            var value = m_parameterSet.PlayableParameters.GetFloat(parameter.Definition.PropertyName, parameter.Definition.DefaultValue);
+            var value = m_parameterSet.GetValueNoBlend(parameter);
             return value;
         }
 
         public void SetParameterValue(FloatAnimationParameter parameter, float value)
         {
-            m_parameterSet.GetOrCreateFloatParameter(parameter.Definition).Value = value;
+            m_parameterSet.SetValue(parameter, value);
+            OnFloatParameterSet?.Invoke(parameter, value);
         }
 
         public void SetParameterValueNoBlend(FloatAnimationParameter parameter, float value)
         {
-            m_parameterSet.GetOrCreateFloatParameter(parameter.Definition).ValueRaw = value;
+            m_parameterSet.SetValueNoBlend(parameter, value);
+            OnFloatParameterSet?.Invoke(parameter, value);
         }
 
         public Vector3 GetParameterValue(VectorAnimationParameter parameter)
         {
-            return new Vector3();
+            return m_parameterSet.GetValue(parameter);
         }
 
         public void OnStoppedPlayingAnimation(IActiveAnimation activeAnimation)
@@ -3159,18 +3446,19 @@ namespace Moon
 
         public void SetParameterValue(VectorAnimationParameter parameter, Vector3 value)
         {
-            m_parameterSet.GetOrCreateVectorParameter(parameter.Definition).Value = value;
+            m_parameterSet.SetValue(parameter, value);
+            OnVectorParameterSet?.Invoke(parameter, value);
         }
 
         public void SetParameterValueNoBlend(VectorAnimationParameter parameter, Vector3 value)
         {
-            var parameterInstance = m_parameterSet.GetOrCreateVectorParameter(parameter.Definition);
-            parameterInstance.ValueRaw = value;
+            m_parameterSet.SetValueNoBlend(parameter, value);
+            OnVectorParameterSet?.Invoke(parameter, value);
         }
 
         public bool HasValueForParameter(AnimationParameter parameter)
         {
-            return m_parameterSet.PlayableParameters.HasParameter(parameter.Definition.PropertyName);
+            return m_parameterSet.HasValueForParameter(parameter);
         }
 
         /// <summary>
@@ -3225,6 +3513,26 @@ namespace Moon
             return activeAnim;
         }
 
+        /// <summary>
+        /// Plays on the base layer with a crossfade time of its own and the given start time.
+        /// </summary>
+        public IActiveAnimation PlayAnimation(IAnimation animation, float crossfadeDuration, float startTime, int priority)
+        {
+            var activeAnimation = Play(animation, priority);
+            if (activeAnimation != null)
+            {
+                activeAnimation.CroffadeTimeOverride = crossfadeDuration;
+                activeAnimation.Time = startTime;
+            }
+
+            return activeAnimation;
+        }
+
+        public TransformStreamHandle BindStreamTransform(Transform transform)
+        {
+            return UnityAnimator.BindStreamTransform(transform);
+        }
+
         private void StopOrphanedAnimsInLayers()
         {
             for (var i = m_layers.Count; i-- > 0;)
@@ -3277,12 +3585,13 @@ namespace Moon
             // update animation states
 
             StartedNewAnimation = false;
+            m_parameterSet.Update(deltaTime);
             var layersUpdateResult = UpdateLayers(deltaTime);
 
             // output the final pose
             if (layersUpdateResult.AnyActive)
             {
-                m_playableOutput.ConnectToInput(m_layerMixer, deltaTime);
+                m_playableOutput.ConnectToInput(GetRootPlayable(), deltaTime);
             }
             else m_playableOutput.ConnectToInput(m_proxyOutput);
 
@@ -3370,6 +3679,11 @@ namespace Moon
             Assert.IsNotNull(postprocessToRemove);
 
             RemovePostprocessImmediate(postprocessToRemove.GetPostprocess());
+        }
+
+        public void RemovePostprocessImmediate(AnimationPostprocess postprocess)
+        {
+            RemovePostprocess(postprocess, 0f);
         }
 
         private void RemovePostprocessJobAt(int index)
@@ -3485,12 +3799,45 @@ namespace Moon
 
                 m_playableGraph.SetTimeUpdateMode(DirectorUpdateMode.Manual);
                 m_playableGraph.SetResolveMode(PlayableGraphResolveMode.InBetween);
+
+                m_playableOutput = AnimationPlayableOutput.Create(m_playableGraph, name, m_unityAnimator);
+                m_proxyOutput = AnimationMixerPlayable.Create(m_playableGraph);
+                m_layerMixer = AnimationLayerMixerPlayable.Create(m_playableGraph);
+            }
+
+            // The base layer comes first, then the definition's additional layers in their order.
+            m_layers.Clear();
+            m_layers.Add(new Layer(this, new MoonAnimatorLayerDefinition
+            {
+                Name = MoonAnimatorLayerName.BaseLayer,
+                BlendDuration = Definition != null && Definition.Transition != null ? Definition.Transition.Duration : 0f,
+                Transition = Definition != null ? Definition.Transition : null,
+            }));
+            if (Definition != null)
+                foreach (var layerDefinition in Definition.AdditionalLayers)
+                    m_layers.Add(new Layer(this, layerDefinition));
+        }
+
+        /// <summary>
+        /// The counterpart of UnregisterAndDeconnectPlayableGraph: the postprocesses join the graph
+        /// and the animator is handed to the system that evaluates it every frame.
+        /// </summary>
+        private void RegisterAndConnectPlayableGraph()
+        {
+            if (!IsConnectedToPlayableGraph)
+                ConnectToPlayableGraph();
+
+            if (!IsRegisteredToManager && MoonAnimatorSystem.RegisterAnimator != null)
+            {
+                m_instance = MoonAnimatorSystem.RegisterAnimator(this);
+                IsRegisteredToManager = true;
             }
         }
 
         private void OnEnable()
         {
             AssureInitialized();
+            RegisterAndConnectPlayableGraph();
 
             if (OnEnabled != null) OnEnabled();
         }
@@ -3524,6 +3871,28 @@ namespace Moon
 
         private void ClearPools()
         {
+        }
+
+        /// <summary>
+        /// Stops every animation of the layers and drops the preview blend trees.
+        /// </summary>
+        private void CleanUp()
+        {
+            Clear();
+            ClearPreviewBlendTreesRoots();
+        }
+
+        private void UnregisterAndDeconnectPlayableGraph()
+        {
+            if (IsConnectedToPlayableGraph)
+                DisconnectFromPlayableGraph();
+
+            if (IsRegisteredToManager)
+            {
+                MoonAnimatorSystem.UnregisterAnimator?.Invoke(m_instance);
+                m_instance = default;
+                IsRegisteredToManager = false;
+            }
         }
 
         private void PerformSharedDeinitialization()

@@ -16,6 +16,11 @@ namespace Moon
         public Vector3 RigScale;
 
         /// <summary>
+        /// The transition the animator's crossfades use.
+        /// </summary>
+        public AnimationTransition Transition;
+
+        /// <summary>
         /// Hidden counter used as the source of uids for new additional layers.
         /// </summary>
         [SerializeField]

@@ -25,6 +25,8 @@ namespace Moon
         /// </summary>
         public static readonly MoonAnimatorLayerName Invalid = new(null, 0);
 
+        public static readonly MoonAnimatorLayerName BaseLayer = new("Base Layer", 0);
+
         /// <summary>
         /// A layer counts as valid if it has a nonzero uid or a non-empty display name, so a uid of
         /// 0 alone does not make it invalid.
@@ -36,5 +38,15 @@ namespace Moon
             m_displayName = displayName;
             m_uid = uid;
         }
+
+        public static bool operator ==(MoonAnimatorLayerName a, MoonAnimatorLayerName b) => a.m_uid == b.m_uid && a.m_displayName == b.m_displayName;
+        public static bool operator !=(MoonAnimatorLayerName a, MoonAnimatorLayerName b) => !(a == b);
+        public override readonly bool Equals(object obj) => obj is MoonAnimatorLayerName other && this == other;
+        public override readonly int GetHashCode() => HashCode.Combine(m_uid, m_displayName);
+
+        /// <summary>
+        /// Layers are looked up by their display name.
+        /// </summary>
+        public static implicit operator string(MoonAnimatorLayerName name) => name.m_displayName;
     }
 }

@@ -27,6 +27,12 @@ namespace Moon
         /// Supplies the playable graph on demand rather than this system holding one itself.
         /// </summary>
         public static Func<PlayableGraph> PlayableGraph;
+
+        /// <summary>
+        /// A slot per registered animator; a handle's Index is its slot plus one, and a freed slot
+        /// holds no animator until it is reused.
+        /// </summary>
+        private readonly List<MoonAnimatorInstance> m_animators = new List<MoonAnimatorInstance>();
         
         public static void RegisterAnimatorForPreview(MoonAnimator animator) {
         }
@@ -42,12 +48,69 @@ namespace Moon
         /// reinitialised.
         /// </summary>
         public static void ResetStatics() {
+            m_previewMoonAnimators = new List<MoonAnimator>();
+            RegisterAnimator = null;
+            UnregisterAnimator = null;
+            PlayableGraph = null;
+            MoonAnimator.AnimationInstancePool.Clear();
+            MoonAnimator.SimpleCrossfadePool.Clear();
+            MoonAnimator.AnimatedCrossfadePool.Clear();
+            MoonAnimator.AnimationMixerPool = new PlayablePool<(MoonAnimatorDefinition, int), AnimationMixerPlayable>();
         }
         
+        /// <summary>
+        /// Each registered animator updates its layers, its graph is evaluated, and then it reads
+        /// back what the evaluation produced.
+        /// </summary>
         public void OnUpdate(float deltaTime) {
+            for (var i = 0; i < m_animators.Count; i++) {
+                var animator = m_animators[i].Animator;
+                if (animator == null || animator.IsSuspended)
+                    continue;
+
+                animator.OnBeforePlayableGraphEvaluated(deltaTime);
+                animator.PlayableGraph.Evaluate(deltaTime);
+                animator.OnAfterPlayableGraphEvaluated(deltaTime);
+            }
         }
         
         static MoonAnimatorSystem() {
+            ResetStatics();
+        }
+
+        /// <summary>
+        /// The system takes the registration hooks while it is enabled, so animators enabled
+        /// after it register with it.
+        /// </summary>
+        private void OnEnable() {
+            RegisterAnimator = Register;
+            UnregisterAnimator = Unregister;
+        }
+
+        private void OnDisable() {
+            if (RegisterAnimator == Register) {
+                RegisterAnimator = null;
+                UnregisterAnimator = null;
+            }
+        }
+
+        private void Update() {
+            OnUpdate(Time.deltaTime);
+        }
+
+        private InstanceRef<MoonAnimatorInstance> Register(MoonAnimator animator) {
+            var slot = m_animators.FindIndex(item => item.Animator == null);
+            if (slot < 0) {
+                slot = m_animators.Count;
+                m_animators.Add(default);
+            }
+            m_animators[slot] = new MoonAnimatorInstance { Animator = animator };
+            return new InstanceRef<MoonAnimatorInstance> { Index = slot + 1 };
+        }
+
+        private void Unregister(InstanceRef<MoonAnimatorInstance> instance) {
+            if (instance.Index > 0 && instance.Index <= m_animators.Count)
+                m_animators[instance.Index - 1] = default;
         }
     }
 }

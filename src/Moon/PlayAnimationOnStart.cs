@@ -15,7 +15,7 @@ namespace Moon
         private void Start()
         {
             var moonAnimator = GetComponent<MoonAnimator>();
-            moonAnimator.PlayAnimation(Animation);
+            moonAnimator.Play(Animation);
         }
     }
 }

@@ -24,6 +24,8 @@ namespace Moon
         }
         
         public void OnEvictedFromPool(TKey key, Playable value) {
+            if (value.IsValid())
+                value.Destroy();
         }
     }
     
@@ -40,7 +42,7 @@ namespace Moon
         /// skips it.
         /// </summary>
         public PlayablePool() {
-            m_data = default;
+            m_data = new TimedPool<TKey, Playable, PlayablePoolActions<TKey>>();
         }
         
         /// <summary>
@@ -48,14 +50,21 @@ namespace Moon
         /// </summary>
         public bool TryLease(TKey key, out TPlayable result) {
             result = default;
-            return default(bool);
+            if (PlayablePoolUtil.IsDisabled || m_data == null || !m_data.TryRetrieve(key, out var playable))
+                return false;
+            // Every playable struct is a single handle, so the untyped value is reinterpreted in place.
+            result = System.Runtime.CompilerServices.Unsafe.As<Playable, TPlayable>(ref playable);
+            return true;
         }
 
         /// <summary>
         /// Returns false if the value could not be taken back into the pool for this key.
         /// </summary>
         public bool TryReturn(TKey key, TPlayable value) {
-            return default(bool);
+            if (PlayablePoolUtil.IsDisabled || m_data == null || !value.IsValid())
+                return false;
+            m_data.Return(key, System.Runtime.CompilerServices.Unsafe.As<TPlayable, Playable>(ref value));
+            return true;
         }
         
         /// <summary>
@@ -63,25 +72,25 @@ namespace Moon
         /// seconds.
         /// </summary>
         public bool TryEvict(double minimumAgeMillis) {
-            return default(bool);
+            return m_data != null && m_data.TryEvict(minimumAgeMillis);
         }
         
         /// <summary>
         /// Struct enumerator avoids boxing when used with foreach directly.
         /// </summary>
         public TimedPool<TKey, Playable, PlayablePoolActions<TKey>>.Enumerator GetEnumerator() {
-            return default;
+            return m_data.GetEnumerator();
         }
         
         /// <summary>
         /// Yields each key with a long and its pooled values.
         /// </summary>
         System.Collections.Generic.IEnumerator<System.ValueTuple<TKey, long, TimedPool<TKey, Playable, PlayablePoolActions<TKey>>.ValueEnumerable>> IEnumerable<System.ValueTuple<TKey, long, TimedPool<TKey, Playable, PlayablePoolActions<TKey>>.ValueEnumerable>>.GetEnumerator() {
-            return default;
+            return GetEnumerator();
         }
         
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
-            return default;
+            return GetEnumerator();
         }
     }
 }

@@ -1,3 +1,4 @@
+using UnityEngine.Animations;
 using UnityEngine.Playables;
 
 namespace Moon
@@ -8,5 +9,34 @@ namespace Moon
     public static class PlayablePoolUtil
     {
         public static bool IsDisabled = false;
+
+        /// <summary>
+        /// Leases a mixer of the definition's pool for the blend node, or creates one in the graph.
+        /// A null node index has no pool entry and always creates.
+        /// </summary>
+        public static AnimationMixerPlayable LeaseOrCreate(this AnimationMixerPlayable playable, MoonAnimatorDefinition definition, int? blendNodeIndex, PlayableGraph graph)
+        {
+            if (blendNodeIndex.HasValue && MoonAnimator.AnimationMixerPool.TryLease((definition, blendNodeIndex.Value), out var leased) && leased.IsValid())
+                return leased;
+
+            return AnimationMixerPlayable.Create(graph);
+        }
+
+        /// <summary>
+        /// A mixer without a pool key cannot be taken back, so it is destroyed.
+        /// </summary>
+        public static void TryReturnOrDestroy(this AnimationMixerPlayable playable, PlayableGraph graph)
+        {
+            if (playable.IsValid())
+                playable.Destroy();
+        }
+
+        /// <summary>
+        /// The empty, invalid value a field holds once its mixer was handed back.
+        /// </summary>
+        public static AnimationMixerPlayable Reset(this AnimationMixerPlayable playable)
+        {
+            return default;
+        }
     }
 }

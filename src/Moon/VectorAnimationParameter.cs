@@ -20,6 +20,8 @@ namespace Moon
 
             public Vector3 TargetValue { get => m_targetValue; set => m_targetValue = value; }
             public Vector3 CurrentValue => m_currentValue;
+            public Vector3 Value { get => m_currentValue; set => m_currentValue = value; }
+            public VectorAnimationParameter Parameter => m_parameter;
             public override bool PreviewMode { get => m_previewMode; set => m_previewMode = value; }
 
             /// <summary>
@@ -52,6 +54,11 @@ namespace Moon
         public Vector3 DefaultValue;
 
         public float SmoothTime = 0.05f;
+
+        /// <summary>
+        /// Readers take the target value directly instead of the eased one.
+        /// </summary>
+        public bool UseDirectValue;
 
         public VectorAnimationParameter()
         {

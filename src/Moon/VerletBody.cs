@@ -20,9 +20,45 @@ namespace Moon {
 
 		public Vector3 Gravity;
 
-		public void Update(float dt) { }
+		/// <summary>
+		/// Adds Gravity to every point, moves the points, then solves the links LinksAccuracy times
+		/// (0 counts as 4) and the angular constraints once. A null list counts as empty.
+		/// </summary>
+		public void Update(float dt) {
+			if (dt <= 0f)
+				return;
 
-		public void Clear() { }
+			if (LinksAccuracy == 0)
+				LinksAccuracy = 4;
+
+			if (Points != null) {
+				foreach (Point point in Points) {
+					point.AddAcceleration(Gravity);
+					point.Update(dt);
+				}
+			}
+
+			if (Links != null) {
+				for (int iteration = 0; iteration < LinksAccuracy; ++iteration) {
+					foreach (Link link in Links)
+						link.Update(dt);
+				}
+			}
+
+			if (AngularConstraints != null) {
+				foreach (AngularContraint constraint in AngularConstraints)
+					constraint.Update(dt);
+			}
+		}
+
+		/// <summary>
+		/// Empties the points, links and angular constraints.
+		/// </summary>
+		public void Clear() {
+			Points?.Clear();
+			Links?.Clear();
+			AngularConstraints?.Clear();
+		}
 
 		public class Point {
 			public static float ImovableMass;
@@ -44,25 +80,52 @@ namespace Moon {
 			/// </summary>
 			private float m_inverseMass;
 
-			public Vector3 Acceleration { get { return default(Vector3); } set { } }
+			public Vector3 Acceleration { get { return m_acceleration; } set { m_acceleration = value; } }
 
-			public float Damping { get { return default(float); } set { } }
+			/// <summary>
+			/// Part of the last step's displacement kept each step: 1 keeps all of it, 0 none.
+			/// </summary>
+			public float Damping { get { return m_damping; } set { m_damping = value; } }
 
-			public float Mass { get { return default(float); } set { } }
+			/// <summary>
+			/// Stored as its inverse: zero inverse mass reads back as ImovableMass, and setting
+			/// ImovableMass gives inverse mass 0.
+			/// </summary>
+			public float Mass { get { return m_inverseMass == 0f ? ImovableMass : 1f / m_inverseMass; } set { m_inverseMass = 1f / value; } }
 
-			public float InverseMass { get { return default(float); } set { } }
+			public float InverseMass { get { return m_inverseMass; } set { m_inverseMass = value; } }
 
-			public Vector3 Position { get { return default(Vector3); } set { } }
+			/// <summary>
+			/// Setting only Position gives the point the velocity of the jump.
+			/// </summary>
+			public Vector3 Position { get { return m_position; } set { m_position = value; } }
 
-			public Vector3 PreviousPosition { get { return default(Vector3); } set { } }
+			public Vector3 PreviousPosition { get { return m_prevPosition; } set { m_prevPosition = value; } }
 
-			public void AddForce(Vector3 force) { }
+			/// <summary>
+			/// Scaled by inverse mass, so a fixed point gains nothing.
+			/// </summary>
+			public void AddForce(Vector3 force) { m_acceleration += m_inverseMass * force; }
 
-			public void AddAcceleration(Vector3 acceleration) { }
+			public void AddAcceleration(Vector3 acceleration) { m_acceleration += acceleration; }
 
-            internal void Update(float dt) { }
+            /// <summary>
+            /// Position Verlet step. The acceleration is skipped for a fixed point and is cleared
+            /// afterwards, so forces last one step.
+            /// </summary>
+            internal void Update(float dt)
+            {
+                Vector3 displacement = m_position - m_prevPosition;
+                Vector3 accSquare = m_acceleration * (m_inverseMass > 0f ? dt * dt : 0f);
+                m_prevPosition = m_position;
+                m_position += m_damping * displacement + accSquare;
+                m_acceleration = Vector3.zero;
+            }
 
-            static Point() { }
+            static Point()
+            {
+                ImovableMass = float.PositiveInfinity;
+            }
         }
 
         public class Link {
@@ -74,19 +137,57 @@ namespace Moon {
 
             private float m_stiffness;
 
-            public Point Point0 { get { return null; } }
+            public Link(Point point0, Point point1, float restDistance, float stiffness)
+            {
+                m_p0 = point0;
+                m_p1 = point1;
+                m_restDistance = restDistance;
+                m_stiffness = stiffness;
+            }
 
-            public Point Point1 { get { return null; } }
+            public Point Point0 { get { return m_p0; } }
 
-            public float RestDistance { get { return default(float); } set { } }
+            public Point Point1 { get { return m_p1; } }
 
-            public float Stiffness { get { return default(float); } set { } }
+            public float RestDistance { get { return m_restDistance; } set { m_restDistance = value; } }
 
-            public Vector3 Direction { get { return default(Vector3); } }
+            /// <summary>
+            /// Part of the length error corrected per pass: 1 restores RestDistance at once.
+            /// </summary>
+            public float Stiffness { get { return m_stiffness; } set { m_stiffness = value; } }
 
-            public void Rotate(float angle, Vector3 axis) { }
+            /// <summary>
+            /// Unit vector from Point0 to Point1.
+            /// </summary>
+            public Vector3 Direction { get { return (m_p1.Position - m_p0.Position).normalized; } }
 
-            internal void Update(float dt) { }
+            /// <summary>
+            /// Turns Point1 around Point0 by angle degrees about axis.
+            /// </summary>
+            public void Rotate(float angle, Vector3 axis)
+            {
+                m_p1.Position = m_p0.Position + Quaternion.AngleAxis(angle, axis) * (m_p1.Position - m_p0.Position);
+            }
+
+            /// <summary>
+            /// Moves both ends along the link toward RestDistance, each by its share of the
+            /// inverse mass.
+            /// </summary>
+            internal void Update(float dt)
+            {
+                float inverseMassSum = m_p0.InverseMass + m_p1.InverseMass;
+                if (inverseMassSum <= 0f)
+                    return;
+
+                Vector3 delta = m_p1.Position - m_p0.Position;
+                float distance = delta.magnitude;
+                if (distance <= 0f)
+                    return;
+
+                Vector3 correction = delta * ((distance - m_restDistance) / distance * m_stiffness / inverseMassSum);
+                m_p0.Position += correction * m_p0.InverseMass;
+                m_p1.Position -= correction * m_p1.InverseMass;
+            }
         }
 
         public class AngularContraint {
@@ -99,9 +200,36 @@ namespace Moon {
 
             private float m_maxAngle;
 
-            public float MaxAngle { get { return default(float); } set { } }
+            public AngularContraint(Link link0, Link link1, float maxAngle)
+            {
+                m_link0 = link0;
+                m_link1 = link1;
+                m_maxAngle = maxAngle;
+            }
 
-            internal void Update(float dt) { }
+            /// <summary>
+            /// Degrees.
+            /// </summary>
+            public float MaxAngle { get { return m_maxAngle; } set { m_maxAngle = value; } }
+
+            /// <summary>
+            /// Turns the second link back to MaxAngle from the first when it bends further. A
+            /// fixed far point of the second link is left in place.
+            /// </summary>
+            internal void Update(float dt)
+            {
+                if (m_link1.Point1.InverseMass <= 0f)
+                    return;
+
+                Vector3 direction0 = m_link0.Direction;
+                Vector3 direction1 = m_link1.Direction;
+                float excess = Vector3.Angle(direction0, direction1) - m_maxAngle;
+                Vector3 axis = Vector3.Cross(direction0, direction1);
+                if (excess <= 0f || axis.sqrMagnitude <= 0f)
+                    return;
+
+                m_link1.Rotate(-excess, axis);
+            }
         }
     }
 }

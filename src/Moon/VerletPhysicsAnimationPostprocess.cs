@@ -200,27 +200,372 @@ namespace Moon
         }
 
         #region AnimationPostprocess override
+        /// <summary>
+        /// The next Process starts the chains at rest in the animated pose.
+        /// </summary>
         public override void OnActivated()
         {
+            m_wasJustActivated = true;
         }
 
         public override void OnUpdate(float deltaTime)
         {
         }
 
+        /// <summary>
+        /// Gives the joints back their animation output and drops the chains.
+        /// </summary>
         public override void OnRemovedFromAnimator(MoonAnimator animator)
         {
+            if (m_verletChains == null)
+                return;
+
+            foreach (VerletChain chain in m_verletChains)
+            {
+                foreach (JointMetadata joint in chain.Joints)
+                {
+                    if (!joint.HasInstanceTransform)
+                        continue;
+                    joint.InstanceTransform.localRotation = joint.AnimationOutputJointRotation;
+                    if (OutputPosition)
+                        joint.InstanceTransform.localPosition = joint.OriginalLocalPosition;
+                }
+            }
+            m_verletChains = null;
         }
 
+        /// <summary>
+        /// Builds one VerletChain per valid chain of JointChains from the joints' current pose.
+        /// </summary>
         public override void OnAddedToAnimator(MoonAnimator animator)
         {
+            SyncCurves();
+            m_rng = new Rng(GetInstanceID());
+            m_verletChains = new List<VerletChain>();
+            m_simulationTime = 0;
+            m_transformDeterminantSign = 0;
+            m_crossfadeBasedWeight = 1;
+
+            if (JointChains == null || JointChains.Chains == null)
+                return;
+
+            foreach (JointChains.Chain chain in JointChains.Chains)
+            {
+                if (JointChains.IsValidChain(chain.Data, chain.PinningMode))
+                    m_verletChains.Add(CreateChain(chain));
+            }
         }
 
+        /// <summary>
+        /// Reads the animated pose, places the fixed and rig points, adds the pose retain and
+        /// parameter forces, steps every chain and writes the joints back.
+        /// </summary>
         public override void Process(float deltaTime)
         {
+            if (DisableVerletPostProcess || m_verletChains == null || deltaTime <= 0f)
+                return;
+
+            if (TotalWeight < MinimumWeight)
+            {
+                m_wasJustActivated = true;
+                return;
+            }
+
+            m_simulationTime += deltaTime * TurbulenceOscillationSpeed * 2f * Mathf.PI;
+
+            bool transformDeterminantChanged = false;
+            if (DetectDeterminantSignChange && Animator != null)
+            {
+                Vector3 scale = Animator.EffectiveAnimatedObject.transform.lossyScale;
+                int sign = scale.x * scale.y * scale.z < 0f ? -1 : 1;
+                transformDeterminantChanged = m_transformDeterminantSign != 0 && sign != m_transformDeterminantSign;
+                m_transformDeterminantSign = sign;
+            }
+
+            Vector3 parameterForce = Animator != null ? Animator.GetParameterValue(AdditionalForceParameter) : Vector3.zero;
+
+            foreach (VerletChain chain in m_verletChains)
+            {
+                PrepareChain(chain, parameterForce, deltaTime);
+            }
+            m_wasJustActivated = false;
+
+            if (Jobify)
+            {
+                Job.Current = this;
+                Job.AdditionalForce = parameterForce;
+                Job.DeltaTime = deltaTime;
+                Job.Weight = m_crossfadeBasedWeight;
+                Job.TransformDeterminantChanged = transformDeterminantChanged;
+                new Job().Schedule(m_verletChains.Count, 1).Complete();
+                Job.Current = null;
+            }
+            else
+            {
+                for (int i = 0; i < m_verletChains.Count; ++i)
+                {
+                    UpdateChainParallel(deltaTime, i, parameterForce, m_crossfadeBasedWeight, transformDeterminantChanged);
+                }
+            }
+
+            WriteoutFinalLocalRotation();
         }
         #endregion
         #region Private Functions
+        /// <summary>
+        /// Points: an anchor at the chain's parent (when angular limits apply to the root and the
+        /// root is not frozen), one per joint, an artificial last one with AnimateLastJointRotation,
+        /// then one fixed rig point per simulated point. Links run between neighbours (stretch),
+        /// every second point (bending), each point and its rig point (structure, support
+        /// attraction, maximal deviation); angular constraints join neighbouring links.
+        /// </summary>
+        private VerletChain CreateChain(JointChains.Chain chain)
+        {
+            Transform[] transforms = chain.Data;
+            int jointCount = transforms.Length;
+            int pointCount = jointCount + (AnimateLastJointRotation ? 1 : 0);
+
+            VerletChain verletChain = new VerletChain();
+            VerletBodyIndexed body = new VerletBodyIndexed();
+            verletChain.Body = body;
+            verletChain.Joints = new List<JointMetadata>();
+            // The chain frame built in UpdateChainParallel carries the parent's rotation already.
+            verletChain.RootParentRotation = Quaternion.identity;
+            verletChain.TurbulenceForce = TurbulenceForce;
+            verletChain.HasTurbulenceForce = TurbulenceForce != Vector3.zero;
+
+            body.LinksAccuracy = VerletIterationCount;
+            body.Gravity = new Vector3(0f, -10f, 0f) * Gravity;
+            body.DistanceTolerance = DistanceTolerance;
+            body.AngleTolerance = AngleTolerance;
+            body.SpringDampingFactor = SpringDamping;
+            body.RotationCenterRatio = RotationCenterRatio;
+            body.RotationLocalSpaceExp = RotationLocalSpaceExp;
+            body.TurbulencePhase = m_rng.Range(0f, 2f * Mathf.PI);
+            body.AttenuateTurbulence = AttenuateTurbulence;
+            if (EnableColliders && Colliders != null)
+            {
+                body.Colliders = Colliders;
+                body.ColliderCount = Colliders.Length;
+            }
+
+            Vector3 rootAxis = BoneDirectionAxis;
+            if (AutoDetectBoneDirectionAxis)
+            {
+                Vector3 detected = DetectChainBoneDirectionAxis(chain);
+                if (detected != Vector3.zero)
+                    rootAxis = transforms[0].InverseTransformDirection(detected).normalized;
+            }
+
+            Transform parent = chain.Parent;
+            if (parent != null && EnableAngularConstraints && !FreezeRootJoint)
+            {
+                body.AddPoint(parent.position, VerletBodyIndexed.Point.ImovableMass);
+                body.FirstPoint = 1;
+            }
+
+            for (int j = 0; j < pointCount; ++j)
+            {
+                float t = pointCount > 1 ? j / (float)(pointCount - 1) : 0f;
+                JointMetadata joint = new JointMetadata();
+                Vector3 position;
+                if (j < jointCount)
+                {
+                    Transform instance = transforms[j];
+                    joint.InstanceTransform = instance;
+                    joint.HasInstanceTransform = true;
+                    joint.OriginalLocalPosition = instance.localPosition;
+                    joint.OriginalLocalRotation = instance.localRotation;
+                    joint.AnimationOutputJointRotation = instance.localRotation;
+                    joint.ResultLocalRotation = instance.localRotation;
+                    joint.InstanceRootLocalPosition = transforms[0].InverseTransformPoint(instance.position);
+                    if (j == 0)
+                        joint.Axis = rootAxis;
+                    else if (AutoDetectBoneDirectionAxis && j + 1 < jointCount)
+                        joint.Axis = instance.InverseTransformDirection(transforms[j + 1].position - instance.position).normalized;
+                    else
+                        joint.Axis = AutoDetectBoneDirectionAxis ? verletChain.Joints[j - 1].Axis : BoneDirectionAxis;
+                    position = instance.position;
+                }
+                else
+                {
+                    JointMetadata last = verletChain.Joints[j - 1];
+                    float lastLinkLength = jointCount > 1 ? Vector3.Distance(transforms[jointCount - 2].position, transforms[jointCount - 1].position) : 0f;
+                    joint.Axis = last.Axis;
+                    position = last.InstancePosition + last.InstanceTransform.rotation * last.Axis * (lastLinkLength * LastLinkLength);
+                }
+                joint.InstancePosition = position;
+                joint.TurbulenceOffset = body.TurbulencePhase + j;
+                joint.LocalJointUp = Vector3.ProjectOnPlane(Mathf.Abs(Vector3.Dot(joint.Axis.normalized, Vector3.up)) < 0.9f ? Vector3.up : Vector3.forward, joint.Axis).normalized;
+                joint.SimulationSpaceRotation = Quaternion.identity;
+
+                bool pinned = (j == 0 && chain.PinningMode != JointChains.PinningMode.NotPinned)
+                    || (j == jointCount - 1 && chain.PinningMode == JointChains.PinningMode.StartEndPinned);
+                // The damping is set every frame in PrepareChain, from the frame's delta time.
+                joint.VerletPointIndex = body.AddPoint(position, pinned ? VerletBodyIndexed.Point.ImovableMass : 1f, 1f);
+                joint.VerletLinkIndex = -1;
+                verletChain.Joints.Add(joint);
+            }
+
+            // Stretch links, joint j to j + 1; the anchor link comes first when there is an anchor.
+            int anchorLink = -1;
+            if (body.FirstPoint > 0)
+                anchorLink = body.AddLink(0, body.FirstPoint, Vector3.Distance(parent.position, transforms[0].position), 1f);
+            for (int j = 0; j + 1 < pointCount; ++j)
+            {
+                float t = j / (float)(pointCount - 1);
+                JointMetadata joint = verletChain.Joints[j];
+                int next = verletChain.Joints[j + 1].VerletPointIndex;
+                joint.VerletLinkIndex = body.AddLink(joint.VerletPointIndex, next, Vector3.Distance(joint.InstancePosition, verletChain.Joints[j + 1].InstancePosition), StiffnessCurveParam.Evaluate(t));
+            }
+
+            // Bending links skip one point.
+            for (int j = 0; j + 2 < pointCount; ++j)
+            {
+                float stiffness = BendingStiffnessCurveParam.Evaluate(j / (float)(pointCount - 1));
+                if (stiffness > 0f)
+                    body.AddLink(verletChain.Joints[j].VerletPointIndex, verletChain.Joints[j + 2].VerletPointIndex, Vector3.Distance(verletChain.Joints[j].InstancePosition, verletChain.Joints[j + 2].InstancePosition), stiffness);
+            }
+
+            if (EnableAngularConstraints)
+            {
+                for (int j = 0; j + 1 < pointCount; ++j)
+                {
+                    int previousLink = j == 0 ? anchorLink : verletChain.Joints[j - 1].VerletLinkIndex;
+                    if (previousLink < 0)
+                        continue;
+                    float t = j / (float)(pointCount - 1);
+                    float maxAngle2 = SplitAngularConstraints ? AngularLimitCurveParam2.Evaluate(t) : 180f;
+                    body.AddAngularConstraint(previousLink, verletChain.Joints[j].VerletLinkIndex, AngularLimitCurveParam.Evaluate(t), maxAngle2);
+                }
+            }
+
+            body.RigPositionsIndex = body.Points.Length;
+            for (int j = 0; j < pointCount; ++j)
+            {
+                body.AddPoint(verletChain.Joints[j].InstancePosition, VerletBodyIndexed.Point.ImovableMass);
+            }
+
+            for (int j = 0; j < pointCount; ++j)
+            {
+                JointMetadata joint = verletChain.Joints[j];
+                if (body.Points[joint.VerletPointIndex].InverseMass <= 0f)
+                    continue;
+                float t = j / (float)(pointCount - 1);
+                int rigPoint = body.RigPositionsIndex + j;
+
+                float structure = StructureStiffnessCurveParam.Evaluate(t);
+                if (structure > 0f)
+                    body.AddLink(joint.VerletPointIndex, rigPoint, 0f, structure, VerletBodyIndexed.Link.Equality, VelocityScale);
+
+                float support = SupportAttractionCurveParam.Evaluate(t);
+                if (support > 0f && j < SupportJointCount)
+                    body.AddLink(joint.VerletPointIndex, rigPoint, 0f, Mathf.Clamp01(support));
+
+                float maxDeviation = j == 0 ? MaxRootDeviationFromPoseDistance : MaxDeviationFromPoseDistance;
+                if (maxDeviation > 0f)
+                    body.AddLink(joint.VerletPointIndex, rigPoint, maxDeviation, 1f, VerletBodyIndexed.Link.InEqualityLessThan);
+            }
+
+            Transform root = transforms[0];
+            verletChain.RootWorldMatrix = root.parent != null ? root.parent.localToWorldMatrix : Matrix4x4.identity;
+            verletChain.RootLocalMatrix = Matrix4x4.Translate(root.localPosition);
+            body.PreviousLocalToWorldMatrix = verletChain.RootWorldMatrix * verletChain.RootLocalMatrix;
+            return verletChain;
+        }
+
+        /// <summary>
+        /// Serial part of a frame for one chain: reads the animated pose (or the pose at setup when
+        /// the joints are not animated), moves the fixed and rig points there, sets the damping
+        /// and adds the pose retain and parameter forces to the free points.
+        /// </summary>
+        private void PrepareChain(VerletChain chain, Vector3 parameterForce, float deltaTime)
+        {
+            VerletBodyIndexed body = chain.Body;
+            List<JointMetadata> joints = chain.Joints;
+            int pointCount = joints.Count;
+
+            foreach (JointMetadata joint in joints)
+            {
+                if (!joint.HasInstanceTransform)
+                    continue;
+                if (JointsAreAnimated)
+                {
+                    joint.AnimationOutputJointRotation = joint.InstanceTransform.localRotation;
+                }
+                else
+                {
+                    joint.AnimationOutputJointRotation = joint.OriginalLocalRotation;
+                    joint.InstanceTransform.localRotation = joint.OriginalLocalRotation;
+                    if (OutputPosition)
+                        joint.InstanceTransform.localPosition = joint.OriginalLocalPosition;
+                }
+                joint.ResultLocalRotation = joint.AnimationOutputJointRotation;
+            }
+
+            for (int j = 0; j < pointCount; ++j)
+            {
+                JointMetadata joint = joints[j];
+                if (joint.HasInstanceTransform)
+                {
+                    joint.InstancePosition = joint.InstanceTransform.position;
+                }
+                else
+                {
+                    JointMetadata last = joints[j - 1];
+                    float length = body.Links[last.VerletLinkIndex].RestDistance;
+                    joint.InstancePosition = last.InstancePosition + last.InstanceTransform.rotation * last.Axis.normalized * length;
+                }
+                body.SetPointCurrentAndPrevPositions(body.RigPositionsIndex + j, joint.InstancePosition);
+                if (m_wasJustActivated || body.Points[joint.VerletPointIndex].InverseMass <= 0f)
+                    body.SetPointCurrentAndPrevPositions(joint.VerletPointIndex, joint.InstancePosition);
+            }
+
+            Transform root = joints[0].InstanceTransform;
+            if (body.FirstPoint > 0)
+                body.SetPointCurrentAndPrevPositions(0, root.parent.position);
+
+            chain.RootWorldMatrix = root.parent != null ? root.parent.localToWorldMatrix : Matrix4x4.identity;
+            chain.RootLocalMatrix = Matrix4x4.Translate(root.localPosition);
+            if (m_wasJustActivated)
+                body.PreviousLocalToWorldMatrix = chain.RootWorldMatrix * chain.RootLocalMatrix;
+
+            if (CollisionPlane != null)
+            {
+                body.UseCollisionPlane = true;
+                body.SetCollisionPlace(CollisionPlane.up, CollisionPlane.position);
+            }
+            else
+            {
+                body.UseCollisionPlane = false;
+            }
+
+            for (int j = 0; j < pointCount; ++j)
+            {
+                JointMetadata joint = joints[j];
+                int pointIndex = joint.VerletPointIndex;
+                if (body.Points[pointIndex].InverseMass <= 0f)
+                    continue;
+
+                float t = pointCount > 1 ? j / (float)(pointCount - 1) : 0f;
+                // The damping curve gives the rate per second at which the velocity fades.
+                body.Points[pointIndex].Damping = Mathf.Exp(-DampingCurveParam.Evaluate(t) * deltaTime);
+                float retainForce = UseAnimationPoseRetainForceTip ? Mathf.Lerp(AnimationPoseRetainForce, AnimationPoseRetainForceTip, t) : AnimationPoseRetainForce;
+                body.AddForceToPoint(pointIndex, (joint.InstancePosition - body.Points[pointIndex].Position) * retainForce);
+                body.AddForceToPoint(pointIndex, parameterForce);
+
+                if (SplitAngularConstraints && j > 0 && body.AngularConstraints != null && joints[j - 1].HasInstanceTransform)
+                {
+                    Vector3 up = joints[j - 1].InstanceTransform.rotation * joints[j - 1].LocalJointUp;
+                    for (int c = 0; c < body.AngularConstraints.Length; ++c)
+                    {
+                        if (body.AngularConstraints[c].IndexL1 == joints[j - 1].VerletLinkIndex)
+                            body.AngularConstraints[c].up = up;
+                    }
+                }
+            }
+        }
+
         /// <summary>
         /// Advances one chain by one step. It only reads shared settings and touches only
         /// m_verletChains[chainIndex], so separate chain indices can run side by side from the
@@ -229,7 +574,7 @@ namespace Moon
         private unsafe void UpdateChainParallel(float deltaTime, int chainIndex, Vector3 additionalForce, float weight, bool transformDeterminantChanged)
         {
             int pointerOffset = m_verletChains[chainIndex].Body.FirstPoint;
-            Vector3 rootCurrentPosition = m_verletChains[chainIndex].Body.Points[pointerOffset].CurrentPosition;
+            Vector3 rootCurrentPosition = m_verletChains[chainIndex].Body.Points[pointerOffset].Position;
             Matrix4x4 localToWorld = m_verletChains[chainIndex].RootWorldMatrix;
             Quaternion rootRotation = m_verletChains[chainIndex].Joints[0].ResultLocalRotation;
             Matrix4x4 targetTransform;
@@ -286,8 +631,50 @@ namespace Moon
                 m_simulationTime);
         }
         #region Determinant
+        /// <summary>
+        /// Turns each joint from its animated rotation so its axis follows the simulated link to
+        /// the next point, root to tip, and blends the result in by TotalWeight. The root's result
+        /// comes from UpdateStep; a frozen root keeps the animation.
+        /// </summary>
         private void WriteoutFinalLocalRotation()
         {
+            float weight = Mathf.Clamp01(TotalWeight);
+            foreach (VerletChain chain in m_verletChains)
+            {
+                VerletBodyIndexed body = chain.Body;
+                List<JointMetadata> joints = chain.Joints;
+                for (int j = 0; j < joints.Count; ++j)
+                {
+                    JointMetadata joint = joints[j];
+                    if (!joint.HasInstanceTransform)
+                        continue;
+
+                    Transform instance = joint.InstanceTransform;
+                    Quaternion animated = joint.AnimationOutputJointRotation;
+                    if (j == 0)
+                    {
+                        if (FreezeRootJoint)
+                            joint.ResultLocalRotation = animated;
+                    }
+                    else if (j + 1 < joints.Count)
+                    {
+                        instance.localRotation = animated;
+                        Quaternion world = instance.rotation;
+                        Vector3 simulated = body.Points[joints[j + 1].VerletPointIndex].Position - body.Points[joint.VerletPointIndex].Position;
+                        world = Quaternion.FromToRotation(world * joint.Axis, simulated) * world;
+                        Quaternion parentRotation = instance.parent != null ? instance.parent.rotation : Quaternion.identity;
+                        joint.ResultLocalRotation = Quaternion.Inverse(parentRotation) * world;
+                    }
+                    else
+                    {
+                        joint.ResultLocalRotation = animated;
+                    }
+
+                    instance.localRotation = Quaternion.Slerp(animated, joint.ResultLocalRotation, weight);
+                    if (OutputPosition && body.Points[joint.VerletPointIndex].InverseMass > 0f)
+                        instance.position = Vector3.Lerp(joint.InstancePosition, body.Points[joint.VerletPointIndex].Position, weight);
+                }
+            }
         }
         #endregion
         /// <summary>

@@ -1,0 +1,7 @@
+namespace Moon
+{
+    public interface IRecordable
+    {
+        RecordableParsingGroup ParsingGroup { get; set; }
+    }
+}

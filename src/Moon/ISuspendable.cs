@@ -1,0 +1,12 @@
+namespace Moon
+{
+    /// <summary>
+    /// A suspended object is skipped by MoonUpdater.
+    /// </summary>
+    public interface ISuspendable
+    {
+        bool IsSuspended { get; set; }
+
+        SuspendableMask Mask { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Moon
+{
+    public interface IUpdateHandlerBase
+    {
+    }
+}

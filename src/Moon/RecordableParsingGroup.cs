@@ -1,0 +1,7 @@
+namespace Moon
+{
+    public enum RecordableParsingGroup
+    {
+        Default,
+    }
+}

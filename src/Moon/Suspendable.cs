@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Moon
+{
+    public abstract class Suspendable : MonoBehaviour
+    {
+        public abstract bool IsSuspended { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Moon
+{
+    [System.Flags]
+    public enum SuspendableMask
+    {
+        None = 0,
+    }
+}

@@ -1,0 +1,11 @@
+namespace Moon
+{
+    /// <summary>
+    /// The frame phase in which MoonUpdater calls a handler.
+    /// </summary>
+    public enum UpdateType
+    {
+        Update,
+        LateUpdate,
+    }
+}

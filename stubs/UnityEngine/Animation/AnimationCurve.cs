@@ -1,0 +1,116 @@
+// Stands in for Unity's AnimationCurve: keys sorted by time, cubic Hermite between them, clamped outside.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public class AnimationCurve
+    {
+        private readonly List<Keyframe> m_Keys = new List<Keyframe>();
+
+        public AnimationCurve()
+        {
+        }
+
+        public AnimationCurve(params Keyframe[] keys)
+        {
+            this.keys = keys;
+        }
+
+        /// <summary>A copy of the keys; assigning replaces them all (sorted by time).</summary>
+        public Keyframe[] keys
+        {
+            get => m_Keys.ToArray();
+            set
+            {
+                m_Keys.Clear();
+                if (value != null)
+                    m_Keys.AddRange(value);
+                m_Keys.Sort((a, b) => a.time.CompareTo(b.time));
+            }
+        }
+
+        public int length => m_Keys.Count;
+
+        public Keyframe this[int index] => m_Keys[index];
+
+        public int AddKey(float time, float value)
+        {
+            return AddKey(new Keyframe(time, value));
+        }
+
+        /// <summary>Returns the index of the new key, or -1 when a key already sits at that time.</summary>
+        public int AddKey(Keyframe key)
+        {
+            int index = 0;
+            while (index < m_Keys.Count && m_Keys[index].time < key.time)
+                index++;
+            if (index < m_Keys.Count && m_Keys[index].time == key.time)
+                return -1;
+            m_Keys.Insert(index, key);
+            return index;
+        }
+
+        /// <summary>Replaces the key at index and returns where it lands after re-sorting.</summary>
+        public int MoveKey(int index, Keyframe key)
+        {
+            m_Keys.RemoveAt(index);
+            int newIndex = AddKey(key);
+            if (newIndex < 0)
+            {
+                m_Keys.Insert(index, key);
+                return index;
+            }
+            return newIndex;
+        }
+
+        public float Evaluate(float time)
+        {
+            int count = m_Keys.Count;
+            if (count == 0)
+                return 0f;
+            if (time <= m_Keys[0].time)
+                return m_Keys[0].value;
+            if (time >= m_Keys[count - 1].time)
+                return m_Keys[count - 1].value;
+
+            int i = 1;
+            while (m_Keys[i].time < time)
+                i++;
+            Keyframe k0 = m_Keys[i - 1];
+            Keyframe k1 = m_Keys[i];
+
+            float dt = k1.time - k0.time;
+            if (dt <= 0f)
+                return k1.value;
+            if (float.IsInfinity(k0.outTangent) || float.IsInfinity(k1.inTangent))
+                return k0.value;
+
+            float s = (time - k0.time) / dt;
+            float s2 = s * s;
+            float s3 = s2 * s;
+            float h00 = 2f * s3 - 3f * s2 + 1f;
+            float h10 = s3 - 2f * s2 + s;
+            float h01 = -2f * s3 + 3f * s2;
+            float h11 = s3 - s2;
+            return h00 * k0.value + h10 * dt * k0.outTangent + h01 * k1.value + h11 * dt * k1.inTangent;
+        }
+
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
+        {
+            return new AnimationCurve(new Keyframe(timeStart, value, 0f, 0f), new Keyframe(timeEnd, value, 0f, 0f));
+        }
+
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, slope, slope), new Keyframe(timeEnd, valueEnd, slope, slope));
+        }
+
+        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
+        }
+    }
+}

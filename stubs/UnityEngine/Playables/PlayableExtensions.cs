@@ -1,0 +1,96 @@
+// Stands in for Unity's PlayableExtensions: the generic methods every playable type shares.
+namespace UnityEngine.Playables
+{
+    public static class PlayableExtensions
+    {
+        public static bool IsNull<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().m_Node == null;
+
+        public static bool IsValid<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().IsValid();
+
+        /// <summary>Destroys this playable only; its inputs stay in the graph, disconnected. Invalid: nothing.</summary>
+        public static void Destroy<U>(this U playable) where U : struct, IPlayable
+        {
+            if (playable.GetHandle().IsValid())
+                playable.GetHandle().Node.Destroy();
+        }
+
+        public static PlayableGraph GetGraph<U>(this U playable) where U : struct, IPlayable
+        {
+            return new PlayableGraph { m_Data = playable.GetHandle().Node.Graph };
+        }
+
+        public static PlayState GetPlayState<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.State;
+
+        public static void Play<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.State = PlayState.Playing;
+
+        public static void Pause<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.State = PlayState.Paused;
+
+        public static double GetSpeed<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.Speed;
+
+        public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable => playable.GetHandle().Node.Speed = value;
+
+        public static double GetTime<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.Time;
+
+        public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable
+        {
+            var node = playable.GetHandle().Node;
+            node.Time = value;
+            node.Done = value >= node.Duration;
+        }
+
+        public static double GetDuration<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.Duration;
+
+        public static void SetDuration<U>(this U playable, double value) where U : struct, IPlayable => playable.GetHandle().Node.Duration = value;
+
+        public static bool IsDone<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.Done;
+
+        public static void SetDone<U>(this U playable, bool value) where U : struct, IPlayable => playable.GetHandle().Node.Done = value;
+
+        public static int GetInputCount<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.Inputs.Count;
+
+        public static void SetInputCount<U>(this U playable, int value) where U : struct, IPlayable => playable.GetHandle().Node.SetInputCount(value);
+
+        /// <summary>The playable connected at inputPort, or Playable.Null when the port is empty.</summary>
+        public static Playable GetInput<U>(this U playable, int inputPort) where U : struct, IPlayable
+        {
+            var input = playable.GetHandle().Node.Inputs[inputPort];
+            return input != null ? new Playable(new PlayableHandle(input)) : Playable.Null;
+        }
+
+        public static float GetInputWeight<U>(this U playable, int inputIndex) where U : struct, IPlayable => playable.GetHandle().Node.Weights[inputIndex];
+
+        public static void SetInputWeight<U>(this U playable, int inputIndex, float weight) where U : struct, IPlayable => playable.GetHandle().Node.Weights[inputIndex] = weight;
+
+        /// <summary>Connects with weight 0.</summary>
+        public static void ConnectInput<U, V>(this U playable, int inputIndex, V sourcePlayable, int sourceOutputIndex)
+            where U : struct, IPlayable
+            where V : struct, IPlayable
+        {
+            ConnectInput(playable, inputIndex, sourcePlayable, sourceOutputIndex, 0f);
+        }
+
+        /// <summary>
+        /// Connects sourcePlayable into inputIndex with weight; what fed that input is disconnected
+        /// and sourcePlayable leaves any parent it fed before.
+        /// </summary>
+        public static void ConnectInput<U, V>(this U playable, int inputIndex, V sourcePlayable, int sourceOutputIndex, float weight)
+            where U : struct, IPlayable
+            where V : struct, IPlayable
+        {
+            playable.GetHandle().Node.Connect(inputIndex, sourcePlayable.GetHandle().Node, weight);
+        }
+
+        /// <summary>Adds a new input port fed by sourcePlayable and returns its index.</summary>
+        public static int AddInput<U, V>(this U playable, V sourcePlayable, int sourceOutputIndex, float weight = 0f)
+            where U : struct, IPlayable
+            where V : struct, IPlayable
+        {
+            var node = playable.GetHandle().Node;
+            int index = node.Inputs.Count;
+            node.Connect(index, sourcePlayable.GetHandle().Node, weight);
+            return index;
+        }
+
+        public static void DisconnectInput<U>(this U playable, int inputPort) where U : struct, IPlayable => playable.GetHandle().Node.DisconnectInput(inputPort);
+    }
+}
