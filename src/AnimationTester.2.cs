@@ -16,6 +16,11 @@ partial class AnimationTester
         private bool m_expanded;
         public IToogleGroup ToogleGroup { get; private set; }
 
+        public ToggleElementButton(IToogleGroup toogleGroup)
+        {
+            ToogleGroup = toogleGroup;
+        }
+
         public void AddChildren(IHierarchyUiElement children)
         {
             // The child list is created on the first add, so an element that never gets children
@@ -24,8 +29,19 @@ partial class AnimationTester
             m_children.Add(children);
         }
         
+        /// <summary>
+        /// An expand button ("+ name" or "- name") when there are children, then the toggle named
+        /// after the group, then the children while expanded.
+        /// </summary>
         public void Draw()
         {
+            if (m_children != null && GUILayout.Button((m_expanded ? "- " : "+ ") + ToogleGroup.ToogleName))
+                m_expanded = !m_expanded;
+            if (GUILayout.Toggle(ToogleGroup.IsEnabled, ToogleGroup.ToogleName) != ToogleGroup.IsEnabled)
+                ToogleGroup.Toogle();
+            if (m_expanded && m_children != null)
+                foreach (var child in m_children)
+                    child.Draw();
         }
     }
 }

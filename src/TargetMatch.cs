@@ -18,6 +18,8 @@ public class TargetMatch : MonoBehaviour {
     /// current height.
     /// </summary>
     public void Match(float weight, Vector3 anchor) {
+        // The bone's offset from the root, taken off the bone's desired spot to place the root.
+        m_rootAndBoneDiff = BoneToMatch.position - Root.position;
         m_desiredPosition = BoneToMatch.position;
 
         m_desiredPosition.x = anchor.x;

@@ -31,8 +31,24 @@ public partial class AnimationTester : MonoBehaviour
         private IActiveAnimation m_activeAnimation;
         private int m_index;
 
+        /// <summary>
+        /// Plays the next of Animations (the first on the first call) on the next of the first
+        /// amountOfLayers layers of the animator; a disabled entry turns its animator off instead.
+        /// </summary>
         public void PlayNextAnimation(int amountOfLayers)
         {
+            if (!IsEnabled)
+            {
+                OnDisable();
+                return;
+            }
+
+            OnEnable();
+            if (m_activeAnimation != null)
+                CurrentAnimationIndex = (CurrentAnimationIndex + 1) % Animations.Count;
+            var layers = Animator.Layers;
+            var layer = layers[m_index++ % Mathf.Min(amountOfLayers, layers.Count)].Definition.Name;
+            m_activeAnimation = Animator.Play(Animations[CurrentAnimationIndex], layer: layer);
         }
 
         public void Interrupt()
@@ -49,10 +65,12 @@ public partial class AnimationTester : MonoBehaviour
 
         private void OnEnable()
         {
+            Animator.enabled = true;
         }
 
         private void OnDisable()
         {
+            Animator.enabled = false;
         }
     }
 
@@ -139,19 +157,32 @@ public partial class AnimationTester : MonoBehaviour
 
     protected void Awake()
     {
+        m_amountOfLayers = 1;
+        UpdateGroups();
     }
 
     protected void Update()
     {
+        m_timer += Time.deltaTime;
+        if (m_timer < ChangeAnimationInterval)
+            return;
+        m_timer = 0f;
+        PlayNext(m_amountOfLayers);
     }
 
     private void PlayNext(int amountOfLayers)
     {
+        foreach (var entry in Entries)
+            entry.PlayNextAnimation(amountOfLayers);
     }
 
     [ContextMenu("PrintNumberOfBones")]
     public void PrintNumberOfBones()
     {
+        var count = 0;
+        foreach (var entry in Entries)
+            count += HierarchySize(entry.Transform);
+        Debug.Log($"Number of bones: {count}");
     }
 
     public int HierarchySize(Transform transform)
@@ -168,27 +199,81 @@ public partial class AnimationTester : MonoBehaviour
         return count;
     }
 
+    /// <summary>
+    /// Copies each entry's character beside it, as a new entry with the same animations.
+    /// </summary>
     [ContextMenu("Duplicate")]
     public void DuplicateEntries()
     {
+        foreach (var entry in Entries.ToArray())
+        {
+            var copy = Instantiate(entry.Animator.gameObject, entry.Animator.transform.parent);
+            Entries.Add(new AnimationTestEntry { Animator = copy.GetComponent<MoonAnimator>(), Animations = new List<MoonAnimation>(entry.Animations) });
+        }
+        UpdateGroups();
     }
 
+    /// <summary>
+    /// Adds an entry, with the first entry's animations, for each animator below this object not
+    /// listed yet.
+    /// </summary>
     [ContextMenu("Populate")]
     public void PopulateEntries()
     {
+        var animations = Entries.Count > 0 ? Entries[0].Animations : new List<MoonAnimation>();
+        foreach (var animator in GetComponentsInChildren<MoonAnimator>())
+            if (!Entries.Exists(entry => entry.Animator == animator))
+                Entries.Add(new AnimationTestEntry { Animator = animator, Animations = new List<MoonAnimation>(animations) });
+        UpdateGroups();
     }
 
+    /// <summary>
+    /// Rebuilds RootGroup after the hierarchy below this object: each group holds the entries
+    /// below its transform, and a subgroup for each child with entries below it.
+    /// </summary>
     [ContextMenu("Update groups")]
     public void UpdateGroups()
     {
+        Group Build(Transform t)
+        {
+            var below = t.GetComponentsInChildren<Transform>(true);
+            var group = new Group { Transform = t, Name = t.name, Entries = Entries.FindAll(e => System.Array.IndexOf(below, e.Transform) > 0), SubGroups = new List<Group>() };
+            foreach (Transform child in t)
+                if (Build(child) is var subGroup && subGroup.Entries.Count > 0)
+                    group.SubGroups.Add(subGroup);
+            return group;
+        }
+
+        RootGroup = Build(transform);
+        InitUiElements();
     }
 
     private void InitUiElements()
     {
+        IHierarchyUiElement Create(IToogleGroup group)
+        {
+            var element = new ToggleElementButton(group);
+            if (group is IToogleGroupWithChildren withChildren)
+                foreach (var child in withChildren.GetChildren())
+                    element.AddChildren(Create(child));
+            return element;
+        }
+
+        m_uiRoot = Create(RootGroup);
+        m_changesPerSecElement = new IntElement("Changes per sec", value => ChangesPerSec = value, () => ChangesPerSec);
+        m_layersElement = new IntElement("Layers", value => m_amountOfLayers = value, () => m_amountOfLayers);
     }
 
     protected void OnGUI()
     {
+        m_show = GUILayout.Toggle(m_show, "Animation tester");
+        if (!m_show)
+            return;
+        m_scroll = GUILayout.BeginScrollView(m_scroll);
+        m_changesPerSecElement.Draw();
+        m_layersElement.Draw();
+        m_uiRoot.Draw();
+        GUILayout.EndScrollView();
     }
 }
 

@@ -22,8 +22,20 @@ partial class AnimationTester
         public Action<int> Setter { get; }
         public Func<int> Getter { get; }
 
+        public IntElement(string name, Action<int> setter, Func<int> getter)
+        {
+            Name = name;
+            Setter = setter;
+            Getter = getter;
+        }
+
+        /// <summary>
+        /// The name, then a slider from m_min to m_max whose value goes to Setter.
+        /// </summary>
         public void Draw()
         {
+            GUILayout.Label(Name);
+            Setter(Mathf.RoundToInt(GUILayout.HorizontalSlider(Getter(), m_min, m_max)));
         }
     }
 }

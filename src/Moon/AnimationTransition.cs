@@ -49,30 +49,38 @@ namespace Moon
 
         public object Clone()
         {
-            return null;
+            return MemberwiseClone();
         }
 
         public static class AnimationTransitionClipBoard
         {
             private static AnimationTransition m_resgisteredTransition;
 
-            public static void SaveTransition(AnimationTransition transition) { }
+            /// <summary>
+            /// Keeps a copy, and hands out a fresh copy on each get, so neither side's later edits
+            /// reach the other.
+            /// </summary>
+            public static void SaveTransition(AnimationTransition transition)
+            {
+                m_resgisteredTransition = (AnimationTransition)transition.Clone();
+            }
 
             public static AnimationTransition GetTransition()
             {
-                return default;
+                return (AnimationTransition)m_resgisteredTransition?.Clone();
             }
 
             public static bool ContainsTransition
             {
                 get
                 {
-                    return default;
+                    return m_resgisteredTransition != null;
                 }
             }
 
             public static void Clear()
             {
+                m_resgisteredTransition = null;
             }
         }
     }

@@ -67,15 +67,47 @@ namespace Moon
 
 		public override void PrepareRootMotionEvaluation()
 		{
+			RefreshRootMotionData();
 		}
 
+		/// <summary>
+		/// The root motion curves at time (a looping clip wraps it by its length); no motion
+		/// without curves.
+		/// </summary>
 		public override RootMotionSample EvaluateRootMotion(float time, AnimationParameterSet parameterSet)
 		{
-			return default;
+			var duration = GetDuration(parameterSet);
+			if (IsLooping() && duration > 0f)
+				time = Mathf.Repeat(time, duration);
+
+			return new RootMotionSample
+			{
+				Position = RootMotionPositionCurves != null ? RootMotionPositionCurves.SampleRootMotionData(time) : Vector3.zero,
+				Rotation = RootMotionRotationCurves != null ? RootMotionRotationCurves.SampleRootMotionRotationData(time) : Quaternion.identity,
+			};
 		}
 
+		/// <summary>
+		/// Curves marked dirty store their initial world pose again from their start, the pose
+		/// local-space extraction measures from; the position is measured in the rotation's frame.
+		/// </summary>
 		public void RefreshRootMotionData()
 		{
+			if (RootMotionRotationCurves is { IsDirty: true } rotation)
+			{
+				rotation.InitialWorldRotation = Quaternion.identity;
+				rotation.InitialWorldRotation = rotation.SampleRootMotionRotationData(0f);
+				rotation.IsDirty = false;
+			}
+
+			if (RootMotionPositionCurves is { IsDirty: true } position)
+			{
+				position.InitialWorldPosition = Vector3.zero;
+				position.InitialWorldRotation = Quaternion.identity;
+				position.InitialWorldPosition = position.SampleRootMotionData(0f);
+				position.InitialWorldRotation = RootMotionRotationCurves?.InitialWorldRotation ?? Quaternion.identity;
+				position.IsDirty = false;
+			}
 		}
 
 		[System.Serializable]
@@ -119,27 +151,57 @@ namespace Moon
 			public AnimationCurve ZCurve;
 			public AnimationCurve WCurve;
 
-			private bool m_isDirty;
-			public bool IsDirty { get; set; }
+			/// <summary>
+			/// New data is dirty, so its first evaluation stores its initial pose.
+			/// </summary>
+			private bool m_isDirty = true;
+			public bool IsDirty { get => m_isDirty; set => m_isDirty = value; }
 
+			/// <summary>
+			/// X, Y and Z at time (0 without a curve); in local space, measured from the initial
+			/// world position in the frame of the initial world rotation.
+			/// </summary>
 			public Vector3 SampleRootMotionData(float time)
 			{
-				return default;
+				var position = new Vector3(Evaluate(XCurve, time, 0f), Evaluate(YCurve, time, 0f), Evaluate(ZCurve, time, 0f));
+				return ExtractAsLocalSpace ? Quaternion.Inverse(InitialWorldRotation) * (position - InitialWorldPosition) : position;
 			}
 
+			/// <summary>
+			/// The rotation X, Y, Z and W make at time (W 1 without a curve); in local space,
+			/// relative to the initial world rotation.
+			/// </summary>
 			public Quaternion SampleRootMotionRotationData(float time)
 			{
-				return default;
+				var rotation = new Quaternion(Evaluate(XCurve, time, 0f), Evaluate(YCurve, time, 0f), Evaluate(ZCurve, time, 0f), Evaluate(WCurve, time, 1f)).normalized;
+				return ExtractAsLocalSpace ? Quaternion.Inverse(InitialWorldRotation) * rotation : rotation;
 			}
 
+			private static float Evaluate(AnimationCurve curve, float time, float fallback)
+			{
+				return curve != null && curve.length > 0 ? curve.Evaluate(time) : fallback;
+			}
+
+			/// <summary>
+			/// Both missing, or the same keys in the same order, read by index so that no key
+			/// array is allocated.
+			/// </summary>
 			private bool CurvesEquals(AnimationCurve curveA, AnimationCurve curveB)
 			{
-				return default;
+				if (curveA == null || curveB == null)
+					return curveA == curveB;
+				if (curveA.length != curveB.length)
+					return false;
+				for (var i = 0; i < curveA.length; i++)
+					if (!KeyEqualsNonAlloc(curveA[i], curveB[i]))
+						return false;
+				return true;
 			}
 
 			private bool KeyEqualsNonAlloc(Keyframe keyA, Keyframe keyB)
 			{
-				return default;
+				return keyA.time == keyB.time && keyA.value == keyB.value
+					&& keyA.inTangent == keyB.inTangent && keyA.outTangent == keyB.outTangent;
 			}
 		}
 

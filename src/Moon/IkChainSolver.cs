@@ -278,9 +278,14 @@ namespace Moon
                     switch (joint.RotationLimit.Type)
                     {
                         case RotationLimitType.None:
-                            // The rotation is turned so the child lies toward the target, which
-                            // lines up the whole chain toward the target, not just the next joint.
+                            // The joint turns by the rotation taking its child's direction to the
+                            // target's; the child is put back where the solve placed it, since on a
+                            // parented chain the turn would carry it, and the tip, off the target.
+                            Vector3 childPosition = child.position;
+                            Quaternion childRotation = child.rotation;
                             joint.Transform.rotation = Quaternion.FromToRotation(child.position - joint.Transform.position, TargetPosition - joint.Transform.position) * joint.Transform.rotation;
+                            child.position = childPosition;
+                            child.rotation = childRotation;
                             break;
                         case RotationLimitType.Spherical:
                             // setup limit rotation

@@ -6,7 +6,10 @@ namespace Moon
     public class JointChain : MonoBehaviour
     {
         public Transform[] Data;
-        public bool IsValid { get; }
+        /// <summary>
+        /// At least two joints, none missing.
+        /// </summary>
+        public bool IsValid => JointChains.IsValidChain(Data, JointChains.PinningMode.StartPinned);
     }
     
     [ExecuteInEditMode()]

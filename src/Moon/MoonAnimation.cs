@@ -148,11 +148,36 @@ namespace Moon
         private Action<VectorAnimationParameter, Vector3> m_onVectorSet;
         private Action<FloatAnimationParameter, float> m_onFloatSet;
 
+        private Vector3 m_vector;
+        private float m_float;
+        private VectorAnimationParameter m_vectorParameter;
+        private FloatAnimationParameter m_floatParameter;
+
         /// <summary>
-        /// The vector and float values the animation is driven with.
+        /// The vector and float values the animation is driven with. Setting one hands it to the
+        /// hook with a parameter whose IAnimation is this animation.
         /// </summary>
-        public Vector3 Vector { get; set; }
-        public float Float { get; set; }
+        public Vector3 Vector
+        {
+            get => m_vector;
+            set
+            {
+                m_vector = value;
+                (m_vectorParameter ??= CreateInstance<VectorAnimationParameter>()).IAnimation = this;
+                m_onVectorSet?.Invoke(m_vectorParameter, value);
+            }
+        }
+
+        public float Float
+        {
+            get => m_float;
+            set
+            {
+                m_float = value;
+                (m_floatParameter ??= CreateInstance<FloatAnimationParameter>()).IAnimation = this;
+                m_onFloatSet?.Invoke(m_floatParameter, value);
+            }
+        }
 
         public void SetOnVectorSet(Action<VectorAnimationParameter, Vector3> onVectorSet) => m_onVectorSet = onVectorSet;
         public void SetOnFloatSet(Action<FloatAnimationParameter, float> onFloatSet) => m_onFloatSet = onFloatSet;

@@ -39,7 +39,16 @@ namespace Moon
 
             public IAnimation Animation => m_animation;
             public int Priority { get => m_priority; set => m_priority = value; }
-            public float Speed { get => m_speed; set => m_speed = value; }
+            public float Speed
+            {
+                get => m_speed;
+                set
+                {
+                    m_speed = value;
+                    if (m_animationInstance != null)
+                        m_animationInstance.Speed = value;
+                }
+            }
             public float Time { get => m_time; set => m_time = value; }
 
             public float NormalizedTime
@@ -498,6 +507,7 @@ namespace Moon
             public virtual void OnReset() { }
             public virtual void OnRetunedToPool(MoonAnimator animator)
             {
+                HandleDisabledGroups(0f); // groups an animation disabled come back when it leaves
                 Animator = null;
                 m_isInPool = true;
             }
@@ -531,13 +541,33 @@ namespace Moon
             private void DisablePostprocessGroups()
             {
                 if(Animator != null) Animator.PostprocessGroupManager.DisableTransformGroups(); 
+                SetGroups(true);
                 m_groupsDisabled = true;
             }
 
             private void EnablePostprocessGroups()
             {
                 if(Animator != null) Animator.PostprocessGroupManager.EnableAllGroups(); 
+                SetGroups(false);
                 m_groupsDisabled = false;
+            }
+
+            /// <summary>
+            /// Applies the animation's DisabledPostprocessGroups and PostprocessGroupModifiers
+            /// while it plays, and takes them back afterwards.
+            /// </summary>
+            private void SetGroups(bool playing)
+            {
+                var manager = Animator != null ? Animator.PostprocessGroupManager : null;
+                if (manager == null || Animation == null)
+                    return;
+                if (Animation.DisabledPostprocessGroups != null)
+                    foreach (var group in Animation.DisabledPostprocessGroups)
+                        if (playing) manager.DisableGroup(group); else manager.EnableGroup(group);
+                if (Animation.PostprocessGroupModifiers != null)
+                    foreach (var modifier in Animation.PostprocessGroupModifiers)
+                        if (modifier.Enable == playing) manager.EnableGroup(modifier.Group, modifier.BlendInDuration);
+                        else manager.DisableGroup(modifier.Group, modifier.BlendOutDuration);
             }
         }
 
@@ -551,6 +581,7 @@ namespace Moon
             private AnimationClipPlayable m_clipPlayable;
             private ClipAnimation m_clipAnimation;
             private float m_previousTime;
+            private bool m_eventsStarted;
 
             public ClipInstance(ClipAnimation animation, PlayableGraph graph) : base(animation, graph)
             {
@@ -624,7 +655,9 @@ namespace Moon
                 }
 
                 var currentTime = Time;
-                var previousTime = m_previousTime;
+                // The first call covers only the start time, so an event there fires once.
+                var previousTime = m_eventsStarted ? m_previousTime : currentTime - Math.ZeroTolerance;
+                m_eventsStarted = true;
 
                 // [NR] - we don't have support for overlapping time ranges of an animation instance
                 if (previousTime > currentTime)
@@ -633,6 +666,29 @@ namespace Moon
                 }
 
                 m_previousTime = currentTime;
+
+                // Events fire once for each time in (previousTime, currentTime], on every loop of
+                // a looping clip.
+                var loopLength = m_clipAnimation.IsLooping() ? ClipLength : 0f;
+                if (loopLength > 0f)
+                {
+                    var loopStart = Mathf.Floor(previousTime / loopLength) * loopLength;
+                    previousTime -= loopStart;
+                    currentTime -= loopStart;
+                }
+
+                foreach (var metadata in m_clipAnimation.Events ?? Array.Empty<ClipAnimation.EventMetadata>())
+                    for (var t = metadata.Time; t <= currentTime; t += loopLength > 0f ? loopLength : float.PositiveInfinity)
+                        if (t > previousTime)
+                        {
+                            metadata.Event?.Process(Animator);
+                            Animator.OnEvent?.Invoke(metadata);
+                        }
+
+                foreach (var metadata in m_clipAnimation.WwiseEvents ?? Array.Empty<ClipAnimation.WwiseEventMetadata>())
+                    for (var t = metadata.Time; t <= currentTime; t += loopLength > 0f ? loopLength : float.PositiveInfinity)
+                        if (t > previousTime)
+                            Animator.OnWwiseEvent?.Invoke(metadata);
             }
         }
 
@@ -646,8 +702,8 @@ namespace Moon
             public readonly BlendAnimation.Input[] ValidInputs;
 
             /// <summary>
-            /// Holds the result of BlendAnimation.Update. A change of blendNodeIndex means the
-            /// mixer for the previous node must be returned and a mixer for the new node leased.
+            /// Holds the result of BlendAnimation.Update. The mixer has a port per valid input, so
+            /// it is kept when blendNodeIndex changes.
             /// </summary>
             private (int blendNodeIndex, float transitionValue, int prevBlendNodeIndex, float prevTransitionValue) m_routing;
 
@@ -733,11 +789,11 @@ namespace Moon
                 if (!m_mixerPlayable.IsValid())
                 {
                     // LeaseOrCreate is only the fallback when the plain lease returned an invalid
-                    // playable. The input count is set explicitly because a created mixer has
-                    // none.
+                    // playable.
                     m_mixerPlayable = m_mixerPlayable.LeaseOrCreate(animator.Definition, m_currentBlendNodeIndex, PlayableGraph);
-                    m_mixerPlayable.SetInputCount(ValidInputCount);
                 }
+                // A created mixer has no ports and a pooled one keeps its old count.
+                m_mixerPlayable.SetInputCount(ValidInputCount);
             }
 
             private void ReturnOrDestroyMixerPlayable(MoonAnimator animator)
@@ -793,6 +849,7 @@ namespace Moon
 
             public override void OnBlendOutStarted()
             {
+                base.OnBlendOutStarted();
                 // When the blend starts blending out, all children need to be notified as well.
                 for (var i = 0; i < ValidInputCount; i++)
                 {
@@ -853,15 +910,14 @@ namespace Moon
             public override void OnProcessEvents(float deltaTime)
             {
                 // Routing is recomputed before events, because the active blend node may have
-                // changed since OnPrepare and the mixer has to be swapped first.
+                // changed since OnPrepare.
                 m_routing = BlendAnimation.Update(m_mixerPlayable, GetEffectiveParameterValue(), out var weightHasChanged);
 
-                if (m_currentBlendNodeIndex != m_routing.blendNodeIndex)
-                {
-                    ReturnOrDestroyMixerPlayable(Animator);
-                    m_currentBlendNodeIndex = m_routing.blendNodeIndex;
-                    LeaseOrCreateMixerPlayable(Animator);
-                }
+                // HighestWeight hands events on to the most weighted input only.
+                var highest = -1;
+                for (var i = 0; BlendAnimation.AnimationEventMode == BlendAnimationEventMode.HighestWeight && i < ValidInputCount; i++)
+                    if (highest < 0 || BlendAnimation.GetEffectiveInputWeight(m_mixerPlayable, i) > BlendAnimation.GetEffectiveInputWeight(m_mixerPlayable, highest))
+                        highest = i;
 
                 for (var i = 0; i < ValidInputCount; i++)
                 {
@@ -872,6 +928,8 @@ namespace Moon
                         ValidInputs[i].ResetJumps();
                         continue;
                     }
+                    if (highest >= 0 && i != highest)
+                        continue;
 
                     // [NR] - Events are handled here (not in Prepare) to be executed in the right order. 
                     InputInstances[i].OnProcessEvents(deltaTime);
@@ -924,13 +982,6 @@ namespace Moon
             {
                 var parameterValue = GetEffectiveParameterValue();
                 m_routing = BlendAnimation.Update(m_mixerPlayable, parameterValue, out var weightHasChanged);
-
-                if (m_currentBlendNodeIndex != m_routing.blendNodeIndex)
-                {
-                    ReturnOrDestroyMixerPlayable(Animator);
-                    m_currentBlendNodeIndex = m_routing.blendNodeIndex;
-                    LeaseOrCreateMixerPlayable(Animator);
-                }
             }
 
             private void UpdateDuration()
@@ -1461,12 +1512,18 @@ namespace Moon
             {
                 Update();
 
+                // HighestWeight hands events on to the most weighted input only.
+                var highest = -1;
+                for (var i = 0; m_blendAnimation.AnimationEventMode == BlendAnimationEventMode.HighestWeight && i < m_activeBlendNodesCount; i++)
+                    if (highest < 0 || m_mixerPlayable.GetInputWeight(i) > m_mixerPlayable.GetInputWeight(highest))
+                        highest = i;
+
                 for (var i = 0; i < m_activeBlendNodesCount; i++)
                 {
                     var j = m_currentBlendNodeIndices[i];
 
                     var weight = (float)m_mixerPlayable.GetInputWeight(i);
-                    if (weight <= Math.ZeroTolerance)
+                    if (weight <= Math.ZeroTolerance || (highest >= 0 && i != highest))
                     {
                         continue;
                     }
@@ -1477,7 +1534,8 @@ namespace Moon
 
             private void Update()
             {
-
+                // The asset reads the parameters of the set it last collected them into.
+                m_blendAnimation.CollectParameters(Animator.ParameterSet);
                 m_blendAnimation.Update(m_mixerPlayable);
                 UpdateBlendingInfo();
                 UpdateInputSpeeds();
@@ -1509,6 +1567,16 @@ namespace Moon
                     m_activeBlendNodesCount = 1;
                 }
 
+                // When the map changed, the ports are connected anew to the inputs they map to.
+                var mapChanged = false;
+                for (var i = 0; i < m_activeBlendNodesCount && m_mixerPlayable.IsValid(); i++)
+                    mapChanged |= !m_mixerPlayable.GetInput(i).Equals(m_inputInstances[m_currentBlendNodeIndices[i]].Playable);
+                if (!mapChanged)
+                    return;
+                for (var i = 0; i < m_mixerPlayable.GetInputCount(); i++)
+                    m_mixerPlayable.DisconnectInput(i);
+                for (var i = 0; i < m_activeBlendNodesCount; i++)
+                    m_mixerPlayable.ConnectInput(i, m_inputInstances[m_currentBlendNodeIndices[i]].Playable, 0);
 
             }
 
@@ -1756,7 +1824,8 @@ namespace Moon
 
             private void Update()
             {
-
+                // The asset weights its inputs by the set it last collected its parameters into.
+                m_blendAnimation.CollectParameters(Animator.ParameterSet);
                 UpdateWeights();
                 UpdateDuration();
             }
@@ -1989,6 +2058,9 @@ namespace Moon
             {
                 m_source?.OnDestroy();
                 m_target.OnDestroy();
+                // As in the animated crossfade, the children are released after being destroyed.
+                m_source?.Release();
+                m_target.Release();
             }
 
             public override void PrepareForAnimator(MoonAnimator animator)
@@ -2541,7 +2613,8 @@ namespace Moon
             {
                 m_animator = animator;
                 m_definition = definition;
-                m_weight = 1f;
+                // An additional layer weighs in once something plays on it.
+                m_weight = definition.Name == MoonAnimatorLayerName.BaseLayer ? 1f : 0f;
             }
 
             public string GetInfo()
@@ -2557,6 +2630,20 @@ namespace Moon
             }
 
             public float Weight => m_weight;
+
+            /// <summary>
+            /// An additional layer weighs in over its animation's LayerBlendInDuration while
+            /// something plays on it, and out over LayerBlendOutDuration once nothing does.
+            /// </summary>
+            public void UpdateWeight(float deltaTime)
+            {
+                var animation = m_currentActiveAnimation?.Animation;
+                if (m_definition.Name == MoonAnimatorLayerName.BaseLayer || animation == null)
+                    return;
+                var playing = m_activeAnimations.Count > 0;
+                var duration = playing ? animation.LayerBlendInDuration : animation.LayerBlendOutDuration;
+                m_weight = duration > 0f ? Mathf.MoveTowards(m_weight, playing ? 1f : 0f, deltaTime / duration) : playing ? 1f : 0f;
+            }
             public bool HasAnimationsPlaying => m_activeAnimations.Count > 0 || m_currentAnimationInstance != null;
             public AnimationInstance RootAnimationInstance => m_currentAnimationInstance;
 
@@ -2705,6 +2792,9 @@ namespace Moon
                 var animChanged = !(m_transitionTargetAnimation == animToPlay && m_blendDuration == newBlendDuration);
                 if (animChanged)
                 {
+                    if (animToPlay is CrossfadeAnimation)
+                        m_currentAnimationInstance?.OnBlendOutStarted();
+
                     // A crossfade keeps the current instance as its source; any other change
                     // replaces it.
                     if (m_currentAnimationInstance != null && !(animToPlay is CrossfadeAnimation))
@@ -2991,6 +3081,7 @@ namespace Moon
         {
             public IAnimatorPostprocessBase Postprocess;
             public Playable Playable;
+            /// <summary>Blending out; the entry leaves once Weight is 0.</summary>
             public bool Removed;
             public float BlendDuration;
             public float Weight;
@@ -3109,6 +3200,8 @@ namespace Moon
                 InitializePreviewResources();
 
                 CleanUp();
+                SaveCurrentAnimatedObjectPose();
+                MoonAnimatorSystem.RegisterAnimatorForPreview(this);
             }
 
             ++m_enterPreviewCounter;
@@ -3198,6 +3291,10 @@ namespace Moon
             m_nonTemporaryAnimatorsInPreviewMode.Remove(this);
 
             CleanUp();
+            MoonAnimatorSystem.UnregisterAnimatorForPreview(this);
+            RestoreSavedAnimatedObjectPose();
+            if (LocalObjectScaleJoints != null)
+                RestoreSavedAnimatedObjectJointsPose();
 
             m_isTemporaryForPreview = false;
 
@@ -3262,6 +3359,7 @@ namespace Moon
                 m_previewPlayableOutput = AnimationPlayableOutput.Create(m_previewPlayableGraph, name, UnityAnimator);
                 m_previewLayerMixer = AnimationLayerMixerPlayable.Create(m_previewPlayableGraph);
                 m_previewLayerMixer.SetInputCount(AnimationPreviewController.PreviewAnimationLayerCount);
+                m_previewPlayableOutput.ConnectToInput(m_previewLayerMixer);
             }
 
             ClearPreviewBlendTreesRoots();
@@ -3279,6 +3377,55 @@ namespace Moon
                 m_previewAnimations.Clear();
             }
         }
+        /// <summary>
+        /// Poses the animator at a time of the previewer. Preview layer i is the animator's layer
+        /// i: it plays, at its weight, the highest priority preview animation whose range holds
+        /// the time, from StartTime on at its speed and held at EndTime, or at LocalTimeOverride.
+        /// </summary>
+        internal void UpdatePreview(float time)
+        {
+            m_previewTime = time;
+            SortPreviewAnimations(time);
+
+            for (var layer = 0; layer < AnimationPreviewController.PreviewAnimationLayerCount; ++layer)
+            {
+                // Sorted by ascending priority, so the last match wins.
+                PreviewAnimation chosen = null;
+                if (layer < m_layers.Count)
+                    for (var next = GetPreviewAnimationAtTime(time, 0, m_layers[layer].Definition.Name); next != null;
+                         next = GetPreviewAnimationAtTime(time, m_previewAnimations.IndexOf(next) + 1, m_layers[layer].Definition.Name))
+                        chosen = next;
+
+                var root = m_previewBlendTreesRoots[layer];
+                if (root != null && root.UserId != chosen?.Id)
+                {
+                    root.OnDestroy();
+                    root = m_previewBlendTreesRoots[layer] = null;
+                }
+
+                m_previewLayerMixer.SetInputWeight(layer, chosen != null ? chosen.Weight : 0f);
+                if (chosen == null)
+                    continue;
+
+                if (root == null)
+                {
+                    root = m_previewBlendTreesRoots[layer] = chosen.Animation.CreateInstance(m_previewPlayableGraph, 0f, this);
+                    root.IsPreview = true;
+                    root.UserId = chosen.Id;
+                    m_previewLayerMixer.ConnectInput(layer, root.Playable, 0, chosen.Weight);
+                    m_previewLayerMixer.SetLayerAdditive((uint)layer, m_layers[layer].Definition.IsAdditive);
+                    if (m_layers[layer].Definition.Mask != null)
+                        m_previewLayerMixer.SetLayerMaskFromAvatarMask((uint)layer, m_layers[layer].Definition.Mask);
+                }
+
+                root.Time = chosen.LocalTimeOverride
+                    ?? Mathf.Min(chosen.StartTime + (time - chosen.AnimationRange.StartTime) * chosen.Speed, chosen.EndTime);
+                root.OnPrepare(0f);
+            }
+
+            m_previewPlayableGraph.Evaluate(0f);
+        }
+
         private void ClearPreviewBlendTreesRoots()
         {
             if (m_previewBlendTreesRoots != null)
@@ -3474,7 +3621,7 @@ namespace Moon
             Action onStoppedPlaying = null)
         {
             if (!layer.HasValue)
-                layer = MoonAnimatorLayerName.BaseLayer;
+                layer = animation.Layer.IsValid ? animation.Layer : MoonAnimatorLayerName.BaseLayer;
 
             var layerInstance = GetLayer(layer.Value);
             if (layerInstance == null)
@@ -3613,6 +3760,17 @@ namespace Moon
 
             RunPostprocessChain(deltaTime);
 
+            // The postprocess jobs sit between the layers' output and the animator's output:
+            // output <- job <- ... <- layers' root.
+            var source = m_playableOutput.GetSourcePlayable();
+            for (var i = 0; i < m_animatorPostprocessJobDatas.Count; ++i)
+            {
+                var job = m_animatorPostprocessJobDatas[i].Playable;
+                job.ConnectInput(0, source.IsValid() ? source : m_proxyOutput, 0, 1f);
+                source = job;
+            }
+            m_playableOutput.ConnectToInput(source, deltaTime);
+
             Assert.IsTrue(m_playableGraph.IsValid(), "Playable Graph is not Valid before evaluating: " + this.name + this.GetHashCode());
         }
 
@@ -3623,11 +3781,24 @@ namespace Moon
         /// </summary>
         public void OnAfterPlayableGraphEvaluated(float deltaTime)
         {
+            // The chain works on the written pose, in Order; a postprocess may remove itself.
+            for (var i = 0; i < m_postprocessChain.Count; ++i)
+            {
+                var metadata = m_postprocessChain[i];
+                if (!metadata.IsProcessingActive)
+                    continue;
+                metadata.Animation.Process(deltaTime);
+                metadata.Animation.AfterProcess();
+                if (i >= m_postprocessChain.Count || m_postprocessChain[i] != metadata)
+                    --i;
+            }
+
             for (var i = 0; i < m_parameterSet.RootMotionSampleRequests.Count; ++i)
             {
                 m_parameterSet.RootMotionSampleRequests[i].EvaluateRootMotion(this, GetLayer(MoonAnimatorLayerName.BaseLayer).CurrentAnimationInstance.NormalizedTime);
             }
 
+            OnAnimatorMove();
             if (IsConnectedToPlayableGraph) m_playableOutput.ConnectToInput(m_proxyOutput);
         }
         /// <summary>
@@ -3645,7 +3816,9 @@ namespace Moon
             if (IsConnectedToPlayableGraph)
                 postprocess.ConnectToPlayableGraph(m_playableGraph, postprocess.GetPlayable());
 
-            m_postprocessChain.Add(new AnimationPostprocessMetadata
+            // The chain stays sorted by Order; equal orders keep the order they were added in.
+            var index = m_postprocessChain.FindIndex(item => item.Animation.Order > postprocess.Order);
+            m_postprocessChain.Insert(index < 0 ? m_postprocessChain.Count : index, new AnimationPostprocessMetadata
             {
                 Animation = postprocess,
                 CurrentBlendTime = 0f,
@@ -3663,7 +3836,18 @@ namespace Moon
             Assert.IsTrue(Application.isEditor);
             Assert.IsNotNull(postprocess);
 
-            AddPostprocess(postprocess.GetPostprocess(), blendInDuration);
+            if (postprocess.GetPostprocess() != null)
+            {
+                AddPostprocess(postprocess.GetPostprocess(), blendInDuration);
+                return;
+            }
+
+            // A job-based postprocess runs as a playable of its own, blended in by its entry.
+            if (m_animatorPostprocessJobDatas.Exists(item => item.Postprocess == postprocess))
+                return;
+            var playable = postprocess.ConstructPlayable(m_playableGraph);
+            m_animatorPostprocessJobDatas.Add(new AnimatorPostprocessData { Postprocess = postprocess, Playable = playable, BlendDuration = blendInDuration });
+            postprocess.OnAddedToAnimator(this, playable);
         }
 
         public void RemovePostprocess(IAnimatorPostprocessBase postprocessToRemove, float blendOutDuration = 0f)
@@ -3671,14 +3855,26 @@ namespace Moon
             Assert.IsTrue(Application.isEditor);
             Assert.IsNotNull(postprocessToRemove);
 
-            RemovePostprocess(postprocessToRemove.GetPostprocess(), blendOutDuration);
+            var i = m_animatorPostprocessJobDatas.FindIndex(item => item.Postprocess == postprocessToRemove);
+            if (i == -1)
+                RemovePostprocess(postprocessToRemove.GetPostprocess(), blendOutDuration);
+            else if (blendOutDuration <= Math.ZeroTolerance)
+                RemoveAnimatorPostprocessDataAt(i);
+            else
+            {
+                // Blended out from its current weight by RunPostprocessChain, then removed.
+                var entry = m_animatorPostprocessJobDatas[i];
+                entry.Removed = true;
+                entry.BlendDuration = blendOutDuration;
+                m_animatorPostprocessJobDatas[i] = entry;
+            }
         }
 
         public void RemovePostprocessImmediate(IAnimatorPostprocessBase postprocessToRemove)
         {
             Assert.IsNotNull(postprocessToRemove);
 
-            RemovePostprocessImmediate(postprocessToRemove.GetPostprocess());
+            RemovePostprocess(postprocessToRemove, 0f);
         }
 
         public void RemovePostprocessImmediate(AnimationPostprocess postprocess)
@@ -3695,7 +3891,19 @@ namespace Moon
             var postprocess = postprocessMetadata.Animation;
             m_postprocessChain.RemoveAt(index);
 
+            // The chain wrote blended weights into Weight; the postprocess leaves with its own.
+            postprocess.Weight = postprocessMetadata.OriginalWeight;
+            if (IsConnectedToPlayableGraph)
+                postprocess.DisconnectFromPlayableGraph(m_playableGraph);
             postprocessMetadata.Animation.Animator = null;
+        }
+
+        private void RemoveAnimatorPostprocessDataAt(int index)
+        {
+            var entry = m_animatorPostprocessJobDatas[index];
+            m_animatorPostprocessJobDatas.RemoveAt(index);
+            entry.Postprocess.OnRemovedFromAnimator();
+            entry.Playable.Destroy();
         }
 
         /// <summary>
@@ -3719,14 +3927,12 @@ namespace Moon
             }
             else
             {
+                // A blend-in still running turns around, so the weight falls from where it is.
+                data.CurrentBlendTime = data.State == AnimationPostprocessState.BlendingIn ? (1f - data.CurrentBlendTime / data.BlendDuration) * blendOutTime : 0f;
                 data.State = AnimationPostprocessState.BlendingOut;
-                data.CurrentBlendTime = 0f;
                 data.BlendDuration = blendOutTime;
+                m_postprocessChain[i] = data;
             }
-
-            // The write-back is only needed for the blend-out branch. After an immediate removal,
-            // index i may now point at the next entry or be out of range.
-            m_postprocessChain[i] = data;
         }
 
         // Updates the animator after crossfades, clips and blends were edited in the inspector
@@ -3816,6 +4022,14 @@ namespace Moon
             if (Definition != null)
                 foreach (var layerDefinition in Definition.AdditionalLayers)
                     m_layers.Add(new Layer(this, layerDefinition));
+            // Layer i feeds port i of the layer mixer, the base layer at the bottom.
+            m_layerMixer.SetInputCount(m_layers.Count);
+            for (var i = 1; i < m_layers.Count; ++i)
+            {
+                m_layerMixer.SetLayerAdditive((uint)i, m_layers[i].Definition.IsAdditive);
+                if (m_layers[i].Definition.Mask != null)
+                    m_layerMixer.SetLayerMaskFromAvatarMask((uint)i, m_layers[i].Definition.Mask);
+            }
         }
 
         /// <summary>
@@ -3831,6 +4045,7 @@ namespace Moon
             {
                 m_instance = MoonAnimatorSystem.RegisterAnimator(this);
                 IsRegisteredToManager = true;
+                m_isInitializedForParallelUpdate = true;
             }
         }
 
@@ -3874,11 +4089,12 @@ namespace Moon
         }
 
         /// <summary>
-        /// Stops every animation of the layers and drops the preview blend trees.
+        /// Stops every animation of the layers and drops the preview animations and blend trees.
         /// </summary>
         private void CleanUp()
         {
             Clear();
+            m_previewAnimations?.Clear();
             ClearPreviewBlendTreesRoots();
         }
 
@@ -3892,6 +4108,7 @@ namespace Moon
                 MoonAnimatorSystem.UnregisterAnimator?.Invoke(m_instance);
                 m_instance = default;
                 IsRegisteredToManager = false;
+                m_isInitializedForParallelUpdate = false;
             }
         }
 
@@ -3899,11 +4116,10 @@ namespace Moon
         {
             UnregisterAndDeconnectPlayableGraph();
 
-            foreach (var metadata in m_postprocessChain)
-            {
-                metadata.Animation.Animator = null;
-            }
-            m_postprocessChain.Clear();
+            while (m_postprocessChain.Count > 0)
+                RemovePostprocessJobAt(m_postprocessChain.Count - 1);
+            while (m_animatorPostprocessJobDatas.Count > 0)
+                RemoveAnimatorPostprocessDataAt(m_animatorPostprocessJobDatas.Count - 1);
 
             m_postprocessGroupManager.Deinitialize();
 
@@ -3911,25 +4127,27 @@ namespace Moon
         }
 
         /// <summary>
-        /// Updates layers in order and stops after the first layer with playing animations and
-        /// weight &gt;= 1, since layers after a fully weighted one are not updated in that frame.
+        /// Updates layers from the top one down and stops after the first layer with playing
+        /// animations and weight &gt;= 1 that overrides the whole body (no mask, not additive),
+        /// since layers after a fully weighted one are not updated in that frame.
         /// m_topologyChanged is only ever set here, never cleared.
         /// </summary>
         private LayersUpdateResult UpdateLayers(float deltaTime)
         {
             var anyAnimActive = false;
 
-            for (var i = 0; i < m_layers.Count; ++i)
+            for (var i = m_layers.Count; i-- > 0;)
             {
                 var layer = m_layers[i];
                 var topologyChanged = layer.UpdateLayer(deltaTime);
+                layer.UpdateWeight(deltaTime);
                 if (!layer.HasAnimationsPlaying)
                     continue;
                 anyAnimActive = true;
                 if (topologyChanged)
                     m_topologyChanged = true;
 
-                if (layer.Weight >= 1f)
+                if (layer.Weight >= 1f && !layer.Definition.IsAdditive && layer.Definition.Mask == null)
                     break;
             }
 
@@ -3941,13 +4159,14 @@ namespace Moon
         }
 
         /// <summary>
-        /// Per frame, in this order: blend weights are advanced, group job data is reset,
-        /// postprocesses prepare, job datas no longer in the chain are pruned, data is bound to
-        /// groups, and then the modification jobs are scheduled.
+        /// Per frame, in this order: group and blend weights are advanced, group job data is
+        /// reset, postprocesses prepare, job datas whose blend-out ended are pruned, the others
+        /// get their weight, data is bound to groups, and then the modification jobs are scheduled.
         /// </summary>
         private void RunPostprocessChain(float deltaTime)
         {
             var groupCount = m_postprocessGroupManager.PostprocessGroupCount;
+            m_postprocessGroupManager.Update(deltaTime);
 
             // modulate mixing weights:
             // IN: original weight growing from 0 to 1 for blending in
@@ -3956,7 +4175,7 @@ namespace Moon
             for (var i = 0; i < processChainLength; ++i)
             {
                 var postprocessMetadata = m_postprocessChain[i];
-                var newWeight = postprocessMetadata.Animation.Weight;
+                var newWeight = postprocessMetadata.OriginalWeight;
                 var currentBlendTime = postprocessMetadata.CurrentBlendTime + deltaTime;
 
                 switch (postprocessMetadata.State)
@@ -3969,7 +4188,7 @@ namespace Moon
                             var f = postprocessMetadata.BlendDuration;
                             // When blending in completes, the clock resets and the weight goes
                             // back to the original value. Until then it scales linearly. Example:
-                            // 0.1 s into a 0.4 s blend gives 25% of the current weight.
+                            // 0.1 s into a 0.4 s blend gives 25% of the original weight.
                             if (currentBlendTime >= f)
                             {
                                 currentBlendTime = 0f;
@@ -3984,7 +4203,8 @@ namespace Moon
                         }
 
                     case AnimationPostprocessState.Active:
-                        // nothing to do
+                        // A weight set while active is kept, and a later blend-out starts from it.
+                        newWeight = postprocessMetadata.OriginalWeight = postprocessMetadata.Animation.Weight;
                         break;
 
                     case AnimationPostprocessState.BlendingOut:
@@ -3996,12 +4216,11 @@ namespace Moon
                                 postprocessMetadata.State = AnimationPostprocessState.Inactive;
                                 newWeight = 0f;
                                 // The entry is removed while iterating, so i and the length are
-                                // stepped back. The write-back at the end of this pass then
-                                // targets the next entry's slot with the removed metadata. Keep
-                                // this in mind when changing this path.
+                                // stepped back, and nothing is written back for it.
                                 RemovePostprocessJobAt(i);
                                 --i;
                                 --processChainLength;
+                                continue;
                             }
                             else
                             {
@@ -4028,6 +4247,7 @@ namespace Moon
                     }
                 }
 
+                postprocessMetadata.CurrentBlendTime = currentBlendTime;
                 postprocessMetadata.Animation.Weight = newWeight;
                 m_postprocessChain[i] = postprocessMetadata;
             }
@@ -4046,10 +4266,10 @@ namespace Moon
             for (var i = 0; i < animatorPostprocessDataCount; ++i)
             {
                 var entry = m_animatorPostprocessJobDatas[i];
-                // Every job data entry is first marked removed, and then cleared again for entries
-                // whose postprocess is still in the chain. Those still marked get their playable
-                // destroyed.
-                entry.Removed = true;
+                // A job entry's weight moves linearly from where it is toward 1 over its blend-in,
+                // or toward 0 over its blend-out once Removed.
+                var step = entry.BlendDuration > Math.ZeroTolerance ? deltaTime / entry.BlendDuration : 1f;
+                entry.Weight = Mathf.Clamp01(entry.Weight + (entry.Removed ? -step : step));
                 m_animatorPostprocessJobDatas[i] = entry;
             }
 
@@ -4066,25 +4286,15 @@ namespace Moon
                             postpocessGroups
                         );
                     }
-
-                    for (var j = 0; j < animatorPostprocessDataCount; ++j)
-                    {
-                        var entry = m_animatorPostprocessJobDatas[j];
-                        if (entry.Postprocess != postprocessMetadata.Animation)
-                            continue;
-                        entry.Removed = false;
-                        m_animatorPostprocessJobDatas[j] = entry;
-                        break;
-                    }
                 }
 
+                // A job entry whose blend-out has ended leaves the graph.
                 for (var j = 0; j < animatorPostprocessDataCount; ++j)
                 {
                     var entry = m_animatorPostprocessJobDatas[j];
-                    if (!entry.Removed)
+                    if (!entry.Removed || entry.Weight > 0f)
                         continue;
-                    entry.Playable.Destroy();
-                    m_animatorPostprocessJobDatas.RemoveAt(j);
+                    RemoveAnimatorPostprocessDataAt(j);
                     --j;
                     --animatorPostprocessDataCount;
                 }
@@ -4093,6 +4303,7 @@ namespace Moon
             for (var j = 0; j < animatorPostprocessDataCount; ++j)
             {
                 var entry = m_animatorPostprocessJobDatas[j];
+                entry.Postprocess.UpdateAnimatorPostprocessData(entry.Playable, new AnimatorPostprocessUpdateData { Weight = entry.Weight, DeltaTime = deltaTime });
                 entry.Postprocess.OnPreEvaluation(
                     this,
                     entry.Playable,
@@ -4154,7 +4365,12 @@ namespace Moon
             var obj = AnimatedObject != null ? AnimatedObject : gameObject;
             if (obj == null) return;
 
-            SaveTransformRecursively(obj.transform);
+            // The pose is saved anew on entering preview and kept while in it.
+            if (!IsInPreview)
+            {
+                m_previewTransformsBackup.Clear();
+                SaveTransformRecursively(obj.transform);
+            }
 
             var o = AnimatedObject == null ? gameObject : AnimatedObject;
 
@@ -4166,15 +4382,11 @@ namespace Moon
         }
 
         /// <summary>
-        /// Records each transform's world position and rotation as measured with the position
-        /// temporarily set to zero, then restores the real position. A transform with non-unit
-        /// local scale stops the recursion, so its children are not saved.
+        /// Records each transform's world position and rotation. A transform with non-unit local
+        /// scale stops the recursion, so its children are not saved.
         /// </summary>
         private void SaveTransformRecursively(Transform t)
         {
-            var p = t.position;
-
-            t.position = Vector3.zero;
             var tp = t.position;
             var tr = t.rotation;
 
@@ -4187,8 +4399,6 @@ namespace Moon
                 Scale = t.lossyScale,
                 DebugName = t.name,
             });
-
-            t.position = p;
 
 
             if (t.localScale != UnityEngine.Vector3.one)
@@ -4264,18 +4474,21 @@ namespace Moon
         }
 
         /// <summary>
-        /// Root motion is forwarded only after the parallel-update initialization, using the Unity
-        /// Animator's root position and rotation.
+        /// Root motion is forwarded only while the animator is registered for the system's update:
+        /// the root motion of the base layer's main animation at its current time.
         /// </summary>
         private void OnAnimatorMove()
         {
             if (!m_isInitializedForParallelUpdate) return;
 
-            Vector3 position = UnityAnimator.rootPosition;
-            Quaternion rotation = UnityAnimator.rootRotation;
+            var instance = BaseLayer?.CurrentAnimationInstance?.MainAnimationInstance;
+            if (!(instance?.Animation is MoonAnimation animation)) return;
 
-            OnProcessRootMotion?.Invoke(position);
-            OnProcessRootRotation?.Invoke(rotation);
+            animation.PrepareRootMotionEvaluation();
+            var sample = animation.EvaluateRootMotion(instance.Time, m_parameterSet);
+
+            OnProcessRootMotion?.Invoke(sample.Position);
+            OnProcessRootRotation?.Invoke(sample.Rotation);
         }
 
         private Layer GetLayer(MoonAnimatorLayerName layerName)
@@ -4310,7 +4523,11 @@ namespace Moon
             for (var i = 0; i < m_layers.Count; ++i)
             {
                 var root = m_layers[i].GetRootPlayable();
+                // A layer that has played nothing yet leaves its port empty.
+                if (!root.IsValid())
+                    continue;
                 m_layerMixer.ConnectInput(i, root, 0);
+                m_layerMixer.SetInputWeight(i, m_layers[i].Weight);
             }
 
             return m_layerMixer;

@@ -35,12 +35,23 @@ namespace Moon
         private readonly List<MoonAnimatorInstance> m_animators = new List<MoonAnimatorInstance>();
         
         public static void RegisterAnimatorForPreview(MoonAnimator animator) {
+            if (!m_previewMoonAnimators.Contains(animator))
+                m_previewMoonAnimators.Add(animator);
         }
         
         public static void UnregisterAnimatorForPreview(MoonAnimator animator) {
+            m_previewMoonAnimators.Remove(animator);
         }
         
+        /// <summary>
+        /// Shows the previewer's frame at currentTime (30 a second, as AnimationRange counts) and
+        /// poses every animator in preview at that time.
+        /// </summary>
         public static void UpdateMoonAnimatorPreviews(float currentTime) {
+            AnimationPreviewController.Instance.PlayingFrame = Mathf.RoundToInt(currentTime * 30f);
+            for (var i = 0; i < m_previewMoonAnimators.Count; i++)
+                if (m_previewMoonAnimators[i] != null)
+                    m_previewMoonAnimators[i].UpdatePreview(currentTime);
         }
         
         /// <summary>
@@ -65,7 +76,8 @@ namespace Moon
         public void OnUpdate(float deltaTime) {
             for (var i = 0; i < m_animators.Count; i++) {
                 var animator = m_animators[i].Animator;
-                if (animator == null || animator.IsSuspended)
+                // An animator in preview is posed by UpdateMoonAnimatorPreviews instead.
+                if (animator == null || animator.IsSuspended || animator.IsInPreview)
                     continue;
 
                 animator.OnBeforePlayableGraphEvaluated(deltaTime);

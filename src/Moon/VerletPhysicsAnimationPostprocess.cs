@@ -282,7 +282,8 @@ namespace Moon
                 m_transformDeterminantSign = sign;
             }
 
-            Vector3 parameterForce = Animator != null ? Animator.GetParameterValue(AdditionalForceParameter) : Vector3.zero;
+            // The default parameter has no name and so no value on any animator.
+            Vector3 parameterForce = Animator != null && !string.IsNullOrEmpty(AdditionalForceParameter?.Name) ? Animator.GetParameterValue(AdditionalForceParameter) : Vector3.zero;
 
             foreach (VerletChain chain in m_verletChains)
             {

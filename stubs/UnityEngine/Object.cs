@@ -140,10 +140,19 @@ namespace UnityEngine
             return copy;
         }
 
-        // Shallow copy of every field with a fresh identity.
+        // A copy with a fresh identity. As in the engine, a script's fields that are not saved
+        // (neither public nor [SerializeField]) start as in a new instance.
         internal Object CloneFields()
         {
             Object copy = (Object)MemberwiseClone();
+            if (GetType().Assembly != typeof(Object).Assembly)
+            {
+                object fresh = Activator.CreateInstance(GetType(), true);
+                for (Type t = GetType(); t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (!(field.IsPublic && !field.IsNotSerialized) && !field.IsDefined(typeof(SerializeField)))
+                            field.SetValue(copy, field.GetValue(fresh));
+            }
             copy.m_instanceId = ++s_nextInstanceId;
             copy.m_destroyed = false;
             return copy;

@@ -1,0 +1,252 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+namespace Moon.Tests
+{
+    public class BlendTests
+    {
+        public BlendTests()
+        {
+            Scene.Reset();
+        }
+
+        /// <summary>A looping clip holding Bone's (and Arm's) local x.</summary>
+        private static ClipAnimation Pose(float bone, float arm = 0f)
+        {
+            var animation = Scene.Clip(0f, looping: true);
+            animation.Clip.SetCurve("Bone", typeof(Transform), "localPosition.x", AnimationCurve.Constant(0f, 1f, bone));
+            animation.Clip.SetCurve("Arm", typeof(Transform), "localPosition.x", AnimationCurve.Constant(0f, 1f, arm));
+            return animation;
+        }
+
+        private static FloatAnimationParameter Parameter(string name, float max = 1f, float smoothTime = 0f)
+        {
+            var parameter = ScriptableObject.CreateInstance<FloatAnimationParameter>();
+            parameter.Name = name;
+            parameter.MaxValue = max;
+            parameter.SmoothTime = smoothTime;
+            return parameter;
+        }
+
+        private static BlendAnimation Blend1D(FloatAnimationParameter parameter, params float[] poses)
+        {
+            var blend = ScriptableObject.CreateInstance<BlendAnimation>();
+            blend.Parameter = parameter;
+            var inputs = new List<BlendAnimation.Input>();
+            for (var i = 0; i < poses.Length; i++)
+                inputs.Add(new BlendAnimation.Input { Value = i, Animation = Pose(poses[i]) });
+            blend.Inputs = inputs.ToArray();
+            return blend;
+        }
+
+        private static float PoseAt(MoonAnimator animator, Transform bone, FloatAnimationParameter parameter, float value)
+        {
+            animator.SetParameterValueNoBlend(parameter, value);
+            Scene.Run(1);
+            return bone.localPosition.x;
+        }
+
+        [Fact]
+        public void Blend1DFollowsItsParameterAcrossTheInputs()
+        {
+            var speed = Parameter("Speed", 2f);
+            var animator = Scene.CreateAnimator(out var bone);
+            animator.Play(Blend1D(speed, 0f, 10f, 30f));
+
+            Assert.Equal(5f, PoseAt(animator, bone, speed, 0.5f), 3);
+            // Past the middle input the blend moves on to the next pair.
+            Assert.Equal(20f, PoseAt(animator, bone, speed, 1.5f), 3);
+            var instance = (MoonAnimator.BlendInstance)animator.BaseLayer.CurrentAnimationInstance;
+            Assert.Equal(new[] { 0f, 0.5f, 0.5f }, new[] { instance.GetInputWeight(0), instance.GetInputWeight(1), instance.GetInputWeight(2) });
+            Assert.Equal(30f, PoseAt(animator, bone, speed, 2f), 3);
+            Assert.Equal(2.5f, PoseAt(animator, bone, speed, 0.25f), 3);
+        }
+
+        [Fact]
+        public void BlendModesThresholdAndCurveShapeTheWeights()
+        {
+            var alpha = Parameter("Alpha");
+            var animator = Scene.CreateAnimator(out var bone);
+            var blend = Blend1D(alpha, 0f, 10f);
+            animator.Play(blend);
+            Assert.Equal(4f, PoseAt(animator, bone, alpha, 0.4f), 3);
+
+            blend.Mode = BlendAnimationMode.Nearest;
+            Assert.Equal(0f, PoseAt(animator, bone, alpha, 0.4f), 3);
+            Assert.Equal(10f, PoseAt(animator, bone, alpha, 0.6f), 3);
+
+            // Below the threshold an input drops out and the other takes the whole weight.
+            blend.Mode = BlendAnimationMode.Smooth;
+            blend.UseThreshold = true;
+            blend.Threshold = 0.3f;
+            Assert.Equal(0f, PoseAt(animator, bone, alpha, 0.2f), 3);
+            Assert.Equal(5f, PoseAt(animator, bone, alpha, 0.5f), 3);
+
+            // The upper input's curve shapes its weight: 0.25 halfway.
+            var curved = Blend1D(alpha, 0f, 10f);
+            curved.Inputs[1].UseBlendCurve = true;
+            curved.Inputs[1].BlendCurve = new AnimationCurve(new Keyframe(0f, 0f, 0f, 0f), new Keyframe(1f, 1f, 2f, 2f));
+            animator.Play(curved, 1);
+            Assert.Equal(2.5f, PoseAt(animator, bone, alpha, 0.5f), 3);
+        }
+
+        [Fact]
+        public void DirectBlendWeighsInputsByParameterOrFixedWeight()
+        {
+            var lean = Parameter("Lean");
+            var blend = ScriptableObject.CreateInstance<DirectBlendAnimation>();
+            blend.Inputs = new[]
+            {
+                new DirectBlendAnimation.Input { FixedWeight = 1f, Animation = Pose(10f) },
+                new DirectBlendAnimation.Input { Parameter = lean, Animation = Pose(20f) },
+                new DirectBlendAnimation.Input { FixedWeight = 1f, Additive = true, Animation = Pose(1f) },
+            };
+            var animator = Scene.CreateAnimator(out var bone);
+            animator.Play(blend);
+
+            // The additive input adds its 1 on top of the override inputs.
+            Assert.Equal(11f, PoseAt(animator, bone, lean, 0f), 3);
+            Assert.Equal(16f, PoseAt(animator, bone, lean, 0.5f), 3);
+
+            // A second animator with the same asset reads its own parameter.
+            var other = Scene.CreateAnimator(out var otherBone);
+            other.Play(blend);
+            Assert.Equal(11f, PoseAt(other, otherBone, lean, 0f), 3);
+            Scene.Run(1);
+            Assert.Equal(16f, bone.localPosition.x, 3);
+        }
+
+        [Fact]
+        public void Blend2DInterpolatesInsideTheTriangulationAndClampsOutside()
+        {
+            var x = Parameter("X");
+            var y = Parameter("Y");
+            var blend = ScriptableObject.CreateInstance<BlendAnimation2D>();
+            blend.ParameterX = x;
+            blend.ParameterY = y;
+            blend.Inputs = new[]
+            {
+                new BlendAnimation2D.Input { Value = new Vector2(0f, 0f), Animation = Pose(0f) },
+                new BlendAnimation2D.Input { Value = new Vector2(1f, 0f), Animation = Pose(10f) },
+                new BlendAnimation2D.Input { Value = new Vector2(0f, 1f), Animation = Pose(20f) },
+                new BlendAnimation2D.Input { Value = new Vector2(1f, 1f), Animation = Pose(40f) },
+            };
+            var animator = Scene.CreateAnimator(out var bone);
+            animator.Play(blend);
+
+            float At(float px, float py)
+            {
+                animator.SetParameterValueNoBlend(x, px);
+                return PoseAt(animator, bone, y, py);
+            }
+
+            Assert.Equal(10f, At(1f, 0f), 3);
+            // Inside the triangle of the first three inputs: barycentric 0.5, 0.25, 0.25.
+            Assert.Equal(7.5f, At(0.25f, 0.25f), 3);
+            // On the shared edge between (1, 0) and (0, 1).
+            Assert.Equal(15f, At(0.5f, 0.5f), 3);
+            // Outside, the closest point of the outline: halfway up the edge (1, 0)-(1, 1).
+            Assert.Equal(25f, At(2f, 0.5f), 3);
+
+            blend.Mode = BlendAnimationMode.ClosestPoint;
+            Assert.Equal(40f, At(0.8f, 0.7f), 3);
+        }
+
+        [Fact]
+        public void LayeredAnimationStacksItsInputsWithModeAndMask()
+        {
+            var armOnly = new AvatarMask { transformCount = 1 };
+            armOnly.SetTransformPath(0, "Arm");
+            var layered = ScriptableObject.CreateInstance<LayeredAnimation>();
+            layered.Inputs = new[]
+            {
+                new LayeredAnimation.Input { Animation = Pose(10f) },
+                new LayeredAnimation.Input { Animation = Pose(1f), BlendMode = MoonAnimatorLayerBlendingMode.Additive },
+                new LayeredAnimation.Input { Animation = Pose(100f, 7f), Mask = armOnly },
+            };
+            var animator = Scene.CreateAnimator(out var bone);
+            var arm = new GameObject("Arm").transform;
+            arm.parent = bone.parent;
+
+            animator.Play(layered);
+            Scene.Run(2);
+
+            Assert.Equal(11f, bone.localPosition.x, 3);
+            Assert.Equal(7f, arm.localPosition.x, 3);
+        }
+
+        [Fact]
+        public void AdditionalLayerOverridesItsMaskedBonesWeighingInAndOut()
+        {
+            var definition = ScriptableObject.CreateInstance<MoonAnimatorDefinition>();
+            var upper = definition.CreateNewAdditionalLayer("Upper");
+            upper.Mask = new AvatarMask { transformCount = 1 };
+            upper.Mask.SetTransformPath(0, "Arm");
+            definition.UpdateAdditionalLayer(upper);
+            var animator = Scene.CreateAnimator(out var bone, definition);
+            var arm = new GameObject("Arm").transform;
+            arm.parent = bone.parent;
+            var wave = Pose(100f, 8f);
+            wave.Layer = upper.Name;
+            wave.LayerBlendInDuration = 0.5f;
+            wave.LayerBlendOutDuration = 0.25f;
+
+            animator.Play(Pose(10f));
+            var waving = animator.Play(wave);
+            Scene.Run(5);
+            Assert.Equal(4f, arm.localPosition.x, 3);
+            Scene.Run(10);
+            Assert.Equal(8f, arm.localPosition.x, 3);
+            Assert.Equal(10f, bone.localPosition.x, 3);
+
+            waving.RequestStop();
+            Scene.Run(2);
+            Assert.Equal(4.8f, arm.localPosition.x, 3);
+            Scene.Run(5);
+            Assert.Equal(0f, arm.localPosition.x, 3);
+            Assert.Equal(10f, bone.localPosition.x, 3);
+        }
+
+        [Fact]
+        public void ParametersEaseTowardTheirTargetsAndReportBeingSet()
+        {
+            var speed = Parameter("Speed", 10f, smoothTime: 0.2f);
+            var heading = Parameter("Heading", 360f, smoothTime: 0.2f);
+            heading.Angular = true;
+            var direction = ScriptableObject.CreateInstance<VectorAnimationParameter>();
+            direction.Name = "Direction";
+            var animator = Scene.CreateAnimator(out _);
+            var log = new List<string>();
+            animator.OnFloatParameterSet += (parameter, value) => log.Add(parameter.Name + " " + value);
+            animator.OnVectorParameterSet += (parameter, value) => log.Add(parameter.Name + " " + value.y);
+
+            Assert.False(animator.HasValueForParameter(speed));
+            animator.SetParameterValue(speed, 4f);
+            Assert.True(animator.HasValueForParameter(speed));
+            Assert.Equal(4f, animator.GetParameterValueNoBlend(speed));
+            Assert.Equal(0f, animator.GetParameterValue(speed));
+            Scene.Run(4);
+            Assert.InRange(animator.GetParameterValue(speed), 1f, 3.9f);
+            Scene.Run(40);
+            Assert.Equal(4f, animator.GetParameterValue(speed), 3);
+
+            animator.SetParameterValueNoBlend(speed, 1f);
+            Assert.Equal(1f, animator.GetParameterValue(speed));
+
+            // An angle eases the shorter way round, through 360.
+            animator.SetParameterValueNoBlend(heading, 350f);
+            animator.SetParameterValue(heading, 10f);
+            Scene.Run(3);
+            Assert.InRange(animator.GetParameterValue(heading), 350.5f, 370f);
+
+            animator.SetParameterValueNoBlend(direction, new Vector3(0f, 2f, 0f));
+            Assert.Equal(new Vector3(0f, 2f, 0f), animator.GetParameterValue(direction));
+            animator.SetParameterValue(direction, Vector3.zero);
+            Scene.Run(1);
+            Assert.InRange(animator.GetParameterValue(direction).y, 0.1f, 1.9f);
+
+            Assert.Equal(new[] { "Speed 4", "Speed 1", "Heading 350", "Heading 10", "Direction 2", "Direction 0" }, log);
+        }
+    }
+}
