@@ -711,6 +711,7 @@ namespace Moon
             private float m_currentBlendWeight;
             private int m_currentBlendNodeIndex;
             private FloatAnimationParameter.Instance m_param;
+            private float? m_startParameterValue;
 
             private float m_singleLoopDuration;
 
@@ -968,8 +969,12 @@ namespace Moon
             public float GetEffectiveParameterValue()
             {
                 // The Normalized flag picks between the parameter's normalized and raw value;
-                // every lookup in this class goes through the same choice.
-                return BlendAnimation.Normalized ? m_param.NormalizedValue : m_param.Value;
+                // every lookup in this class goes through the same choice. With
+                // FixParameterValueAtStart the value the blend started with is kept.
+                var value = m_startParameterValue ?? (BlendAnimation.Normalized ? m_param.NormalizedValue : m_param.Value);
+                if (BlendAnimation.FixParameterValueAtStart)
+                    m_startParameterValue = value;
+                return value;
             }
 
             public string GetParameterName()

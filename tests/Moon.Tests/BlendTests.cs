@@ -64,6 +64,20 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void BlendFixedAtStartKeepsTheValueItStartedWith()
+        {
+            var speed = Parameter("Speed", 2f);
+            var animator = Scene.CreateAnimator(out var bone);
+            var blend = Blend1D(speed, 0f, 10f, 30f);
+            blend.FixParameterValueAtStart = true;
+            animator.SetParameterValueNoBlend(speed, 0.5f);
+            animator.Play(blend);
+
+            Assert.Equal(5f, PoseAt(animator, bone, speed, 0.5f), 3);
+            Assert.Equal(5f, PoseAt(animator, bone, speed, 2f), 3);
+        }
+
+        [Fact]
         public void BlendModesThresholdAndCurveShapeTheWeights()
         {
             var alpha = Parameter("Alpha");
