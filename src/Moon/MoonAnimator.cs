@@ -364,7 +364,7 @@ namespace Moon
                     CrossfadeAnimation crossfade when crossfade.Transition != null && crossfade.Transition.IsAnimatedTransitonRequired()
                         => new AnimatedCrossfadeInstance(crossfade, graph, animator),
                     CrossfadeAnimation crossfade => new SimpleCrossfadeInstance(crossfade, graph, animator),
-                    ClipAnimation clip => new ClipInstance(clip, graph),
+                    ClipAnimation clip => LeaseClipInstance(clip, graph, animator),
                     BlendAnimation blend => new BlendInstance(blend, graph, animator),
                     BlendAnimation2D blend2D => new Blend2DInstance(blend2D, graph, animator),
                     DirectBlendAnimation directBlend => new DirectBlendInstance(directBlend, graph, animator),
@@ -376,6 +376,30 @@ namespace Moon
                 if (!(animation is CrossfadeAnimation))
                     instance.Time = startTime;
 
+                return instance;
+            }
+
+            /// <summary>
+            /// Clip instances, the leaves every tree is built of, are kept in AnimationInstancePool
+            /// per definition and animation, and one handed back to the pool for the same graph is
+            /// reused. A composite node is built anew, since its children are handed back apart.
+            /// </summary>
+            private static AnimationInstance LeaseClipInstance(ClipAnimation clip, PlayableGraph graph, MoonAnimator animator)
+            {
+                var key = (animator.Definition, (IAnimation)clip);
+                if (!AnimationInstancePool.TryGetValue(key, out var pool))
+                    AnimationInstancePool[key] = pool = new List<AnimationInstance>();
+
+                var instance = pool.Find(item => item.m_isInPool && item.PlayableGraph.Equals(graph));
+                if (instance != null)
+                {
+                    instance.m_isInPool = false;
+                    return instance;
+                }
+
+                TotalAnimationChainsAllocated++;
+                instance = new ClipInstance(clip, graph);
+                pool.Add(instance);
                 return instance;
             }
 
@@ -633,6 +657,12 @@ namespace Moon
             public override void PrepareForAnimator(MoonAnimator animator)
             {
                 base.PrepareForAnimator(animator);
+                // A reused instance had its playable destroyed when it went to the pool.
+                if (!m_clipPlayable.IsValid())
+                {
+                    m_clipPlayable = AnimationClipPlayable.Create(PlayableGraph, Clip);
+                    m_eventsStarted = false;
+                }
             }
 
             /// <summary>

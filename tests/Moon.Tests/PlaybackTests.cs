@@ -148,6 +148,25 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void ReplacedClipInstanceIsReusedFromThePool()
+        {
+            var animator = Animator(out var bone);
+            var walk = Scene.Clip(1f, looping: true);
+            var run = Scene.Clip(-1f, looping: true);
+
+            animator.Play(walk);
+            Scene.Run(2);
+            var first = animator.BaseLayer.CurrentAnimationInstance;
+            animator.Play(run, 1);
+            Scene.Run(2);
+            animator.Play(walk, 2);
+            Scene.Run(4);
+
+            Assert.Same(first, animator.BaseLayer.CurrentAnimationInstance);
+            Assert.Equal(0.2f, bone.localPosition.x, 3);
+        }
+
+        [Fact]
         public void LoopingClipWrapsAround()
         {
             var animator = Animator(out var bone);
