@@ -12,8 +12,8 @@ namespace Moon
         public Blend2DTriangleState[] Triangles;
 
         /// <summary>
-        /// Valid-input index of the first corner of the current triangle; its corners are the
-        /// inputs tri, tri + 1 and tri + 2.
+        /// Valid-input index of the first corner of the triangle ClosestPointInterpolation reads;
+        /// its corners are the inputs tri, tri + 1 and tri + 2.
         /// </summary>
         public int tri;
     }

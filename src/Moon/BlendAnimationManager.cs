@@ -6,8 +6,7 @@ namespace Moon
     public static class BlendAnimationManager
     {
         /// <summary>
-        /// The most inputs a 2D blend keeps connected at once. The 2D evaluation fills at most six
-        /// node slots (a triangle and its neighbours), so six covers every result.
+        /// The most inputs a 2D blend keeps connected at once; inputs beyond it are left out.
         /// </summary>
         public const int MaxTransitionsPerBlend = 6;
     }

@@ -21,14 +21,6 @@ namespace Moon
         }
 
         /// <summary>
-        /// Brings the param in line with the curve it mirrors.
-        /// </summary>
-        public void SyncCurve(AnimationCurve animCurve)
-        {
-            FromAnimationCurve(animCurve);
-        }
-
-        /// <summary>
         /// Value at t along the chain, 0 at the root and 1 at the tip.
         /// </summary>
         public float Evaluate(float t)

@@ -138,11 +138,8 @@ namespace Moon
         }
         
         /// <summary>
-        /// Samples root motion at the given time using the parameter set.
-        /// </summary>
-        /// <summary>
-        /// The root motion is the base layer's, the first valid input's; the layers above it pose
-        /// the body on top.
+        /// Samples root motion at the given time using the parameter set. The root motion is the
+        /// base layer's, the first valid input's; the layers above it pose the body on top.
         /// </summary>
         public override MoonAnimation.RootMotionSample EvaluateRootMotion(float time, AnimationParameterSet parameterSet) {
             if (ValidInputCount == 0) {

@@ -590,8 +590,10 @@ namespace Moon
                         if (playing) manager.DisableGroup(group); else manager.EnableGroup(group);
                 if (Animation.PostprocessGroupModifiers != null)
                     foreach (var modifier in Animation.PostprocessGroupModifiers)
-                        if (modifier.Enable == playing) manager.EnableGroup(modifier.Group, modifier.BlendInDuration);
-                        else manager.DisableGroup(modifier.Group, modifier.BlendOutDuration);
+                        // Disable requests are counted, so only a disable is taken back at the end.
+                        if (modifier.Enable) { if (playing) manager.EnableGroup(modifier.Group, modifier.BlendInDuration); }
+                        else if (playing) manager.DisableGroup(modifier.Group, modifier.BlendOutDuration);
+                        else manager.EnableGroup(modifier.Group, modifier.BlendInDuration);
             }
         }
 
@@ -982,8 +984,8 @@ namespace Moon
                 }
                 else if(!m_blendOutStarted)
                 {
-                    // Routing must run before speeds and weights, since both read the mixer that
-                    // UpdateBlendingInfo may just have swapped.
+                    // Routing must run before speeds and weights, since both read the routing that
+                    // UpdateBlendingInfo has just refreshed.
                     m_param = Animator.ParameterSet.GetOrAddParameterInstance(BlendAnimation.Parameter);
                     UpdateBlendingInfo();
                     UpdateInputSpeeds();
@@ -2764,9 +2766,9 @@ namespace Moon
 
                 if (topologyChanged)
                 {
-                    // The blend duration is only recomputed when the winner changes; otherwise it
-                    // stays 0 for the comparison below. A per-animation override takes precedence
-                    // over the layer definition's BlendDuration.
+                    // The blend duration is only recomputed when the winner changes. A
+                    // per-animation override takes precedence over the layer definition's
+                    // BlendDuration.
                     newBlendDuration = newActiveAnimation != null && newActiveAnimation.CroffadeTimeOverride.HasValue
                         ? newActiveAnimation.CroffadeTimeOverride.Value
                         : Definition.BlendDuration;

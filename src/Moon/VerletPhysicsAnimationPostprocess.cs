@@ -244,7 +244,7 @@ namespace Moon
             m_verletChains = new List<VerletChain>();
             m_simulationTime = 0;
             m_transformDeterminantSign = 0;
-            m_crossfadeBasedWeight = 1;
+            m_crossfadeBasedWeight = OnlyEnableDuringBaseLayerAnimationCrossfade ? CrossfadeEnableMinWeight : 1;
 
             if (JointChains == null || JointChains.Chains == null)
                 return;
@@ -273,6 +273,14 @@ namespace Moon
 
             m_simulationTime += deltaTime * TurbulenceOscillationSpeed * 2f * Mathf.PI;
 
+            var baseInstance = Animator?.BaseLayer?.CurrentAnimationInstance;
+            bool crossfading = baseInstance is MoonAnimator.SimpleCrossfadeInstance simple ? simple.SourceAnimationInstance != null
+                : baseInstance is MoonAnimator.AnimatedCrossfadeInstance animated && !animated.IsDone;
+            // Outside base layer crossfades the weight eases (per second) down to the minimum.
+            if (OnlyEnableDuringBaseLayerAnimationCrossfade)
+                m_crossfadeBasedWeight = Mathf.MoveTowards(m_crossfadeBasedWeight, crossfading ? 1f : CrossfadeEnableMinWeight,
+                    (crossfading ? CrossfadeEnableBlendInSpeed : CrossfadeEnableBlendOutSpeed) * deltaTime);
+
             bool transformDeterminantChanged = false;
             if (DetectDeterminantSignChange && Animator != null)
             {
@@ -287,7 +295,7 @@ namespace Moon
 
             foreach (VerletChain chain in m_verletChains)
             {
-                PrepareChain(chain, parameterForce, deltaTime);
+                PrepareChain(chain, parameterForce, deltaTime, crossfading);
             }
             m_wasJustActivated = false;
 
@@ -367,7 +375,6 @@ namespace Moon
 
             for (int j = 0; j < pointCount; ++j)
             {
-                float t = pointCount > 1 ? j / (float)(pointCount - 1) : 0f;
                 JointMetadata joint = new JointMetadata();
                 Vector3 position;
                 if (j < jointCount)
@@ -480,7 +487,7 @@ namespace Moon
         /// the joints are not animated), moves the fixed and rig points there, sets the damping
         /// and adds the pose retain and parameter forces to the free points.
         /// </summary>
-        private void PrepareChain(VerletChain chain, Vector3 parameterForce, float deltaTime)
+        private void PrepareChain(VerletChain chain, Vector3 parameterForce, float deltaTime, bool crossfading)
         {
             VerletBodyIndexed body = chain.Body;
             List<JointMetadata> joints = chain.Joints;
@@ -552,6 +559,9 @@ namespace Moon
                 // The damping curve gives the rate per second at which the velocity fades.
                 body.Points[pointIndex].Damping = Mathf.Exp(-DampingCurveParam.Evaluate(t) * deltaTime);
                 float retainForce = UseAnimationPoseRetainForceTip ? Mathf.Lerp(AnimationPoseRetainForce, AnimationPoseRetainForceTip, t) : AnimationPoseRetainForce;
+                // Zero leaves the usual retain force during crossfades, like the other zero-off settings.
+                if (crossfading && AnimationPoseRetainForceDuringCrossfade > 0f)
+                    retainForce = AnimationPoseRetainForceDuringCrossfade;
                 body.AddForceToPoint(pointIndex, (joint.InstancePosition - body.Points[pointIndex].Position) * retainForce);
                 body.AddForceToPoint(pointIndex, parameterForce);
 
@@ -634,12 +644,12 @@ namespace Moon
         #region Determinant
         /// <summary>
         /// Turns each joint from its animated rotation so its axis follows the simulated link to
-        /// the next point, root to tip, and blends the result in by TotalWeight. The root's result
+        /// the next point, root to tip, and blends the result in by TotalWeight (times the crossfade weight). The root's result
         /// comes from UpdateStep; a frozen root keeps the animation.
         /// </summary>
         private void WriteoutFinalLocalRotation()
         {
-            float weight = Mathf.Clamp01(TotalWeight);
+            float weight = Mathf.Clamp01(TotalWeight * m_crossfadeBasedWeight);
             foreach (VerletChain chain in m_verletChains)
             {
                 VerletBodyIndexed body = chain.Body;
@@ -652,7 +662,8 @@ namespace Moon
 
                     Transform instance = joint.InstanceTransform;
                     Quaternion animated = joint.AnimationOutputJointRotation;
-                    if (j == 0)
+                    // MaintainUpVector turns the root here as well, keeping each joint's up.
+                    if (j == 0 && (FreezeRootJoint || !MaintainUpVector))
                     {
                         if (FreezeRootJoint)
                             joint.ResultLocalRotation = animated;
@@ -662,7 +673,9 @@ namespace Moon
                         instance.localRotation = animated;
                         Quaternion world = instance.rotation;
                         Vector3 simulated = body.Points[joints[j + 1].VerletPointIndex].Position - body.Points[joint.VerletPointIndex].Position;
-                        world = Quaternion.FromToRotation(world * joint.Axis, simulated) * world;
+                        world = MaintainUpVector
+                            ? Quaternion.LookRotation(simulated, world * joint.LocalJointUp) * Quaternion.Inverse(Quaternion.LookRotation(joint.Axis, joint.LocalJointUp))
+                            : Quaternion.FromToRotation(world * joint.Axis, simulated) * world;
                         Quaternion parentRotation = instance.parent != null ? instance.parent.rotation : Quaternion.identity;
                         joint.ResultLocalRotation = Quaternion.Inverse(parentRotation) * world;
                     }
@@ -708,13 +721,13 @@ namespace Moon
         /// </summary>
         public void SyncCurves()
         {
-            StiffnessCurveParam.SyncCurve(StiffnessCurve);
-            BendingStiffnessCurveParam.SyncCurve(BendingStiffnessCurve);
-            StructureStiffnessCurveParam.SyncCurve(StructureStiffnessCurve);
-            AngularLimitCurveParam.SyncCurve(AngularLimitCurve);
-            AngularLimitCurveParam2.SyncCurve(AngularLimitCurve2);
-            SupportAttractionCurveParam.SyncCurve(SupportAttractionCurve);
-            DampingCurveParam.SyncCurve(DampingCurve);
+            StiffnessCurveParam.FromAnimationCurve(StiffnessCurve);
+            BendingStiffnessCurveParam.FromAnimationCurve(BendingStiffnessCurve);
+            StructureStiffnessCurveParam.FromAnimationCurve(StructureStiffnessCurve);
+            AngularLimitCurveParam.FromAnimationCurve(AngularLimitCurve);
+            AngularLimitCurveParam2.FromAnimationCurve(AngularLimitCurve2);
+            SupportAttractionCurveParam.FromAnimationCurve(SupportAttractionCurve);
+            DampingCurveParam.FromAnimationCurve(DampingCurve);
         }
         public void OnBeforeSerialize()
         {

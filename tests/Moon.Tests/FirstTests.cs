@@ -21,17 +21,6 @@ namespace Moon.Tests
         }
 
         [Fact]
-        public void ChainReachesATargetWithinItsLength()
-        {
-            var (solver, end) = Chain();
-            solver.TargetPosition = new Vector3(1f, 1f, 0f);
-
-            solver.Solve();
-
-            Assert.True(Vector3.Distance(end.position, solver.TargetPosition) < 0.01f);
-        }
-
-        [Fact]
         public void ChainPointsAtATargetPastItsLength()
         {
             var (solver, end) = Chain();

@@ -207,6 +207,44 @@ namespace Moon.Tests
             Assert.Equal(settled, tip.position.y, 2);
         }
 
+        [Theory]
+        [InlineData(0f, -0.5f, -0.2f)] // the usual retain force of 50
+        [InlineData(1000f, -0.05f, -0.001f)]
+        public void VerletOnlyEnabledDuringCrossfadeSwingsThenWithItsCrossfadeRetainForce(float retainDuringCrossfade, float lowestMin, float lowestMax)
+        {
+            var definition = ScriptableObject.CreateInstance<MoonAnimatorDefinition>();
+            definition.Transition = new AnimationTransition { Duration = 1f };
+            var animator = Scene.CreateAnimator(out var bone, definition);
+            var tip = Child("J2", Child("J1", bone, Vector3.right), Vector3.right);
+            var chains = animator.gameObject.AddComponent<JointChains>();
+            chains.Chains = new[] { new JointChains.Chain { Data = new[] { bone, tip.parent, tip } } };
+            var verlet = animator.gameObject.AddComponent<VerletPhysicsAnimationPostprocess>();
+            verlet.JointChains = chains;
+            verlet.JointsAreAnimated = false;
+            verlet.Weight = 1f;
+            verlet.OnlyEnableDuringBaseLayerAnimationCrossfade = true;
+            verlet.CrossfadeEnableBlendInSpeed = verlet.CrossfadeEnableBlendOutSpeed = 100f;
+            verlet.AnimationPoseRetainForceDuringCrossfade = retainDuringCrossfade;
+            animator.AddPostprocess(verlet);
+            animator.Play(Scene.Clip(0f, looping: true));
+            Scene.Run(10);
+            var before = tip.position.y;
+
+            animator.Play(Scene.Clip(0f, looping: true), 1);
+            var lowest = 0f;
+            for (var i = 0; i < 19; i++)
+            {
+                Scene.Run(1);
+                lowest = Mathf.Min(lowest, tip.position.y);
+            }
+            Scene.Run(2);
+
+            // Still before and after the one second crossfade, swinging during it.
+            Assert.Equal(0f, before);
+            Assert.InRange(lowest, lowestMin, lowestMax);
+            Assert.Equal(0f, tip.position.y, 4);
+        }
+
         private static VerletBody.Point BodyPoint(Vector3 position, float mass) =>
             new VerletBody.Point { Position = position, PreviousPosition = position, Mass = mass, Damping = 0.9f };
 

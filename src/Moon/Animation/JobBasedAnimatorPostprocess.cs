@@ -149,6 +149,7 @@ namespace Moon.Animation
 
         protected void OnDestroy()
         {
+            RemoveFromAnimatorImmediate();
             OnDeallocateJobData();
         }
 
