@@ -150,7 +150,7 @@ namespace UnityEngine
                 object fresh = Activator.CreateInstance(GetType(), true);
                 for (Type t = GetType(); t.Assembly != typeof(Object).Assembly; t = t.BaseType)
                     foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (!(field.IsPublic && !field.IsNotSerialized) && !field.IsDefined(typeof(SerializeField)))
+                        if (!(field.IsPublic && !field.IsDefined(typeof(NonSerializedAttribute))) && !field.IsDefined(typeof(SerializeField)))
                             field.SetValue(copy, field.GetValue(fresh));
             }
             copy.m_instanceId = ++s_nextInstanceId;

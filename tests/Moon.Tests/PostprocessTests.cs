@@ -56,7 +56,7 @@ namespace Moon.Tests
             var postprocess = Add<AdditiveAnimationPostprocess>();
             (postprocess.WeightThreshold, postprocess.Animation) = (0.5f, Scene.Clip(2f, looping: true));
             var stopped = false;
-            animator.OnStopAnimation += (animation, active) => stopped = animation == postprocess.Animation;
+            animator.OnStopAnimation += (animation, active) => stopped = animation == (IAnimation)postprocess.Animation;
             animator.AddPostprocess(postprocess);
 
             Scene.Run(16);
