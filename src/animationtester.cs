@@ -48,6 +48,8 @@ public partial class AnimationTester : MonoBehaviour
                 CurrentAnimationIndex = (CurrentAnimationIndex + 1) % Animations.Count;
             var layers = Animator.Layers;
             var layer = layers[m_index++ % Mathf.Min(amountOfLayers, layers.Count)].Definition.Name;
+            // The previous animation makes way, since an equal priority would queue behind it.
+            m_activeAnimation?.RequestStop();
             m_activeAnimation = Animator.Play(Animations[CurrentAnimationIndex], layer: layer);
         }
 
