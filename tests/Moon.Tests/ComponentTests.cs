@@ -163,6 +163,7 @@ namespace Moon.Tests
             Assert.Equal(new[] { "a" }, m_played);
             Scene.Run(10);
             Assert.Equal(new[] { "a", "b" }, m_played);
+            Assert.Equal("b", animator.BaseLayer.CurrentAnimationInstance.MainAnimationInstance.Animation.Name);
 
             GUI.QueueClick("Animation tester");
             GUI.QueueClick("+ Tester");
