@@ -1,6 +1,6 @@
-// Plays the host's part: builds a small rig and two clips, adds MoonAnimatorSystem and a
-// MoonAnimator, plays one clip looping, switches to the other through a crossfade, and prints
-// where a bone is frame by frame.
+// Plays the host's part: builds a small rig and two clips, adds MoonAnimatorSystem, a
+// MoonAnimator and a PlayLoopAnimation, plays one clip looping, switches to the other through a
+// crossfade, and prints where a bone is frame by frame.
 using System;
 using Moon;
 using UnityEngine;
@@ -46,8 +46,10 @@ static class Program
         animator.OnStopAnimation += (animation, active) => Console.WriteLine($"  stopped {animation.Name}");
 
         const float deltaTime = 1f / 20f;
-        Console.WriteLine("Walk, looping:");
-        animator.Play(walk);
+        Console.WriteLine("Walk, looping, through a PlayLoopAnimation component:");
+        var loop = character.AddComponent<PlayLoopAnimation>();
+        loop.Animation = walk;
+        loop.PlayAnimation();
         RunFrames(30, deltaTime, hips);
 
         Console.WriteLine("Jump, at a higher priority, crossfading over 0.25 s:");
