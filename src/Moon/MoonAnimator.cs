@@ -3449,6 +3449,8 @@ namespace Moon
                     root = m_previewBlendTreesRoots[layer] = chosen.Animation.CreateInstance(m_previewPlayableGraph, 0f, this);
                     root.IsPreview = true;
                     root.UserId = chosen.Id;
+                    // Setting the time of a blend poses its inputs at that time too.
+                    root.Playable.SetPropagateSetTime(true);
                     m_previewLayerMixer.ConnectInput(layer, root.Playable, 0, chosen.Weight);
                     m_previewLayerMixer.SetLayerAdditive((uint)layer, m_layers[layer].Definition.IsAdditive);
                     if (m_layers[layer].Definition.Mask != null)

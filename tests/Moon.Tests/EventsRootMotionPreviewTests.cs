@@ -132,6 +132,22 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void PreviewPosesABlendsInputsAtThePreviewTime()
+        {
+            var animator = Scene.CreateAnimator(out var bone);
+            var blend = ScriptableObject.CreateInstance<BlendAnimation>();
+            blend.Parameter = ScriptableObject.CreateInstance<FloatAnimationParameter>();
+            blend.Parameter.Name = "Speed";
+            blend.Inputs = new[] { new BlendAnimation.Input { Value = 0f, Animation = Scene.Clip(2f) }, new BlendAnimation.Input { Value = 1f, Animation = Scene.Clip(4f) } };
+            animator.EnterAnimationPreviewMode();
+            animator.AddPreviewAnimation(blend, 1f, 0, 0f, 1f, 1f, AnimationRange.FullRange);
+
+            MoonAnimatorSystem.UpdateMoonAnimatorPreviews(0.5f);
+
+            Assert.Equal(1f, bone.localPosition.x, 3);
+        }
+
+        [Fact]
         public void PreviewPicksByPriorityRangeAndLayer()
         {
             var definition = ScriptableObject.CreateInstance<MoonAnimatorDefinition>();

@@ -22,6 +22,7 @@ namespace UnityEngine.Playables
         internal readonly List<float> Weights = new List<float>();
         internal PlayableNode Parent;
         internal double Time;
+        internal bool PropagateSetTime;
         internal double Speed = 1.0;
         internal double Duration = double.MaxValue;
         internal double Step;

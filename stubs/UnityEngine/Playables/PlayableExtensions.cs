@@ -33,9 +33,20 @@ namespace UnityEngine.Playables
 
         public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable
         {
-            var node = playable.GetHandle().Node;
+            SetTime(playable.GetHandle().Node, value, false);
+        }
+
+        // With the flag set, a time set on the playable is set on its whole input tree too.
+        public static void SetPropagateSetTime<U>(this U playable, bool value) where U : struct, IPlayable => playable.GetHandle().Node.PropagateSetTime = value;
+
+        private static void SetTime(PlayableNode node, double value, bool propagated)
+        {
             node.Time = value;
             node.Done = value >= node.Duration;
+            if (node.PropagateSetTime || propagated)
+                foreach (var input in node.Inputs)
+                    if (input != null)
+                        SetTime(input, value, true);
         }
 
         public static double GetDuration<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.Duration;
