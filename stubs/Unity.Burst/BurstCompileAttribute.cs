@@ -1,4 +1,4 @@
-// Stand-in for Unity.Burst.BurstCompileAttribute: marks code for the Burst compiler; inert here.
+// Stand-in for the Unity.Burst namespace, which src imports without using any of it; this inert BurstCompileAttribute only gives the namespace a type.
 using System;
 
 namespace Unity.Burst
@@ -6,6 +6,5 @@ namespace Unity.Burst
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Assembly)]
     public class BurstCompileAttribute : Attribute
     {
-        public bool CompileSynchronously { get; set; }
     }
 }

@@ -7,16 +7,11 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Invalid = 0,
-        None = 1,
-        Temp = 2,
-        TempJob = 3,
         Persistent = 4,
     }
 
     public enum NativeArrayOptions
     {
-        UninitializedMemory = 0,
         ClearMemory = 1,
     }
 
@@ -27,11 +22,6 @@ namespace Unity.Collections
         public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
         {
             m_array = new T[length];
-        }
-
-        public NativeArray(T[] array, Allocator allocator)
-        {
-            m_array = (T[])array.Clone();
         }
 
         public int Length
@@ -53,18 +43,6 @@ namespace Unity.Collections
         public void Dispose()
         {
             m_array = null;
-        }
-
-        public void CopyFrom(T[] array)
-        {
-            if (array.Length != Length)
-                throw new ArgumentException("source and destination length must be the same");
-            Array.Copy(array, m_array, array.Length);
-        }
-
-        public T[] ToArray()
-        {
-            return (T[])m_array.Clone();
         }
 
         public IEnumerator<T> GetEnumerator()

@@ -3,18 +3,8 @@ namespace Unity.Jobs
 {
     public struct JobHandle
     {
-        public bool IsCompleted
-        {
-            get { return true; }
-        }
-
         public void Complete()
         {
-        }
-
-        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1)
-        {
-            return default(JobHandle);
         }
     }
 }

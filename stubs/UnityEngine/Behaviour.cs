@@ -20,11 +20,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled
-        {
-            get { return IsLiveAndEnabled(); }
-        }
-
         internal bool IsLiveAndEnabled()
         {
             return m_onEnableCalled && !m_destroyed;

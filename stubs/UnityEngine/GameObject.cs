@@ -63,11 +63,8 @@ namespace UnityEngine
         {
             foreach (RequireComponent require in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type required in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-                {
-                    if (required != null && GetComponent(required) == null)
-                        AddComponent(required);
-                }
+                if (require.m_Type0 != null && GetComponent(require.m_Type0) == null)
+                    AddComponent(require.m_Type0);
             }
 
             Component component = (Component)Activator.CreateInstance(componentType, true);
@@ -97,19 +94,6 @@ namespace UnityEngine
             return (T)(object)GetComponent(typeof(T));
         }
 
-        public T[] GetComponents<T>()
-        {
-            var result = new List<T>();
-            CollectComponents(result);
-            return result.ToArray();
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            T[] found = GetComponentsInChildren<T>(includeInactive);
-            return found.Length > 0 ? found[0] : default(T);
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var result = new List<T>();
@@ -132,24 +116,6 @@ namespace UnityEngine
             {
                 if (!component.m_destroyed && component is T typed)
                     result.Add(typed);
-            }
-        }
-
-        public void SendMessage(string methodName)
-        {
-            foreach (Component component in m_components.ToArray())
-            {
-                if (component is Behaviour && !component.m_destroyed)
-                    Messages.Send(component, methodName);
-            }
-        }
-
-        public void SendMessage(string methodName, object value)
-        {
-            foreach (Component component in m_components.ToArray())
-            {
-                if (component is Behaviour && !component.m_destroyed)
-                    Messages.Send(component, methodName, value);
             }
         }
 

@@ -9,7 +9,6 @@ namespace UnityEngine
     internal static class Messages
     {
         private static readonly Dictionary<(Type, string), MethodInfo> s_cache = new Dictionary<(Type, string), MethodInfo>();
-        private static readonly Dictionary<(Type, string), MethodInfo> s_cacheOneArg = new Dictionary<(Type, string), MethodInfo>();
 
         internal static readonly List<GameObject> GameObjects = new List<GameObject>();
         internal static readonly List<Behaviour> Behaviours = new List<Behaviour>();
@@ -32,41 +31,12 @@ namespace UnityEngine
             return method;
         }
 
-        private static MethodInfo FindOneArg(Type type, string message)
-        {
-            var key = (type, message);
-            if (s_cacheOneArg.TryGetValue(key, out MethodInfo method))
-                return method;
-            for (Type t = type; t != null && t != typeof(Object) && method == null; t = t.BaseType)
-            {
-                foreach (MethodInfo candidate in t.GetMethods(Flags))
-                {
-                    if (candidate.Name == message && candidate.GetParameters().Length == 1)
-                    {
-                        method = candidate;
-                        break;
-                    }
-                }
-            }
-            s_cacheOneArg[key] = method;
-            return method;
-        }
-
         internal static bool Send(object target, string message)
         {
             MethodInfo method = Find(target.GetType(), message);
             if (method == null)
                 return false;
             Invoke(method, target, null);
-            return true;
-        }
-
-        internal static bool Send(object target, string message, object value)
-        {
-            MethodInfo method = FindOneArg(target.GetType(), message);
-            if (method == null)
-                return Send(target, message);
-            Invoke(method, target, new[] { value });
             return true;
         }
 

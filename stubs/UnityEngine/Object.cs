@@ -89,11 +89,6 @@ namespace UnityEngine
             DestroyImmediate(obj);
         }
 
-        public static void Destroy(Object obj, float t)
-        {
-            DestroyImmediate(obj);
-        }
-
         public static void DestroyImmediate(Object obj)
         {
             if (!IsAlive(obj))
@@ -104,16 +99,6 @@ namespace UnityEngine
         internal virtual void DestroyInternal()
         {
             m_destroyed = true;
-        }
-
-        public static Object Instantiate(Object original)
-        {
-            return CloneInternal(original, null);
-        }
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return (T)CloneInternal(original, null);
         }
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object

@@ -12,11 +12,6 @@ namespace UnityEngine
             return Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask);
         }
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
-        {
-            return Cast(ray.origin, 0f, ray.direction, out hitInfo, maxDistance, layerMask);
-        }
-
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
         {
             return Cast(origin, radius, direction, out hitInfo, maxDistance, layerMask);
@@ -46,8 +41,6 @@ namespace UnityEngine
                         nearest = distance;
                         hitInfo.distance = distance;
                         hitInfo.normal = normal;
-                        hitInfo.point = origin + dir * distance - normal * radius;
-                        hitInfo.collider = box;
                     }
                 }
             }

@@ -6,7 +6,6 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime)
         {
             Time.deltaTime = deltaTime;
-            Time.unscaledDeltaTime = deltaTime;
             Time.time += deltaTime;
             Time.frameCount++;
 
@@ -40,8 +39,6 @@ namespace UnityEngine
             Messages.Behaviours.Clear();
             Time.time = 0f;
             Time.deltaTime = 0f;
-            Time.unscaledDeltaTime = 0f;
-            Time.fixedDeltaTime = 0.02f;
             Time.frameCount = 0;
         }
     }

@@ -59,11 +59,6 @@ namespace UnityEngine
             binding.Curves[channel] = curve;
         }
 
-        public void ClearCurves()
-        {
-            m_Bindings.Clear();
-        }
-
         private static int ChannelOf(string propertyName)
         {
             if (propertyName == null)

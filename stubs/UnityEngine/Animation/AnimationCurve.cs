@@ -15,55 +15,14 @@ namespace UnityEngine
 
         public AnimationCurve(params Keyframe[] keys)
         {
-            this.keys = keys;
-        }
-
-        /// <summary>A copy of the keys; assigning replaces them all (sorted by time).</summary>
-        public Keyframe[] keys
-        {
-            get => m_Keys.ToArray();
-            set
-            {
-                m_Keys.Clear();
-                if (value != null)
-                    m_Keys.AddRange(value);
-                m_Keys.Sort((a, b) => a.time.CompareTo(b.time));
-            }
+            if (keys != null)
+                m_Keys.AddRange(keys);
+            m_Keys.Sort((a, b) => a.time.CompareTo(b.time));
         }
 
         public int length => m_Keys.Count;
 
         public Keyframe this[int index] => m_Keys[index];
-
-        public int AddKey(float time, float value)
-        {
-            return AddKey(new Keyframe(time, value));
-        }
-
-        /// <summary>Returns the index of the new key, or -1 when a key already sits at that time.</summary>
-        public int AddKey(Keyframe key)
-        {
-            int index = 0;
-            while (index < m_Keys.Count && m_Keys[index].time < key.time)
-                index++;
-            if (index < m_Keys.Count && m_Keys[index].time == key.time)
-                return -1;
-            m_Keys.Insert(index, key);
-            return index;
-        }
-
-        /// <summary>Replaces the key at index and returns where it lands after re-sorting.</summary>
-        public int MoveKey(int index, Keyframe key)
-        {
-            m_Keys.RemoveAt(index);
-            int newIndex = AddKey(key);
-            if (newIndex < 0)
-            {
-                m_Keys.Insert(index, key);
-                return index;
-            }
-            return newIndex;
-        }
 
         public float Evaluate(float time)
         {
@@ -106,11 +65,6 @@ namespace UnityEngine
         {
             float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
             return new AnimationCurve(new Keyframe(timeStart, valueStart, slope, slope), new Keyframe(timeEnd, valueEnd, slope, slope));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
     }
 }

@@ -24,22 +24,8 @@ namespace UnityEngine
 
         public AnimatorCullingMode cullingMode { get; set; }
 
-        public bool applyRootMotion { get; set; }
-
         /// <summary>Velocity of the animator's transform over the last graph evaluation that moved it.</summary>
         public Vector3 velocity { get; internal set; }
-
-        public Vector3 rootPosition
-        {
-            get => transform.position;
-            set => transform.position = value;
-        }
-
-        public Quaternion rootRotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
 
         internal (Vector3 position, Quaternion rotation, Vector3 scale) GetBindPose(Transform t)
         {

@@ -30,35 +30,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>
-        /// Adds the path of transform relative to the top of its hierarchy (the top itself is ""),
-        /// active, and with recursive also every transform below it.
-        /// </summary>
-        public void AddTransformPath(Transform transform, bool recursive = true)
-        {
-            AddPath(PathFromTop(transform), transform, recursive);
-        }
-
-        private void AddPath(string path, Transform transform, bool recursive)
-        {
-            m_Paths.Add(path);
-            m_Active.Add(true);
-            if (!recursive)
-                return;
-            for (int i = 0; i < transform.childCount; i++)
-            {
-                var child = transform.GetChild(i);
-                AddPath(path.Length == 0 ? child.name : path + "/" + child.name, child, true);
-            }
-        }
-
-        public string GetTransformPath(int index) => m_Paths[index];
-
         public void SetTransformPath(int index, string path) => m_Paths[index] = path;
-
-        public bool GetTransformActive(int index) => m_Active[index];
-
-        public void SetTransformActive(int index, bool value) => m_Active[index] = value;
 
         /// <summary>
         /// An empty mask lets every transform through; otherwise a transform passes when an entry

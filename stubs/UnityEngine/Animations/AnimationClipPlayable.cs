@@ -32,8 +32,6 @@ namespace UnityEngine.Animations
             m_Handle = handle.As<AnimationClipNode>(nameof(AnimationClipPlayable));
         }
 
-        public static AnimationClipPlayable Null => default;
-
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip)
         {
             return new AnimationClipPlayable(new PlayableHandle(new AnimationClipNode(graph.Data, clip)));
@@ -41,11 +39,7 @@ namespace UnityEngine.Animations
 
         public PlayableHandle GetHandle() => m_Handle;
 
-        public AnimationClip GetAnimationClip() => ((AnimationClipNode)m_Handle.Node).Clip;
-
         public static implicit operator Playable(AnimationClipPlayable playable) => new Playable(playable.m_Handle);
-
-        public static explicit operator AnimationClipPlayable(Playable playable) => new AnimationClipPlayable(playable.GetHandle());
 
         public bool Equals(AnimationClipPlayable other) => m_Handle == other.m_Handle;
 

@@ -71,8 +71,6 @@ namespace UnityEngine.Animations
             m_Handle = handle.As<AnimationLayerMixerNode>(nameof(AnimationLayerMixerPlayable));
         }
 
-        public static AnimationLayerMixerPlayable Null => default;
-
         public static AnimationLayerMixerPlayable Create(PlayableGraph graph, int inputCount = 0)
         {
             return new AnimationLayerMixerPlayable(new PlayableHandle(new AnimationLayerMixerNode(graph.Data, inputCount)));
@@ -82,16 +80,12 @@ namespace UnityEngine.Animations
 
         private AnimationLayerMixerNode Node => (AnimationLayerMixerNode)m_Handle.Node;
 
-        public bool IsLayerAdditive(uint layerIndex) => Node.Additive.TryGetValue(layerIndex, out bool value) && value;
-
         public void SetLayerAdditive(uint layerIndex, bool value) => Node.Additive[layerIndex] = value;
 
         /// <summary>Limits the layer to the transforms the mask lets through; null removes the limit.</summary>
         public void SetLayerMaskFromAvatarMask(uint layerIndex, AvatarMask mask) => Node.Masks[layerIndex] = mask;
 
         public static implicit operator Playable(AnimationLayerMixerPlayable playable) => new Playable(playable.m_Handle);
-
-        public static explicit operator AnimationLayerMixerPlayable(Playable playable) => new AnimationLayerMixerPlayable(playable.GetHandle());
 
         public bool Equals(AnimationLayerMixerPlayable other) => m_Handle == other.m_Handle;
 

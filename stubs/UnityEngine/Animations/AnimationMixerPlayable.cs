@@ -21,8 +21,6 @@ namespace UnityEngine.Animations
             m_Handle = handle.As<AnimationMixerNode>(nameof(AnimationMixerPlayable));
         }
 
-        public static AnimationMixerPlayable Null => default;
-
         public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount = 0)
         {
             return new AnimationMixerPlayable(new PlayableHandle(new AnimationMixerNode(graph.Data, inputCount)));
@@ -31,8 +29,6 @@ namespace UnityEngine.Animations
         public PlayableHandle GetHandle() => m_Handle;
 
         public static implicit operator Playable(AnimationMixerPlayable playable) => new Playable(playable.m_Handle);
-
-        public static explicit operator AnimationMixerPlayable(Playable playable) => new AnimationMixerPlayable(playable.GetHandle());
 
         public bool Equals(AnimationMixerPlayable other) => m_Handle == other.m_Handle;
 

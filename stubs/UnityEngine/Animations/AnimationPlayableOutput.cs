@@ -13,7 +13,6 @@ namespace UnityEngine.Animations
     internal sealed class AnimationOutputNode : PlayableOutputNode
     {
         internal Animator Target;
-        internal AnimationStreamSource StreamSource = AnimationStreamSource.DefaultValues;
 
         internal AnimationOutputNode(PlayableGraphData graph, string name, Animator target)
             : base(graph, name)
@@ -64,8 +63,6 @@ namespace UnityEngine.Animations
             m_Handle = handle;
         }
 
-        public static AnimationPlayableOutput Null => default;
-
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target)
         {
             return new AnimationPlayableOutput(new PlayableOutputHandle(new AnimationOutputNode(graph.Data, name, target)));
@@ -75,18 +72,8 @@ namespace UnityEngine.Animations
 
         private AnimationOutputNode Node => (AnimationOutputNode)m_Handle.Node;
 
-        public Animator GetTarget() => Node.Target;
-
-        public void SetTarget(Animator value) => Node.Target = value;
-
         /// <summary>Recorded only: the values a pose does not animate are always the transforms' current ones.</summary>
-        public void SetAnimationStreamSource(AnimationStreamSource streamSource) => Node.StreamSource = streamSource;
-
-        public AnimationStreamSource GetAnimationStreamSource() => Node.StreamSource;
-
-        public static implicit operator PlayableOutput(AnimationPlayableOutput output) => new PlayableOutput(output.m_Handle);
-
-        public static explicit operator AnimationPlayableOutput(PlayableOutput output) => new AnimationPlayableOutput(output.GetHandle());
+        public void SetAnimationStreamSource(AnimationStreamSource streamSource) => _ = Node;
 
         public bool Equals(AnimationPlayableOutput other) => m_Handle == other.m_Handle;
 

@@ -11,7 +11,6 @@ namespace UnityEngine.Animations
     /// </summary>
     internal sealed class AnimationRig
     {
-        internal readonly Animator Animator;
         internal readonly Transform Root;
         internal readonly List<Transform> Transforms = new List<Transform>();
         internal readonly List<int> Parents = new List<int>();
@@ -28,7 +27,6 @@ namespace UnityEngine.Animations
 
         internal AnimationRig(Animator animator)
         {
-            Animator = animator;
             Root = animator.transform;
             Add(Root, -1, "");
             int count = Transforms.Count;

@@ -61,8 +61,6 @@ namespace UnityEngine.Animations
             m_Handle = handle.As<AnimationScriptNode>(nameof(AnimationScriptPlayable));
         }
 
-        public static AnimationScriptPlayable Null => default;
-
         public static AnimationScriptPlayable Create<T>(PlayableGraph graph, T jobData, int inputCount = 0)
             where T : struct, IAnimationJob
         {
@@ -73,13 +71,7 @@ namespace UnityEngine.Animations
 
         private AnimationScriptNode Node => (AnimationScriptNode)m_Handle.Node;
 
-        public T GetJobData<T>() where T : struct, IAnimationJob => (T)Node.JobData;
-
         public void SetJobData<T>(T jobData) where T : struct, IAnimationJob => Node.JobData = jobData;
-
-        public void SetProcessInputs(bool value) => Node.ProcessInputs = value;
-
-        public bool GetProcessInputs() => Node.ProcessInputs;
 
         public static implicit operator Playable(AnimationScriptPlayable playable) => new Playable(playable.m_Handle);
 

@@ -56,14 +56,6 @@ namespace UnityEngine.Animations
             m_Transform = transform;
         }
 
-        public bool IsValid(AnimationStream stream) => stream.isValid && stream.m_State.Rig.IndexOf(m_Transform) >= 0;
-
-        public void Resolve(AnimationStream stream)
-        {
-        }
-
-        public bool IsResolved(AnimationStream stream) => IsValid(stream);
-
         private int Index(AnimationStreamState state)
         {
             int index = state.Rig.IndexOf(m_Transform);
@@ -84,12 +76,6 @@ namespace UnityEngine.Animations
             return s.Pose.Rot[Index(s)];
         }
 
-        public Vector3 GetLocalScale(AnimationStream stream)
-        {
-            var s = stream.State;
-            return s.Pose.Scl[Index(s)];
-        }
-
         public void SetLocalPosition(AnimationStream stream, Vector3 position)
         {
             var s = stream.State;
@@ -106,14 +92,6 @@ namespace UnityEngine.Animations
             s.Pose.Set[i] |= AnimationPose.RotationBit;
         }
 
-        public void SetLocalScale(AnimationStream stream, Vector3 scale)
-        {
-            var s = stream.State;
-            int i = Index(s);
-            s.Pose.Scl[i] = scale;
-            s.Pose.Set[i] |= AnimationPose.ScaleBit;
-        }
-
         public Vector3 GetPosition(AnimationStream stream)
         {
             var s = stream.State;
@@ -127,24 +105,6 @@ namespace UnityEngine.Animations
             WorldOf(s, Index(s), out _, out var rotation, out _);
             return rotation;
         }
-
-        public void SetPosition(AnimationStream stream, Vector3 position)
-        {
-            var s = stream.State;
-            int i = Index(s);
-            ParentWorldOf(s, i, out var parentPosition, out var parentRotation, out var parentScale);
-            var local = Quaternion.Inverse(parentRotation) * (position - parentPosition);
-            SetLocalPosition(stream, new Vector3(Divide(local.x, parentScale.x), Divide(local.y, parentScale.y), Divide(local.z, parentScale.z)));
-        }
-
-        public void SetRotation(AnimationStream stream, Quaternion rotation)
-        {
-            var s = stream.State;
-            ParentWorldOf(s, Index(s), out _, out var parentRotation, out _);
-            SetLocalRotation(stream, Quaternion.Inverse(parentRotation) * rotation);
-        }
-
-        private static float Divide(float value, float scale) => scale != 0f ? value / scale : value;
 
         // World values of the transform at index, scale as the product of the local scales (no skew).
         private static void WorldOf(AnimationStreamState s, int index, out Vector3 position, out Quaternion rotation, out Vector3 scale)

@@ -53,18 +53,5 @@ namespace UnityEngine.Assertions
             if (value == null || (value is Object unityObject && unityObject == null))
                 throw new AssertionException("Value was Null", message);
         }
-
-        [Conditional("UNITY_ASSERTIONS")]
-        public static void AreEqual<T>(T expected, T actual)
-        {
-            AreEqual(expected, actual, null);
-        }
-
-        [Conditional("UNITY_ASSERTIONS")]
-        public static void AreEqual<T>(T expected, T actual, string message)
-        {
-            if (!EqualityComparer<T>.Default.Equals(actual, expected))
-                throw new AssertionException("Values are not equal.\nExpected: " + expected + " == " + actual, message);
-        }
     }
 }

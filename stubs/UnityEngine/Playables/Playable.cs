@@ -24,10 +24,7 @@ namespace UnityEngine.Playables
         internal double Time;
         internal bool PropagateSetTime;
         internal double Speed = 1.0;
-        internal double Duration = double.MaxValue;
         internal double Step;
-        internal bool Done;
-        internal PlayState State = PlayState.Playing;
 
         internal PlayableNode(PlayableGraphData graph, int inputCount)
         {
@@ -112,8 +109,6 @@ namespace UnityEngine.Playables
             m_Node = node;
         }
 
-        public static PlayableHandle Null => default;
-
         public bool IsValid() => m_Node != null && !m_Node.Destroyed;
 
         internal PlayableNode Node
@@ -155,11 +150,6 @@ namespace UnityEngine.Playables
         }
 
         public static Playable Null => default;
-
-        public static Playable Create(PlayableGraph graph, int inputCount = 0)
-        {
-            return new Playable(new PlayableHandle(new PlayableNode(graph.Data, inputCount)));
-        }
 
         public PlayableHandle GetHandle() => m_Handle;
 

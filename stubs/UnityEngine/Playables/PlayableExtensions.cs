@@ -3,8 +3,6 @@ namespace UnityEngine.Playables
 {
     public static class PlayableExtensions
     {
-        public static bool IsNull<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().m_Node == null;
-
         public static bool IsValid<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().IsValid();
 
         /// <summary>Destroys this playable only; its inputs stay in the graph, disconnected. Invalid: nothing.</summary>
@@ -13,17 +11,6 @@ namespace UnityEngine.Playables
             if (playable.GetHandle().IsValid())
                 playable.GetHandle().Node.Destroy();
         }
-
-        public static PlayableGraph GetGraph<U>(this U playable) where U : struct, IPlayable
-        {
-            return new PlayableGraph { m_Data = playable.GetHandle().Node.Graph };
-        }
-
-        public static PlayState GetPlayState<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.State;
-
-        public static void Play<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.State = PlayState.Playing;
-
-        public static void Pause<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.State = PlayState.Paused;
 
         public static double GetSpeed<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.Speed;
 
@@ -42,20 +29,11 @@ namespace UnityEngine.Playables
         private static void SetTime(PlayableNode node, double value, bool propagated)
         {
             node.Time = value;
-            node.Done = value >= node.Duration;
             if (node.PropagateSetTime || propagated)
                 foreach (var input in node.Inputs)
                     if (input != null)
                         SetTime(input, value, true);
         }
-
-        public static double GetDuration<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.Duration;
-
-        public static void SetDuration<U>(this U playable, double value) where U : struct, IPlayable => playable.GetHandle().Node.Duration = value;
-
-        public static bool IsDone<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.Done;
-
-        public static void SetDone<U>(this U playable, bool value) where U : struct, IPlayable => playable.GetHandle().Node.Done = value;
 
         public static int GetInputCount<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().Node.Inputs.Count;
 
@@ -89,17 +67,6 @@ namespace UnityEngine.Playables
             where V : struct, IPlayable
         {
             playable.GetHandle().Node.Connect(inputIndex, sourcePlayable.GetHandle().Node, weight);
-        }
-
-        /// <summary>Adds a new input port fed by sourcePlayable and returns its index.</summary>
-        public static int AddInput<U, V>(this U playable, V sourcePlayable, int sourceOutputIndex, float weight = 0f)
-            where U : struct, IPlayable
-            where V : struct, IPlayable
-        {
-            var node = playable.GetHandle().Node;
-            int index = node.Inputs.Count;
-            node.Connect(index, sourcePlayable.GetHandle().Node, weight);
-            return index;
         }
 
         public static void DisconnectInput<U>(this U playable, int inputPort) where U : struct, IPlayable => playable.GetHandle().Node.DisconnectInput(inputPort);

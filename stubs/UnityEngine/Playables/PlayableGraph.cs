@@ -6,24 +6,12 @@ namespace UnityEngine.Playables
 {
     public enum DirectorUpdateMode
     {
-        DSPClock = 0,
-        GameTime = 1,
-        UnscaledGameTime = 2,
         Manual = 3,
-    }
-
-    public enum PlayState
-    {
-        Paused = 0,
-        Playing = 1,
     }
 
     internal sealed class PlayableGraphData
     {
-        internal string Name;
         internal bool Destroyed;
-        internal bool Playing;
-        internal DirectorUpdateMode UpdateMode = DirectorUpdateMode.GameTime;
         internal readonly List<PlayableNode> Playables = new List<PlayableNode>();
         internal readonly List<PlayableOutputNode> Outputs = new List<PlayableOutputNode>();
     }
@@ -36,14 +24,9 @@ namespace UnityEngine.Playables
     {
         internal PlayableGraphData m_Data;
 
-        public static PlayableGraph Create()
-        {
-            return Create(null);
-        }
-
         public static PlayableGraph Create(string name)
         {
-            return new PlayableGraph { m_Data = new PlayableGraphData { Name = name } };
+            return new PlayableGraph { m_Data = new PlayableGraphData() };
         }
 
         internal PlayableGraphData Data
@@ -71,49 +54,7 @@ namespace UnityEngine.Playables
             data.Destroyed = true;
         }
 
-        public void SetTimeUpdateMode(DirectorUpdateMode value) => Data.UpdateMode = value;
-
-        public DirectorUpdateMode GetTimeUpdateMode() => Data.UpdateMode;
-
-        public void Play() => Data.Playing = true;
-
-        public void Stop() => Data.Playing = false;
-
-        public bool IsPlaying() => Data.Playing;
-
-        public int GetPlayableCount() => Data.Playables.Count;
-
-        public int GetOutputCount() => Data.Outputs.Count;
-
-        public PlayableOutput GetOutput(int index) => new PlayableOutput(new PlayableOutputHandle(Data.Outputs[index]));
-
-        /// <summary>Connects source's output to destination's input port; see PlayableNode.Connect.</summary>
-        public bool Connect<U, V>(U source, int sourceOutputPort, V destination, int destinationInputPort)
-            where U : struct, IPlayable
-            where V : struct, IPlayable
-        {
-            destination.GetHandle().Node.Connect(destinationInputPort, source.GetHandle().Node, null);
-            return true;
-        }
-
-        public void Disconnect<U>(U input, int inputPort) where U : struct, IPlayable
-        {
-            input.GetHandle().Node.DisconnectInput(inputPort);
-        }
-
-        public void DestroyPlayable<U>(U playable) where U : struct, IPlayable
-        {
-            playable.Destroy();
-        }
-
-        public void DestroyOutput<U>(U output) where U : struct, IPlayableOutput
-        {
-            var node = output.GetHandle().m_Node;
-            if (node == null || node.Destroyed)
-                return;
-            node.Destroyed = true;
-            node.Graph.Outputs.Remove(node);
-        }
+        public void SetTimeUpdateMode(DirectorUpdateMode value) => _ = Data;
 
         /// <summary>
         /// Advances the time of every playable reachable from an output (each once), then lets
@@ -136,11 +77,9 @@ namespace UnityEngine.Playables
         {
             if (node == null || node.Destroyed || !visited.Add(node))
                 return;
-            double step = node.State == PlayState.Playing ? parentStep * node.Speed : 0.0;
+            double step = parentStep * node.Speed;
             node.Step = step;
             node.Time += step;
-            if (node.Time >= node.Duration)
-                node.Done = true;
             foreach (var input in node.Inputs)
                 Advance(input, step, visited);
         }

@@ -11,17 +11,12 @@ namespace UnityEngine.Playables
     /// <summary>An output of a graph: a source playable and a weight; subclasses write the result.</summary>
     internal class PlayableOutputNode
     {
-        internal readonly PlayableGraphData Graph;
-        internal readonly string Name;
         internal bool Destroyed;
         internal PlayableNode Source;
-        internal int SourcePort;
         internal float Weight = 1f;
 
         internal PlayableOutputNode(PlayableGraphData graph, string name)
         {
-            Graph = graph;
-            Name = name;
             graph.Outputs.Add(this);
         }
 
@@ -38,8 +33,6 @@ namespace UnityEngine.Playables
         {
             m_Node = node;
         }
-
-        public static PlayableOutputHandle Null => default;
 
         public bool IsValid() => m_Node != null && !m_Node.Destroyed;
 
@@ -64,30 +57,8 @@ namespace UnityEngine.Playables
         public static bool operator !=(PlayableOutputHandle x, PlayableOutputHandle y) => x.m_Node != y.m_Node;
     }
 
-    public struct PlayableOutput : IPlayableOutput, IEquatable<PlayableOutput>
-    {
-        private readonly PlayableOutputHandle m_Handle;
-
-        internal PlayableOutput(PlayableOutputHandle handle)
-        {
-            m_Handle = handle;
-        }
-
-        public static PlayableOutput Null => default;
-
-        public PlayableOutputHandle GetHandle() => m_Handle;
-
-        public bool Equals(PlayableOutput other) => m_Handle == other.m_Handle;
-
-        public override bool Equals(object obj) => obj is PlayableOutput other && Equals(other);
-
-        public override int GetHashCode() => m_Handle.GetHashCode();
-    }
-
     public static class PlayableOutputExtensions
     {
-        public static bool IsOutputNull<U>(this U output) where U : struct, IPlayableOutput => output.GetHandle().m_Node == null;
-
         public static bool IsOutputValid<U>(this U output) where U : struct, IPlayableOutput => output.GetHandle().IsValid();
 
         /// <summary>The source playable, or Playable.Null when none is set.</summary>
@@ -111,11 +82,6 @@ namespace UnityEngine.Playables
         {
             var node = output.GetHandle().Node;
             node.Source = value.GetHandle().IsValid() ? value.GetHandle().m_Node : null;
-            node.SourcePort = port;
         }
-
-        public static float GetWeight<U>(this U output) where U : struct, IPlayableOutput => output.GetHandle().Node.Weight;
-
-        public static void SetWeight<U>(this U output, float value) where U : struct, IPlayableOutput => output.GetHandle().Node.Weight = value;
     }
 }

@@ -1,14 +1,7 @@
-// Stand-in for UnityEngine.Profiling.Profiler: named samples, which measure nothing here.
+// Stand-in for the UnityEngine.Profiling namespace, which src imports without using any of it; this empty Profiler only gives the namespace a type.
 namespace UnityEngine.Profiling
 {
     public static class Profiler
     {
-        public static void BeginSample(string name)
-        {
-        }
-
-        public static void EndSample()
-        {
-        }
     }
 }
