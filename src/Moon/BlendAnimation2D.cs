@@ -704,14 +704,7 @@ public class BlendAnimation2D : MoonAnimation
 			return;
 		}
 
-		var validInputs = new List<Input>();
-		foreach (var input in Inputs)
-		{
-			if (input != null && input.IsValid)
-				validInputs.Add(input);
-		}
-
-		m_validInputs = validInputs.ToArray();
+		m_validInputs = Array.FindAll(Inputs, input => input != null && input.IsValid);
 		m_validInputCount = m_validInputs.Length;
 		m_speeds = new float[m_validInputCount];
 		m_inputWeights = new float[m_validInputCount];

@@ -73,7 +73,7 @@ public class BlendAnimationPostprocess : AnimationPostprocess
 			Transform childMask = null;
 			if (maskTransform != null)
 			{
-				childMask = FindChild(maskTransform, child.name);
+				childMask = maskTransform.Find(child.name);
 				if (childMask == null)
 					continue;
 			}
@@ -82,18 +82,6 @@ public class BlendAnimationPostprocess : AnimationPostprocess
 		}
 
 		return copy;
-	}
-
-	private static Transform FindChild(Transform transform, string name)
-	{
-		for (var i = 0; i < transform.childCount; ++i)
-		{
-			var child = transform.GetChild(i);
-			if (child.name == name)
-				return child;
-		}
-
-		return null;
 	}
 
 	/// <summary>
@@ -185,7 +173,7 @@ public class BlendAnimationPostprocess : AnimationPostprocess
 		for (var i = 0; i < targetTransform.childCount; ++i)
 		{
 			var targetChild = targetTransform.GetChild(i);
-			var sourceChild = FindChild(sourceTransform, targetChild.name);
+			var sourceChild = sourceTransform.Find(targetChild.name);
 			if (sourceChild != null)
 				ProcessRecursive(targetChild, sourceChild);
 		}

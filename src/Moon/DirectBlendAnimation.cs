@@ -151,19 +151,7 @@ namespace Moon
 		{
 			get
 			{
-				if (m_validInputs == null)
-				{
-					m_validInputs = new List<Input>();
-					if (Inputs != null)
-					{
-						foreach (var input in Inputs)
-						{
-							if (input != null && input.IsValid)
-								m_validInputs.Add(input);
-						}
-					}
-				}
-				return m_validInputs;
+				return m_validInputs ??= new List<Input>(System.Array.FindAll(Inputs ?? new Input[0], input => input != null && input.IsValid));
 			}
 		}
 

@@ -48,15 +48,7 @@ namespace Moon
         }
         
         private void RecalculateValidInputs() {
-            var validInputs = new System.Collections.Generic.List<LayeredAnimation.Input>();
-            if (Inputs != null) {
-                foreach (var input in Inputs) {
-                    if (input != null && input.IsValid) {
-                        validInputs.Add(input);
-                    }
-                }
-            }
-            m_validInputs = validInputs.ToArray();
+            m_validInputs = System.Array.FindAll(Inputs ?? new LayeredAnimation.Input[0], input => input != null && input.IsValid);
             m_layerDefinitions = new MoonAnimatorLayerDefinition[m_validInputs.Length];
             for (var i = 0; i < m_validInputs.Length; i++) {
                 m_validInputs[i].layerIndex = i;

@@ -760,11 +760,7 @@ namespace Moon
                 ValidInputCount = ValidInputs.Length;
                 HasValidInput = ValidInputCount > 0;
 
-                InputInstances = new MoonAnimator.AnimationInstance[ValidInputCount];
-                for (var i = 0; i < ValidInputCount; i++)
-                {
-                    InputInstances[i] = ValidInputs[i].Animation.CreateInstance(graph, 0f, animator);
-                }
+                InputInstances = Array.ConvertAll(ValidInputs, input => input.Animation.CreateInstance(graph, 0f, animator));
 
                 if (animation.Parameter != null)
                 {
@@ -1158,11 +1154,7 @@ namespace Moon
                 m_layeredAnimation = animation;
                 m_validInputs = animation.ValidInputs;
 
-                m_inputInstances = new AnimationInstance[m_validInputs.Length];
-                for (var i = 0; i < m_validInputs.Length; i++)
-                {
-                    m_inputInstances[i] = m_validInputs[i].Animation.CreateInstance(graph, 0f, animator);
-                }
+                m_inputInstances = Array.ConvertAll(m_validInputs, input => input.Animation.CreateInstance(graph, 0f, animator));
             }
 
             public bool HasValidInput => m_validInputs.Length > 0;
@@ -1389,11 +1381,7 @@ namespace Moon
                 m_blendAnimation = animation;
                 m_validInputs = animation.ValidInputs;
 
-                m_inputInstances = new AnimationInstance[m_validInputs.Length];
-                for (var i = 0; i < m_validInputs.Length; i++)
-                {
-                    m_inputInstances[i] = m_validInputs[i].Animation.CreateInstance(graph, 0f, animator);
-                }
+                m_inputInstances = Array.ConvertAll(m_validInputs, input => input.Animation.CreateInstance(graph, 0f, animator));
 
                 m_currentBlendNodeIndices = new int[m_validInputs.Length > 0 ? m_validInputs.Length : 1];
                 m_currentBlendWeights = new float[m_currentBlendNodeIndices.Length];
