@@ -3825,7 +3825,6 @@ namespace Moon
                 m_parameterSet.RootMotionSampleRequests[i].EvaluateRootMotion(this, GetLayer(MoonAnimatorLayerName.BaseLayer).CurrentAnimationInstance.NormalizedTime);
             }
 
-            OnAnimatorMove();
             if (IsConnectedToPlayableGraph) m_playableOutput.ConnectToInput(m_proxyOutput);
         }
         /// <summary>
@@ -4501,21 +4500,18 @@ namespace Moon
         }
 
         /// <summary>
-        /// Root motion is forwarded only while the animator is registered for the system's update:
-        /// the root motion of the base layer's main animation at its current time.
+        /// Root motion is forwarded only after the parallel-update initialization, using the Unity
+        /// Animator's root position and rotation.
         /// </summary>
         private void OnAnimatorMove()
         {
             if (!m_isInitializedForParallelUpdate) return;
 
-            var instance = BaseLayer?.CurrentAnimationInstance?.MainAnimationInstance;
-            if (!(instance?.Animation is MoonAnimation animation)) return;
+            Vector3 position = UnityAnimator.rootPosition;
+            Quaternion rotation = UnityAnimator.rootRotation;
 
-            animation.PrepareRootMotionEvaluation();
-            var sample = animation.EvaluateRootMotion(instance.Time, m_parameterSet);
-
-            OnProcessRootMotion?.Invoke(sample.Position);
-            OnProcessRootRotation?.Invoke(sample.Rotation);
+            OnProcessRootMotion?.Invoke(position);
+            OnProcessRootRotation?.Invoke(rotation);
         }
 
         private Layer GetLayer(MoonAnimatorLayerName layerName)

@@ -67,41 +67,31 @@ namespace Moon.Tests
         }
 
         [Fact]
-        public void RootMotionIsRaisedFromTheClipCurves()
+        public void RootMotionForwardsTheRootAsTheClipLeavesIt()
         {
+            // The character stands at z 5, turned; its clip moves its root x 0 -> 2 over 1 s.
             var animator = Scene.CreateAnimator(out _);
-            var clip = Scene.Clip(1f);
             var yaw = Quaternion.AngleAxis(90f, Vector3.up);
-            clip.RootMotionPositionCurves = new ClipAnimation.RootMotionData { XCurve = AnimationCurve.Linear(0f, 0f, 1f, 2f) };
-            clip.RootMotionRotationCurves = new ClipAnimation.RootMotionData
-            {
-                YCurve = AnimationCurve.Constant(0f, 1f, yaw.y),
-                WCurve = AnimationCurve.Constant(0f, 1f, yaw.w),
-            };
-            var position = Vector3.zero;
+            animator.transform.position = new Vector3(0f, 0f, 5f);
+            animator.transform.rotation = yaw;
+            var clip = Scene.Clip(0f);
+            clip.Clip.SetCurve("", typeof(Transform), "localPosition.x", AnimationCurve.Linear(0f, 0f, 1f, 2f));
+            var positions = new List<Vector3>();
             var rotation = Quaternion.identity;
-            animator.OnProcessRootMotion += value => position = value;
+            animator.OnProcessRootMotion += positions.Add;
             animator.OnProcessRootRotation += value => rotation = value;
-            var request = new RootMotionSampleRequest();
-            animator.ParameterSet.RootMotionSampleRequests.Add(request);
 
             animator.Play(clip);
-            Scene.Run(10);
+            Scene.Run(3);
 
-            Assert.Equal(1f, position.x, 3);
-            Assert.Equal(yaw.y, rotation.y, 3);
-            Assert.Equal(1f, request.Sample.Position.x, 3);
-
-            // In local space the track is measured from its start, in the frame of the start's
-            // rotation: here world +x is local +z.
-            clip.RootMotionPositionCurves = new ClipAnimation.RootMotionData
+            // Each frame poses the clip 0.05 s further on.
+            Assert.Equal(3, positions.Count);
+            for (var i = 0; i < 3; i++)
             {
-                ExtractAsLocalSpace = true,
-                XCurve = AnimationCurve.Linear(0f, 5f, 1f, 7f),
-            };
-            Scene.Run(1);
-            Assert.Equal(0f, position.x, 3);
-            Assert.Equal(1.1f, position.z, 3);
+                Assert.Equal(0.1f * (i + 1), positions[i].x, 3);
+                Assert.Equal(5f, positions[i].z, 3);
+            }
+            Assert.Equal(yaw.y, rotation.y, 3);
         }
 
         private static AnimationRange Frames(int start, int end) => new AnimationRange { StartFrame = start, EndFrame = end };

@@ -23,7 +23,8 @@ namespace UnityEngine.Animations
         /// <summary>
         /// Evaluates the source over the transforms under the target (alive, enabled or not) and
         /// writes the channels the pose animates, blended from the current values by the output
-        /// weight. The animator's velocity follows its transform's move.
+        /// weight. The animator's velocity follows its transform's move, then the animator
+        /// reports its root.
         /// </summary>
         internal override void Evaluate(float deltaTime)
         {
@@ -49,6 +50,7 @@ namespace UnityEngine.Animations
             }
             if (deltaTime > 0f)
                 Target.velocity = (rig.Root.position - before) * (1f / deltaTime);
+            Target.OnPoseWritten();
         }
     }
 
