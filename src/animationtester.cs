@@ -157,7 +157,8 @@ public partial class AnimationTester : MonoBehaviour
     /// </summary>
     private float ChangeAnimationInterval => 1f / ChangesPerSec;
 
-    protected void Awake()
+    // Start, so that every entry's MoonAnimator has run its Awake.
+    protected void Start()
     {
         m_amountOfLayers = 1;
         UpdateGroups();

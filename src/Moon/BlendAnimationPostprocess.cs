@@ -117,10 +117,10 @@ public class BlendAnimationPostprocess : AnimationPostprocess
 	}
 
 	/// <summary>
-	/// Copies the copy's pose onto the animated object by TotalWeight, with BlendInOut scaled by
-	/// the blend in over the first BlendInNormalizedDuration and the blend out over the last
-	/// BlendOutNormalizedDuration of the animation's normalized time. With AutoRemoveOnFinish it
-	/// removes itself from the animator once the animation has finished.
+	/// Copies the copy's pose onto the animated object's bones by TotalWeight, with BlendInOut
+	/// scaled by the blend in over the first BlendInNormalizedDuration and the blend out over the
+	/// last BlendOutNormalizedDuration of the animation's normalized time. With AutoRemoveOnFinish
+	/// it removes itself from the animator once the animation has finished.
 	/// </summary>
 	public override void Process(float deltaTime)
 	{
@@ -155,7 +155,7 @@ public class BlendAnimationPostprocess : AnimationPostprocess
 	/// A transform of the source that carries an AnimationMaskNode is copied only when the node is
 	/// Included, by the node's Weight times the blend weight; one without a node is copied by the
 	/// blend weight. Children are paired by name; a target child missing from the source is left
-	/// as it is.
+	/// as it is. The animated object's root keeps the position and rotation the game gave it.
 	/// </remarks>
 	private void ProcessRecursive(Transform targetTransform, Transform sourceTransform)
 	{
@@ -164,7 +164,7 @@ public class BlendAnimationPostprocess : AnimationPostprocess
 		if (maskNode != null)
 			weight = maskNode.Included ? weight * maskNode.Weight : 0f;
 
-		if (weight > 0f)
+		if (weight > 0f && targetTransform != AnimatedObject.transform)
 		{
 			targetTransform.localPosition = Vector3.Lerp(targetTransform.localPosition, sourceTransform.localPosition, weight);
 			targetTransform.localRotation = Quaternion.Slerp(targetTransform.localRotation, sourceTransform.localRotation, weight);

@@ -66,9 +66,10 @@ namespace Moon
         public override void Process(float deltaTime)
         {
             var currentPose = GetComponent<CurrentPoseStorage>(true);
-            // Order key 10 is expected to hold another registered postprocess, which runs before
-            // this leg solver so the leg sees its result.
-            var ikChain = currentPose?.Storage?[10];
+            // A postprocess registered under order key 10, if any, runs before this leg solver so
+            // the leg sees its result.
+            AnimationPostprocess ikChain = null;
+            currentPose?.Storage?.TryGetValue(10, out ikChain);
             if (ikChain != null)
                 ikChain.Process(deltaTime);
             m_solver?.UpdateSolverExternal();

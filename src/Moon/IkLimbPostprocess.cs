@@ -141,8 +141,7 @@ namespace Moon
             // With AlignFootToGround 0 the ground point is used as it is, and with 1 the animation
             // endpoint; ground weight is always 1.
             Vector3 result = Vector3.Lerp(m_resultEndPosition, animationEndPoint, AlignFootToGround) * groundWeight;
-            // The result is an offset from the transform's position, not a world point.
-            m_solver.solver.target.position = transform.position + result;
+            m_solver.solver.target.position = result;
 
             m_solver.UpdateSolverExternal();
         }
@@ -152,9 +151,8 @@ namespace Moon
             // With no hit the foot goes to InnerDistance plus Radius along the normal from the
             // anchor.
             var endNoHit = EndPointLocalSpaceNormal * (InnerDistance + Radius) + transform.position + Anchor;
-            var end = m_resultEndPosition;
-            // The cast runs from last frame's result toward the no-hit point, so its length
-            // changes every frame; a zero length gives no hit.
+            var end = transform.position + Anchor;
+            // The cast runs from the anchor toward the no-hit point.
             var castDirection = endNoHit - end;
             if (!UseRayCast)
             {

@@ -175,6 +175,27 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void TesterThatWakesBeforeItsCharactersPlaysThem()
+        {
+            var tester = new GameObject("Tester");
+            tester.SetActive(false);
+            var character = new GameObject("Character");
+            character.transform.parent = tester.transform;
+            new GameObject("Bone").transform.parent = character.transform;
+            character.AddComponent<Animator>();
+            var animator = character.AddComponent<MoonAnimator>();
+            animator.Definition = ScriptableObject.CreateInstance<MoonAnimatorDefinition>();
+            var component = tester.AddComponent<AnimationTester>();
+            component.ChangesPerSec = 20;
+            component.Entries = new List<AnimationTester.AnimationTestEntry> { new() { Animator = animator, Animations = new List<MoonAnimation> { Clip("a", 1f) } } };
+
+            tester.SetActive(true);
+            Scene.Run(3);
+
+            Assert.NotNull(animator.GetActiveAnimation(component.Entries[0].Animations[0]));
+        }
+
+        [Fact]
         public void DefinitionLayersAreCreatedRenamedMovedAndRemoved()
         {
             var definition = ScriptableObject.CreateInstance<MoonAnimatorDefinition>();

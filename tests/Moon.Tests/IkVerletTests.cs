@@ -114,10 +114,14 @@ namespace Moon.Tests
             return (ik, end);
         }
 
-        [Fact]
-        public void IkLimbPutsTheFootOnTheGroundBelowIt()
+        [Theory]
+        [InlineData(0f, 0f, -0.3f)]
+        [InlineData(4f, 2f, -0.3f)]
+        [InlineData(-6f, 0f, 0.2f)] // on a step whose top is at 0
+        public void IkLimbPutsTheFootOnTheGroundBelowIt(float x, float z, float footY)
         {
             var animator = Scene.CreateAnimator(out var hip);
+            animator.transform.position = V(x, 0f, z);
             hip.localPosition = Vector3.up;
             var (ik, foot) = Limb(hip, 0.8f * Vector3.down, (ik, limb) =>
             {
@@ -130,16 +134,37 @@ namespace Moon.Tests
                 leg.Radius = 0.1f;
                 leg.LayerMask = ~0;
             });
-            var ground = new GameObject("Ground");
-            ground.AddComponent<BoxCollider>();
-            ground.transform.position = V(0f, -1.5f);
-            ground.transform.localScale = V(4f, 2f, 4f);
+            foreach (var (position, scale) in new[] { (V(0f, -1.5f), V(20f, 2f, 20f)), (V(-6f, -1f), V(4f, 2f, 4f)) })
+            {
+                var box = new GameObject("Ground");
+                box.AddComponent<BoxCollider>();
+                (box.transform.position, box.transform.localScale) = (position, scale);
+            }
             animator.AddPostprocess(ik.GetComponent<IkLimbPostprocess>());
 
             Scene.Run(3);
 
-            // Two radii above the ground's top at -0.5.
-            Near(V(0f, -0.3f), foot.position);
+            // Two radii above the ground's top at -0.5, or the step's at 0.
+            Near(V(x, footY, z), foot.position);
+        }
+
+        [Fact]
+        public void IkLegSolvesWhenNothingIsStoredAtOrder10()
+        {
+            var animator = Scene.CreateAnimator(out var hip);
+            animator.gameObject.AddComponent<CurrentPoseStorage>();
+            var footTarget = new GameObject("FootTarget").transform;
+            footTarget.position = V(1f, -1f);
+            var (legIk, foot) = Limb(hip, Vector3.down, (ik, limb) =>
+            {
+                limb.solver.target = footTarget;
+                ik.AddComponent<IkLegPostprocess>();
+            });
+            animator.AddPostprocess(legIk.GetComponent<IkLegPostprocess>());
+
+            Scene.Run(2);
+
+            Near(footTarget.position, foot.position);
         }
 
         [Fact]

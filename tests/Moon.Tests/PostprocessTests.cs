@@ -82,6 +82,25 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void BlendAnimationLeavesTheRootWhereTheGamePutsIt()
+        {
+            var animator = Held(out var bone);
+            var blend = Add<BlendAnimationPostprocess>();
+            blend.Animation = Scene.Clip(4f, looping: true);
+            animator.AddPostprocess(blend);
+
+            for (var z = 1; z <= 3; z++)
+            {
+                animator.transform.position = new Vector3(0f, 0f, z);
+                animator.transform.rotation = Quaternion.Euler(0f, 30f * z, 0f);
+                Scene.Run(1);
+                Assert.Equal(new Vector3(0f, 0f, z), animator.transform.position);
+                Assert.Equal(30f * z, animator.transform.localEulerAngles.y, 3);
+            }
+            Assert.InRange(bone.localPosition.x, 0.1f, 1f);
+        }
+
+        [Fact]
         public void RetargetingMovesSelfAfterSource()
         {
             var animator = Scene.CreateAnimator(out var bone);
