@@ -130,9 +130,7 @@ namespace Moon {
         /// Sets target and current value together, so the jump happens at once.
         /// </summary>
         public void SetValueNoBlend(FloatAnimationParameter parameter, float value) {
-            var instance = GetOrAddParameterInstance(parameter);
-            instance.TargetValue = value;
-            instance.Value = value;
+            GetOrAddParameterInstance(parameter).SetValueNoBlend(value);
         }
 
         public Vector3 GetValue(VectorAnimationParameter parameter) {

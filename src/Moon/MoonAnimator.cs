@@ -813,7 +813,7 @@ namespace Moon
             // [NR] - Allocation related change: mixers are leased from a shared pool.
             private void LeaseOrCreateMixerPlayable(MoonAnimator animator)
             {
-                MoonAnimator.AnimationMixerPool.TryLease((animator.Definition, m_currentBlendNodeIndex), out m_mixerPlayable);
+                MoonAnimator.AnimationMixerPool.TryLease((animator.Definition, m_currentBlendNodeIndex, PlayableGraph), out m_mixerPlayable);
 
                 if (!m_mixerPlayable.IsValid())
                 {
@@ -829,7 +829,7 @@ namespace Moon
             {
                 if (m_mixerPlayable.IsValid())
                 {
-                    if (!MoonAnimator.AnimationMixerPool.TryReturn((animator.Definition, m_currentBlendNodeIndex), m_mixerPlayable))
+                    if (!MoonAnimator.AnimationMixerPool.TryReturn((animator.Definition, m_currentBlendNodeIndex, PlayableGraph), m_mixerPlayable))
                         m_mixerPlayable.Destroy();
                 }
 
@@ -1882,17 +1882,11 @@ namespace Moon
                 var modifier2 = (modifier == null ? null : modifier as IAnimatorLayerModifierScalar) as DirectBlendAnimation.ExclusiveModifier;
 
                 // An ExclusiveModifier with NormalizeWeights picks a fractional position along the
-                // inputs. Example: value 0.5 with 5 inputs gives limit 2.0, so lower is index 2
-                // and upper index 3, with fraction 0. Note that maxInputWeight is still 0 when
-                // lower and upper are computed, so both come out as 0.
+                // inputs that take part. Example: value 0.5 with 5 inputs gives limit 2.0, so lower
+                // is index 2 and upper index 3, with fraction 0: index 2 gets the largest weight.
                 if (normalizeWeights && modifier2 != null)
                 {
                     normalize = false;
-                    var limit = modifier2.Value * (m_blendAnimation.inputs.Count - 1);
-                    var lower = Math.Lerp(0f, maxInputWeight, 1.0f - Math.Clamp(limit - Math.Floor(limit), 0f, 1f));
-                    var upper = Math.Lerp(0f, maxInputWeight, Math.Clamp(limit - Math.Floor(limit), 0f, 1f));
-                    var upperInputIndex = Math.RoundToInt(Math.Floor(limit) + 1f);
-                    var lowerInputIndex = upperInputIndex - 1;
                     int i = 0;
                     // Inputs excluded from auto weighting neither advance i nor feed the sum, so
                     // later inputs take their mixer ports.
@@ -1905,6 +1899,11 @@ namespace Moon
                             weightSum += inputWeight;
                             ++i;
                         }
+                    var limit = modifier2.Value * (i - 1);
+                    var lower = Math.Lerp(0f, maxInputWeight, 1.0f - Math.Clamp(limit - Math.Floor(limit), 0f, 1f));
+                    var upper = Math.Lerp(0f, maxInputWeight, Math.Clamp(limit - Math.Floor(limit), 0f, 1f));
+                    var upperInputIndex = Math.RoundToInt(Math.Floor(limit) + 1f);
+                    var lowerInputIndex = upperInputIndex - 1;
                     if (lowerInputIndex >= 0 && lowerInputIndex < m_validInputCount)
                     {
                         m_mixerPlayable.SetInputWeight(lowerInputIndex, lower);
@@ -2378,9 +2377,7 @@ namespace Moon
                         else
                             TargetAnimationInstance.Time = TargetAnimationInstance.Duration * m_targetNormalizedTime;
 
-                        // In Source the state clock starts from the source's own time, so the
-                        // fade-in measures progress through the source clip.
-                        m_currentStateTime = SourceAnimationInstance == null ? 0f : (0f + SourceAnimationInstance.Time);
+                        m_currentStateTime = 0f;
                         break;
 
                     case State.SourceToTransition:
@@ -3147,7 +3144,7 @@ namespace Moon
         public static Dictionary<MoonAnimatorDefinition, List<AnimationInstance>> AnimatedCrossfadePool =
             new Dictionary<MoonAnimatorDefinition, List<AnimationInstance>>();
 
-        public static PlayablePool<(MoonAnimatorDefinition, int), AnimationMixerPlayable> AnimationMixerPool;
+        public static PlayablePool<(MoonAnimatorDefinition, int, PlayableGraph), AnimationMixerPlayable> AnimationMixerPool;
 
         /// <summary>
         /// Preview steps are meant to be capped at 0.1 s, and rollback steps at 0.06 s.

@@ -66,7 +66,7 @@ namespace Moon
             MoonAnimator.AnimationInstancePool.Clear();
             MoonAnimator.SimpleCrossfadePool.Clear();
             MoonAnimator.AnimatedCrossfadePool.Clear();
-            MoonAnimator.AnimationMixerPool = new PlayablePool<(MoonAnimatorDefinition, int), AnimationMixerPlayable>();
+            MoonAnimator.AnimationMixerPool = new PlayablePool<(MoonAnimatorDefinition, int, PlayableGraph), AnimationMixerPlayable>();
         }
         
         /// <summary>

@@ -11,12 +11,12 @@ namespace Moon
         public static bool IsDisabled = false;
 
         /// <summary>
-        /// Leases a mixer of the definition's pool for the blend node, or creates one in the graph.
-        /// A null node index has no pool entry and always creates.
+        /// Leases a mixer of the graph from the definition's pool for the blend node, or creates one
+        /// in the graph. A null node index has no pool entry and always creates.
         /// </summary>
         public static AnimationMixerPlayable LeaseOrCreate(this AnimationMixerPlayable playable, MoonAnimatorDefinition definition, int? blendNodeIndex, PlayableGraph graph)
         {
-            if (blendNodeIndex.HasValue && MoonAnimator.AnimationMixerPool.TryLease((definition, blendNodeIndex.Value), out var leased) && leased.IsValid())
+            if (blendNodeIndex.HasValue && MoonAnimator.AnimationMixerPool.TryLease((definition, blendNodeIndex.Value, graph), out var leased) && leased.IsValid())
                 return leased;
 
             return AnimationMixerPlayable.Create(graph);

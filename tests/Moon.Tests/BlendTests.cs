@@ -64,6 +64,28 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void AnimatorLeasesOnlyBlendMixersOfItsOwnGraph()
+        {
+            var speed = Parameter("Speed", 2f);
+            var blend = Blend1D(speed, 0f, 10f, 30f);
+            var definition = ScriptableObject.CreateInstance<MoonAnimatorDefinition>();
+            var first = Scene.CreateAnimator(out _, definition);
+            var second = Scene.CreateAnimator(out var bone, definition);
+            first.Play(blend);
+            Scene.Run(1);
+            var mixer = first.BaseLayer.CurrentAnimationInstance.Playable;
+            first.Play(Pose(0f), 1);
+            Scene.Run(1);
+
+            second.Play(blend);
+            Scene.Run(1);
+            Assert.Equal(10f, PoseAt(second, bone, speed, 1f), 3);
+            first.Play(blend, 2);
+            Scene.Run(1);
+            Assert.Equal(mixer, first.BaseLayer.CurrentAnimationInstance.Playable);
+        }
+
+        [Fact]
         public void BlendFixedAtStartKeepsTheValueItStartedWith()
         {
             var speed = Parameter("Speed", 2f);
@@ -129,6 +151,24 @@ namespace Moon.Tests
             Assert.Equal(11f, PoseAt(other, otherBone, lean, 0f), 3);
             Scene.Run(1);
             Assert.Equal(16f, bone.localPosition.x, 3);
+        }
+
+        [Fact]
+        public void ExclusiveDirectBlendWeighsTheInputsNextToItsValue()
+        {
+            var blend = ScriptableObject.CreateInstance<DirectBlendAnimation>();
+            blend.Inputs = System.Array.ConvertAll(new[] { 10f, 20f, 30f }, x => new DirectBlendAnimation.Input { FixedWeight = 1f, Animation = Pose(x) });
+            blend.NormalizeWeights = true;
+            var exclusive = new DirectBlendAnimation.ExclusiveModifier(blend) { Value = 0.5f };
+            blend._modifier = exclusive;
+            var animator = Scene.CreateAnimator(out var bone);
+            animator.Play(blend);
+            Scene.Run(1);
+            Assert.Equal(20f, bone.localPosition.x, 3);
+
+            exclusive.Value = 1f;
+            Scene.Run(1);
+            Assert.Equal(30f, bone.localPosition.x, 3);
         }
 
         [Fact]

@@ -78,6 +78,22 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void ValueSetWithoutBlendWhileEasingStaysPut()
+        {
+            var set = new AnimationParameterSet();
+            var speed = ScriptableObject.CreateInstance<FloatAnimationParameter>();
+            speed.Name = "Speed";
+            speed.SmoothTime = 0.5f;
+            set.SetValue(speed, 8f);
+            set.Update(0.05f);
+
+            set.SetValueNoBlend(speed, 3f);
+            set.Update(0.05f);
+
+            Assert.Equal(3f, set.GetValue(speed));
+        }
+
+        [Fact]
         public void VectorParameterEasesTowardItsTargetFrameByFrame()
         {
             var set = new AnimationParameterSet();

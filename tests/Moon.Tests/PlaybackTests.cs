@@ -82,6 +82,25 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void SourceFadesIntoTheTransitionAnimation()
+        {
+            var source = Scene.Clip(0f, looping: true);
+            source.Clip.SetCurve("Bone", typeof(Transform), "localPosition.x", AnimationCurve.Constant(0f, 1f, 2f));
+            var transition = Scene.Clip(0f);
+            transition.Clip.SetCurve("Bone", typeof(Transform), "localPosition.x", AnimationCurve.Constant(0f, 1f, 4f));
+            var definition = ScriptableObject.CreateInstance<MoonAnimatorDefinition>();
+            definition.Transition = new AnimationTransition { Duration = 0.2f, TransitionAnimation = transition, TransitionEndOffsetTime = -1f, CrossfadeFromSourceDuration = 0.1f };
+            var animator = Scene.CreateAnimator(out var bone, definition);
+            animator.Play(source);
+            Scene.Run(10);
+
+            animator.Play(Scene.Clip(0f), 1);
+            Scene.Run(1);
+
+            Assert.Equal(3f, bone.localPosition.x, 3);
+        }
+
+        [Fact]
         public void HigherPriorityStopsTheRestAndEqualPriorityQueuesBehind()
         {
             var animator = Animator(out var bone);

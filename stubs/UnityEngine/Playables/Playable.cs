@@ -50,10 +50,16 @@ namespace UnityEngine.Playables
 
         /// <summary>
         /// Connects source into port (growing the inputs if needed). Whatever fed the port is
-        /// disconnected, and source leaves the parent it fed before.
+        /// disconnected, and source leaves the parent it fed before. A source of another graph is
+        /// refused.
         /// </summary>
         internal void Connect(int port, PlayableNode source, float? weight)
         {
+            if (source != null && source.Graph != Graph)
+            {
+                Debug.LogError("Cannot connect playables of different graphs.");
+                return;
+            }
             if (port >= Inputs.Count)
                 SetInputCount(port + 1);
             DisconnectInput(port);
