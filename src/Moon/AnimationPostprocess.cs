@@ -395,6 +395,14 @@ namespace Moon
 		}
 
 		/// <summary>
+		/// True while any disable request is left on the group.
+		/// </summary>
+		public bool IsGroupDisabled(AnimationPostprocessGroup group)
+		{
+			return group != null && m_groupStates.TryGetValue(group, out var state) && state.Disabled;
+		}
+
+		/// <summary>
 		/// Eases every group's weight toward its target.
 		/// </summary>
 		public void Update(float deltaTime)
@@ -595,6 +603,14 @@ namespace Moon
 				get
 				{
 					return m_currentWeight;
+				}
+			}
+
+			public bool Disabled
+			{
+				get
+				{
+					return m_disableCounter > 0;
 				}
 			}
 

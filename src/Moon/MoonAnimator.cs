@@ -334,6 +334,7 @@ namespace Moon
 
             protected bool m_blendOutStarted;
             bool m_groupsDisabled;
+            private readonly List<AnimationPostprocessGroup> m_enabledGroups = new List<AnimationPostprocessGroup>();
 
             #region Abstract & virtual Methods
             public abstract AnimationInstanceType Type { get; }
@@ -590,8 +591,13 @@ namespace Moon
                         if (playing) manager.DisableGroup(group); else manager.EnableGroup(group);
                 if (Animation.PostprocessGroupModifiers != null)
                     foreach (var modifier in Animation.PostprocessGroupModifiers)
-                        // Disable requests are counted, so only a disable is taken back at the end.
-                        if (modifier.Enable) { if (playing) manager.EnableGroup(modifier.Group, modifier.BlendInDuration); }
+                        // Disable requests are counted: an enable takes back one of them while the
+                        // animation plays, and only that one is given back at the end.
+                        if (modifier.Enable)
+                        {
+                            if (playing && manager.IsGroupDisabled(modifier.Group)) { manager.EnableGroup(modifier.Group, modifier.BlendInDuration); m_enabledGroups.Add(modifier.Group); }
+                            else if (!playing && m_enabledGroups.Remove(modifier.Group)) manager.DisableGroup(modifier.Group, modifier.BlendOutDuration);
+                        }
                         else if (playing) manager.DisableGroup(modifier.Group, modifier.BlendOutDuration);
                         else manager.EnableGroup(modifier.Group, modifier.BlendInDuration);
             }
@@ -2850,12 +2856,20 @@ namespace Moon
 
             /// <summary>
             /// Steps the current instance one frame. A non-looping animation that has played to its
-            /// end is finished and stopped, unless it keeps its last frame.
+            /// end is finished and stopped, unless it keeps its last frame. While nothing is active,
+            /// the held instance keeps its pose, raises no events and weighs 0 for its groups.
             /// </summary>
             private void AdvanceCurrentInstance(float deltaTime)
             {
                 if (m_currentAnimationInstance == null)
                     return;
+
+                if (m_activeAnimations.Count == 0)
+                {
+                    m_currentAnimationInstance.Playable.SetSpeed(0);
+                    m_currentAnimationInstance.OnPostPrepare(0f);
+                    return;
+                }
 
                 m_currentAnimationInstance.OnPrepare(deltaTime);
                 m_currentAnimationInstance.OnPostPrepare(m_weight);

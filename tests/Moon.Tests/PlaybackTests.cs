@@ -128,6 +128,30 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void StoppedAnimationHoldsItsPoseRaisesNoEventsAndGivesBackItsGroups()
+        {
+            var animator = Animator(out var bone);
+            var group = ScriptableObject.CreateInstance<AnimationPostprocessGroup>();
+            var walk = Scene.Clip(-1f, looping: true);
+            walk.Events = new[] { new ClipAnimation.EventMetadata { Time = 0.1f } };
+            walk.DisabledPostprocessGroups = new[] { group };
+            var keepGoing = true;
+            var events = 0;
+            animator.OnEvent += metadata => events++;
+
+            animator.Play(walk, 0, () => keepGoing);
+            Scene.Run(4);
+            var disabledWeight = animator.PostprocessGroupManager.GetGroupWeight(group);
+            keepGoing = false;
+            Scene.Run(22);
+
+            Assert.Equal(0f, disabledWeight);
+            Assert.Equal(-0.2f, bone.localPosition.x, 3);
+            Assert.Equal(1, events);
+            Assert.Equal(1f, animator.PostprocessGroupManager.GetGroupWeight(group));
+        }
+
+        [Fact]
         public void FinishedClipStopsUnlessItKeepsItsLastFrame()
         {
             var animator = Animator(out var bone);

@@ -310,5 +310,30 @@ namespace Moon.Tests
             Scene.Run(1);
             Assert.Equal(1f, nudge.TotalWeight);
         }
+
+        [Fact]
+        public void EnableModifierTakesBackOnlyItsOwnEnableWhenTheAnimationEnds()
+        {
+            var disabled = ScriptableObject.CreateInstance<AnimationPostprocessGroup>();
+            var enabled = ScriptableObject.CreateInstance<AnimationPostprocessGroup>();
+            var animator = Scene.CreateAnimator(out _);
+            var manager = animator.PostprocessGroupManager;
+            manager.DisableGroup(disabled);
+            var clip = Scene.Clip(0f, length: 0.25f);
+            clip.PostprocessGroupModifiers = new[]
+            {
+                new AnimationPostprocessGroupModifier { Group = disabled, Enable = true },
+                new AnimationPostprocessGroupModifier { Group = enabled, Enable = true },
+            };
+
+            animator.Play(clip);
+            Scene.Run(2);
+            var during = manager.GetGroupWeight(disabled);
+            Scene.Run(10);
+
+            Assert.Equal(1f, during);
+            Assert.Equal(0f, manager.GetGroupWeight(disabled));
+            Assert.Equal(1f, manager.GetGroupWeight(enabled));
+        }
     }
 }
