@@ -4173,9 +4173,6 @@ namespace Moon
                 anyAnimActive = true;
                 if (topologyChanged)
                     m_topologyChanged = true;
-
-                if (layer.Weight >= 1f && !layer.Definition.IsAdditive && layer.Definition.Mask == null)
-                    break;
             }
 
             return new LayersUpdateResult

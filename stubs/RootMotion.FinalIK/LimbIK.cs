@@ -36,6 +36,7 @@ namespace RootMotion.FinalIK
             float lowerLength = (c - b).magnitude;
 
             Vector3 toTarget = solver.target.position - a;
+            Quaternion targetRotation = solver.target.rotation;
             Vector3 direction = toTarget.normalized;
             // The reach is kept between fully folded and fully stretched.
             float distance = Mathf.Clamp(toTarget.magnitude, Mathf.Abs(upperLength - lowerLength), upperLength + lowerLength);
@@ -66,7 +67,7 @@ namespace RootMotion.FinalIK
             float weight = solver.IKPositionWeight;
             bone1.rotation = Quaternion.Slerp(rotation1, solved1, weight);
             bone2.rotation = Quaternion.Slerp(rotation2, solved2, weight);
-            bone3.rotation = Quaternion.Slerp(bone3.rotation, solver.target.rotation, solver.IKRotationWeight);
+            bone3.rotation = Quaternion.Slerp(bone3.rotation, targetRotation, solver.IKRotationWeight);
         }
     }
 }

@@ -20,6 +20,16 @@ namespace Moon.Tests
             return animation;
         }
 
+        /// <summary>A looping clip holding the given components of Bone's local position, and nothing else.</summary>
+        private static ClipAnimation Holding(params (string component, float value)[] keys)
+        {
+            var animation = ScriptableObject.CreateInstance<ClipAnimation>();
+            animation.Clip = new AnimationClip { isLooping = true };
+            foreach (var (component, value) in keys)
+                animation.Clip.SetCurve("Bone", typeof(Transform), "localPosition." + component, AnimationCurve.Constant(0f, 1f, value));
+            return animation;
+        }
+
         private static FloatAnimationParameter Parameter(string name, float max = 1f, float smoothTime = 0f)
         {
             var parameter = ScriptableObject.CreateInstance<FloatAnimationParameter>();
@@ -191,6 +201,26 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void LayeredInputsOverrideAndAddOnlyWhatTheirClipsKey()
+        {
+            var layered = ScriptableObject.CreateInstance<LayeredAnimation>();
+            layered.Inputs = new[]
+            {
+                new LayeredAnimation.Input { Animation = Holding(("x", 10f), ("y", 5f)) },
+                new LayeredAnimation.Input { Animation = Holding(("x", 3f)) },
+                new LayeredAnimation.Input { Animation = Holding(("x", 3f), ("z", 0.5f)), BlendMode = MoonAnimatorLayerBlendingMode.Additive },
+            };
+            var animator = Scene.CreateAnimator(out var bone);
+            animator.Play(layered);
+
+            // The base's y is kept, and the offsets are added once, frame after frame.
+            Scene.Run(1);
+            Assert.Equal("(6.00, 5.00, 0.50)", bone.localPosition.ToString());
+            Scene.Run(4);
+            Assert.Equal("(6.00, 5.00, 0.50)", bone.localPosition.ToString());
+        }
+
+        [Fact]
         public void AdditionalLayerOverridesItsMaskedBonesWeighingInAndOut()
         {
             var definition = ScriptableObject.CreateInstance<MoonAnimatorDefinition>();
@@ -220,6 +250,29 @@ namespace Moon.Tests
             Scene.Run(5);
             Assert.Equal(0f, arm.localPosition.x, 3);
             Assert.Equal(10f, bone.localPosition.x, 3);
+        }
+
+        [Fact]
+        public void AdditionalLayersOverrideAndAddOnlyWhatTheirClipsKey()
+        {
+            var definition = ScriptableObject.CreateInstance<MoonAnimatorDefinition>();
+            var upper = definition.CreateNewAdditionalLayer("Upper");
+            var lean = definition.CreateNewAdditionalLayer("Lean");
+            lean.BlendMode = MoonAnimatorLayerBlendingMode.Additive;
+            definition.UpdateAdditionalLayer(lean);
+            var animator = Scene.CreateAnimator(out var bone, definition);
+            var over = Holding(("x", 3f));
+            over.Layer = upper.Name;
+            var offset = Holding(("x", 3f), ("z", 0.5f));
+            offset.Layer = lean.Name;
+
+            animator.Play(Holding(("x", 10f), ("y", 5f)));
+            animator.Play(over);
+            animator.Play(offset);
+            Scene.Run(1);
+            Assert.Equal("(6.00, 5.00, 0.50)", bone.localPosition.ToString());
+            Scene.Run(4);
+            Assert.Equal("(6.00, 5.00, 0.50)", bone.localPosition.ToString());
         }
 
         [Fact]

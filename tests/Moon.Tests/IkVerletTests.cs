@@ -166,6 +166,31 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void IkHandOnTheHandBoneReachesItsTargetPositionAndRotation()
+        {
+            var animator = Scene.CreateAnimator(out var arm);
+            var mid = Child("Mid", arm, V(1f, 0f, 0.05f));
+            var hand = Child("Hand", mid, V(1f, 0f, -0.05f));
+            hand.gameObject.SetActive(false);
+            var limb = hand.gameObject.AddComponent<LimbIK>();
+            (limb.solver.bone1, limb.solver.bone2, limb.solver.bone3) = (arm, mid, hand);
+            var handIk = hand.gameObject.AddComponent<IkHandPostprocess>();
+            hand.gameObject.SetActive(true);
+            handIk.SetTargetWorldPosition(V(1f, 1f));
+            handIk.SetTargetWorldRotation(Quaternion.Euler(0f, 0f, 45f));
+            animator.AddPostprocess(handIk);
+            // The arm's animation poses the upper arm and forearm anew each frame.
+            var pose = Scene.Clip(0f, looping: true, channel: "localRotation.z");
+            pose.Clip.SetCurve("Bone/Mid", typeof(Transform), "localRotation.z", AnimationCurve.Constant(0f, 1f, 0f));
+            animator.Play(pose);
+
+            Scene.Run(2);
+
+            Near(V(1f, 1f), hand.position);
+            Assert.Equal(1f, Mathf.Abs(Quaternion.Dot(Quaternion.Euler(0f, 0f, 45f), hand.rotation)), 4);
+        }
+
+        [Fact]
         public void IkFabrikAndGrounderRunInTheChainWithTheirSolvers()
         {
             var animator = Scene.CreateAnimator(out _);

@@ -112,7 +112,7 @@ namespace UnityEngine
                 {
                     var p = pose.Pos[index];
                     pose.Pos[index] = new Vector3(c[0] != null ? c[0].Evaluate(t) : p.x, c[1] != null ? c[1].Evaluate(t) : p.y, c[2] != null ? c[2].Evaluate(t) : p.z);
-                    pose.Set[index] |= AnimationPose.PositionBit;
+                    pose.Set[index] |= (byte)((c[0] != null ? 1 : 0) | (c[1] != null ? 2 : 0) | (c[2] != null ? 4 : 0));
                 }
                 if (c[3] != null || c[4] != null || c[5] != null || c[6] != null)
                 {
@@ -125,7 +125,7 @@ namespace UnityEngine
                 {
                     var s = pose.Scl[index];
                     pose.Scl[index] = new Vector3(c[7] != null ? c[7].Evaluate(t) : s.x, c[8] != null ? c[8].Evaluate(t) : s.y, c[9] != null ? c[9].Evaluate(t) : s.z);
-                    pose.Set[index] |= AnimationPose.ScaleBit;
+                    pose.Set[index] |= (byte)(((c[7] != null ? 1 : 0) | (c[8] != null ? 2 : 0) | (c[9] != null ? 4 : 0)) << AnimationPose.ScaleShift);
                 }
             }
         }

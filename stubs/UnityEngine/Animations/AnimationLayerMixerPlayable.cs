@@ -16,9 +16,10 @@ namespace UnityEngine.Animations
         }
 
         /// <summary>
-        /// Layers in input order over the base pose: an override layer of weight w moves each
-        /// channel it animates toward its own value by w; an additive layer adds w times its
-        /// difference from the bind pose. A layer's mask limits it to the transforms it lets through.
+        /// Layers in input order over the bind pose: an override layer of weight w moves each
+        /// component it animates toward its own value by w; an additive layer adds w times its
+        /// difference from the bind pose. What a layer does not animate it leaves as it is. A
+        /// layer's mask limits it to the transforms it lets through.
         /// </summary>
         internal override AnimationPose EvaluatePose(AnimationEvaluation evaluation)
         {
@@ -40,7 +41,7 @@ namespace UnityEngine.Animations
                     if (bits == 0 || (filter != null && !filter[t]))
                         continue;
                     if ((bits & AnimationPose.PositionBit) != 0)
-                        result.Pos[t] = additive ? result.Pos[t] + (pose.Pos[t] - rig.BindPos[t]) * w : AnimationPose.Lerp(result.Pos[t], pose.Pos[t], w);
+                        result.Pos[t] = AnimationPose.Select(result.Pos[t], additive ? result.Pos[t] + (pose.Pos[t] - rig.BindPos[t]) * w : AnimationPose.Lerp(result.Pos[t], pose.Pos[t], w), bits);
                     if ((bits & AnimationPose.RotationBit) != 0)
                     {
                         if (additive)
@@ -54,7 +55,7 @@ namespace UnityEngine.Animations
                         }
                     }
                     if ((bits & AnimationPose.ScaleBit) != 0)
-                        result.Scl[t] = additive ? result.Scl[t] + (pose.Scl[t] - rig.BindScl[t]) * w : AnimationPose.Lerp(result.Scl[t], pose.Scl[t], w);
+                        result.Scl[t] = AnimationPose.Select(result.Scl[t], additive ? result.Scl[t] + (pose.Scl[t] - rig.BindScl[t]) * w : AnimationPose.Lerp(result.Scl[t], pose.Scl[t], w), bits >> AnimationPose.ScaleShift);
                     result.Set[t] |= bits;
                 }
             }

@@ -22,7 +22,7 @@ namespace UnityEngine.Animations
 
         /// <summary>
         /// Evaluates the source over the transforms under the target (alive, enabled or not) and
-        /// writes the channels the pose animates, blended from the current values by the output
+        /// writes the components the pose animates, blended from the current values by the output
         /// weight. The animator's velocity follows its transform's move.
         /// </summary>
         internal override void Evaluate(float deltaTime)
@@ -41,11 +41,11 @@ namespace UnityEngine.Animations
                     continue;
                 var t = rig.Transforms[i];
                 if ((bits & AnimationPose.PositionBit) != 0)
-                    t.localPosition = w >= 1f ? pose.Pos[i] : AnimationPose.Lerp(rig.BasePos[i], pose.Pos[i], w);
+                    t.localPosition = AnimationPose.Select(t.localPosition, w >= 1f ? pose.Pos[i] : AnimationPose.Lerp(t.localPosition, pose.Pos[i], w), bits);
                 if ((bits & AnimationPose.RotationBit) != 0)
-                    t.localRotation = w >= 1f ? pose.Rot[i] : AnimationPose.Nlerp(rig.BaseRot[i], pose.Rot[i], w);
+                    t.localRotation = w >= 1f ? pose.Rot[i] : AnimationPose.Nlerp(t.localRotation, pose.Rot[i], w);
                 if ((bits & AnimationPose.ScaleBit) != 0)
-                    t.localScale = w >= 1f ? pose.Scl[i] : AnimationPose.Lerp(rig.BaseScl[i], pose.Scl[i], w);
+                    t.localScale = AnimationPose.Select(t.localScale, w >= 1f ? pose.Scl[i] : AnimationPose.Lerp(t.localScale, pose.Scl[i], w), bits >> AnimationPose.ScaleShift);
             }
             if (deltaTime > 0f)
                 Target.velocity = (rig.Root.position - before) * (1f / deltaTime);
@@ -72,7 +72,7 @@ namespace UnityEngine.Animations
 
         private AnimationOutputNode Node => (AnimationOutputNode)m_Handle.Node;
 
-        /// <summary>Recorded only: the values a pose does not animate are always the transforms' current ones.</summary>
+        /// <summary>Recorded only: with no other output on the animator, both sources start from the bind pose.</summary>
         public void SetAnimationStreamSource(AnimationStreamSource streamSource) => _ = Node;
 
         public bool Equals(AnimationPlayableOutput other) => m_Handle == other.m_Handle;

@@ -7,7 +7,7 @@ namespace UnityEngine.Animations
 {
     /// <summary>
     /// The transforms under an Animator (its own transform first, then every descendant), with
-    /// their paths relative to it, their current local values (the base) and their bind pose.
+    /// their paths relative to it and their bind pose.
     /// </summary>
     internal sealed class AnimationRig
     {
@@ -15,9 +15,6 @@ namespace UnityEngine.Animations
         internal readonly List<Transform> Transforms = new List<Transform>();
         internal readonly List<int> Parents = new List<int>();
         internal readonly List<string> Paths = new List<string>();
-        internal readonly Vector3[] BasePos;
-        internal readonly Quaternion[] BaseRot;
-        internal readonly Vector3[] BaseScl;
         internal readonly Vector3[] BindPos;
         internal readonly Quaternion[] BindRot;
         internal readonly Vector3[] BindScl;
@@ -30,19 +27,12 @@ namespace UnityEngine.Animations
             Root = animator.transform;
             Add(Root, -1, "");
             int count = Transforms.Count;
-            BasePos = new Vector3[count];
-            BaseRot = new Quaternion[count];
-            BaseScl = new Vector3[count];
             BindPos = new Vector3[count];
             BindRot = new Quaternion[count];
             BindScl = new Vector3[count];
             for (int i = 0; i < count; i++)
             {
-                var t = Transforms[i];
-                BasePos[i] = t.localPosition;
-                BaseRot[i] = t.localRotation;
-                BaseScl[i] = t.localScale;
-                (BindPos[i], BindRot[i], BindScl[i]) = animator.GetBindPose(t);
+                (BindPos[i], BindRot[i], BindScl[i]) = animator.GetBindPose(Transforms[i]);
             }
             m_TopPrefix = AvatarMask.PathFromTop(Root);
         }
@@ -82,14 +72,16 @@ namespace UnityEngine.Animations
     }
 
     /// <summary>
-    /// Local values per rig transform, with a bit per channel telling whether something animated it.
-    /// A channel without its bit holds the base value.
+    /// Local values per rig transform, with a bit per position and scale component and one for the
+    /// rotation telling whether something animated it. What has no bit holds the bind pose's value.
     /// </summary>
     internal sealed class AnimationPose
     {
-        internal const byte PositionBit = 1;
-        internal const byte RotationBit = 2;
-        internal const byte ScaleBit = 4;
+        // x, y, z bits each; a mask shifted down by ScaleShift reads like a position mask.
+        internal const byte PositionBit = 7;
+        internal const byte RotationBit = 8;
+        internal const byte ScaleBit = 112;
+        internal const int ScaleShift = 4;
 
         internal readonly Vector3[] Pos;
         internal readonly Quaternion[] Rot;
@@ -98,9 +90,9 @@ namespace UnityEngine.Animations
 
         internal AnimationPose(AnimationRig rig)
         {
-            Pos = (Vector3[])rig.BasePos.Clone();
-            Rot = (Quaternion[])rig.BaseRot.Clone();
-            Scl = (Vector3[])rig.BaseScl.Clone();
+            Pos = (Vector3[])rig.BindPos.Clone();
+            Rot = (Quaternion[])rig.BindRot.Clone();
+            Scl = (Vector3[])rig.BindScl.Clone();
             Set = new byte[rig.Count];
         }
 
@@ -125,6 +117,9 @@ namespace UnityEngine.Animations
         }
 
         internal static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
+
+        /// <summary>value's components whose bit (x 1, y 2, z 4) is set, keep's for the others.</summary>
+        internal static Vector3 Select(Vector3 keep, Vector3 value, int bits) => new Vector3((bits & 1) != 0 ? value.x : keep.x, (bits & 2) != 0 ? value.y : keep.y, (bits & 4) != 0 ? value.z : keep.z);
     }
 
     /// <summary>One evaluation of a graph output over an Animator's rig.</summary>
@@ -144,8 +139,8 @@ namespace UnityEngine.Animations
 
         /// <summary>
         /// Weighted sum of the inputs' poses by input weight; a weight sum below 1 leaves the
-        /// shortfall to the base value. Rotations are summed on one hemisphere and normalized.
-        /// Channels no input animates stay at the base.
+        /// shortfall to the bind pose. Rotations are summed on one hemisphere and normalized.
+        /// Components no input animates stay at the bind pose.
         /// </summary>
         internal AnimationPose Mix(PlayableNode node)
         {
@@ -177,17 +172,17 @@ namespace UnityEngine.Animations
 
                 if ((bits & AnimationPose.PositionBit) != 0)
                 {
-                    var v = Rig.BasePos[t] * rest;
+                    var v = Rig.BindPos[t] * rest;
                     for (int k = 0; k < poses.Count; k++)
                         v = v + poses[k].Pos[t] * weights[k];
-                    result.Pos[t] = v;
+                    result.Pos[t] = AnimationPose.Select(result.Pos[t], v, bits);
                 }
                 if ((bits & AnimationPose.ScaleBit) != 0)
                 {
-                    var v = Rig.BaseScl[t] * rest;
+                    var v = Rig.BindScl[t] * rest;
                     for (int k = 0; k < poses.Count; k++)
                         v = v + poses[k].Scl[t] * weights[k];
-                    result.Scl[t] = v;
+                    result.Scl[t] = AnimationPose.Select(result.Scl[t], v, bits >> AnimationPose.ScaleShift);
                 }
                 if ((bits & AnimationPose.RotationBit) != 0)
                 {
@@ -195,7 +190,7 @@ namespace UnityEngine.Animations
                     float x = 0f, y = 0f, z = 0f, w = 0f;
                     for (int k = -1; k < poses.Count; k++)
                     {
-                        var q = k < 0 ? Rig.BaseRot[t] : poses[k].Rot[t];
+                        var q = k < 0 ? Rig.BindRot[t] : poses[k].Rot[t];
                         float weight = k < 0 ? rest : weights[k];
                         if (AnimationPose.Dot(q, reference) < 0f)
                             weight = -weight;
@@ -204,7 +199,7 @@ namespace UnityEngine.Animations
                         z += q.z * weight;
                         w += q.w * weight;
                     }
-                    result.Rot[t] = AnimationPose.Normalize(new Quaternion(x, y, z, w), Rig.BaseRot[t]);
+                    result.Rot[t] = AnimationPose.Normalize(new Quaternion(x, y, z, w), Rig.BindRot[t]);
                 }
                 result.Set[t] = bits;
             }

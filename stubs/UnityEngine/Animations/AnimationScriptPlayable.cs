@@ -24,7 +24,7 @@ namespace UnityEngine.Animations
         }
 
         /// <summary>
-        /// The pose of the first connected input (when inputs are processed; else the base pose),
+        /// The pose of the first connected input (when inputs are processed; else the bind pose),
         /// then the job's ProcessRootMotion and ProcessAnimation over a stream on that pose.
         /// </summary>
         internal override AnimationPose EvaluatePose(AnimationEvaluation evaluation)
