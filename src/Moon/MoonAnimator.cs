@@ -4164,16 +4164,15 @@ namespace Moon
         }
 
         /// <summary>
-        /// Updates layers from the top one down and stops after the first layer with playing
-        /// animations and weight &gt;= 1 that overrides the whole body (no mask, not additive),
-        /// since layers after a fully weighted one are not updated in that frame.
+        /// Updates every layer in order, since a layer leaves to the layers below it what its
+        /// clips do not animate.
         /// m_topologyChanged is only ever set here, never cleared.
         /// </summary>
         private LayersUpdateResult UpdateLayers(float deltaTime)
         {
             var anyAnimActive = false;
 
-            for (var i = m_layers.Count; i-- > 0;)
+            for (var i = 0; i < m_layers.Count; ++i)
             {
                 var layer = m_layers[i];
                 var topologyChanged = layer.UpdateLayer(deltaTime);
