@@ -42,13 +42,13 @@ namespace Moon
 		}
 
 		/// <summary>
-		/// The object the animator this postprocess is added to animates; null while not added.
+		/// The object the animator this postprocess is added to animates.
 		/// </summary>
 		public GameObject AnimatedObject
 		{
 			get
 			{
-				return m_moonAnimator != null ? m_moonAnimator.EffectiveAnimatedObject : null;
+				return m_moonAnimator.EffectiveAnimatedObject;
 			}
 		}
 
@@ -66,9 +66,6 @@ namespace Moon
 			}
 			set
 			{
-				if (m_moonAnimator == value)
-					return;
-
 				var previous = m_moonAnimator;
 				if (previous != null)
 				{
@@ -101,19 +98,19 @@ namespace Moon
 		/// A postprocess of this kind works on the transforms after the graph is evaluated and puts
 		/// no playable into the graph, so it hands back Playable.Null.
 		/// </summary>
-		public virtual UnityEngine.Playables.Playable GetPlayable()
+		public virtual Playable GetPlayable()
 		{
-			return UnityEngine.Playables.Playable.Null;
+			return Playable.Null;
 		}
 
 		/// <summary>
 		/// Nothing to connect for a postprocess without a playable.
 		/// </summary>
-		public virtual void ConnectToPlayableGraph(UnityEngine.Playables.PlayableGraph playableGraph, UnityEngine.Playables.Playable playable)
+		public virtual void ConnectToPlayableGraph(PlayableGraph playableGraph, Playable playable)
 		{
 		}
 
-		public virtual void DisconnectFromPlayableGraph(UnityEngine.Playables.PlayableGraph playableGraph)
+		public virtual void DisconnectFromPlayableGraph(PlayableGraph playableGraph)
 		{
 		}
 
@@ -131,8 +128,8 @@ namespace Moon
 
 		/// <summary>
 		/// Weight scaled by the volatile multiplier, by the WeightParameter's value on the animator
-		/// (its DefaultValue while not added) and by the weights of Group and SubGroup in the
-		/// animator's group manager. Subclasses may override it.
+		/// and by the weights of Group and SubGroup in the animator's group manager. Subclasses may
+		/// override it.
 		/// </summary>
 		public virtual float TotalWeight
 		{
@@ -141,13 +138,10 @@ namespace Moon
 				var weight = Weight * m_volitileWeightMultiplier;
 
 				if (WeightParameter != null)
-					weight *= m_moonAnimator != null ? m_moonAnimator.GetParameterValue(WeightParameter) : WeightParameter.DefaultValue;
+					weight *= m_moonAnimator.GetParameterValue(WeightParameter);
 
-				if (m_moonAnimator != null)
-				{
-					var groupManager = m_moonAnimator.PostprocessGroupManager;
-					weight *= groupManager.GetGroupWeight(Group) * groupManager.GetGroupWeight(SubGroup);
-				}
+				var groupManager = m_moonAnimator.PostprocessGroupManager;
+				weight *= groupManager.GetGroupWeight(Group) * groupManager.GetGroupWeight(SubGroup);
 
 				return weight;
 			}
@@ -193,13 +187,10 @@ namespace Moon
 			if (AutoAddTarget != null)
 			{
 				var animator = AutoAddTarget.GetComponent<MoonAnimator>();
-				if (animator != null)
-				{
-					// The animator clears its chain when it initializes, so it is initialized first.
-					animator.AssureInitialized();
-					animator.AddPostprocess(this);
-					m_registeredToMoonDriver = true;
-				}
+				// The animator clears its chain when it initializes, so it is initialized first.
+				animator.AssureInitialized();
+				animator.AddPostprocess(this);
+				m_registeredToMoonDriver = true;
 			}
 		}
 
@@ -367,15 +358,11 @@ namespace Moon
 		/// </summary>
 		public void DisableGroup(AnimationPostprocessGroup group)
 		{
-			if (group == null)
-				return;
 			GetOrCreateGroupState(group).Disable();
 		}
 
 		public void DisableGroup(AnimationPostprocessGroup group, float blendOutTime)
 		{
-			if (group == null)
-				return;
 			GetOrCreateGroupState(group).Disable(blendOutTime);
 		}
 
@@ -384,13 +371,13 @@ namespace Moon
 		/// </summary>
 		public void EnableGroup(AnimationPostprocessGroup group)
 		{
-			if (group != null && m_groupStates.TryGetValue(group, out var state))
+			if (m_groupStates.TryGetValue(group, out var state))
 				state.Enable();
 		}
 
 		public void EnableGroup(AnimationPostprocessGroup group, float blendInTime)
 		{
-			if (group != null && m_groupStates.TryGetValue(group, out var state))
+			if (m_groupStates.TryGetValue(group, out var state))
 				state.Enable(blendInTime);
 		}
 
@@ -438,8 +425,8 @@ namespace Moon
 		public const int RootMotionPostprocessGroupIndex = 0;
 
 		/// <summary>
-		/// The job-side postprocess groups, one per transform group. Nothing in the project fills
-		/// them, so both arrays stay empty.
+		/// The job-side postprocess groups, one per transform group; both arrays are set empty by
+		/// the constructor.
 		/// </summary>
 		public PostprocessGroup[] PostprocessGroups { get; private set; }
 
@@ -510,7 +497,7 @@ namespace Moon
 		/// </summary>
 		public struct TransformGroup
 		{
-			public Unity.Collections.NativeArray<UnityEngine.Animations.TransformStreamHandle> transformHandles;
+			public Unity.Collections.NativeArray<TransformStreamHandle> transformHandles;
 
 			/// <summary>
 			/// Indices of the bound animated properties.
@@ -539,11 +526,11 @@ namespace Moon
 
 		public struct GroupBinding
 		{
-			public Unity.Collections.NativeArray<UnityEngine.Animations.TransformStreamHandle> TransformHandles;
+			public Unity.Collections.NativeArray<TransformStreamHandle> TransformHandles;
 
 			public Unity.Collections.NativeArray<int> PropertyHandles;
 
-			public void DataBinding(Unity.Collections.NativeArray<UnityEngine.Animations.TransformStreamHandle> transformHandles, Unity.Collections.NativeArray<int> propertyHandles)
+			public void DataBinding(Unity.Collections.NativeArray<TransformStreamHandle> transformHandles, Unity.Collections.NativeArray<int> propertyHandles)
 			{
 				TransformHandles = transformHandles;
 				PropertyHandles = propertyHandles;
@@ -563,7 +550,7 @@ namespace Moon
 			/// The modifications are written by the postprocess jobs themselves, so nothing more is
 			/// scheduled here; the returned handle is the one to chain after.
 			/// </summary>
-			public Unity.Jobs.JobHandle ScheduleModificationJob(Unity.Collections.NativeArray<UnityEngine.Animations.TransformStreamHandle> transformHandles, Unity.Jobs.JobHandle dependsOn)
+			public Unity.Jobs.JobHandle ScheduleModificationJob(Unity.Collections.NativeArray<TransformStreamHandle> transformHandles, Unity.Jobs.JobHandle dependsOn)
 			{
 				return dependsOn;
 			}
@@ -646,7 +633,7 @@ namespace Moon
 
 			public string GetInfo()
 			{
-				return (m_group != null ? m_group.name : "null") + ": weight " + m_currentWeight.ToString("0.00") + ", disabled x" + m_disableCounter;
+				return m_group.name + ": weight " + m_currentWeight.ToString("0.00") + ", disabled x" + m_disableCounter;
 			}
 
 			private AnimationPostprocessGroup m_group;
@@ -695,10 +682,7 @@ namespace Moon
 
 			m_sourceBones = new Transform[RetargetingData.Length];
 			for (var i = 0; i < RetargetingData.Length; ++i)
-			{
-				if (RetargetingData[i].Transform != null)
-					m_sourceBones[i] = FindTransform(Source, RetargetingData[i].Transform.name);
-			}
+				m_sourceBones[i] = FindTransform(Source, RetargetingData[i].Transform.name);
 		}
 
 		private void CollectRetargetingData(Transform selfBone, List<AnimationRetargeting.BoneRetargetingData> data)
@@ -706,7 +690,7 @@ namespace Moon
 			var sourceBone = FindTransform(Source, selfBone.name);
 			if (sourceBone != null)
 			{
-				var localPosDiff = selfBone.localPosition - Scale(sourceBone.localPosition, GlobalPositionMultiplier);
+				var localPosDiff = selfBone.localPosition - Vector3.Scale(sourceBone.localPosition, GlobalPositionMultiplier);
 				var localRotDiff = (Quaternion.Inverse(sourceBone.localRotation) * selfBone.localRotation).eulerAngles;
 				data.Add(new AnimationRetargeting.BoneRetargetingData(selfBone, localPosDiff, localRotDiff));
 			}
@@ -727,17 +711,15 @@ namespace Moon
 			// Source and Self may have been set after Awake ran.
 			if (m_sourceBones == null)
 				Awake();
-			if (RetargetingData == null || m_sourceBones == null)
-				return;
 
 			var weight = TotalWeight;
 
-			for (var i = 0; i < RetargetingData.Length && i < m_sourceBones.Length; ++i)
+			for (var i = 0; i < RetargetingData.Length; ++i)
 			{
 				var data = RetargetingData[i];
 				var selfBone = data.Transform;
 				var sourceBone = m_sourceBones[i];
-				if (!data.Enabled || selfBone == null || sourceBone == null)
+				if (!data.Enabled || sourceBone == null)
 					continue;
 
 				var rotationDiff = Quaternion.Euler(data.LocalRotDiff);
@@ -758,14 +740,9 @@ namespace Moon
 					if (DoRotation)
 						selfBone.localRotation = Quaternion.Slerp(selfBone.localRotation, sourceBone.localRotation * rotationDiff, weight);
 					if (DoPosition)
-						selfBone.localPosition = Vector3.Lerp(selfBone.localPosition, Scale(sourceBone.localPosition, GlobalPositionMultiplier) + data.LocalPosDiff, weight);
+						selfBone.localPosition = Vector3.Lerp(selfBone.localPosition, Vector3.Scale(sourceBone.localPosition, GlobalPositionMultiplier) + data.LocalPosDiff, weight);
 				}
 			}
-		}
-
-		private static Vector3 Scale(Vector3 a, Vector3 b)
-		{
-			return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 		}
 
 		public AnimationRetargeting()
@@ -828,8 +805,7 @@ namespace Moon
 		/// </summary>
 		public override string ToString()
 		{
-			var corners = Vertices != null ? string.Join(", ", Array.ConvertAll(Vertices, v => v != null ? v.Id.ToString() : "-")) : "";
-			return "Triangle " + Id + " (label " + Label + "): " + corners;
+			return "Triangle " + Id + " (label " + Label + "): " + string.Join(", ", Array.ConvertAll(Vertices, v => v.Id));
 		}
 
 		public int Hash;
@@ -856,8 +832,7 @@ namespace Moon
 		/// </summary>
 		public override string ToString()
 		{
-			var ends = Vertices != null ? string.Join(", ", Array.ConvertAll(Vertices, v => v != null ? v.Id.ToString() : "-")) : "";
-			return "Segment: " + ends;
+			return "Segment: " + string.Join(", ", Array.ConvertAll(Vertices, v => v.Id));
 		}
 
 		public int Hash;
@@ -961,15 +936,14 @@ namespace Moon
 		/// </summary>
 		public override void CollectParameters(AnimationParameterSet parameterSet)
 		{
-			if (Parameter != null)
-				parameterSet.GetOrAddParameterInstance(Parameter);
+			parameterSet.GetOrAddParameterInstance(Parameter);
 
 			foreach (var input in ValidInputs)
 				input.Animation.CollectParameters(parameterSet);
 		}
 
 		/// <summary>
-		/// The highest frame rate of the inputs, 0 without inputs.
+		/// The highest frame rate of the inputs.
 		/// </summary>
 		public override float GetFrameRate(AnimationParameterSet parameterSet)
 		{
@@ -982,13 +956,11 @@ namespace Moon
 		/// <summary>
 		/// The durations of the two inputs of the current blend node, interpolated by the blend
 		/// weight; an infinite one of the two leaves the other's. Math.MaxValue_Float when every
-		/// input is infinite, 0 without inputs.
+		/// input is infinite.
 		/// </summary>
 		public override float GetDuration(AnimationParameterSet parameterSet)
 		{
 			var inputs = ValidInputs;
-			if (inputs.Length == 0)
-				return 0f;
 			if (IsInfiniteDuration())
 				return Math.MaxValue_Float;
 
@@ -1021,9 +993,6 @@ namespace Moon
 		public override MoonAnimation.RootMotionSample EvaluateRootMotion(float time, AnimationParameterSet parameterSet)
 		{
 			var inputs = ValidInputs;
-			if (inputs.Length == 0)
-				return new MoonAnimation.RootMotionSample { Position = Vector3.zero, Rotation = Quaternion.identity };
-
 			ComputeCurrentBlendNodes(inputs, ResolveParameterValue(parameterSet), Mode, out var weight, out var nodeIndex);
 
 			var duration = GetDuration(parameterSet);
@@ -1046,13 +1015,10 @@ namespace Moon
 
 		/// <summary>
 		/// The parameter's value in the set (normalized to 0..1 over its range when Normalized),
-		/// or its DefaultValue without a set; 0 without a parameter.
+		/// or its DefaultValue without a set.
 		/// </summary>
 		private float ResolveParameterValue(AnimationParameterSet parameterSet)
 		{
-			if (Parameter == null)
-				return 0f;
-
 			if (parameterSet != null)
 			{
 				var instance = parameterSet.GetOrAddParameterInstance(Parameter);
@@ -1096,7 +1062,7 @@ namespace Moon
 			var weight = upper > lower ? Math.Clamp((parameterValue - lower) / (upper - lower), 0f, 1f) : 1f;
 
 			var upperInput = inputs[index + 1];
-			if (upperInput.UseBlendCurve && upperInput.BlendCurve != null)
+			if (upperInput.UseBlendCurve)
 				weight = Math.Clamp(upperInput.BlendCurve.Evaluate(weight), 0f, 1f);
 
 			if (mode == BlendAnimationMode.Nearest || mode == BlendAnimationMode.ClosestPoint)
@@ -1124,66 +1090,24 @@ namespace Moon
 
 		/// <summary>
 		/// The routing of the parameter value: its blend node and weight (see
-		/// ComputeCurrentBlendNodes), and the node and weight the mixer's current weights show,
-		/// -1 and 0 when no input has weight. weightHasChanged tells whether the two differ.
-		/// GetWeightsAndBiases works on the node found by the last call.
+		/// ComputeCurrentBlendNodes). The previous routing is not tracked: prevBlendNodeIndex is -1,
+		/// prevTransitionValue 0 and weightHasChanged true. GetWeightsAndBiases works on the node
+		/// found by the last call.
 		/// </summary>
 		public (int blendNodeIndex, float transitionValue, int prevBlendNodeIndex, float prevTransitionValue) Update(AnimationMixerPlayable mixer, float paramValue, out bool weightHasChanged)
 		{
 			ComputeCurrentBlendNodes(ValidInputs, paramValue, Mode, out var weight, out var nodeIndex);
 			m_currentBlendNodeIndex = nodeIndex;
 
-			ReadRouting(mixer, out var prevNodeIndex, out var prevWeight);
-
-			weightHasChanged = prevNodeIndex != nodeIndex || Math.Abs(prevWeight - weight) > Math.ZeroTolerance;
-			return (nodeIndex, weight, prevNodeIndex, prevWeight);
+			weightHasChanged = true;
+			return (nodeIndex, weight, -1, 0f);
 		}
 
 		/// <summary>
-		/// Reads the blend node and weight back from the weights on the mixer's ports.
-		/// </summary>
-		private void ReadRouting(AnimationMixerPlayable mixer, out int nodeIndex, out float weight)
-		{
-			nodeIndex = -1;
-			weight = 0f;
-			if (!mixer.IsValid())
-				return;
-
-			var count = System.Math.Min(ValidInputCount, mixer.GetInputCount());
-			for (var i = 0; i < count; i++)
-			{
-				var lowerWeight = mixer.GetInputWeight(i);
-				if (lowerWeight <= Math.ZeroTolerance)
-					continue;
-
-				var upperWeight = i + 1 < count ? mixer.GetInputWeight(i + 1) : 0f;
-				if (upperWeight > Math.ZeroTolerance)
-				{
-					nodeIndex = i;
-					weight = upperWeight / (lowerWeight + upperWeight);
-				}
-				else if (i == count - 1 && count > 1)
-				{
-					nodeIndex = i - 1;
-					weight = 1f;
-				}
-				else
-				{
-					nodeIndex = i;
-				}
-				return;
-			}
-		}
-
-		/// <summary>
-		/// The weight of input i on the mixer; 0 when it lies below Threshold with UseThreshold, or
-		/// when the mixer has no such port.
+		/// The weight of input i on the mixer; 0 when it lies below Threshold with UseThreshold.
 		/// </summary>
 		public float GetEffectiveInputWeight(AnimationMixerPlayable mixer, int i)
 		{
-			if (!mixer.IsValid() || i < 0 || i >= mixer.GetInputCount())
-				return 0f;
-
 			var weight = mixer.GetInputWeight(i);
 			if (UseThreshold && weight < Threshold)
 				return 0f;
@@ -1215,11 +1139,10 @@ namespace Moon
 			{
 				m_weights[0] = 1f;
 			}
-			else if (count > 1)
+			else
 			{
-				var nodeIndex = System.Math.Clamp(m_currentBlendNodeIndex, 0, count - 2);
-				m_weights[nodeIndex] = 1f - transitionValue;
-				m_weights[nodeIndex + 1] = transitionValue;
+				m_weights[m_currentBlendNodeIndex] = 1f - transitionValue;
+				m_weights[m_currentBlendNodeIndex + 1] = transitionValue;
 			}
 
 			biases = m_biases;
@@ -1238,15 +1161,12 @@ namespace Moon
 
 		private static void ApplyWeights(AnimationMixerPlayable mixer, float[] weights, float[] biases, MoonAnimator.AnimationInstance[] inputInstances, bool normalize)
 		{
-			if (!mixer.IsValid())
-				return;
-
-			var count = System.Math.Min(weights.Length, mixer.GetInputCount());
+			var count = weights.Length;
 			var sum = 0f;
 			for (var i = 0; i < count; i++)
 			{
 				var weight = weights[i];
-				if (weight < biases[i] || (inputInstances != null && (inputInstances[i] == null || !inputInstances[i].Playable.IsValid())))
+				if (weight < biases[i] || (inputInstances != null && !inputInstances[i].Playable.IsValid()))
 					weight = 0f;
 				mixer.SetInputWeight(i, weight);
 				sum += weight;
@@ -1267,7 +1187,7 @@ namespace Moon
 		{
 			get
 			{
-				if (FixParameterValueAtBlendOut && Parameter != null)
+				if (FixParameterValueAtBlendOut)
 					return Parameter.DefaultValue;
 				return null;
 			}
@@ -1313,21 +1233,15 @@ namespace Moon
 			var hasPrevious = false;
 			var previousValue = 0f;
 
-			if (Inputs != null)
+			foreach (var input in Inputs)
 			{
-				foreach (var input in Inputs)
-				{
-					if (input == null)
-						continue;
+				input.m_lowerBound = hasPrevious ? previousValue : input.Value;
+				if (!input.IsValid)
+					continue;
 
-					input.m_lowerBound = hasPrevious ? previousValue : input.Value;
-					if (!input.IsValid)
-						continue;
-
-					validInputs.Add(new BlendAnimation.ClipInput(input, this, validInputs.Count));
-					previousValue = input.Value;
-					hasPrevious = true;
-				}
+				validInputs.Add(new BlendAnimation.ClipInput(input, this, validInputs.Count));
+				previousValue = input.Value;
+				hasPrevious = true;
 			}
 
 			m_speeds = new float[validInputs.Count * 2];
@@ -1463,8 +1377,6 @@ namespace Moon
 			/// </summary>
 			public void ResetJumps()
 			{
-				if (m_owner == null)
-					return;
 				var speeds = m_owner.Speeds;
 				speeds[EvenSpeedIndex + 1] = speeds[EvenSpeedIndex];
 			}

@@ -18,29 +18,18 @@ public class BlendAnimation2D : MoonAnimation
 
 		public MoonAnimation Animation;
 
-		/// <summary>
-		/// The input's duration counts toward the blend's duration.
-		/// </summary>
 		public bool UseInSpeed = true;
 
-		/// <summary>
-		/// Valid when it has an animation that is valid itself.
-		/// </summary>
 		public bool IsValid => Animation != null && Animation.Unsafe_IsValidAndInitialized();
 
-		/// <summary>
-		/// Index in the blend's Speeds of the input's own speed.
-		/// </summary>
 		public int EvenSpeedIndex => m_speedIndex;
 
 		[NonSerialized]
 		internal int m_speedIndex;
 	}
 
-	/// <summary>
-	/// The weights the blend parameters give the inputs that are active in the mixer: the inputs
-	/// with an effective weight, in input order, the same ones a Blend2DInstance connects.
-	/// </summary>
+	// The weights of the inputs with an effective weight, in input order, the ones a
+	// Blend2DInstance connects to its mixer.
 	public class ParameterWeights
 	{
 		private readonly BlendAnimation2D m_blendAnimation;
@@ -50,28 +39,28 @@ public class BlendAnimation2D : MoonAnimation
 			m_blendAnimation = blendAnimation;
 		}
 
-		/// <summary>
-		/// Writes the weight of the k-th active input to dst[k] for k below count; slots without
-		/// an active input get 0.
-		/// </summary>
 		public void GetWeights(int count, float[] dst)
 		{
-			var k = 0;
-			for (var i = 0; i < m_blendAnimation.ValidInputCount && k < count; i++)
+			int k = 0;
+			for (int i = 0; i < m_blendAnimation.ValidInputCount && k < count; i++)
 			{
-				var weight = m_blendAnimation.GetEffectiveInputWeight(default, i);
+				float weight = m_blendAnimation.GetEffectiveInputWeight(default, i);
 				if (weight <= Math.ZeroTolerance)
+				{
 					continue;
+				}
 				dst[k++] = weight;
 			}
 
 			for (; k < count; k++)
+			{
 				dst[k] = 0f;
+			}
 		}
 
 		public float[] GetWeights(int count)
 		{
-			var weights = new float[count];
+			float[] weights = new float[count];
 			GetWeights(count, weights);
 			return weights;
 		}
@@ -102,28 +91,20 @@ public class BlendAnimation2D : MoonAnimation
 
 		private BlendAnimation2D m_blendAnim;
 
-		/// <summary>
-		/// Weight of the angle against the change of magnitude in the freeform directional
-		/// interpolation.
-		/// </summary>
+		// Weight of the angle against the change of magnitude in the freeform directional
+		// interpolation.
 		private const float AngleWeight = 2f;
 
 		[NonSerialized]
 		private float[] m_denseWeights;
 
-		/// <summary>
-		/// True while the function was precomputed for these inputs of this blend.
-		/// </summary>
 		public bool IsPrecomputedFor(BlendAnimation2D blendAnim)
 		{
 			return m_blendAnim == blendAnim && m_inputs == blendAnim.ValidInputs && m_grid != null;
 		}
 
-		/// <summary>
-		/// Takes the blend's valid inputs, spans the parameter range over their points and stores
-		/// the weights at the points of a GridNumX by GridNumY lattice over that range (used when
-		/// the blend snaps to the grid).
-		/// </summary>
+		// Spans the parameter range over the valid inputs' points and stores the weights at the
+		// points of a GridNumX by GridNumY lattice over it, for BlendFunction_Snap.
 		public void Precompute(BlendAnimation2D blendAnim)
 		{
 			m_blendAnim = blendAnim;
@@ -131,27 +112,27 @@ public class BlendAnimation2D : MoonAnimation
 			m_gridSizeX = System.Math.Max(2, blendAnim.GridNumX);
 			m_gridSizeY = System.Math.Max(2, blendAnim.GridNumY);
 
-			m_paramMin = m_inputs.Length > 0 ? m_inputs[0].Value : Vector2.zero;
+			m_paramMin = m_inputs[0].Value;
 			m_paramMax = m_paramMin;
-			foreach (var input in m_inputs)
+			foreach (Input input in m_inputs)
 			{
 				m_paramMin = new Vector2(Mathf.Min(m_paramMin.x, input.Value.x), Mathf.Min(m_paramMin.y, input.Value.y));
 				m_paramMax = new Vector2(Mathf.Max(m_paramMax.x, input.Value.x), Mathf.Max(m_paramMax.y, input.Value.y));
 			}
 
 			m_grid = new GridPoint[m_gridSizeX * m_gridSizeY];
-			var weights = new float[m_inputs.Length];
-			var indices = new int[m_inputs.Length];
-			for (var y = 0; y < m_gridSizeY; y++)
+			float[] weights = new float[m_inputs.Length];
+			int[] indices = new int[m_inputs.Length];
+			for (int y = 0; y < m_gridSizeY; y++)
 			{
-				for (var x = 0; x < m_gridSizeX; x++)
+				for (int x = 0; x < m_gridSizeX; x++)
 				{
-					var point = new Vector2(
+					Vector2 point = new Vector2(
 						Mathf.Lerp(m_paramMin.x, m_paramMax.x, x / (float)(m_gridSizeX - 1)),
 						Mathf.Lerp(m_paramMin.y, m_paramMax.y, y / (float)(m_gridSizeY - 1)));
-					Compute(point, ref weights, ref indices, out var count);
+					Compute(point, ref weights, ref indices, out int count);
 
-					var gridPoint = new GridPoint { weights = new float[count], indices = new int[count] };
+					GridPoint gridPoint = new GridPoint { weights = new float[count], indices = new int[count] };
 					Array.Copy(weights, gridPoint.weights, count);
 					Array.Copy(indices, gridPoint.indices, count);
 					m_grid[y * m_gridSizeX + x] = gridPoint;
@@ -162,47 +143,54 @@ public class BlendAnimation2D : MoonAnimation
 		private void Compute(Vector2 queryParam, ref float[] blendWeights, ref int[] blendNodeIndices, out int activeBlendNodesCount)
 		{
 			if (m_blendAnim.Method == InterpolationMethod.NaturalNeighbour)
+			{
 				ComputeNNI(queryParam, ref blendWeights, ref blendNodeIndices, out activeBlendNodesCount);
+			}
 			else
+			{
 				ComputeFreeformDirectional(queryParam, ref blendWeights, ref blendNodeIndices, out activeBlendNodesCount);
+			}
 		}
 
-		/// <summary>
-		/// Gradient band interpolation in polar form: each input's influence falls off toward each
-		/// other input along a space made of the change of magnitude (relative to the pair's mean
-		/// magnitude) and the angle between them, so inputs in the same direction blend by speed
-		/// and inputs at the same speed blend by direction. An input at the origin is measured in
-		/// magnitude only. The influences are normalized to sum to 1.
-		/// </summary>
+		// Gradient band interpolation in polar form: each input's influence falls off toward each
+		// other input along a space made of the change of magnitude (relative to the pair's mean
+		// magnitude) and the angle between them. An input at the origin is measured in magnitude
+		// only. The influences are normalized to sum to 1.
 		private void ComputeFreeformDirectional(Vector2 queryParam, ref float[] blendWeights, ref int[] blendNodeIndices, out int activeBlendNodesCount)
 		{
-			var count = m_inputs.Length;
-			var dense = GetDenseWeights(count);
-			var queryMagnitude = queryParam.magnitude;
+			int count = m_inputs.Length;
+			float[] dense = GetDenseWeights(count);
+			float queryMagnitude = queryParam.magnitude;
 
-			for (var i = 0; i < count; i++)
+			for (int i = 0; i < count; i++)
 			{
-				var pi = m_inputs[i].Value;
+				Vector2 pi = m_inputs[i].Value;
 				if (Vector2.Distance(pi, queryParam) < EPSILON)
 				{
-					for (var k = 0; k < count; k++)
+					for (int k = 0; k < count; k++)
+					{
 						dense[k] = k == i ? 1f : 0f;
+					}
 					Compact(dense, ref blendWeights, ref blendNodeIndices, out activeBlendNodesCount);
 					return;
 				}
 
-				var magnitudeI = pi.magnitude;
-				var influence = 1f;
-				for (var j = 0; j < count; j++)
+				float magnitudeI = pi.magnitude;
+				float influence = 1f;
+				for (int j = 0; j < count; j++)
 				{
 					if (j == i)
+					{
 						continue;
+					}
 
-					var pj = m_inputs[j].Value;
-					var magnitudeJ = pj.magnitude;
-					var meanMagnitude = (magnitudeI + magnitudeJ) * 0.5f;
+					Vector2 pj = m_inputs[j].Value;
+					float magnitudeJ = pj.magnitude;
+					float meanMagnitude = (magnitudeI + magnitudeJ) * 0.5f;
 					if (meanMagnitude < EPSILON)
+					{
 						continue;
+					}
 
 					float angleIJ;
 					float angleIQ;
@@ -222,11 +210,13 @@ public class BlendAnimation2D : MoonAnimation
 						angleIQ = queryMagnitude < EPSILON ? 0f : SignedAngle(pi, queryParam);
 					}
 
-					var toJ = new Vector2((magnitudeJ - magnitudeI) / meanMagnitude, angleIJ * AngleWeight);
-					var toQuery = new Vector2((queryMagnitude - magnitudeI) / meanMagnitude, angleIQ * AngleWeight);
-					var lengthSquared = toJ.x * toJ.x + toJ.y * toJ.y;
+					Vector2 toJ = new Vector2((magnitudeJ - magnitudeI) / meanMagnitude, angleIJ * AngleWeight);
+					Vector2 toQuery = new Vector2((queryMagnitude - magnitudeI) / meanMagnitude, angleIQ * AngleWeight);
+					float lengthSquared = toJ.x * toJ.x + toJ.y * toJ.y;
 					if (lengthSquared < EPSILON)
+					{
 						continue;
+					}
 
 					influence = Mathf.Min(influence, 1f - (toQuery.x * toJ.x + toQuery.y * toJ.y) / lengthSquared);
 				}
@@ -238,45 +228,46 @@ public class BlendAnimation2D : MoonAnimation
 			Compact(dense, ref blendWeights, ref blendNodeIndices, out activeBlendNodesCount);
 		}
 
-		/// <summary>
-		/// Natural neighbour (Sibson) interpolation: each input weighs the area the query point's
-		/// Voronoi cell takes from that input's cell, the cells bounded by a box around the inputs
-		/// grown by their extent on each side.
-		/// </summary>
+		// Natural neighbour (Sibson) interpolation: each input weighs the area the query point's
+		// Voronoi cell takes from that input's cell, the cells bounded by a box around the inputs
+		// grown by their extent on each side.
 		private void ComputeNNI(Vector2 queryParam, ref float[] blendWeights, ref int[] blendNodeIndices, out int activeBlendNodesCount)
 		{
-			var count = m_inputs.Length;
-			var dense = GetDenseWeights(count);
+			int count = m_inputs.Length;
+			float[] dense = GetDenseWeights(count);
 
-			for (var i = 0; i < count; i++)
+			for (int i = 0; i < count; i++)
 			{
 				if (Vector2.Distance(m_inputs[i].Value, queryParam) < EPSILON)
 				{
-					for (var k = 0; k < count; k++)
-						dense[k] = k == i ? 1f : 0f;
+					dense[i] = 1f;
 					Compact(dense, ref blendWeights, ref blendNodeIndices, out activeBlendNodesCount);
 					return;
 				}
 			}
 
-			var extent = Mathf.Max(Mathf.Max(m_paramMax.x - m_paramMin.x, m_paramMax.y - m_paramMin.y), 1f);
-			var low = new Vector2(Mathf.Min(m_paramMin.x, queryParam.x) - extent, Mathf.Min(m_paramMin.y, queryParam.y) - extent);
-			var high = new Vector2(Mathf.Max(m_paramMax.x, queryParam.x) + extent, Mathf.Max(m_paramMax.y, queryParam.y) + extent);
-			var box = new List<Vector2> { low, new Vector2(high.x, low.y), high, new Vector2(low.x, high.y) };
+			float extent = Mathf.Max(Mathf.Max(m_paramMax.x - m_paramMin.x, m_paramMax.y - m_paramMin.y), 1f);
+			Vector2 low = new Vector2(Mathf.Min(m_paramMin.x, queryParam.x) - extent, Mathf.Min(m_paramMin.y, queryParam.y) - extent);
+			Vector2 high = new Vector2(Mathf.Max(m_paramMax.x, queryParam.x) + extent, Mathf.Max(m_paramMax.y, queryParam.y) + extent);
+			List<Vector2> box = new List<Vector2> { low, new Vector2(high.x, low.y), high, new Vector2(low.x, high.y) };
 
 			// The query point's cell among the inputs and itself.
-			var queryCell = box;
-			for (var i = 0; i < count && queryCell.Count > 0; i++)
+			List<Vector2> queryCell = box;
+			for (int i = 0; i < count && queryCell.Count > 0; i++)
+			{
 				queryCell = ClipCloserTo(queryCell, queryParam, m_inputs[i].Value);
+			}
 
-			for (var i = 0; i < count; i++)
+			for (int i = 0; i < count; i++)
 			{
 				// The part of the query cell that was input i's cell before the query point came.
-				var stolen = queryCell;
-				for (var j = 0; j < count && stolen.Count > 0; j++)
+				List<Vector2> stolen = queryCell;
+				for (int j = 0; j < count && stolen.Count > 0; j++)
 				{
 					if (j != i)
+					{
 						stolen = ClipCloserTo(stolen, m_inputs[i].Value, m_inputs[j].Value);
+					}
 				}
 				dense[i] = stolen.Count >= 3 ? PolygonArea(stolen) : 0f;
 			}
@@ -285,24 +276,16 @@ public class BlendAnimation2D : MoonAnimation
 			Compact(dense, ref blendWeights, ref blendNodeIndices, out activeBlendNodesCount);
 		}
 
-		/// <summary>
-		/// The weights at the parameter point. With the blend's BlendFunction_Snap the point moves
-		/// to the nearest point of the precomputed grid and takes its weights; otherwise they are
-		/// worked out at the point itself.
-		/// </summary>
+		// With the blend's BlendFunction_Snap the point takes the weights of the nearest point of
+		// the precomputed grid; otherwise they are worked out at the point itself.
 		public void Evaluate(Vector2 param, ref float[] blendWeights, ref int[] blendNodeIndices, out int activeBlendNodesCount)
 		{
-			if (m_blendAnim.BlendFunction_Snap && m_grid != null && m_grid.Length > 0)
+			if (m_blendAnim.BlendFunction_Snap)
 			{
-				var x = GridCoordinate(param.x, m_paramMin.x, m_paramMax.x, m_gridSizeX);
-				var y = GridCoordinate(param.y, m_paramMin.y, m_paramMax.y, m_gridSizeY);
-				var gridPoint = m_grid[y * m_gridSizeX + x];
+				int x = GridCoordinate(param.x, m_paramMin.x, m_paramMax.x, m_gridSizeX);
+				int y = GridCoordinate(param.y, m_paramMin.y, m_paramMax.y, m_gridSizeY);
+				GridPoint gridPoint = m_grid[y * m_gridSizeX + x];
 				activeBlendNodesCount = gridPoint.weights.Length;
-				if (blendWeights.Length < activeBlendNodesCount)
-				{
-					blendWeights = new float[activeBlendNodesCount];
-					blendNodeIndices = new int[activeBlendNodesCount];
-				}
 				Array.Copy(gridPoint.weights, blendWeights, activeBlendNodesCount);
 				Array.Copy(gridPoint.indices, blendNodeIndices, activeBlendNodesCount);
 				return;
@@ -314,102 +297,94 @@ public class BlendAnimation2D : MoonAnimation
 		private static int GridCoordinate(float value, float min, float max, int size)
 		{
 			if (max - min < EPSILON)
+			{
 				return 0;
+			}
 			return Mathf.Clamp(Mathf.RoundToInt((value - min) / (max - min) * (size - 1)), 0, size - 1);
 		}
 
 		private float[] GetDenseWeights(int count)
 		{
 			if (m_denseWeights == null || m_denseWeights.Length != count)
+			{
 				m_denseWeights = new float[count];
-			for (var i = 0; i < count; i++)
-				m_denseWeights[i] = 0f;
+			}
+			Array.Clear(m_denseWeights);
 			return m_denseWeights;
 		}
 
-		/// <summary>
-		/// Scales the weights to sum to 1; when they are all 0 the input nearest to the point gets
-		/// the whole weight.
-		/// </summary>
+		// Scales the weights to sum to 1; when they are all 0 the input nearest to the point gets
+		// the whole weight.
 		private void NormalizeOrNearest(float[] weights, Vector2 point)
 		{
-			var sum = 0f;
-			foreach (var weight in weights)
+			float sum = 0f;
+			foreach (float weight in weights)
+			{
 				sum += weight;
+			}
 
 			if (sum > EPSILON)
 			{
-				for (var i = 0; i < weights.Length; i++)
+				for (int i = 0; i < weights.Length; i++)
+				{
 					weights[i] /= sum;
+				}
 				return;
 			}
 
-			var nearest = 0;
-			for (var i = 1; i < weights.Length; i++)
+			int nearest = 0;
+			for (int i = 1; i < weights.Length; i++)
 			{
 				if (Vector2.Distance(m_inputs[i].Value, point) < Vector2.Distance(m_inputs[nearest].Value, point))
+				{
 					nearest = i;
+				}
 			}
-			if (weights.Length > 0)
-				weights[nearest] = 1f;
+			weights[nearest] = 1f;
 		}
 
-		/// <summary>
-		/// Lists the inputs with a weight, weights and indices side by side.
-		/// </summary>
+		// Lists the inputs with a weight, weights and indices side by side.
 		private static void Compact(float[] dense, ref float[] blendWeights, ref int[] blendNodeIndices, out int activeBlendNodesCount)
 		{
 			activeBlendNodesCount = 0;
-			foreach (var weight in dense)
-			{
-				if (weight > EPSILON)
-					activeBlendNodesCount++;
-			}
-
-			if (blendWeights == null || blendWeights.Length < activeBlendNodesCount)
-				blendWeights = new float[activeBlendNodesCount];
-			if (blendNodeIndices == null || blendNodeIndices.Length < activeBlendNodesCount)
-				blendNodeIndices = new int[activeBlendNodesCount];
-
-			var k = 0;
-			for (var i = 0; i < dense.Length; i++)
+			for (int i = 0; i < dense.Length; i++)
 			{
 				if (dense[i] <= EPSILON)
+				{
 					continue;
-				blendWeights[k] = dense[i];
-				blendNodeIndices[k] = i;
-				k++;
+				}
+				blendWeights[activeBlendNodesCount] = dense[i];
+				blendNodeIndices[activeBlendNodesCount] = i;
+				activeBlendNodesCount++;
 			}
 		}
 
-		/// <summary>
-		/// The angle from a to b in radians, positive counterclockwise.
-		/// </summary>
+		// The angle from a to b in radians, positive counterclockwise.
 		private static float SignedAngle(Vector2 a, Vector2 b)
 		{
 			return Mathf.Atan2(a.x * b.y - a.y * b.x, a.x * b.x + a.y * b.y);
 		}
 
-		/// <summary>
-		/// The part of the convex polygon that is at least as close to a as to b.
-		/// </summary>
+		// The part of the convex polygon that is at least as close to a as to b.
 		private static List<Vector2> ClipCloserTo(List<Vector2> polygon, Vector2 a, Vector2 b)
 		{
-			var middle = (a + b) * 0.5f;
-			var normal = b - a;
-			var result = new List<Vector2>(polygon.Count + 1);
-			for (var i = 0; i < polygon.Count; i++)
+			Vector2 middle = (a + b) * 0.5f;
+			Vector2 normal = b - a;
+			List<Vector2> result = new List<Vector2>(polygon.Count + 1);
+			for (int i = 0; i < polygon.Count; i++)
 			{
-				var current = polygon[i];
-				var next = polygon[(i + 1) % polygon.Count];
-				var currentSide = (current.x - middle.x) * normal.x + (current.y - middle.y) * normal.y;
-				var nextSide = (next.x - middle.x) * normal.x + (next.y - middle.y) * normal.y;
+				Vector2 current = polygon[i];
+				Vector2 next = polygon[(i + 1) % polygon.Count];
+				float currentSide = (current.x - middle.x) * normal.x + (current.y - middle.y) * normal.y;
+				float nextSide = (next.x - middle.x) * normal.x + (next.y - middle.y) * normal.y;
 
 				if (currentSide <= 0f)
+				{
 					result.Add(current);
+				}
 				if ((currentSide < 0f && nextSide > 0f) || (currentSide > 0f && nextSide < 0f))
 				{
-					var t = currentSide / (currentSide - nextSide);
+					float t = currentSide / (currentSide - nextSide);
 					result.Add(current + (next - current) * t);
 				}
 			}
@@ -418,11 +393,11 @@ public class BlendAnimation2D : MoonAnimation
 
 		private static float PolygonArea(List<Vector2> polygon)
 		{
-			var area = 0f;
-			for (var i = 0; i < polygon.Count; i++)
+			float area = 0f;
+			for (int i = 0; i < polygon.Count; i++)
 			{
-				var current = polygon[i];
-				var next = polygon[(i + 1) % polygon.Count];
+				Vector2 current = polygon[i];
+				Vector2 next = polygon[(i + 1) % polygon.Count];
 				area += current.x * next.y - next.x * current.y;
 			}
 			return Math.Abs(area) * 0.5f;
@@ -518,25 +493,19 @@ public class BlendAnimation2D : MoonAnimation
 
 	public bool BlendFunction_Snap;
 
-	/// <summary>
-	/// The weight of each valid input at the current parameter point, worked out by Update.
-	/// </summary>
+	// The weight of each valid input at the current parameter point, worked out by Update.
 	[NonSerialized]
 	private float[] m_inputWeights;
 
 	[NonSerialized]
 	private float[] m_speeds;
 
-	/// <summary>
-	/// The triangles of the input points, three valid-input indices each.
-	/// </summary>
+	// The triangles of the input points, three valid-input indices each.
 	[NonSerialized]
 	private int[] m_triangles;
 
-	/// <summary>
-	/// The edges of the triangulation's outline, two valid-input indices each; without
-	/// triangles every pair of inputs.
-	/// </summary>
+	// The edges of the triangulation's outline, two valid-input indices each; without triangles
+	// every pair of inputs.
 	[NonSerialized]
 	private int[] m_outlineEdges;
 
@@ -554,20 +523,21 @@ public class BlendAnimation2D : MoonAnimation
 		get
 		{
 			if (m_validInputs == null)
+			{
 				RecalculateInputs();
+			}
 			return m_validInputCount;
 		}
 	}
 
-	/// <summary>
-	/// Worked out from Inputs on first use (or OnEnable) and kept.
-	/// </summary>
 	public Input[] ValidInputs
 	{
 		get
 		{
 			if (m_validInputs == null)
+			{
 				RecalculateInputs();
+			}
 			return m_validInputs;
 		}
 	}
@@ -576,49 +546,38 @@ public class BlendAnimation2D : MoonAnimation
 
 	public override int BlendTreeSize => ValidInputCount;
 
-	/// <summary>
-	/// Valid when it has both parameters and at least one valid input.
-	/// </summary>
 	public override bool Unsafe_IsValidAndInitialized()
 	{
 		return base.Unsafe_IsValidAndInitialized() && m_parameterX != null && m_parameterY != null && ValidInputCount > 0;
 	}
 
-	/// <summary>
-	/// The playback speed of each valid input, at its EvenSpeedIndex.
-	/// </summary>
 	public float[] Speeds
 	{
 		get
 		{
 			if (m_validInputs == null)
+			{
 				RecalculateInputs();
+			}
 			return m_speeds;
 		}
 	}
 
-	/// <summary>
-	/// Scratch space of this blend's instances for the weights of their active inputs.
-	/// </summary>
 	public float[] temp_weights { get; set; } = new float[0];
 
-	/// <summary>
-	/// The weights of the active inputs at the current parameter point.
-	/// </summary>
 	public ParameterWeights Param_1
 	{
 		get
 		{
 			if (m_parameterWeights == null)
+			{
 				m_parameterWeights = new ParameterWeights(this);
+			}
 			return m_parameterWeights;
 		}
 	}
 
-	/// <summary>
-	/// A second weight set to multiply in. Param_1 already accounts for both parameters, so
-	/// there is none.
-	/// </summary>
+	// Param_1 accounts for both parameters already.
 	public ParameterWeights Param_2 => null;
 
 	public FloatAnimationParameter ParameterX
@@ -645,9 +604,6 @@ public class BlendAnimation2D : MoonAnimation
 		}
 	}
 
-	/// <summary>
-	/// Raised when Update has worked the inputs out again.
-	/// </summary>
 	public event Action<BlendAnimation2D> OnUpdated
 	{
 		add
@@ -689,18 +645,12 @@ public class BlendAnimation2D : MoonAnimation
 		RecalculateInputs();
 	}
 
-	/// <summary>
-	/// Works out the valid inputs, their speeds and the triangulation of their points. Before
-	/// Inputs is set nothing is worked out, so the first use after setting it does it.
-	/// </summary>
+	// Works out the valid inputs, their speeds and the triangulation of their points. Before
+	// Inputs is set nothing is worked out, so the first use after setting it does it.
 	private void RecalculateInputs()
 	{
 		if (Inputs == null)
 		{
-			m_validInputs = null;
-			m_validInputCount = 0;
-			m_speeds = new float[0];
-			m_inputWeights = new float[0];
 			return;
 		}
 
@@ -708,119 +658,91 @@ public class BlendAnimation2D : MoonAnimation
 		m_validInputCount = m_validInputs.Length;
 		m_speeds = new float[m_validInputCount];
 		m_inputWeights = new float[m_validInputCount];
-		for (var i = 0; i < m_validInputCount; i++)
+		m_currentBlendWeight = new float[m_validInputCount];
+		m_currentBlendNodeIndex = new int[m_validInputCount];
+		for (int i = 0; i < m_validInputCount; i++)
 		{
 			m_validInputs[i].m_speedIndex = i;
 			m_speeds[i] = m_validInputs[i].Animation.GetSpeed(null);
 		}
 
 		Triangulate();
-
-		if (m_triangulationState != null && m_triangulationState.tri >= 0 && m_triangulationState.tri + 2 < m_validInputCount)
-		{
-			var tri = m_triangulationState.tri;
-			m_baricentricPoint1 = m_validInputs[tri].Value;
-			m_baricentricPoint2 = m_validInputs[tri + 1].Value;
-			m_baricentricPoint3 = m_validInputs[tri + 2].Value;
-		}
 	}
 
-	/// <summary>
-	/// Works the inputs out again and tells the OnUpdated listeners.
-	/// </summary>
 	protected void Update()
 	{
 		RecalculateInputs();
 		ao?.Invoke(this);
 	}
 
-	/// <summary>
-	/// Reads both parameters (from the set the blend last collected its parameters into, their
-	/// DefaultValue before that) and works out the weight of each input at that point. The
-	/// weights do not depend on the mixer; it is passed for the instance's sake.
-	/// </summary>
+	// Reads both parameters from the set the blend last collected its parameters into and works
+	// out the weight of each input at that point.
 	public void Update(AnimationMixerPlayable mixer)
 	{
-		if (m_validInputs == null)
-			RecalculateInputs();
-
-		m_currentParameterVector = new Vector2(ReadParameter(m_parameterX, m_parameterXInstance), ReadParameter(m_parameterY, m_parameterYInstance));
-		m_currentParameter = m_currentParameterVector;
+		m_currentParameterVector = new Vector2(m_parameterXInstance.Value, m_parameterYInstance.Value);
 		EvaluateWeights(m_currentParameterVector, m_inputWeights);
 	}
 
-	private static float ReadParameter(FloatAnimationParameter parameter, FloatAnimationParameter.Instance instance)
-	{
-		if (parameter == null)
-			return 0f;
-		return instance != null && instance.Parameter == parameter ? instance.Value : parameter.DefaultValue;
-	}
-
-	/// <summary>
-	/// Zeroes the mixer ports past the active inputs and rescales the others so they sum to 1,
-	/// since inputs under Threshold may have dropped out.
-	/// </summary>
+	// Zeroes the mixer ports past the active inputs and rescales the others so they sum to 1,
+	// since inputs under Threshold may have dropped out.
 	public void EvaluateMixer(AnimationMixerPlayable mixer)
 	{
-		if (!mixer.IsValid())
-			return;
-
-		var activeCount = 0;
-		for (var i = 0; i < ValidInputCount && activeCount < BlendAnimationManager.MaxTransitionsPerBlend; i++)
+		int activeCount = 0;
+		for (int i = 0; i < ValidInputCount && activeCount < BlendAnimationManager.MaxTransitionsPerBlend; i++)
 		{
 			if (GetEffectiveInputWeight(mixer, i) > Math.ZeroTolerance)
+			{
 				activeCount++;
+			}
 		}
 		if (activeCount == 0)
-			activeCount = 1;
-
-		var portCount = mixer.GetInputCount();
-		var sum = 0f;
-		for (var i = 0; i < portCount; i++)
 		{
-			if (i >= activeCount)
-				mixer.SetInputWeight(i, 0f);
-			else
-				sum += mixer.GetInputWeight(i);
+			activeCount = 1;
 		}
 
-		if (sum > Math.ZeroTolerance && Math.Abs(sum - 1f) > Math.ZeroTolerance)
+		int portCount = mixer.GetInputCount();
+		float sum = 0f;
+		for (int i = 0; i < portCount; i++)
 		{
-			for (var i = 0; i < activeCount && i < portCount; i++)
+			if (i >= activeCount)
+			{
+				mixer.SetInputWeight(i, 0f);
+			}
+			else
+			{
+				sum += mixer.GetInputWeight(i);
+			}
+		}
+
+		if (sum > Math.ZeroTolerance)
+		{
+			for (int i = 0; i < activeCount && i < portCount; i++)
+			{
 				mixer.SetInputWeight(i, mixer.GetInputWeight(i) / sum);
+			}
 		}
 	}
 
-	/// <summary>
-	/// The weight Update worked out for valid input i; 0 below Threshold with UseThreshold.
-	/// </summary>
 	public float GetEffectiveInputWeight(AnimationMixerPlayable mixer, int i)
 	{
-		if (m_inputWeights == null || i < 0 || i >= m_inputWeights.Length)
-			return 0f;
-
-		var weight = m_inputWeights[i];
+		float weight = m_inputWeights[i];
 		if (UseThreshold && weight < Threshold)
+		{
 			return 0f;
+		}
 		return weight;
 	}
 
-	/// <summary>
-	/// The weight of each valid input at the point. With Triangulation: inside a triangle of the
-	/// input points, the point's barycentric coordinates on its corners; outside, the point is
-	/// moved to the nearest point of the outline and shared between that edge's ends by
-	/// distance. NaturalNeighbour and FreeformDirectional go through the BlendFunction. One input
-	/// always weighs 1. Nearest and ClosestPoint give the whole weight to the input with the
-	/// largest one.
-	/// </summary>
+	// The weight of each valid input at the point. With Triangulation: inside a triangle of the
+	// input points, the point's barycentric coordinates on its corners; outside, the point is
+	// moved to the nearest point of the outline and shared between that edge's ends by distance.
+	// NaturalNeighbour and FreeformDirectional go through the BlendFunction. Nearest and
+	// ClosestPoint give the whole weight to the input with the largest one.
 	private void EvaluateWeights(Vector2 point, float[] weights)
 	{
-		for (var i = 0; i < weights.Length; i++)
-			weights[i] = 0f;
+		Array.Clear(weights);
 
-		var count = m_validInputCount;
-		if (count == 0)
-			return;
+		int count = m_validInputCount;
 		if (count == 1)
 		{
 			weights[0] = 1f;
@@ -830,34 +752,37 @@ public class BlendAnimation2D : MoonAnimation
 		if (Method != InterpolationMethod.Triangulation)
 		{
 			if (m_blendFunction == null)
-				m_blendFunction = new BlendFunction();
-			if (BlendFunction_Recompute || !m_blendFunction.IsPrecomputedFor(this))
-				m_blendFunction.Precompute(this);
-
-			if (m_currentBlendWeight == null)
 			{
-				m_currentBlendWeight = new float[count];
-				m_currentBlendNodeIndex = new int[count];
+				m_blendFunction = new BlendFunction();
 			}
+			if (BlendFunction_Recompute || !m_blendFunction.IsPrecomputedFor(this))
+			{
+				m_blendFunction.Precompute(this);
+			}
+
 			m_blendFunction.Evaluate(point, ref m_currentBlendWeight, ref m_currentBlendNodeIndex, out m_activeBlendNodesCount);
-			for (var k = 0; k < m_activeBlendNodesCount; k++)
+			for (int k = 0; k < m_activeBlendNodesCount; k++)
+			{
 				weights[m_currentBlendNodeIndex[k]] = m_currentBlendWeight[k];
+			}
 		}
 
-		var found = Method != InterpolationMethod.Triangulation;
-		for (var t = 0; t + 2 < m_triangles.Length && !found; t += 3)
+		bool found = Method != InterpolationMethod.Triangulation;
+		for (int t = 0; t + 2 < m_triangles.Length && !found; t += 3)
 		{
-			var a = m_triangles[t];
-			var b = m_triangles[t + 1];
-			var c = m_triangles[t + 2];
-			var coords = CalculateBaricentricCoords(point, m_validInputs[a].Value, m_validInputs[b].Value, m_validInputs[c].Value);
+			int a = m_triangles[t];
+			int b = m_triangles[t + 1];
+			int c = m_triangles[t + 2];
+			Vector3 coords = CalculateBaricentricCoords(point, m_validInputs[a].Value, m_validInputs[b].Value, m_validInputs[c].Value);
 			if (coords.x < -EPSILON || coords.y < -EPSILON || coords.z < -EPSILON)
+			{
 				continue;
+			}
 
-			var x = Math.Max(0f, coords.x);
-			var y = Math.Max(0f, coords.y);
-			var z = Math.Max(0f, coords.z);
-			var sum = x + y + z;
+			float x = Math.Max(0f, coords.x);
+			float y = Math.Max(0f, coords.y);
+			float z = Math.Max(0f, coords.z);
+			float sum = x + y + z;
 			weights[a] = x / sum;
 			weights[b] = y / sum;
 			weights[c] = z / sum;
@@ -866,18 +791,18 @@ public class BlendAnimation2D : MoonAnimation
 
 		if (!found)
 		{
-			var bestDistance = float.MaxValue;
-			var bestLength = float.MaxValue;
-			var bestStart = 0;
-			var bestEnd = 1;
-			var bestFraction = 0f;
-			for (var e = 0; e + 1 < m_outlineEdges.Length; e += 2)
+			float bestDistance = float.MaxValue;
+			float bestLength = float.MaxValue;
+			int bestStart = 0;
+			int bestEnd = 1;
+			float bestFraction = 0f;
+			for (int e = 0; e + 1 < m_outlineEdges.Length; e += 2)
 			{
-				var start = m_validInputs[m_outlineEdges[e]].Value;
-				var end = m_validInputs[m_outlineEdges[e + 1]].Value;
-				var fraction = Math.Clamp(InverseLerp(start, end, point), 0f, 1f);
-				var distance = Vector2.Distance(point, start + (end - start) * fraction);
-				var length = Vector2.Distance(start, end);
+				Vector2 start = m_validInputs[m_outlineEdges[e]].Value;
+				Vector2 end = m_validInputs[m_outlineEdges[e + 1]].Value;
+				float fraction = Math.Clamp(InverseLerp(start, end, point), 0f, 1f);
+				float distance = Vector2.Distance(point, start + (end - start) * fraction);
+				float length = Vector2.Distance(start, end);
 				if (distance < bestDistance - EPSILON || (distance <= bestDistance + EPSILON && length < bestLength))
 				{
 					bestDistance = distance;
@@ -894,68 +819,75 @@ public class BlendAnimation2D : MoonAnimation
 
 		if (Mode == BlendAnimationMode.Nearest || Mode == BlendAnimationMode.ClosestPoint)
 		{
-			var closest = 0;
-			for (var i = 1; i < count; i++)
+			int closest = 0;
+			for (int i = 1; i < count; i++)
 			{
 				if (weights[i] > weights[closest])
+				{
 					closest = i;
+				}
 			}
-			for (var i = 0; i < count; i++)
+			for (int i = 0; i < count; i++)
+			{
 				weights[i] = i == closest ? 1f : 0f;
+			}
 		}
 	}
 
-	/// <summary>
-	/// Delaunay triangulation of the valid input points (inputs at the same point as an earlier
-	/// one are left out of it), built by inserting the points one by one into a triangle that
-	/// holds them all. The result is kept in m_triangles, m_outlineEdges and
-	/// m_triangulationState.
-	/// </summary>
+	// Delaunay triangulation of the valid input points (inputs at the same point as an earlier
+	// one are left out of it), built by inserting the points one by one into a triangle that
+	// holds them all. The result is kept in m_triangles and m_outlineEdges.
 	private void Triangulate()
 	{
-		var count = m_validInputCount;
-		var points = new List<int>();
-		for (var i = 0; i < count; i++)
+		int count = m_validInputCount;
+		List<int> points = new List<int>();
+		for (int i = 0; i < count; i++)
 		{
-			var duplicate = false;
-			foreach (var j in points)
+			bool duplicate = false;
+			foreach (int j in points)
 			{
 				if (Vector2.Distance(m_validInputs[i].Value, m_validInputs[j].Value) < EPSILON)
+				{
 					duplicate = true;
+				}
 			}
 			if (!duplicate)
+			{
 				points.Add(i);
+			}
 		}
 
-		var triangles = new List<int>();
+		List<int> triangles = new List<int>();
 		if (points.Count >= 3)
 		{
 			// Corners of the enclosing triangle get the indices count, count + 1 and count + 2.
-			var min = m_validInputs[points[0]].Value;
-			var max = min;
-			foreach (var i in points)
+			Vector2 min = m_validInputs[points[0]].Value;
+			Vector2 max = min;
+			foreach (int i in points)
 			{
-				var value = m_validInputs[i].Value;
+				Vector2 value = m_validInputs[i].Value;
 				min = new Vector2(Mathf.Min(min.x, value.x), Mathf.Min(min.y, value.y));
 				max = new Vector2(Mathf.Max(max.x, value.x), Mathf.Max(max.y, value.y));
 			}
-			var center = (min + max) * 0.5f;
-			var size = Math.Max(Math.Max(max.x - min.x, max.y - min.y), 1f) * 1000f;
-			var corners = new[] { center + new Vector2(-size, -size), center + new Vector2(size, -size), center + new Vector2(0f, size) };
+			Vector2 center = (min + max) * 0.5f;
+			float size = Math.Max(Math.Max(max.x - min.x, max.y - min.y), 1f) * 1000f;
+			Vector2[] corners = new[] { center + new Vector2(-size, -size), center + new Vector2(size, -size), center + new Vector2(0f, size) };
 			Func<int, Vector2> pointOf = i => i < count ? m_validInputs[i].Value : corners[i - count];
 
 			triangles.Add(count);
 			triangles.Add(count + 1);
 			triangles.Add(count + 2);
 
-			foreach (var p in points)
+			foreach (int p in points)
 			{
-				var point = pointOf(p);
-				var edges = new List<(int, int)>();
-				for (var t = triangles.Count - 3; t >= 0; t -= 3)
+				Vector2 point = pointOf(p);
+				List<(int, int)> edges = new List<(int, int)>();
+				for (int t = triangles.Count - 3; t >= 0; t -= 3)
 				{
 					if (!IsInCircumcircle(point, pointOf(triangles[t]), pointOf(triangles[t + 1]), pointOf(triangles[t + 2])))
+					{
 						continue;
+					}
 
 					AddOrCancelEdge(edges, triangles[t], triangles[t + 1]);
 					AddOrCancelEdge(edges, triangles[t + 1], triangles[t + 2]);
@@ -963,28 +895,32 @@ public class BlendAnimation2D : MoonAnimation
 					triangles.RemoveRange(t, 3);
 				}
 
-				foreach (var (a, b) in edges)
+				foreach ((int a, int b) in edges)
 				{
 					if (ArePointsCollinear(pointOf(a), pointOf(b), point))
+					{
 						continue;
+					}
 					triangles.Add(a);
 					triangles.Add(b);
 					triangles.Add(p);
 				}
 			}
 
-			for (var t = triangles.Count - 3; t >= 0; t -= 3)
+			for (int t = triangles.Count - 3; t >= 0; t -= 3)
 			{
 				if (triangles[t] >= count || triangles[t + 1] >= count || triangles[t + 2] >= count)
+				{
 					triangles.RemoveRange(t, 3);
+				}
 			}
 		}
 
 		m_triangles = triangles.ToArray();
 
 		// The outline is made of the edges that belong to one triangle only.
-		var outline = new List<(int, int)>();
-		for (var t = 0; t < m_triangles.Length; t += 3)
+		List<(int, int)> outline = new List<(int, int)>();
+		for (int t = 0; t < m_triangles.Length; t += 3)
 		{
 			AddOrCancelEdge(outline, m_triangles[t], m_triangles[t + 1]);
 			AddOrCancelEdge(outline, m_triangles[t + 1], m_triangles[t + 2]);
@@ -992,50 +928,27 @@ public class BlendAnimation2D : MoonAnimation
 		}
 		if (m_triangles.Length == 0)
 		{
-			for (var i = 0; i < points.Count; i++)
+			for (int i = 0; i < points.Count; i++)
 			{
-				for (var j = i + 1; j < points.Count; j++)
+				for (int j = i + 1; j < points.Count; j++)
+				{
 					outline.Add((points[i], points[j]));
+				}
 			}
 		}
 
 		m_outlineEdges = new int[outline.Count * 2];
-		for (var e = 0; e < outline.Count; e++)
+		for (int e = 0; e < outline.Count; e++)
 		{
 			m_outlineEdges[2 * e] = outline[e].Item1;
 			m_outlineEdges[2 * e + 1] = outline[e].Item2;
 		}
-
-		if (m_triangulationState == null)
-			m_triangulationState = new Blend2DTriangulationState();
-
-		var vertices = new Blend2DVertexState[count];
-		for (var i = 0; i < count; i++)
-		{
-			vertices[i] = new Blend2DVertexState { Id = i, InputIndex = i, X = m_validInputs[i].Value.x, Y = m_validInputs[i].Value.y };
-		}
-
-		m_triangulationState.Triangles = new Blend2DTriangleState[m_triangles.Length / 3];
-		for (var t = 0; t < m_triangulationState.Triangles.Length; t++)
-		{
-			var a = m_validInputs[m_triangles[3 * t]].Value;
-			var b = m_validInputs[m_triangles[3 * t + 1]].Value;
-			var c = m_validInputs[m_triangles[3 * t + 2]].Value;
-			m_triangulationState.Triangles[t] = new Blend2DTriangleState
-			{
-				Id = t,
-				Vertices = new[] { vertices[m_triangles[3 * t]], vertices[m_triangles[3 * t + 1]], vertices[m_triangles[3 * t + 2]] },
-				Area = System.Math.Abs(((double)b.x - a.x) * ((double)c.y - a.y) - ((double)c.x - a.x) * ((double)b.y - a.y)) * 0.5,
-			};
-		}
 	}
 
-	/// <summary>
-	/// Adds the edge a-b, or removes it when it is there already (in either direction).
-	/// </summary>
+	// Adds the edge a-b, or removes it when it is there already (in either direction).
 	private static void AddOrCancelEdge(List<(int, int)> edges, int a, int b)
 	{
-		for (var i = 0; i < edges.Count; i++)
+		for (int i = 0; i < edges.Count; i++)
 		{
 			if ((edges[i].Item1 == a && edges[i].Item2 == b) || (edges[i].Item1 == b && edges[i].Item2 == a))
 			{
@@ -1049,118 +962,117 @@ public class BlendAnimation2D : MoonAnimation
 	private static bool IsInCircumcircle(Vector2 point, Vector2 a, Vector2 b, Vector2 c)
 	{
 		double ax = a.x, ay = a.y, bx = b.x, by = b.y, cx = c.x, cy = c.y;
-		var d = 2.0 * (ax * (by - cy) + bx * (cy - ay) + cx * (ay - by));
+		double d = 2.0 * (ax * (by - cy) + bx * (cy - ay) + cx * (ay - by));
 		if (System.Math.Abs(d) < 1e-12)
+		{
 			return false;
+		}
 
-		var a2 = ax * ax + ay * ay;
-		var b2 = bx * bx + by * by;
-		var c2 = cx * cx + cy * cy;
-		var ux = (a2 * (by - cy) + b2 * (cy - ay) + c2 * (ay - by)) / d;
-		var uy = (a2 * (cx - bx) + b2 * (ax - cx) + c2 * (bx - ax)) / d;
-		var radius2 = (ax - ux) * (ax - ux) + (ay - uy) * (ay - uy);
-		var distance2 = (point.x - ux) * (point.x - ux) + (point.y - uy) * (point.y - uy);
+		double a2 = ax * ax + ay * ay;
+		double b2 = bx * bx + by * by;
+		double c2 = cx * cx + cy * cy;
+		double ux = (a2 * (by - cy) + b2 * (cy - ay) + c2 * (ay - by)) / d;
+		double uy = (a2 * (cx - bx) + b2 * (ax - cx) + c2 * (bx - ax)) / d;
+		double radius2 = (ax - ux) * (ax - ux) + (ay - uy) * (ay - uy);
+		double distance2 = (point.x - ux) * (point.x - ux) + (point.y - uy) * (point.y - uy);
 		return distance2 < radius2 * (1.0 - 1e-9);
 	}
 
-	/// <summary>
-	/// Infinite only when every input is infinite duration.
-	/// </summary>
+	// Infinite only when every input is infinite duration.
 	public override bool IsInfiniteDuration()
 	{
-		foreach (var input in ValidInputs ?? new Input[0])
+		foreach (Input input in ValidInputs)
 		{
 			if (!input.Animation.IsInfiniteDuration())
+			{
 				return false;
+			}
 		}
 		return true;
 	}
 
-	/// <summary>
-	/// Loops only when every input loops.
-	/// </summary>
+	// Loops only when every input loops.
 	public override bool IsLooping()
 	{
-		foreach (var input in ValidInputs ?? new Input[0])
+		foreach (Input input in ValidInputs)
 		{
 			if (!input.Animation.IsLooping())
+			{
 				return false;
+			}
 		}
 		return true;
 	}
 
-	/// <summary>
-	/// Adds both parameters and the inputs' parameters to the set, and reads the blend's
-	/// parameters from this set from now on.
-	/// </summary>
+	// Adds both parameters and the inputs' parameters to the set, and reads the blend's
+	// parameters from this set from now on.
 	public override void CollectParameters(AnimationParameterSet parameterSet)
 	{
-		m_parameterXInstance = m_parameterX != null ? parameterSet.GetOrAddParameterInstance(m_parameterX) : null;
-		m_parameterYInstance = m_parameterY != null ? parameterSet.GetOrAddParameterInstance(m_parameterY) : null;
+		m_parameterXInstance = parameterSet.GetOrAddParameterInstance(m_parameterX);
+		m_parameterYInstance = parameterSet.GetOrAddParameterInstance(m_parameterY);
 
-		foreach (var input in ValidInputs ?? new Input[0])
+		foreach (Input input in ValidInputs)
+		{
 			input.Animation.CollectParameters(parameterSet);
+		}
 	}
 
-	/// <summary>
-	/// The highest frame rate of the inputs, 0 without inputs.
-	/// </summary>
+	// The highest frame rate of the inputs.
 	public override float GetFrameRate(AnimationParameterSet parameterSet)
 	{
-		var frameRate = 0f;
-		foreach (var input in ValidInputs ?? new Input[0])
+		float frameRate = 0f;
+		foreach (Input input in ValidInputs)
+		{
 			frameRate = Math.Max(frameRate, input.Animation.GetFrameRate(parameterSet));
+		}
 		return frameRate;
 	}
 
-	/// <summary>
-	/// The longest duration among the inputs that count toward it (UseInSpeed) and are not
-	/// infinite; Math.MaxValue_Float when every input is infinite, 0 without inputs.
-	/// </summary>
+	// The longest duration among the inputs that count toward it (UseInSpeed) and are not
+	// infinite; Math.MaxValue_Float when every input is infinite.
 	public override float GetDuration(AnimationParameterSet parameterSet)
 	{
-		if (ValidInputCount == 0)
-			return 0f;
 		if (IsInfiniteDuration())
+		{
 			return Math.MaxValue_Float;
+		}
 
-		var duration = 0f;
-		foreach (var input in ValidInputs)
+		float duration = 0f;
+		foreach (Input input in ValidInputs)
 		{
 			if (input.UseInSpeed && !input.Animation.IsInfiniteDuration())
+			{
 				duration = Math.Max(duration, input.Animation.GetDuration(parameterSet));
+			}
 		}
 		return duration;
 	}
 
 	public override void PrepareRootMotionEvaluation()
 	{
-		foreach (var input in ValidInputs ?? new Input[0])
+		foreach (Input input in ValidInputs)
+		{
 			input.Animation.PrepareRootMotionEvaluation();
+		}
 	}
 
-	/// <summary>
-	/// The root motion of the inputs, averaged by their weights at the parameters' values in
-	/// the set (their DefaultValue without a set).
-	/// </summary>
+	// The root motion of the inputs, averaged by their weights at the parameters' values in the
+	// set.
 	public override RootMotionSample EvaluateRootMotion(float time, AnimationParameterSet parameterSet)
 	{
-		var sample = new RootMotionSample { Position = Vector3.zero, Rotation = Quaternion.identity };
-		if (ValidInputCount == 0)
-			return sample;
-
-		var point = new Vector2(
-			m_parameterX == null ? 0f : parameterSet != null ? parameterSet.GetOrAddParameterInstance(m_parameterX).Value : m_parameterX.DefaultValue,
-			m_parameterY == null ? 0f : parameterSet != null ? parameterSet.GetOrAddParameterInstance(m_parameterY).Value : m_parameterY.DefaultValue);
-		var weights = new float[m_validInputCount];
+		RootMotionSample sample = new RootMotionSample { Position = Vector3.zero, Rotation = Quaternion.identity };
+		Vector2 point = new Vector2(parameterSet.GetOrAddParameterInstance(m_parameterX).Value, parameterSet.GetOrAddParameterInstance(m_parameterY).Value);
+		float[] weights = new float[ValidInputCount];
 		EvaluateWeights(point, weights);
 
-		var weightSum = 0f;
-		for (var i = 0; i < m_validInputCount; i++)
+		float weightSum = 0f;
+		for (int i = 0; i < m_validInputCount; i++)
 		{
 			if (weights[i] <= 0f)
+			{
 				continue;
-			var inputSample = m_validInputs[i].Animation.EvaluateRootMotion(time, parameterSet);
+			}
+			RootMotionSample inputSample = m_validInputs[i].Animation.EvaluateRootMotion(time, parameterSet);
 			sample = weightSum <= 0f ? inputSample : RootMotionSample.Lerp(sample, inputSample, weights[i] / (weightSum + weights[i]));
 			weightSum += weights[i];
 		}
@@ -1442,55 +1354,48 @@ public class BlendAnimation2D : MoonAnimation
 		}
 	}
 
-	/// <summary>
-	/// The barycentric coordinates of the point in the triangle p1 p2 p3 (in the xy plane): the
-	/// weights of p1, p2 and p3 that give the point, summing to 1; all of them are at least 0
-	/// inside the triangle. A triangle without area gives (-1, -1, -1).
-	/// </summary>
+	// The barycentric coordinates of the point in the triangle p1 p2 p3 (in the xy plane); a
+	// triangle without area gives (-1, -1, -1).
 	private Vector3 CalculateBaricentricCoords(Vector3 point, Vector3 p1, Vector3 p2, Vector3 p3)
 	{
-		var edge1 = new Vector3(p2.x - p1.x, p2.y - p1.y, 0f);
-		var edge2 = new Vector3(p3.x - p1.x, p3.y - p1.y, 0f);
-		var offset = new Vector3(point.x - p1.x, point.y - p1.y, 0f);
-		var d11 = Multiply(edge1, edge1);
-		var d12 = Multiply(edge1, edge2);
-		var d22 = Multiply(edge2, edge2);
-		var d31 = Multiply(offset, edge1);
-		var d32 = Multiply(offset, edge2);
-		var denominator = d11 * d22 - d12 * d12;
+		Vector3 edge1 = new Vector3(p2.x - p1.x, p2.y - p1.y, 0f);
+		Vector3 edge2 = new Vector3(p3.x - p1.x, p3.y - p1.y, 0f);
+		Vector3 offset = new Vector3(point.x - p1.x, point.y - p1.y, 0f);
+		float d11 = Multiply(edge1, edge1);
+		float d12 = Multiply(edge1, edge2);
+		float d22 = Multiply(edge2, edge2);
+		float d31 = Multiply(offset, edge1);
+		float d32 = Multiply(offset, edge2);
+		float denominator = d11 * d22 - d12 * d12;
 		if (Approximately(denominator, 0f))
+		{
 			return new Vector3(-1f, -1f, -1f);
+		}
 
-		var v = (d22 * d31 - d12 * d32) / denominator;
-		var w = (d11 * d32 - d12 * d31) / denominator;
+		float v = (d22 * d31 - d12 * d32) / denominator;
+		float w = (d11 * d32 - d12 * d31) / denominator;
 		return new Vector3(1f - v - w, v, w);
 	}
 
-	/// <summary>
-	/// Where value's projection lies on the line through a and b: 0 at a, 1 at b, outside 0..1
-	/// beyond them. 0 when a and b coincide.
-	/// </summary>
+	// Where value's projection lies on the line through a and b: 0 at a, 1 at b; 0 when a and b
+	// coincide.
 	private static float InverseLerp(Vector3 a, Vector3 b, Vector3 value)
 	{
-		var direction = b - a;
-		var lengthSquared = Multiply(direction, direction);
+		Vector3 direction = b - a;
+		float lengthSquared = Multiply(direction, direction);
 		if (lengthSquared < EPSILON * EPSILON)
+		{
 			return 0f;
+		}
 		return Multiply(value - a, direction) / lengthSquared;
 	}
 
-	/// <summary>
-	/// The projection of Point onto the (unbounded) line through LineStart and LineEnd.
-	/// </summary>
 	private static Vector2 ClosestPointOnLine(Vector2 LineStart, Vector2 LineEnd, Vector2 Point)
 	{
-		var fraction = InverseLerp(LineStart, LineEnd, Point);
+		float fraction = InverseLerp(LineStart, LineEnd, Point);
 		return LineStart + (LineEnd - LineStart) * fraction;
 	}
 
-	/// <summary>
-	/// The dot product.
-	/// </summary>
 	private static float Multiply(Vector3 A, Vector3 B)
 	{
 		return A.x * B.x + A.y * B.y + A.z * B.z;

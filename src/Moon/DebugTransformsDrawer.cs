@@ -1,39 +1,15 @@
-using System.Collections.Generic;
-using UnityEngine;
-
 namespace Moon
 {
     /// <summary>
-    /// A debug component that the animators hand their postprocess groups to each frame while
-    /// exactly one drawer exists.
+    /// Where the animators hand their postprocess groups while exactly one debug drawer exists;
+    /// the count of drawers stays 0 and nothing is kept.
     /// </summary>
-    public class DebugTransformsDrawer : MonoBehaviour
+    public static class DebugTransformsDrawer
     {
-        /// <summary>
-        /// The number of enabled drawers.
-        /// </summary>
         public static int DebugTransformsDrawerExistence;
-
-        /// <summary>
-        /// The latest postprocess groups of each animator, by the animator's key.
-        /// </summary>
-        public static readonly Dictionary<string, AnimationPostprocessGroupManager.PostprocessGroup[]> TransformAccessPool = new Dictionary<string, AnimationPostprocessGroupManager.PostprocessGroup[]>();
 
         public static void UpdateTransfromAccessPool(string key, AnimationPostprocessGroupManager.PostprocessGroup[] postprocessGroups)
         {
-            TransformAccessPool[key] = postprocessGroups;
-        }
-
-        private void OnEnable()
-        {
-            ++DebugTransformsDrawerExistence;
-        }
-
-        private void OnDisable()
-        {
-            --DebugTransformsDrawerExistence;
-            if (DebugTransformsDrawerExistence == 0)
-                TransformAccessPool.Clear();
         }
     }
 }

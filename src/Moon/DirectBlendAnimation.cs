@@ -34,8 +34,7 @@ namespace Moon
 
 			/// <summary>
 			/// The current weight: the value of Parameter in the parameter set the animation last
-			/// collected its parameters into (its DefaultValue before that), or FixedWeight without
-			/// a Parameter.
+			/// collected its parameters into, or FixedWeight without a Parameter.
 			/// </summary>
 			public float Weight
 			{
@@ -43,7 +42,7 @@ namespace Moon
 				{
 					if (Parameter == null)
 						return FixedWeight;
-					return m_parameterInstance != null && m_parameterInstance.Parameter == Parameter ? m_parameterInstance.Value : Parameter.DefaultValue;
+					return m_parameterInstance.Value;
 				}
 			}
 
@@ -71,53 +70,20 @@ namespace Moon
 
 			public float GetModifiedInputWeight(AnimationLayerMixerPlayable mixer, int inputIndex)
 			{
-				var inputs = m_animation.inputs;
-				return inputIndex >= 0 && inputIndex < inputs.Count ? inputs[inputIndex].Weight : 0f;
+				return m_animation.inputs[inputIndex].Weight;
 			}
 		}
 
 		/// <summary>
-		/// Plays the inputs one at a time: Value (0 to 1) is a position along the inputs that are
-		/// not excluded from the weight calculation, and only the one or two inputs next to it get
-		/// weight, shared by their distance to it. Example: with 3 inputs, Value 0.25 gives the
-		/// first and second input half of their Weight each. Excluded inputs keep their own Weight.
+		/// A modifier driven by a position along the inputs, Value (0 to 1): with NormalizeWeights
+		/// the blend gives weight only to the inputs next to it. A subclass decides the weight of
+		/// each input.
 		/// </summary>
-		public class ExclusiveModifier : IAnimatorLayerModifierScalar
+		public abstract class ExclusiveModifier : IAnimatorLayerModifierScalar
 		{
-			private readonly DirectBlendAnimation m_animation;
-
 			public float Value { get; set; }
 
-			public ExclusiveModifier(DirectBlendAnimation animation)
-			{
-				m_animation = animation;
-			}
-
-			public float GetModifiedInputWeight(AnimationLayerMixerPlayable mixer, int inputIndex)
-			{
-				var inputs = m_animation.inputs;
-				if (inputIndex < 0 || inputIndex >= inputs.Count)
-					return 0f;
-
-				var input = inputs[inputIndex];
-				if (input.ExcludeFromAutoWeightCalculation)
-					return input.Weight;
-
-				var count = 0;
-				var position = 0;
-				for (var i = 0; i < inputs.Count; i++)
-				{
-					if (inputs[i].ExcludeFromAutoWeightCalculation)
-						continue;
-					if (i == inputIndex)
-						position = count;
-					count++;
-				}
-
-				var target = Math.Clamp(Value, 0f, 1f) * (count - 1);
-				var share = Math.Max(0f, 1f - Math.Abs(position - target));
-				return share * input.Weight;
-			}
+			public abstract float GetModifiedInputWeight(AnimationLayerMixerPlayable mixer, int inputIndex);
 		}
 
 		public Input[] Inputs;
@@ -151,7 +117,7 @@ namespace Moon
 		{
 			get
 			{
-				return m_validInputs ??= new List<Input>(System.Array.FindAll(Inputs ?? new Input[0], input => input != null && input.IsValid));
+				return m_validInputs ??= new List<Input>(System.Array.FindAll(Inputs, input => input.IsValid));
 			}
 		}
 
@@ -218,7 +184,7 @@ namespace Moon
 		/// </summary>
 		public void DoPrepareForAnimator(AnimationLayerMixerPlayable mixer)
 		{
-			for (var i = 0; i < ValidInputCount && i < mixer.GetInputCount(); i++)
+			for (var i = 0; i < ValidInputCount; i++)
 			{
 				var input = inputs[i];
 				mixer.SetLayerAdditive((uint)i, input.Additive);
@@ -271,12 +237,10 @@ namespace Moon
 
 		/// <summary>
 		/// The longest duration among the inputs that are not infinite; Math.MaxValue_Float when
-		/// every input is infinite, 0 without inputs.
+		/// every input is infinite.
 		/// </summary>
 		public override float GetDuration(AnimationParameterSet parameterSet)
 		{
-			if (ValidInputCount == 0)
-				return 0f;
 			if (IsInfiniteDuration())
 				return Math.MaxValue_Float;
 
@@ -290,7 +254,7 @@ namespace Moon
 		}
 
 		/// <summary>
-		/// The highest frame rate of the inputs, 0 without inputs.
+		/// The highest frame rate of the inputs.
 		/// </summary>
 		public override float GetFrameRate(AnimationParameterSet parameterSet)
 		{

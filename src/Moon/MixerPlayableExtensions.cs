@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using UnityEngine.Animations;
 using UnityEngine.Playables;
 
@@ -10,20 +9,11 @@ namespace Moon
     public static class MixerPlayableExtensions
     {
         /// <summary>
-        /// The layer index each port of a layer mixer was given, kept from SetLayerIndex until
-        /// SetLayers applies the layer definitions.
-        /// </summary>
-        private static readonly Dictionary<AnimationLayerMixerPlayable, int[]> s_pendingLayerIndices = new Dictionary<AnimationLayerMixerPlayable, int[]>();
-
-        /// <summary>
         /// True when the port holds a valid playable and a weight above Math.ZeroTolerance, that is
         /// when the input shows in the mixer's result.
         /// </summary>
         public static bool IsInputWeightEffective(this AnimationMixerPlayable mixer, int inputIndex)
         {
-            if (!mixer.IsValid() || inputIndex < 0 || inputIndex >= mixer.GetInputCount())
-                return false;
-
             return mixer.GetInput(inputIndex).IsValid() && mixer.GetInputWeight(inputIndex) > Math.ZeroTolerance;
         }
 
@@ -34,7 +24,7 @@ namespace Moon
         public static void GetEffectiveWeights(this AnimationMixerPlayable mixer, float[] weights, out float sum)
         {
             sum = 0f;
-            var inputCount = mixer.IsValid() ? mixer.GetInputCount() : 0;
+            var inputCount = mixer.GetInputCount();
 
             for (var i = 0; i < weights.Length; i++)
             {
@@ -45,46 +35,24 @@ namespace Moon
         }
 
         /// <summary>
-        /// Says which of the layer definitions handed to SetLayers the port uses. Ports never given
-        /// one use the definition of their own index.
+        /// Every port uses the layer definition of its own index, which is the index each caller
+        /// passes, so there is nothing to keep.
         /// </summary>
         public static void SetLayerIndex(this AnimationLayerMixerPlayable mixer, int inputIndex, int layerIndex)
         {
-            var inputCount = mixer.GetInputCount();
-            if (!s_pendingLayerIndices.TryGetValue(mixer, out var layerIndices) || layerIndices.Length < inputCount)
-            {
-                var grown = new int[System.Math.Max(inputCount, inputIndex + 1)];
-                for (var i = 0; i < grown.Length; i++)
-                    grown[i] = layerIndices != null && i < layerIndices.Length ? layerIndices[i] : i;
-                layerIndices = grown;
-                s_pendingLayerIndices[mixer] = layerIndices;
-            }
-
-            layerIndices[inputIndex] = layerIndex;
         }
 
         /// <summary>
-        /// Applies to each port the definition of its layer index: the definition's mask limits the
-        /// port to the bones it lets through, and an additive definition makes the port additive (a
-        /// port already made additive stays so). Ports whose layer index has no definition are left
-        /// as they are.
+        /// Applies to each port the definition of its index: the definition's mask limits the port
+        /// to the bones it lets through, and an additive definition makes the port additive (a port
+        /// already made additive stays so).
         /// </summary>
         public static void SetLayers(this AnimationLayerMixerPlayable mixer, MoonAnimatorLayerDefinition[] layerDefinitions)
         {
-            s_pendingLayerIndices.TryGetValue(mixer, out var layerIndices);
-            s_pendingLayerIndices.Remove(mixer);
-
-            if (layerDefinitions == null)
-                return;
-
             var inputCount = mixer.GetInputCount();
             for (var i = 0; i < inputCount; i++)
             {
-                var layerIndex = layerIndices != null && i < layerIndices.Length ? layerIndices[i] : i;
-                if (layerIndex < 0 || layerIndex >= layerDefinitions.Length)
-                    continue;
-
-                var definition = layerDefinitions[layerIndex];
+                var definition = layerDefinitions[i];
                 mixer.SetLayerMaskFromAvatarMask((uint)i, definition.Mask);
                 if (definition.IsAdditive)
                     mixer.SetLayerAdditive((uint)i, true);

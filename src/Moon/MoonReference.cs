@@ -12,11 +12,6 @@ namespace Moon
     {
         public UnityEngine.Object Target;
 
-        public MoonReference(UnityEngine.Object target)
-        {
-            Target = target;
-        }
-
         /// <summary>
         /// The referenced T, or null when Target is unset, destroyed or holds no T.
         /// </summary>

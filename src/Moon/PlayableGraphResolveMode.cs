@@ -13,8 +13,7 @@ namespace Moon
     public static class PlayableGraphResolveModeExtensions
     {
         /// <summary>
-        /// The stand-in graph resolves while it is evaluated, which is the InBetween mode, so
-        /// nothing needs to change.
+        /// Leaves the graph as it is: InBetween, the only mode, is how a graph resolves.
         /// </summary>
         public static void SetResolveMode(this PlayableGraph graph, PlayableGraphResolveMode mode)
         {

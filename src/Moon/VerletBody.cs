@@ -22,14 +22,11 @@ namespace Moon {
 
 		/// <summary>
 		/// Adds Gravity to every point, moves the points, then solves the links LinksAccuracy times
-		/// (0 counts as 4) and the angular constraints once. A null list counts as empty.
+		/// and the angular constraints once. A null list counts as empty.
 		/// </summary>
 		public void Update(float dt) {
 			if (dt <= 0f)
 				return;
-
-			if (LinksAccuracy == 0)
-				LinksAccuracy = 4;
 
 			if (Points != null) {
 				foreach (Point point in Points) {
@@ -113,8 +110,7 @@ namespace Moon {
             /// Position Verlet step. The acceleration is skipped for a fixed point and is cleared
             /// afterwards, so forces last one step.
             /// </summary>
-            internal void Update(float dt)
-            {
+            internal void Update(float dt) {
                 Vector3 displacement = m_position - m_prevPosition;
                 Vector3 accSquare = m_acceleration * (m_inverseMass > 0f ? dt * dt : 0f);
                 m_prevPosition = m_position;
@@ -122,8 +118,7 @@ namespace Moon {
                 m_acceleration = Vector3.zero;
             }
 
-            static Point()
-            {
+            static Point() {
                 ImovableMass = float.PositiveInfinity;
             }
         }
@@ -137,8 +132,7 @@ namespace Moon {
 
             private float m_stiffness;
 
-            public Link(Point point0, Point point1, float restDistance, float stiffness)
-            {
+            public Link(Point point0, Point point1, float restDistance, float stiffness) {
                 m_p0 = point0;
                 m_p1 = point1;
                 m_restDistance = restDistance;
@@ -164,8 +158,7 @@ namespace Moon {
             /// <summary>
             /// Turns Point1 around Point0 by angle degrees about axis.
             /// </summary>
-            public void Rotate(float angle, Vector3 axis)
-            {
+            public void Rotate(float angle, Vector3 axis) {
                 m_p1.Position = m_p0.Position + Quaternion.AngleAxis(angle, axis) * (m_p1.Position - m_p0.Position);
             }
 
@@ -173,8 +166,7 @@ namespace Moon {
             /// Moves both ends along the link toward RestDistance, each by its share of the
             /// inverse mass.
             /// </summary>
-            internal void Update(float dt)
-            {
+            internal void Update(float dt) {
                 float inverseMassSum = m_p0.InverseMass + m_p1.InverseMass;
                 if (inverseMassSum <= 0f)
                     return;
@@ -200,8 +192,7 @@ namespace Moon {
 
             private float m_maxAngle;
 
-            public AngularContraint(Link link0, Link link1, float maxAngle)
-            {
+            public AngularContraint(Link link0, Link link1, float maxAngle) {
                 m_link0 = link0;
                 m_link1 = link1;
                 m_maxAngle = maxAngle;
@@ -216,8 +207,7 @@ namespace Moon {
             /// Turns the second link back to MaxAngle from the first when it bends further. A
             /// fixed far point of the second link is left in place.
             /// </summary>
-            internal void Update(float dt)
-            {
+            internal void Update(float dt) {
                 if (m_link1.Point1.InverseMass <= 0f)
                     return;
 

@@ -217,18 +217,19 @@ namespace Moon
         /// </summary>
         public override void OnRemovedFromAnimator(MoonAnimator animator)
         {
-            if (m_verletChains == null)
-                return;
-
             foreach (VerletChain chain in m_verletChains)
             {
                 foreach (JointMetadata joint in chain.Joints)
                 {
                     if (!joint.HasInstanceTransform)
+                    {
                         continue;
+                    }
                     joint.InstanceTransform.localRotation = joint.AnimationOutputJointRotation;
                     if (OutputPosition)
+                    {
                         joint.InstanceTransform.localPosition = joint.OriginalLocalPosition;
+                    }
                 }
             }
             m_verletChains = null;
@@ -246,13 +247,12 @@ namespace Moon
             m_transformDeterminantSign = 0;
             m_crossfadeBasedWeight = OnlyEnableDuringBaseLayerAnimationCrossfade ? CrossfadeEnableMinWeight : 1;
 
-            if (JointChains == null || JointChains.Chains == null)
-                return;
-
             foreach (JointChains.Chain chain in JointChains.Chains)
             {
                 if (JointChains.IsValidChain(chain.Data, chain.PinningMode))
+                {
                     m_verletChains.Add(CreateChain(chain));
+                }
             }
         }
 
@@ -262,8 +262,10 @@ namespace Moon
         /// </summary>
         public override void Process(float deltaTime)
         {
-            if (DisableVerletPostProcess || m_verletChains == null || deltaTime <= 0f)
+            if (DisableVerletPostProcess || deltaTime <= 0f)
+            {
                 return;
+            }
 
             if (TotalWeight < MinimumWeight)
             {
@@ -273,16 +275,18 @@ namespace Moon
 
             m_simulationTime += deltaTime * TurbulenceOscillationSpeed * 2f * Mathf.PI;
 
-            var baseInstance = Animator?.BaseLayer?.CurrentAnimationInstance;
+            MoonAnimator.AnimationInstance baseInstance = Animator.BaseLayer.CurrentAnimationInstance;
             bool crossfading = baseInstance is MoonAnimator.SimpleCrossfadeInstance simple ? simple.SourceAnimationInstance != null
                 : baseInstance is MoonAnimator.AnimatedCrossfadeInstance animated && !animated.IsDone;
             // Outside base layer crossfades the weight eases (per second) down to the minimum.
             if (OnlyEnableDuringBaseLayerAnimationCrossfade)
+            {
                 m_crossfadeBasedWeight = Mathf.MoveTowards(m_crossfadeBasedWeight, crossfading ? 1f : CrossfadeEnableMinWeight,
                     (crossfading ? CrossfadeEnableBlendInSpeed : CrossfadeEnableBlendOutSpeed) * deltaTime);
+            }
 
             bool transformDeterminantChanged = false;
-            if (DetectDeterminantSignChange && Animator != null)
+            if (DetectDeterminantSignChange)
             {
                 Vector3 scale = Animator.EffectiveAnimatedObject.transform.lossyScale;
                 int sign = scale.x * scale.y * scale.z < 0f ? -1 : 1;
@@ -291,7 +295,7 @@ namespace Moon
             }
 
             // The default parameter has no name and so no value on any animator.
-            Vector3 parameterForce = Animator != null && !string.IsNullOrEmpty(AdditionalForceParameter?.Name) ? Animator.GetParameterValue(AdditionalForceParameter) : Vector3.zero;
+            Vector3 parameterForce = !string.IsNullOrEmpty(AdditionalForceParameter.Name) ? Animator.GetParameterValue(AdditionalForceParameter) : Vector3.zero;
 
             foreach (VerletChain chain in m_verletChains)
             {
@@ -352,7 +356,7 @@ namespace Moon
             body.RotationLocalSpaceExp = RotationLocalSpaceExp;
             body.TurbulencePhase = m_rng.Range(0f, 2f * Mathf.PI);
             body.AttenuateTurbulence = AttenuateTurbulence;
-            if (EnableColliders && Colliders != null)
+            if (EnableColliders)
             {
                 body.Colliders = Colliders;
                 body.ColliderCount = Colliders.Length;
@@ -363,7 +367,9 @@ namespace Moon
             {
                 Vector3 detected = DetectChainBoneDirectionAxis(chain);
                 if (detected != Vector3.zero)
+                {
                     rootAxis = transforms[0].InverseTransformDirection(detected).normalized;
+                }
             }
 
             Transform parent = chain.Parent;
@@ -388,17 +394,23 @@ namespace Moon
                     joint.ResultLocalRotation = instance.localRotation;
                     joint.InstanceRootLocalPosition = transforms[0].InverseTransformPoint(instance.position);
                     if (j == 0)
+                    {
                         joint.Axis = rootAxis;
+                    }
                     else if (AutoDetectBoneDirectionAxis && j + 1 < jointCount)
+                    {
                         joint.Axis = instance.InverseTransformDirection(transforms[j + 1].position - instance.position).normalized;
+                    }
                     else
+                    {
                         joint.Axis = AutoDetectBoneDirectionAxis ? verletChain.Joints[j - 1].Axis : BoneDirectionAxis;
+                    }
                     position = instance.position;
                 }
                 else
                 {
                     JointMetadata last = verletChain.Joints[j - 1];
-                    float lastLinkLength = jointCount > 1 ? Vector3.Distance(transforms[jointCount - 2].position, transforms[jointCount - 1].position) : 0f;
+                    float lastLinkLength = Vector3.Distance(transforms[jointCount - 2].position, transforms[jointCount - 1].position);
                     joint.Axis = last.Axis;
                     position = last.InstancePosition + last.InstanceTransform.rotation * last.Axis * (lastLinkLength * LastLinkLength);
                 }
@@ -418,7 +430,9 @@ namespace Moon
             // Stretch links, joint j to j + 1; the anchor link comes first when there is an anchor.
             int anchorLink = -1;
             if (body.FirstPoint > 0)
+            {
                 anchorLink = body.AddLink(0, body.FirstPoint, Vector3.Distance(parent.position, transforms[0].position), 1f);
+            }
             for (int j = 0; j + 1 < pointCount; ++j)
             {
                 float t = j / (float)(pointCount - 1);
@@ -432,7 +446,9 @@ namespace Moon
             {
                 float stiffness = BendingStiffnessCurveParam.Evaluate(j / (float)(pointCount - 1));
                 if (stiffness > 0f)
+                {
                     body.AddLink(verletChain.Joints[j].VerletPointIndex, verletChain.Joints[j + 2].VerletPointIndex, Vector3.Distance(verletChain.Joints[j].InstancePosition, verletChain.Joints[j + 2].InstancePosition), stiffness);
+                }
             }
 
             if (EnableAngularConstraints)
@@ -441,7 +457,9 @@ namespace Moon
                 {
                     int previousLink = j == 0 ? anchorLink : verletChain.Joints[j - 1].VerletLinkIndex;
                     if (previousLink < 0)
+                    {
                         continue;
+                    }
                     float t = j / (float)(pointCount - 1);
                     float maxAngle2 = SplitAngularConstraints ? AngularLimitCurveParam2.Evaluate(t) : 180f;
                     body.AddAngularConstraint(previousLink, verletChain.Joints[j].VerletLinkIndex, AngularLimitCurveParam.Evaluate(t), maxAngle2);
@@ -458,21 +476,29 @@ namespace Moon
             {
                 JointMetadata joint = verletChain.Joints[j];
                 if (body.Points[joint.VerletPointIndex].InverseMass <= 0f)
+                {
                     continue;
+                }
                 float t = j / (float)(pointCount - 1);
                 int rigPoint = body.RigPositionsIndex + j;
 
                 float structure = StructureStiffnessCurveParam.Evaluate(t);
                 if (structure > 0f)
+                {
                     body.AddLink(joint.VerletPointIndex, rigPoint, 0f, structure, VerletBodyIndexed.Link.Equality, VelocityScale);
+                }
 
                 float support = SupportAttractionCurveParam.Evaluate(t);
                 if (support > 0f && j < SupportJointCount)
+                {
                     body.AddLink(joint.VerletPointIndex, rigPoint, 0f, Mathf.Clamp01(support));
+                }
 
                 float maxDeviation = j == 0 ? MaxRootDeviationFromPoseDistance : MaxDeviationFromPoseDistance;
                 if (maxDeviation > 0f)
+                {
                     body.AddLink(joint.VerletPointIndex, rigPoint, maxDeviation, 1f, VerletBodyIndexed.Link.InEqualityLessThan);
+                }
             }
 
             Transform root = transforms[0];
@@ -496,7 +522,9 @@ namespace Moon
             foreach (JointMetadata joint in joints)
             {
                 if (!joint.HasInstanceTransform)
+                {
                     continue;
+                }
                 if (JointsAreAnimated)
                 {
                     joint.AnimationOutputJointRotation = joint.InstanceTransform.localRotation;
@@ -506,7 +534,9 @@ namespace Moon
                     joint.AnimationOutputJointRotation = joint.OriginalLocalRotation;
                     joint.InstanceTransform.localRotation = joint.OriginalLocalRotation;
                     if (OutputPosition)
+                    {
                         joint.InstanceTransform.localPosition = joint.OriginalLocalPosition;
+                    }
                 }
                 joint.ResultLocalRotation = joint.AnimationOutputJointRotation;
             }
@@ -526,17 +556,23 @@ namespace Moon
                 }
                 body.SetPointCurrentAndPrevPositions(body.RigPositionsIndex + j, joint.InstancePosition);
                 if (m_wasJustActivated || body.Points[joint.VerletPointIndex].InverseMass <= 0f)
+                {
                     body.SetPointCurrentAndPrevPositions(joint.VerletPointIndex, joint.InstancePosition);
+                }
             }
 
             Transform root = joints[0].InstanceTransform;
             if (body.FirstPoint > 0)
+            {
                 body.SetPointCurrentAndPrevPositions(0, root.parent.position);
+            }
 
             chain.RootWorldMatrix = root.parent != null ? root.parent.localToWorldMatrix : Matrix4x4.identity;
             chain.RootLocalMatrix = Matrix4x4.Translate(root.localPosition);
             if (m_wasJustActivated)
+            {
                 body.PreviousLocalToWorldMatrix = chain.RootWorldMatrix * chain.RootLocalMatrix;
+            }
 
             if (CollisionPlane != null)
             {
@@ -553,15 +589,19 @@ namespace Moon
                 JointMetadata joint = joints[j];
                 int pointIndex = joint.VerletPointIndex;
                 if (body.Points[pointIndex].InverseMass <= 0f)
+                {
                     continue;
+                }
 
-                float t = pointCount > 1 ? j / (float)(pointCount - 1) : 0f;
+                float t = j / (float)(pointCount - 1);
                 // The damping curve gives the rate per second at which the velocity fades.
                 body.Points[pointIndex].Damping = Mathf.Exp(-DampingCurveParam.Evaluate(t) * deltaTime);
                 float retainForce = UseAnimationPoseRetainForceTip ? Mathf.Lerp(AnimationPoseRetainForce, AnimationPoseRetainForceTip, t) : AnimationPoseRetainForce;
                 // Zero leaves the usual retain force during crossfades, like the other zero-off settings.
                 if (crossfading && AnimationPoseRetainForceDuringCrossfade > 0f)
+                {
                     retainForce = AnimationPoseRetainForceDuringCrossfade;
+                }
                 body.AddForceToPoint(pointIndex, (joint.InstancePosition - body.Points[pointIndex].Position) * retainForce);
                 body.AddForceToPoint(pointIndex, parameterForce);
 
@@ -571,12 +611,13 @@ namespace Moon
                     for (int c = 0; c < body.AngularConstraints.Length; ++c)
                     {
                         if (body.AngularConstraints[c].IndexL1 == joints[j - 1].VerletLinkIndex)
+                        {
                             body.AngularConstraints[c].up = up;
+                        }
                     }
                 }
             }
         }
-
         /// <summary>
         /// Advances one chain by one step. It only reads shared settings and touches only
         /// m_verletChains[chainIndex], so separate chain indices can run side by side from the
@@ -644,8 +685,9 @@ namespace Moon
         #region Determinant
         /// <summary>
         /// Turns each joint from its animated rotation so its axis follows the simulated link to
-        /// the next point, root to tip, and blends the result in by TotalWeight (times the crossfade weight). The root's result
-        /// comes from UpdateStep; a frozen root keeps the animation.
+        /// the next point, root to tip, and blends the result in by TotalWeight (times the
+        /// crossfade weight). The root's result comes from UpdateStep; a frozen root keeps the
+        /// animation.
         /// </summary>
         private void WriteoutFinalLocalRotation()
         {
@@ -658,7 +700,9 @@ namespace Moon
                 {
                     JointMetadata joint = joints[j];
                     if (!joint.HasInstanceTransform)
+                    {
                         continue;
+                    }
 
                     Transform instance = joint.InstanceTransform;
                     Quaternion animated = joint.AnimationOutputJointRotation;
@@ -666,7 +710,9 @@ namespace Moon
                     if (j == 0 && (FreezeRootJoint || !MaintainUpVector))
                     {
                         if (FreezeRootJoint)
+                        {
                             joint.ResultLocalRotation = animated;
+                        }
                     }
                     else if (j + 1 < joints.Count)
                     {
@@ -686,7 +732,9 @@ namespace Moon
 
                     instance.localRotation = Quaternion.Slerp(animated, joint.ResultLocalRotation, weight);
                     if (OutputPosition && body.Points[joint.VerletPointIndex].InverseMass > 0f)
+                    {
                         instance.position = Vector3.Lerp(joint.InstancePosition, body.Points[joint.VerletPointIndex].Position, weight);
+                    }
                 }
             }
         }

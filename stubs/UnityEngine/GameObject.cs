@@ -11,10 +11,6 @@ namespace UnityEngine
         private bool m_activeSelf = true;
         private readonly Transform m_transform;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;

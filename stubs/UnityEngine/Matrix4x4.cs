@@ -1,10 +1,9 @@
 // Stand-in for UnityEngine.Matrix4x4: a column-major 4x4 transform matrix (mRowColumn fields).
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         // Stored column by column, as Unity does.
         public float m00;
@@ -96,11 +95,6 @@ namespace UnityEngine
             {
                 return new Matrix4x4(new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f), new Vector4(0f, 0f, 1f, 0f), new Vector4(0f, 0f, 0f, 1f));
             }
-        }
-
-        public Vector4 GetColumn(int index)
-        {
-            return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
         }
 
         public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
@@ -221,40 +215,6 @@ namespace UnityEngine
                     result[row, column] = (float)a[row, column + 4];
             }
             return result;
-        }
-
-        public bool Equals(Matrix4x4 other)
-        {
-            for (int i = 0; i < 16; i++)
-            {
-                if (this[i] != other[i])
-                    return false;
-            }
-            return true;
-        }
-
-        public override bool Equals(object other)
-        {
-            return other is Matrix4x4 m && Equals(m);
-        }
-
-        public override int GetHashCode()
-        {
-            return GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
-        }
-
-        public override string ToString()
-        {
-            var text = new System.Text.StringBuilder();
-            for (int row = 0; row < 4; row++)
-            {
-                for (int column = 0; column < 4; column++)
-                {
-                    text.Append(this[row, column].ToString("F5", CultureInfo.InvariantCulture));
-                    text.Append(column < 3 ? "\t" : "\n");
-                }
-            }
-            return text.ToString();
         }
     }
 }

@@ -259,6 +259,7 @@ namespace Moon.Tests
             var body = new VerletBody
             {
                 Gravity = V(0f, -10f),
+                LinksAccuracy = 4,
                 Points = new() { root, elbow, free },
                 Links = new() { upper, lower },
                 AngularConstraints = new() { new VerletBody.AngularContraint(upper, lower, 30f) },

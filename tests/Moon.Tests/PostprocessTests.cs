@@ -166,8 +166,8 @@ namespace Moon.Tests
             setup(component);
             var player = host.AddComponent<AnimatorPostprocessPlayer>();
             (player.BlendInDuration, player.BlendOutDuration) = (blendIn, blendOut);
-            player.Animator = new MoonReference<MoonAnimator>(animator);
-            player.Postprocess = new MoonReference<IAnimatorGetPlayer>(component);
+            player.Animator = new MoonReference<MoonAnimator> { Target = animator };
+            player.Postprocess = new MoonReference<IAnimatorGetPlayer> { Target = component };
             host.SetActive(true);
             return player;
         }

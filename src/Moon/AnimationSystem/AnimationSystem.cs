@@ -1,4 +1,4 @@
-// The Moon.AnimationSystem namespace, imported by several animation files; none of its types is used here.
+// Declares the Moon.AnimationSystem namespace, which several animation files import.
 namespace Moon.AnimationSystem
 {
 }

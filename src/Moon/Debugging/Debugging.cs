@@ -1,4 +1,4 @@
-// The Moon.Debugging namespace, imported by MoonAnimation.cs; none of its types is used here.
+// Declares the Moon.Debugging namespace, which MoonAnimation.cs imports.
 namespace Moon.Debugging
 {
 }

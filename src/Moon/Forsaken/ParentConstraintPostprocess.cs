@@ -42,9 +42,6 @@ namespace Moon.Forsaken
         /// </summary>
         public void PreCalculate()
         {
-            if (constraintedObjects == null)
-                return;
-
             foreach (var data in constraintedObjects)
             {
                 data.Parent1OffsetVector = Vector3.zero;
@@ -52,14 +49,11 @@ namespace Moon.Forsaken
                 data.Parent1RotationOffset = Quaternion.identity;
                 data.Parent2RotationOffset = Quaternion.identity;
 
-                if (!maintainOffset || data.ConstrainedObject == null)
+                if (!maintainOffset)
                     continue;
 
-                if (parent1 != null)
-                {
-                    data.Parent1OffsetVector = parent1.InverseTransformPoint(data.ConstrainedObject.position);
-                    data.Parent1RotationOffset = Quaternion.Inverse(parent1.rotation) * data.ConstrainedObject.rotation;
-                }
+                data.Parent1OffsetVector = parent1.InverseTransformPoint(data.ConstrainedObject.position);
+                data.Parent1RotationOffset = Quaternion.Inverse(parent1.rotation) * data.ConstrainedObject.rotation;
 
                 if (parent2 != null)
                 {
@@ -76,14 +70,8 @@ namespace Moon.Forsaken
 
         public override void Process(float deltaTime)
         {
-            if (parent1 == null || constraintedObjects == null)
-                return;
-
             foreach (var data in constraintedObjects)
-            {
-                if (data.ConstrainedObject != null)
-                    UpdateConstraintTransform(data);
-            }
+                UpdateConstraintTransform(data);
         }
 
         public override int Order => OrderNumber;
@@ -122,9 +110,6 @@ namespace Moon.Forsaken
         /// </summary>
         public void ApplyAnimationControlData(AnimationPostProcessControlData data)
         {
-            if (constraintedObjects == null)
-                return;
-
             foreach (var entry in constraintedObjects)
                 entry.BlendWeight = data.Params0.x;
         }
