@@ -163,13 +163,22 @@ namespace Moon.Tests
             Assert.Equal(16f, bone.localPosition.x, 3);
         }
 
+        /// <summary>A game's exclusive modifier: every input takes part in the frame's work.</summary>
+        private class Exclusive : DirectBlendAnimation.ExclusiveModifier
+        {
+            public override float GetModifiedInputWeight(UnityEngine.Animations.AnimationLayerMixerPlayable mixer, int inputIndex)
+            {
+                return 1f;
+            }
+        }
+
         [Fact]
         public void ExclusiveDirectBlendWeighsTheInputsNextToItsValue()
         {
             var blend = ScriptableObject.CreateInstance<DirectBlendAnimation>();
             blend.Inputs = System.Array.ConvertAll(new[] { 10f, 20f, 30f }, x => new DirectBlendAnimation.Input { FixedWeight = 1f, Animation = Pose(x) });
             blend.NormalizeWeights = true;
-            var exclusive = new DirectBlendAnimation.ExclusiveModifier(blend) { Value = 0.5f };
+            var exclusive = new Exclusive { Value = 0.5f };
             blend._modifier = exclusive;
             var animator = Scene.CreateAnimator(out var bone);
             animator.Play(blend);
