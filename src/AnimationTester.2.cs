@@ -36,12 +36,23 @@ partial class AnimationTester
         public void Draw()
         {
             if (m_children != null && GUILayout.Button((m_expanded ? "- " : "+ ") + ToogleGroup.ToogleName))
+            {
                 m_expanded = !m_expanded;
+            }
+
             if (GUILayout.Toggle(ToogleGroup.IsEnabled, ToogleGroup.ToogleName) != ToogleGroup.IsEnabled)
+            {
                 ToogleGroup.Toogle();
-            if (m_expanded && m_children != null)
+            }
+
+            // Only an element with children can be expanded.
+            if (m_expanded)
+            {
                 foreach (var child in m_children)
+                {
                     child.Draw();
+                }
+            }
         }
     }
 }

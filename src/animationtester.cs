@@ -45,9 +45,14 @@ public partial class AnimationTester : MonoBehaviour
 
             OnEnable();
             if (m_activeAnimation != null)
+            {
                 CurrentAnimationIndex = (CurrentAnimationIndex + 1) % Animations.Count;
+            }
+
             var layers = Animator.Layers;
-            var layer = layers[m_index++ % Mathf.Min(amountOfLayers, layers.Count)].Definition.Name;
+            var layer = layers[m_index % Mathf.Min(amountOfLayers, layers.Count)].Definition.Name;
+            m_index++;
+
             // The previous animation makes way, since an equal priority would queue behind it.
             m_activeAnimation?.RequestStop();
             m_activeAnimation = Animator.Play(Animations[CurrentAnimationIndex], layer: layer);
@@ -169,6 +174,7 @@ public partial class AnimationTester : MonoBehaviour
         m_timer += Time.deltaTime;
         if (m_timer < ChangeAnimationInterval)
             return;
+
         m_timer = 0f;
         PlayNext(m_amountOfLayers);
     }
@@ -176,7 +182,9 @@ public partial class AnimationTester : MonoBehaviour
     private void PlayNext(int amountOfLayers)
     {
         foreach (var entry in Entries)
+        {
             entry.PlayNextAnimation(amountOfLayers);
+        }
     }
 
     [ContextMenu("PrintNumberOfBones")]
@@ -184,7 +192,10 @@ public partial class AnimationTester : MonoBehaviour
     {
         var count = 0;
         foreach (var entry in Entries)
+        {
             count += HierarchySize(entry.Transform);
+        }
+
         Debug.Log($"Number of bones: {count}");
     }
 
@@ -213,6 +224,7 @@ public partial class AnimationTester : MonoBehaviour
             var copy = Instantiate(entry.Animator.gameObject, entry.Animator.transform.parent);
             Entries.Add(new AnimationTestEntry { Animator = copy.GetComponent<MoonAnimator>(), Animations = new List<MoonAnimation>(entry.Animations) });
         }
+
         UpdateGroups();
     }
 
@@ -225,8 +237,13 @@ public partial class AnimationTester : MonoBehaviour
     {
         var animations = Entries.Count > 0 ? Entries[0].Animations : new List<MoonAnimation>();
         foreach (var animator in GetComponentsInChildren<MoonAnimator>())
+        {
             if (!Entries.Exists(entry => entry.Animator == animator))
+            {
                 Entries.Add(new AnimationTestEntry { Animator = animator, Animations = new List<MoonAnimation>(animations) });
+            }
+        }
+
         UpdateGroups();
     }
 
@@ -240,10 +257,23 @@ public partial class AnimationTester : MonoBehaviour
         Group Build(Transform t)
         {
             var below = t.GetComponentsInChildren<Transform>(true);
-            var group = new Group { Transform = t, Name = t.name, Entries = Entries.FindAll(e => System.Array.IndexOf(below, e.Transform) > 0), SubGroups = new List<Group>() };
+            var group = new Group
+            {
+                Transform = t,
+                Name = t.name,
+                Entries = Entries.FindAll(e => System.Array.IndexOf(below, e.Transform) > 0),
+                SubGroups = new List<Group>(),
+            };
+
             foreach (Transform child in t)
-                if (Build(child) is var subGroup && subGroup.Entries.Count > 0)
+            {
+                var subGroup = Build(child);
+                if (subGroup.Entries.Count > 0)
+                {
                     group.SubGroups.Add(subGroup);
+                }
+            }
+
             return group;
         }
 
@@ -257,8 +287,13 @@ public partial class AnimationTester : MonoBehaviour
         {
             var element = new ToggleElementButton(group);
             if (group is IToogleGroupWithChildren withChildren)
+            {
                 foreach (var child in withChildren.GetChildren())
+                {
                     element.AddChildren(Create(child));
+                }
+            }
+
             return element;
         }
 
@@ -272,6 +307,7 @@ public partial class AnimationTester : MonoBehaviour
         m_show = GUILayout.Toggle(m_show, "Animation tester");
         if (!m_show)
             return;
+
         m_scroll = GUILayout.BeginScrollView(m_scroll);
         m_changesPerSecElement.Draw();
         m_layersElement.Draw();

@@ -96,7 +96,7 @@ public class BlendAnimationPostprocess : AnimationPostprocess
 
 		// Inactive while the animator is added, so that it awakes with its Definition set.
 		m_animatedObjectCopy.SetActive(false);
-		m_animatedObjectCopy.AddComponent<UnityEngine.Animator>();
+		m_animatedObjectCopy.AddComponent<Animator>();
 		var copyAnimator = m_animatedObjectCopy.AddComponent<MoonAnimator>();
 		copyAnimator.Definition = animator.Definition;
 		copyAnimator.AnimatedObject = m_animatedObjectCopy;
@@ -111,8 +111,7 @@ public class BlendAnimationPostprocess : AnimationPostprocess
 	public override void OnRemovedFromAnimator(MoonAnimator animator)
 	{
 		m_activeAnimation = null;
-		if (m_animatedObjectCopy != null)
-			Destroy(m_animatedObjectCopy);
+		Destroy(m_animatedObjectCopy);
 		m_animatedObjectCopy = null;
 	}
 
@@ -124,9 +123,6 @@ public class BlendAnimationPostprocess : AnimationPostprocess
 	/// </summary>
 	public override void Process(float deltaTime)
 	{
-		if (m_activeAnimation == null || m_animatedObjectCopy == null)
-			return;
-
 		if (AutoRemoveOnFinish && HasFinished)
 		{
 			m_moonAnimator.RemovePostprocess(this);

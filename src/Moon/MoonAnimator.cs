@@ -27,7 +27,6 @@ namespace Moon
             internal bool m_startedPlaying;
             private bool m_stopRequested;
             private bool m_orphaned;
-            private string m_contextData;
 
             private int m_priority;
             private float m_speed;
@@ -164,7 +163,6 @@ namespace Moon
 
             public void SetContextData(string contextData)
             {
-                m_contextData = contextData;
             }
 
             public void Orphan()
@@ -389,7 +387,10 @@ namespace Moon
             {
                 var key = (animator.Definition, (IAnimation)clip);
                 if (!AnimationInstancePool.TryGetValue(key, out var pool))
-                    AnimationInstancePool[key] = pool = new List<AnimationInstance>();
+                {
+                    pool = new List<AnimationInstance>();
+                    AnimationInstancePool[key] = pool;
+                }
 
                 var instance = pool.Find(item => item.m_isInPool && item.PlayableGraph.Equals(graph));
                 if (instance != null)
@@ -583,23 +584,53 @@ namespace Moon
             /// </summary>
             private void SetGroups(bool playing)
             {
-                var manager = Animator != null ? Animator.PostprocessGroupManager : null;
-                if (manager == null || Animation == null)
+                if (Animator == null)
                     return;
+
+                var manager = Animator.PostprocessGroupManager;
                 if (Animation.DisabledPostprocessGroups != null)
+                {
                     foreach (var group in Animation.DisabledPostprocessGroups)
-                        if (playing) manager.DisableGroup(group); else manager.EnableGroup(group);
+                    {
+                        if (playing)
+                        {
+                            manager.DisableGroup(group);
+                        }
+                        else
+                        {
+                            manager.EnableGroup(group);
+                        }
+                    }
+                }
+
                 if (Animation.PostprocessGroupModifiers != null)
+                {
                     foreach (var modifier in Animation.PostprocessGroupModifiers)
+                    {
                         // Disable requests are counted: an enable takes back one of them while the
                         // animation plays, and only that one is given back at the end.
                         if (modifier.Enable)
                         {
-                            if (playing && manager.IsGroupDisabled(modifier.Group)) { manager.EnableGroup(modifier.Group, modifier.BlendInDuration); m_enabledGroups.Add(modifier.Group); }
-                            else if (!playing && m_enabledGroups.Remove(modifier.Group)) manager.DisableGroup(modifier.Group, modifier.BlendOutDuration);
+                            if (playing && manager.IsGroupDisabled(modifier.Group))
+                            {
+                                manager.EnableGroup(modifier.Group, modifier.BlendInDuration);
+                                m_enabledGroups.Add(modifier.Group);
+                            }
+                            else if (!playing && m_enabledGroups.Remove(modifier.Group))
+                            {
+                                manager.DisableGroup(modifier.Group, modifier.BlendOutDuration);
+                            }
                         }
-                        else if (playing) manager.DisableGroup(modifier.Group, modifier.BlendOutDuration);
-                        else manager.EnableGroup(modifier.Group, modifier.BlendInDuration);
+                        else if (playing)
+                        {
+                            manager.DisableGroup(modifier.Group, modifier.BlendOutDuration);
+                        }
+                        else
+                        {
+                            manager.EnableGroup(modifier.Group, modifier.BlendInDuration);
+                        }
+                    }
+                }
             }
         }
 
@@ -716,17 +747,27 @@ namespace Moon
                 }
 
                 foreach (var metadata in m_clipAnimation.Events ?? Array.Empty<ClipAnimation.EventMetadata>())
+                {
                     for (var t = metadata.Time; t <= currentTime; t += loopLength > 0f ? loopLength : float.PositiveInfinity)
+                    {
                         if (t > previousTime)
                         {
                             metadata.Event?.Process(Animator);
                             Animator.OnEvent?.Invoke(metadata);
                         }
+                    }
+                }
 
                 foreach (var metadata in m_clipAnimation.WwiseEvents ?? Array.Empty<ClipAnimation.WwiseEventMetadata>())
+                {
                     for (var t = metadata.Time; t <= currentTime; t += loopLength > 0f ? loopLength : float.PositiveInfinity)
+                    {
                         if (t > previousTime)
+                        {
                             Animator.OnWwiseEvent?.Invoke(metadata);
+                        }
+                    }
+                }
             }
         }
 
@@ -768,14 +809,9 @@ namespace Moon
 
                 InputInstances = Array.ConvertAll(ValidInputs, input => input.Animation.CreateInstance(graph, 0f, animator));
 
-                if (animation.Parameter != null)
-                {
-                    m_param = animator.ParameterSet.GetOrAddParameterInstance(animation.Parameter);
-                    BlendAnimation.ComputeCurrentBlendNodes(ValidInputs, GetEffectiveParameterValue(), animation.Mode, out m_currentBlendWeight, out m_currentBlendNodeIndex);
-                }
-
-                if (HasValidInput)
-                    UpdateSingleLoopDuration();
+                m_param = animator.ParameterSet.GetOrAddParameterInstance(animation.Parameter);
+                BlendAnimation.ComputeCurrentBlendNodes(ValidInputs, GetEffectiveParameterValue(), animation.Mode, out m_currentBlendWeight, out m_currentBlendNodeIndex);
+                UpdateSingleLoopDuration();
             }
 
             // [NR] - Used for Optimization
@@ -836,7 +872,9 @@ namespace Moon
                 if (m_mixerPlayable.IsValid())
                 {
                     if (!MoonAnimator.AnimationMixerPool.TryReturn((animator.Definition, m_currentBlendNodeIndex, PlayableGraph), m_mixerPlayable))
+                    {
                         m_mixerPlayable.Destroy();
+                    }
                 }
 
                 // After returning, the field is reset to the pool's empty value so IsValid()
@@ -950,9 +988,16 @@ namespace Moon
 
                 // HighestWeight hands events on to the most weighted input only.
                 var highest = -1;
-                for (var i = 0; BlendAnimation.AnimationEventMode == BlendAnimationEventMode.HighestWeight && i < ValidInputCount; i++)
-                    if (highest < 0 || BlendAnimation.GetEffectiveInputWeight(m_mixerPlayable, i) > BlendAnimation.GetEffectiveInputWeight(m_mixerPlayable, highest))
-                        highest = i;
+                if (BlendAnimation.AnimationEventMode == BlendAnimationEventMode.HighestWeight)
+                {
+                    for (var i = 0; i < ValidInputCount; i++)
+                    {
+                        if (highest < 0 || BlendAnimation.GetEffectiveInputWeight(m_mixerPlayable, i) > BlendAnimation.GetEffectiveInputWeight(m_mixerPlayable, highest))
+                        {
+                            highest = i;
+                        }
+                    }
+                }
 
                 for (var i = 0; i < ValidInputCount; i++)
                 {
@@ -1389,7 +1434,7 @@ namespace Moon
 
                 m_inputInstances = Array.ConvertAll(m_validInputs, input => input.Animation.CreateInstance(graph, 0f, animator));
 
-                m_currentBlendNodeIndices = new int[m_validInputs.Length > 0 ? m_validInputs.Length : 1];
+                m_currentBlendNodeIndices = new int[m_validInputs.Length];
                 m_currentBlendWeights = new float[m_currentBlendNodeIndices.Length];
 
                 animation.CollectParameters(animator.ParameterSet);
@@ -1545,9 +1590,16 @@ namespace Moon
 
                 // HighestWeight hands events on to the most weighted input only.
                 var highest = -1;
-                for (var i = 0; m_blendAnimation.AnimationEventMode == BlendAnimationEventMode.HighestWeight && i < m_activeBlendNodesCount; i++)
-                    if (highest < 0 || m_mixerPlayable.GetInputWeight(i) > m_mixerPlayable.GetInputWeight(highest))
-                        highest = i;
+                if (m_blendAnimation.AnimationEventMode == BlendAnimationEventMode.HighestWeight)
+                {
+                    for (var i = 0; i < m_activeBlendNodesCount; i++)
+                    {
+                        if (highest < 0 || m_mixerPlayable.GetInputWeight(i) > m_mixerPlayable.GetInputWeight(highest))
+                        {
+                            highest = i;
+                        }
+                    }
+                }
 
                 for (var i = 0; i < m_activeBlendNodesCount; i++)
                 {
@@ -1599,15 +1651,28 @@ namespace Moon
                 }
 
                 // When the map changed, the ports are connected anew to the inputs they map to.
+                // The mixer is not there yet while the instance is being built.
+                if (!m_mixerPlayable.IsValid())
+                    return;
+
                 var mapChanged = false;
-                for (var i = 0; i < m_activeBlendNodesCount && m_mixerPlayable.IsValid(); i++)
+                for (var i = 0; i < m_activeBlendNodesCount; i++)
+                {
                     mapChanged |= !m_mixerPlayable.GetInput(i).Equals(m_inputInstances[m_currentBlendNodeIndices[i]].Playable);
+                }
+
                 if (!mapChanged)
                     return;
+
                 for (var i = 0; i < m_mixerPlayable.GetInputCount(); i++)
+                {
                     m_mixerPlayable.DisconnectInput(i);
+                }
+
                 for (var i = 0; i < m_activeBlendNodesCount; i++)
+                {
                     m_mixerPlayable.ConnectInput(i, m_inputInstances[m_currentBlendNodeIndices[i]].Playable, 0);
+                }
 
             }
 
@@ -2088,7 +2153,7 @@ namespace Moon
             {
                 m_source?.OnDestroy();
                 m_target.OnDestroy();
-                // As in the animated crossfade, the children are released after being destroyed.
+                // The children are handed back to the pool after being destroyed.
                 m_source?.Release();
                 m_target.Release();
             }
@@ -2254,7 +2319,7 @@ namespace Moon
                         break;
 
                     case State.Transition:
-                        if (TransitionAnimationInstance == null || TransitionAnimationInstance.Time >= TransitionAnimationInstance.Duration - m_durationOut)
+                        if (TransitionAnimationInstance.Time >= TransitionAnimationInstance.Duration - m_durationOut)
                         {
                             m_currentState = State.TransitionToTarget;
                             m_currentStateTime = 0f;
@@ -2270,8 +2335,8 @@ namespace Moon
                 var sourceWeight = SourceAnimationInstance != null ? Mathf.Clamp01(SourceWeight) : 0f;
                 var targetWeight = Mathf.Clamp01(TargetWeight);
                 m_mixerPlayable.SetInputWeight(0, sourceWeight);
-                m_mixerPlayable.SetInputWeight(1, TransitionAnimationInstance != null ? Mathf.Clamp01(TransitionWeight) * (1f - sourceWeight) : 0f);
-                m_mixerPlayable.SetInputWeight(2, TransitionAnimationInstance != null ? targetWeight : 1f - sourceWeight);
+                m_mixerPlayable.SetInputWeight(1, Mathf.Clamp01(TransitionWeight) * (1f - sourceWeight));
+                m_mixerPlayable.SetInputWeight(2, targetWeight);
             }
 
             public float TargetWeight
@@ -2672,6 +2737,7 @@ namespace Moon
                 var duration = playing ? animation.LayerBlendInDuration : animation.LayerBlendOutDuration;
                 m_weight = duration > 0f ? Mathf.MoveTowards(m_weight, playing ? 1f : 0f, deltaTime / duration) : playing ? 1f : 0f;
             }
+
             public bool HasAnimationsPlaying => m_activeAnimations.Count > 0 || m_currentAnimationInstance != null;
             public AnimationInstance RootAnimationInstance => m_currentAnimationInstance;
 
@@ -2873,7 +2939,7 @@ namespace Moon
                 m_currentAnimationInstance.OnProcessEvents(deltaTime);
 
                 var activeAnimation = m_currentActiveAnimation;
-                if (activeAnimation == null || activeAnimation.IsFinished || activeAnimation.Animation.IsLooping()
+                if (activeAnimation.IsFinished || activeAnimation.Animation.IsLooping()
                     || !m_currentAnimationInstance.FinishedPlaying())
                     return;
 
@@ -3117,7 +3183,9 @@ namespace Moon
         {
             public IAnimatorPostprocessBase Postprocess;
             public Playable Playable;
-            /// <summary>Blending out; the entry leaves once Weight is 0.</summary>
+            /// <summary>
+            /// Blending out; the entry leaves once Weight is 0.
+            /// </summary>
             public bool Removed;
             public float BlendDuration;
             public float Weight;
@@ -3428,15 +3496,22 @@ namespace Moon
                 // Sorted by ascending priority, so the last match wins.
                 PreviewAnimation chosen = null;
                 if (layer < m_layers.Count)
-                    for (var next = GetPreviewAnimationAtTime(time, 0, m_layers[layer].Definition.Name); next != null;
-                         next = GetPreviewAnimationAtTime(time, m_previewAnimations.IndexOf(next) + 1, m_layers[layer].Definition.Name))
+                {
+                    var layerName = m_layers[layer].Definition.Name;
+                    var next = GetPreviewAnimationAtTime(time, 0, layerName);
+                    while (next != null)
+                    {
                         chosen = next;
+                        next = GetPreviewAnimationAtTime(time, m_previewAnimations.IndexOf(next) + 1, layerName);
+                    }
+                }
 
                 var root = m_previewBlendTreesRoots[layer];
                 if (root != null && root.UserId != chosen?.Id)
                 {
                     root.OnDestroy();
-                    root = m_previewBlendTreesRoots[layer] = null;
+                    root = null;
+                    m_previewBlendTreesRoots[layer] = null;
                 }
 
                 m_previewLayerMixer.SetInputWeight(layer, chosen != null ? chosen.Weight : 0f);
@@ -3445,7 +3520,8 @@ namespace Moon
 
                 if (root == null)
                 {
-                    root = m_previewBlendTreesRoots[layer] = chosen.Animation.CreateInstance(m_previewPlayableGraph, 0f, this);
+                    root = chosen.Animation.CreateInstance(m_previewPlayableGraph, 0f, this);
+                    m_previewBlendTreesRoots[layer] = root;
                     root.IsPreview = true;
                     root.UserId = chosen.Id;
                     // Setting the time of a blend poses its inputs at that time too.
@@ -3804,7 +3880,7 @@ namespace Moon
             for (var i = 0; i < m_animatorPostprocessJobDatas.Count; ++i)
             {
                 var job = m_animatorPostprocessJobDatas[i].Playable;
-                job.ConnectInput(0, source.IsValid() ? source : m_proxyOutput, 0, 1f);
+                job.ConnectInput(0, source, 0, 1f);
                 source = job;
             }
             m_playableOutput.ConnectToInput(source, deltaTime);
@@ -3880,8 +3956,6 @@ namespace Moon
             }
 
             // A job-based postprocess runs as a playable of its own, blended in by its entry.
-            if (m_animatorPostprocessJobDatas.Exists(item => item.Postprocess == postprocess))
-                return;
             var playable = postprocess.ConstructPlayable(m_playableGraph);
             m_animatorPostprocessJobDatas.Add(new AnimatorPostprocessData { Postprocess = postprocess, Playable = playable, BlendDuration = blendInDuration });
             postprocess.OnAddedToAnimator(this, playable);
@@ -3894,9 +3968,13 @@ namespace Moon
 
             var i = m_animatorPostprocessJobDatas.FindIndex(item => item.Postprocess == postprocessToRemove);
             if (i == -1)
+            {
                 RemovePostprocess(postprocessToRemove.GetPostprocess(), blendOutDuration);
+            }
             else if (blendOutDuration <= Math.ZeroTolerance)
+            {
                 RemoveAnimatorPostprocessDataAt(i);
+            }
             else
             {
                 // Blended out from its current weight by RunPostprocessChain, then removed.
@@ -4053,12 +4131,14 @@ namespace Moon
             m_layers.Add(new Layer(this, new MoonAnimatorLayerDefinition
             {
                 Name = MoonAnimatorLayerName.BaseLayer,
-                BlendDuration = Definition != null && Definition.Transition != null ? Definition.Transition.Duration : 0f,
-                Transition = Definition != null ? Definition.Transition : null,
+                BlendDuration = Definition.Transition != null ? Definition.Transition.Duration : 0f,
+                Transition = Definition.Transition,
             }));
-            if (Definition != null)
-                foreach (var layerDefinition in Definition.AdditionalLayers)
-                    m_layers.Add(new Layer(this, layerDefinition));
+            foreach (var layerDefinition in Definition.AdditionalLayers)
+            {
+                m_layers.Add(new Layer(this, layerDefinition));
+            }
+
             // Layer i feeds port i of the layer mixer, the base layer at the bottom.
             m_layerMixer.SetInputCount(m_layers.Count);
             for (var i = 1; i < m_layers.Count; ++i)
@@ -4078,7 +4158,7 @@ namespace Moon
             if (!IsConnectedToPlayableGraph)
                 ConnectToPlayableGraph();
 
-            if (!IsRegisteredToManager && MoonAnimatorSystem.RegisterAnimator != null)
+            if (!IsRegisteredToManager)
             {
                 m_instance = MoonAnimatorSystem.RegisterAnimator(this);
                 IsRegisteredToManager = true;
@@ -4131,7 +4211,7 @@ namespace Moon
         private void CleanUp()
         {
             Clear();
-            m_previewAnimations?.Clear();
+            m_previewAnimations.Clear();
             ClearPreviewBlendTreesRoots();
         }
 
@@ -4154,9 +4234,14 @@ namespace Moon
             UnregisterAndDeconnectPlayableGraph();
 
             while (m_postprocessChain.Count > 0)
+            {
                 RemovePostprocessJobAt(m_postprocessChain.Count - 1);
+            }
+
             while (m_animatorPostprocessJobDatas.Count > 0)
+            {
                 RemoveAnimatorPostprocessDataAt(m_animatorPostprocessJobDatas.Count - 1);
+            }
 
             m_postprocessGroupManager.Deinitialize();
 
@@ -4237,7 +4322,8 @@ namespace Moon
 
                     case AnimationPostprocessState.Active:
                         // A weight set while active is kept, and a later blend-out starts from it.
-                        newWeight = postprocessMetadata.OriginalWeight = postprocessMetadata.Animation.Weight;
+                        postprocessMetadata.OriginalWeight = postprocessMetadata.Animation.Weight;
+                        newWeight = postprocessMetadata.OriginalWeight;
                         break;
 
                     case AnimationPostprocessState.BlendingOut:
