@@ -17,7 +17,11 @@ namespace Moon
         public void OnGroupDestroyed(TKey key) {
         }
         
+        /// <summary>
+        /// A leased playable runs at normal speed, whatever speed it was held at before its return.
+        /// </summary>
         public void OnRetrieveFromPool(TKey key, Playable value) {
+            value.SetSpeed(1);
         }
         
         public void OnReturnedToPool(TKey key, Playable value) {

@@ -96,6 +96,29 @@ namespace Moon.Tests
         }
 
         [Fact]
+        public void MixerOfAStoppedBlendPlaysWhenLeasedInsideAnotherAnimation()
+        {
+            var blend = Blend1D(Parameter("Speed"), 0f, 0f);
+            blend.Inputs[0].Animation = blend.Inputs[1].Animation = Scene.Clip(1f, looping: true);
+            var layered = ScriptableObject.CreateInstance<LayeredAnimation>();
+            layered.Inputs = new[] { new LayeredAnimation.Input { Animation = blend } };
+            var animator = Scene.CreateAnimator(out var bone);
+            var stopped = animator.Play(blend);
+            Scene.Run(1);
+            stopped.RequestStop();
+            Scene.Run(1);
+            animator.Play(Pose(0f)).RequestStop();
+            Scene.Run(1);
+
+            // The stopped blend was held still, then handed back its mixer; the layered animation's blend leases it.
+            animator.Play(layered);
+            Scene.Run(2);
+            var before = bone.localPosition.x;
+            Scene.Run(2);
+            Assert.Equal(before + 0.1f, bone.localPosition.x, 3);
+        }
+
+        [Fact]
         public void BlendFixedAtStartKeepsTheValueItStartedWith()
         {
             var speed = Parameter("Speed", 2f);
