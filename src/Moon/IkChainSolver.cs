@@ -223,7 +223,7 @@ namespace Moon
                         case RotationLimitType.Spherical:
                             joint.Transform.rotation = LimitSwing(
                                 // The direction of the target projected on the bone's plane, with respect to the bone's right.
-                                Vector3.ProjectOnPlane(joint.Transform.right, nextPosition - joint.Transform.position),
+                                Vector3.ProjectOnPlane(nextPosition - joint.Transform.position, joint.Transform.right),
                                 // The current bone's rotation, adjusted with respect to the bone's right
                                 Quaternion.FromToRotation(joint.Transform.right, child.position - joint.Transform.position) * joint.Transform.rotation,
                                 joint.RotationLimit.Spherical.Limit) * joint.RotationLimit.DefaultLocalRotation;
@@ -412,9 +412,9 @@ namespace Moon
             // A near-zero axis gives no swing direction, so the identity is returned rather than a
             // rotation from a degenerate vector.
             if (axis.sqrMagnitude < Mathf.Epsilon) return Quaternion.identity;
-            // A Slerp factor of 1.0 returns the axis itself, so the limit argument does not change
-            // the result.
-            return Quaternion.FromToRotation(rotation * Vector3.right, Vector3.Slerp(rotation * Vector3.right, axis, 1.0f));
+            // The swing turns toward the axis by at most limit degrees.
+            float angle = Vector3.Angle(rotation * Vector3.right, axis);
+            return Quaternion.FromToRotation(rotation * Vector3.right, Vector3.Slerp(rotation * Vector3.right, axis, angle > limit ? limit / angle : 1.0f));
         }
 
         /// <summary>

@@ -158,9 +158,9 @@ namespace Moon
             {
                 RaycastHit hitInfo;
                 var hitSomething = Physics.SphereCast(end , Radius, castDirection, out hitInfo, castDirection.magnitude, LayerMask);
-                // A sphere hit moves the point back out along the surface normal by Radius, so the
-                // foot's center ends up one radius off the surface.
-                m_resultEndPosition = hitSomething ? (castDirection.normalized * hitInfo.distance + end + hitInfo.normal * Radius) : endNoHit;
+                // The distance is how far the sphere's center travelled, so the foot's center ends up
+                // one radius off the surface.
+                m_resultEndPosition = hitSomething ? (castDirection.normalized * hitInfo.distance + end) : endNoHit;
                 m_groundNormal = hitSomething ? hitInfo.normal : EndPointLocalSpaceNormal;
              
             }

@@ -643,7 +643,8 @@ namespace Moon
                     // on the right, so only the chain's frame remains and that rotation is not
                     // applied twice.
                     targetTransform = Matrix4x4.Inverse(m_verletChains[chainIndex].RootParentRotation.ToMatrix()) * targetTransform * Matrix4x4.Inverse(rootRotation.ToMatrix());
-                    targetTransform = Matrix4x4.Inverse(Matrix4x4.Translate(-rootCurrentPosition) * targetTransform) * Matrix4x4.Translate(rootPosition) * Matrix4x4.Translate(rootCurrentPosition - rootPosition) * targetTransform;
+                    // The frame is moved from the root's animated local position to its simulated one.
+                    targetTransform = targetTransform * Matrix4x4.Inverse(m_verletChains[chainIndex].RootLocalMatrix) * Matrix4x4.Translate(rootPosition);
                 }
                 else
                 {
@@ -740,8 +741,8 @@ namespace Moon
         }
         #endregion
         /// <summary>
-        /// Returns an unnormalized vector along the chain's first bone. A chain with a parent uses
-        /// bone 0 to bone 1, which needs at least two bones.
+        /// Returns an unnormalized vector along the chain's first bone, bone 0 to bone 1, which
+        /// needs at least two bones.
         /// </summary>
         private Vector3 DetectChainBoneDirectionAxis(JointChains.Chain chain)
         {
@@ -757,7 +758,7 @@ namespace Moon
                 startPos = chain.Template == null ? 
                     chain.Bones[0].BonePosition : 
                     chain.Bones[0].BonePosition - (chain.Bones[1].BonePosition - chain.Bones[0].BonePosition);
-                endPos = chain.Bones[0].BonePosition;
+                endPos = chain.Template == null ? chain.Bones[1].BonePosition : chain.Bones[0].BonePosition;
             }
             return endPos - startPos;
         }

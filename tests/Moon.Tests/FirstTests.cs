@@ -30,6 +30,24 @@ namespace Moon.Tests
 
             Assert.True(Vector3.Distance(end.position, new Vector3(2f, 0f, 0f)) < 0.01f);
         }
+
+        [Theory]
+        [InlineData(1f)]
+        [InlineData(0.5f)]
+        public void SphericalRootTurnsTowardTheTargetNoFurtherThanItsLimit(float weight)
+        {
+            var (solver, _) = Chain();
+            solver.Joints[0].RotationLimit = new IkChainSolver.RotationLimitData { Type = IkChainSolver.RotationLimitType.Spherical, Spherical = { Limit = 30f } };
+            solver.Initialize();
+            (solver.TargetPosition, solver.TargetPositionWeight) = (new Vector3(2f, 2f, 0f), weight);
+
+            solver.Solve();
+
+            // The target is 45 degrees up from the root's right axis.
+            var right = solver.Joints[0].Transform.right;
+            Assert.Equal(30f, Vector3.Angle(Vector3.right, right), 2);
+            Assert.True(right.y > 0f, right.ToString());
+        }
     }
 
     public class VerletBodyIndexedTests

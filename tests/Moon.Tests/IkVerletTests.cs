@@ -115,9 +115,9 @@ namespace Moon.Tests
         }
 
         [Theory]
-        [InlineData(0f, 0f, -0.3f)]
-        [InlineData(4f, 2f, -0.3f)]
-        [InlineData(-6f, 0f, 0.2f)] // on a step whose top is at 0
+        [InlineData(0f, 0f, -0.4f)]
+        [InlineData(4f, 2f, -0.4f)]
+        [InlineData(-6f, 0f, 0.1f)] // on a step whose top is at 0
         public void IkLimbPutsTheFootOnTheGroundBelowIt(float x, float z, float footY)
         {
             var animator = Scene.CreateAnimator(out var hip);
@@ -144,7 +144,7 @@ namespace Moon.Tests
 
             Scene.Run(3);
 
-            // Two radii above the ground's top at -0.5, or the step's at 0.
+            // The foot's radius above the ground's top at -0.5, or the step's at 0.
             Near(V(x, footY, z), foot.position);
         }
 
@@ -255,6 +255,48 @@ namespace Moon.Tests
             Assert.True(lowest < -0.3f);
             Assert.InRange(settled, -0.23f, -0.17f);
             Assert.Equal(settled, tip.position.y, 2);
+        }
+
+        /// <summary>
+        /// A rope of three joints one unit apart along its root's right axis, simulated by the
+        /// animator's Verlet postprocess.
+        /// </summary>
+        private static (Transform tip, VerletPhysicsAnimationPostprocess verlet) Rope(MoonAnimator animator, Transform root)
+        {
+            var tip = Child("R2", Child("R1", root, Vector3.right), Vector3.right);
+            var chains = animator.gameObject.AddComponent<JointChains>();
+            chains.Chains = new[] { new JointChains.Chain { Data = new[] { root, tip.parent, tip } } };
+            var verlet = animator.gameObject.AddComponent<VerletPhysicsAnimationPostprocess>();
+            (verlet.JointChains, verlet.JointsAreAnimated, verlet.Weight) = (chains, false, 1f);
+            return (tip, verlet);
+        }
+
+        [Fact]
+        public void VerletRopeFromARootWithoutParentKeepsHanging()
+        {
+            var animator = Scene.CreateAnimator(out _);
+            var (tip, verlet) = Rope(animator, new GameObject("Rope").transform);
+            tip.parent.localPosition = tip.localPosition = Vector3.down;
+            animator.AddPostprocess(verlet);
+
+            Scene.Run(20);
+
+            Near(V(0f, -2f), tip.position);
+        }
+
+        [Fact]
+        public void VerletRopeUnderATurnedParentKeepsHangingWithARotationCenter()
+        {
+            var animator = Scene.CreateAnimator(out _);
+            var holder = new GameObject("Holder").transform;
+            var (tip, verlet) = Rope(animator, Child("Rope", holder, Vector3.zero));
+            holder.rotation = Quaternion.Euler(0f, 0f, -90f);
+            verlet.RotationCenterRatio = 1f;
+            animator.AddPostprocess(verlet);
+
+            Scene.Run(20);
+
+            Near(V(0f, -2f), tip.position);
         }
 
         [Theory]

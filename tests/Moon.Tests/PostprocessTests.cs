@@ -195,13 +195,15 @@ namespace Moon.Tests
         public void MatchJointsPutsTheTargetOnTheSource()
         {
             var animator = Scene.CreateAnimator(out var bone);
+            (animator.transform.position, animator.transform.rotation) = (new Vector3(0f, 1f, 0f), Quaternion.Euler(0f, 90f, 0f));
             animator.Play(Scene.Clip(2f));
             var target = new GameObject("Target").transform;
             target.parent = animator.transform;
-            Player<MatchJointsPostprocess>(animator, c => c.job = new MatchJointsPostprocessBase { SourceJoint = bone, TargetJoint = target, MatchPosition = true });
+            Player<MatchJointsPostprocess>(animator, c => c.job = new MatchJointsPostprocessBase { SourceJoint = bone, TargetJoint = target, MatchPosition = true, MatchRotation = true });
 
             Scene.Run(10);
-            Assert.Equal(bone.localPosition, target.localPosition);
+            Assert.Equal(bone.position, target.position);
+            Assert.Equal(bone.rotation, target.rotation);
         }
 
         [Fact]

@@ -26,10 +26,10 @@ namespace Moon.Animation
 
         public void ProcessAnimation(AnimationStream stream)
         {
-            // The source is read as position and rotation while the target is read and written as
-            // local values.
-            var sourcePosition = m_sourceJointHandle.GetPosition(stream);
-            var sourceRotation = m_sourceJointHandle.GetRotation(stream);
+            // Both joints are read and written as local values, so the target takes the source's
+            // pose relative to its parent.
+            var sourcePosition = m_sourceJointHandle.GetLocalPosition(stream);
+            var sourceRotation = m_sourceJointHandle.GetLocalRotation(stream);
 
             // The weight is only 0 or 1, so the target either keeps its animated value or takes
             // the source value outright.
