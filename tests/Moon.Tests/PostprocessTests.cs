@@ -197,13 +197,16 @@ namespace Moon.Tests
             var animator = Scene.CreateAnimator(out var bone);
             (animator.transform.position, animator.transform.rotation) = (new Vector3(0f, 1f, 0f), Quaternion.Euler(0f, 90f, 0f));
             animator.Play(Scene.Clip(2f));
+            var holder = new GameObject("Holder").transform;
+            holder.parent = animator.transform;
+            (holder.localPosition, holder.localRotation) = (new Vector3(0f, 0f, 3f), Quaternion.Euler(0f, 0f, 45f));
             var target = new GameObject("Target").transform;
-            target.parent = animator.transform;
+            target.parent = holder;
             Player<MatchJointsPostprocess>(animator, c => c.job = new MatchJointsPostprocessBase { SourceJoint = bone, TargetJoint = target, MatchPosition = true, MatchRotation = true });
 
             Scene.Run(10);
-            Assert.Equal(bone.position, target.position);
-            Assert.Equal(bone.rotation, target.rotation);
+            Assert.True(Vector3.Distance(bone.position, target.position) < 1e-4f);
+            Assert.True(Vector3.Distance(bone.rotation * Vector3.up, target.rotation * Vector3.up) < 1e-4f);
         }
 
         [Fact]

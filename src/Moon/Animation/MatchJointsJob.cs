@@ -5,8 +5,8 @@ using Unity.Collections;
 namespace Moon.Animation
 {
     /// <summary>
-    /// Runs after normal playback and writes the target joint's local position and rotation from
-    /// the source joint's stream values.
+    /// Runs after normal playback and writes the target joint's position and rotation from the
+    /// source joint's stream values.
     /// </summary>
     public struct MatchJointsJob : IAnimatorPostprocessJob
     {
@@ -26,18 +26,18 @@ namespace Moon.Animation
 
         public void ProcessAnimation(AnimationStream stream)
         {
-            // Both joints are read and written as local values, so the target takes the source's
-            // pose relative to its parent.
-            var sourcePosition = m_sourceJointHandle.GetLocalPosition(stream);
-            var sourceRotation = m_sourceJointHandle.GetLocalRotation(stream);
+            // Both joints are read and written as position and rotation, so the target lands on the
+            // source whatever its parent.
+            var sourcePosition = m_sourceJointHandle.GetPosition(stream);
+            var sourceRotation = m_sourceJointHandle.GetRotation(stream);
 
             // The weight is only 0 or 1, so the target either keeps its animated value or takes
             // the source value outright.
-            var finalTargetPos = Vector3.Lerp(m_targetJointHandle.GetLocalPosition(stream), sourcePosition, MatchPosition ? 1f : 0f);
-            var finalTargetRot = Quaternion.Slerp(m_targetJointHandle.GetLocalRotation(stream), sourceRotation, MatchRotation ? 1f : 0f);
+            var finalTargetPos = Vector3.Lerp(m_targetJointHandle.GetPosition(stream), sourcePosition, MatchPosition ? 1f : 0f);
+            var finalTargetRot = Quaternion.Slerp(m_targetJointHandle.GetRotation(stream), sourceRotation, MatchRotation ? 1f : 0f);
 
-            m_targetJointHandle.SetLocalPosition(stream, finalTargetPos);
-            m_targetJointHandle.SetLocalRotation(stream, finalTargetRot);
+            m_targetJointHandle.SetPosition(stream, finalTargetPos);
+            m_targetJointHandle.SetRotation(stream, finalTargetRot);
         }
 
         /// <summary>

@@ -106,6 +106,21 @@ namespace UnityEngine.Animations
             return rotation;
         }
 
+        public void SetPosition(AnimationStream stream, Vector3 position)
+        {
+            var s = stream.State;
+            ParentWorldOf(s, Index(s), out var parentPosition, out var parentRotation, out var parentScale);
+            var local = Quaternion.Inverse(parentRotation) * (position - parentPosition);
+            SetLocalPosition(stream, new Vector3(local.x / parentScale.x, local.y / parentScale.y, local.z / parentScale.z));
+        }
+
+        public void SetRotation(AnimationStream stream, Quaternion rotation)
+        {
+            var s = stream.State;
+            ParentWorldOf(s, Index(s), out _, out var parentRotation, out _);
+            SetLocalRotation(stream, Quaternion.Inverse(parentRotation) * rotation);
+        }
+
         // World values of the transform at index, scale as the product of the local scales (no skew).
         private static void WorldOf(AnimationStreamState s, int index, out Vector3 position, out Quaternion rotation, out Vector3 scale)
         {
