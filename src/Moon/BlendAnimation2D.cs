@@ -1104,19 +1104,22 @@ public class BlendAnimation2D : MoonAnimation
 		currentBlendWeights[4] = 0.0f;
 		currentBlendWeights[5] = 0.0f;
 		currentBlendWeights[6] = 0.0f;
-		// Three nodes are assumed active; the edge branches raise this to 5, and an exact hit on
-		// an input drops it to 1.
+		// The triangle's three nodes are active; an exact hit on an input in the fallback ends the
+		// count at that input's slot.
 		activeBlendNodesCount = 3;
 		// The point is lifted to z = 0 so it can be tested against the three stored triangle
 		// corners; a component below zero means the point lies outside the triangle, opposite that
 		// corner.
+		m_baricentricPoint1 = inputs[m_triangulationState.tri].Value;
+		m_baricentricPoint2 = inputs[m_triangulationState.tri + 1].Value;
+		m_baricentricPoint3 = inputs[m_triangulationState.tri + 2].Value;
 		var baricentricWeights = CalculateBaricentricCoords(new Vector3(parameterValueX, parameterValueY, 0), m_baricentricPoint1, m_baricentricPoint2, m_baricentricPoint3);
-		// Node indices are consecutive offsets from the triangle start, so every input from tri to
-		// tri + 5 must exist in the inputs array.
+		// The triangle's corners are the inputs tri, tri + 1 and tri + 2; the slots after them stay
+		// unused.
 		currentBlendNodeIndices[0] = m_triangulationState.tri;
 		currentBlendNodeIndices[1] = m_triangulationState.tri + 1;
 		currentBlendNodeIndices[2] = m_triangulationState.tri + 2;
-		currentBlendNodeIndices[3] = m_triangulationState.tri + 3;
+		currentBlendNodeIndices[3] = -1;
 
 		// Inside or on the triangle the barycentric coordinates are the weights directly; they are
 		// used without renormalising.
@@ -1156,12 +1159,12 @@ public class BlendAnimation2D : MoonAnimation
 			firstNode = m_triangulationState.tri;
 			int thirdNode = m_triangulationState.tri + 1;
 			secondNode = m_triangulationState.tri + 2;
-			activeBlendNodesCount = 5;
+			activeBlendNodesCount = 3;
 			currentBlendNodeIndices[0] = firstNode;
 			currentBlendNodeIndices[1] = secondNode;
 			currentBlendNodeIndices[2] = thirdNode;
-			currentBlendNodeIndices[3] = m_triangulationState.tri + 4;
-			currentBlendNodeIndices[4] = m_triangulationState.tri + 5;
+			currentBlendNodeIndices[3] = -1;
+			currentBlendNodeIndices[4] = -1;
 			Vector2 startPoint = inputs[thirdNode].Value;
 			Vector2 endPoint = inputs[secondNode].Value;
 			Vector2 point = new Vector2(parameterValueX, parameterValueY);
@@ -1177,27 +1180,26 @@ public class BlendAnimation2D : MoonAnimation
 				float edgeLength = Vector2.Distance(startPoint, endPoint);
 				if (mode == BlendAnimationMode.ClosestPoint)
 				{
-					// When both distances are equal neither branch sets the index, so it stays
-					// int.MaxValue and the write below falls outside the array.
+					// The start sits in slot 2 and the end in slot 1; when both distances are
+					// equal the start is taken.
 					int closestIndex = int.MaxValue;
-					if (distanceToStart < distanceToEnd)
+					if (distanceToStart <= distanceToEnd)
 					{
-						closestIndex = 0;
+						closestIndex = 2;
 					}
 					else if (distanceToStart > distanceToEnd)
 					{
 						closestIndex = 1;
 					}
 					currentBlendWeights[closestIndex] = 1f;
-					currentBlendWeights[1 - closestIndex] = 0.0f;
+					currentBlendWeights[3 - closestIndex] = 0.0f;
 				}
 				else
 				{
 					// Linear split along the edge, for example with an edge of length 4 and the
 					// projection 1 from the start, the start gets 3 / 4 = 0.75 and the end gets 1
-					// / 4 = 0.25. Weights sum to 1 only when the projection lies between the
-					// endpoints.
-					currentBlendWeights[0] = distanceToEnd / edgeLength;
+					// / 4 = 0.25. The projection stops at the endpoints, so the weights sum to 1.
+					currentBlendWeights[2] = distanceToEnd / edgeLength;
 					currentBlendWeights[1] = distanceToStart / edgeLength;
 				}
 				return;
@@ -1210,18 +1212,16 @@ public class BlendAnimation2D : MoonAnimation
 			firstNode = m_triangulationState.tri + 1;
 			secondNode = m_triangulationState.tri + 2;
 			int thirdNode = m_triangulationState.tri;
-			activeBlendNodesCount = 5;
+			activeBlendNodesCount = 3;
 			currentBlendNodeIndices[0] = firstNode;
 			currentBlendNodeIndices[1] = secondNode;
 			currentBlendNodeIndices[2] = thirdNode;
-			currentBlendNodeIndices[3] = m_triangulationState.tri + 3;
-			currentBlendNodeIndices[4] = m_triangulationState.tri + 4;
+			currentBlendNodeIndices[3] = -1;
+			currentBlendNodeIndices[4] = -1;
 			if (0f >= (inputs[secondNode].Value.y - inputs[thirdNode].Value.y) * parameterValueX - (inputs[secondNode].Value.x - inputs[thirdNode].Value.x) * parameterValueY + inputs[secondNode].Value.x * inputs[thirdNode].Value.y - inputs[secondNode].Value.y * inputs[thirdNode].Value.x && 0f <= (inputs[secondNode].Value.y - inputs[thirdNode].Value.y) * m_parameterX.DefaultValue - (inputs[secondNode].Value.x - inputs[thirdNode].Value.x) * m_parameterY.DefaultValue + inputs[secondNode].Value.x * inputs[thirdNode].Value.y - inputs[secondNode].Value.y * inputs[thirdNode].Value.x)
 			{
 				Vector2 point = new Vector2(parameterValueX, parameterValueY);
-				// Start and end are read back from slots 1 and 2, so the weight in slot 0 follows
-				// the start node's distance to the projection, which is the reverse of the node
-				// order in the slots.
+				// Start and end are read back from slots 1 and 2, and their weights go there.
 				Vector2 startPoint = inputs[currentBlendNodeIndices[1]].Value;
 				Vector2 endPoint = inputs[currentBlendNodeIndices[2]].Value;
 				Vector2 closestPoint = ClosestPointOnLine(startPoint, endPoint, point);
@@ -1231,21 +1231,21 @@ public class BlendAnimation2D : MoonAnimation
 				if (mode == BlendAnimationMode.ClosestPoint)
 				{
 					int closestIndex = int.MaxValue;
-					if (distanceToStart < distanceToEnd)
-					{
-						closestIndex = 0;
-					}
-					else if (distanceToStart > distanceToEnd)
+					if (distanceToStart <= distanceToEnd)
 					{
 						closestIndex = 1;
 					}
+					else if (distanceToStart > distanceToEnd)
+					{
+						closestIndex = 2;
+					}
 					currentBlendWeights[closestIndex] = 1f;
-					currentBlendWeights[1 - closestIndex] = 0.0f;
+					currentBlendWeights[3 - closestIndex] = 0.0f;
 				}
 				else
 				{
-					currentBlendWeights[0] = distanceToEnd / edgeLength;
-					currentBlendWeights[1] = distanceToStart / edgeLength;
+					currentBlendWeights[1] = distanceToEnd / edgeLength;
+					currentBlendWeights[2] = distanceToStart / edgeLength;
 				}
 				return;
 			}
@@ -1254,15 +1254,15 @@ public class BlendAnimation2D : MoonAnimation
 		// over every filled slot.
 		if (baricentricWeights.z < 0.0)
 		{
-			firstNode = m_triangulationState.tri;
-			secondNode = m_triangulationState.tri + 2;
+			firstNode = m_triangulationState.tri + 2;
+			secondNode = m_triangulationState.tri;
 			int thirdNode = m_triangulationState.tri + 1;
-			activeBlendNodesCount = 5;
+			activeBlendNodesCount = 3;
 			currentBlendNodeIndices[0] = firstNode;
 			currentBlendNodeIndices[1] = secondNode;
 			currentBlendNodeIndices[2] = thirdNode;
-			currentBlendNodeIndices[3] = m_triangulationState.tri + 3;
-			currentBlendNodeIndices[4] = m_triangulationState.tri + 4;
+			currentBlendNodeIndices[3] = -1;
+			currentBlendNodeIndices[4] = -1;
 			if (0f >= (inputs[secondNode].Value.y - inputs[thirdNode].Value.y) * parameterValueX - (inputs[secondNode].Value.x - inputs[thirdNode].Value.x) * parameterValueY + inputs[secondNode].Value.x * inputs[thirdNode].Value.y - inputs[secondNode].Value.y * inputs[thirdNode].Value.x && 0f <= (inputs[secondNode].Value.y - inputs[thirdNode].Value.y) * m_parameterX.DefaultValue - (inputs[secondNode].Value.x - inputs[thirdNode].Value.x) * m_parameterY.DefaultValue + inputs[secondNode].Value.x * inputs[thirdNode].Value.y - inputs[secondNode].Value.y * inputs[thirdNode].Value.x)
 			{
 				Vector2 point = new Vector2(parameterValueX, parameterValueY);
@@ -1275,21 +1275,21 @@ public class BlendAnimation2D : MoonAnimation
 				if (mode == BlendAnimationMode.ClosestPoint)
 				{
 					int closestIndex = int.MaxValue;
-					if (distanceToStart < distanceToEnd)
-					{
-						closestIndex = 0;
-					}
-					else if (distanceToStart > distanceToEnd)
+					if (distanceToStart <= distanceToEnd)
 					{
 						closestIndex = 1;
 					}
+					else if (distanceToStart > distanceToEnd)
+					{
+						closestIndex = 2;
+					}
 					currentBlendWeights[closestIndex] = 1f;
-					currentBlendWeights[1 - closestIndex] = 0.0f;
+					currentBlendWeights[3 - closestIndex] = 0.0f;
 				}
 				else
 				{
-					currentBlendWeights[0] = distanceToEnd / edgeLength;
-					currentBlendWeights[1] = distanceToStart / edgeLength;
+					currentBlendWeights[1] = distanceToEnd / edgeLength;
+					currentBlendWeights[2] = distanceToStart / edgeLength;
 				}
 				return;
 			}
@@ -1326,12 +1326,13 @@ public class BlendAnimation2D : MoonAnimation
 			Vector2 inputValue = input.Value;
 			float distance = Vector2.Distance(new Vector2(parameterValueX, parameterValueY), inputValue);
 			// A query sitting on an input gives that input the full weight and stops, which avoids
-			// dividing by zero below. Weights already written to earlier slots stay in place and
-			// are still divided by the partial sum.
+			// dividing by zero below; the weights already written to earlier slots are cleared.
 			if (distance < 1E-06f)
 			{
+				Array.Clear(currentBlendWeights, 0, i);
 				currentBlendWeights[i] = 1f;
-				activeBlendNodesCount = 1;
+				activeBlendNodesCount = i + 1;
+				weightSum = 0f;
 				break;
 			}
 			// Inverse-square weighting: distances 1 and 2 give raw weights 1 and 0.25, which
@@ -1340,8 +1341,8 @@ public class BlendAnimation2D : MoonAnimation
 			currentBlendWeights[i] = distance;
 			weightSum += distance;
 		}
-		// weightSum is zero only when the very first input is an exact hit; that hit keeps its
-		// weight of 1 without division.
+		// weightSum is zero only after an exact hit; that hit keeps its weight of 1 without
+		// division.
 		if (weightSum > 0)
 		{
 			int j = 0;
@@ -1392,7 +1393,7 @@ public class BlendAnimation2D : MoonAnimation
 
 	private static Vector2 ClosestPointOnLine(Vector2 LineStart, Vector2 LineEnd, Vector2 Point)
 	{
-		float fraction = InverseLerp(LineStart, LineEnd, Point);
+		float fraction = Math.Clamp(InverseLerp(LineStart, LineEnd, Point), 0f, 1f);
 		return LineStart + (LineEnd - LineStart) * fraction;
 	}
 

@@ -249,6 +249,67 @@ namespace Moon.Tests
             Assert.Equal(40f, At(0.8f, 0.7f), 3);
         }
 
+        /// <summary>The weight ComputeCurrentBlendNodes gives each input of a blend over the triangle of its three inputs.</summary>
+        private static float[] TriangleWeights(BlendAnimation2D blend, float px, float py, BlendAnimationMode mode = BlendAnimationMode.Interpolate)
+        {
+            var weights = new float[7];
+            var nodes = new int[6];
+            blend.ComputeCurrentBlendNodes(px, py, mode, ref weights, ref nodes, out var count);
+            var byInput = new float[blend.ValidInputCount];
+            for (var k = 0; k < count; k++)
+                byInput[nodes[k]] += weights[k];
+            return byInput;
+        }
+
+        private static BlendAnimation2D Triangle(Vector2 a, Vector2 b, Vector2 c)
+        {
+            var blend = ScriptableObject.CreateInstance<BlendAnimation2D>();
+            blend.ParameterX = Parameter("X");
+            blend.ParameterY = Parameter("Y");
+            blend.m_triangulationState = new Blend2DTriangulationState { tri = 0 };
+            blend.Inputs = new[]
+            {
+                new BlendAnimation2D.Input { Value = a, Animation = Pose(0f) },
+                new BlendAnimation2D.Input { Value = b, Animation = Pose(10f) },
+                new BlendAnimation2D.Input { Value = c, Animation = Pose(20f) },
+            };
+            return blend;
+        }
+
+        [Fact]
+        public void Blend2DTriangleNodesWeighInsideAndBeyondEachEdge()
+        {
+            // Counterclockwise around the parameters' default point (0, 0).
+            var blend = Triangle(new Vector2(-1f, -1f), new Vector2(1f, -1f), new Vector2(0f, 1f));
+
+            Assert.Equal(new[] { 0.375f, 0.375f, 0.25f }, TriangleWeights(blend, 0f, -0.5f));
+            // Beyond the edge opposite each corner, projected onto that edge.
+            Assert.Equal(new[] { 0f, 0.4f, 0.6f }, TriangleWeights(blend, 1f, 0.5f), new Near());
+            Assert.Equal(new[] { 0.4f, 0f, 0.6f }, TriangleWeights(blend, -1f, 0.5f), new Near());
+            Assert.Equal(new[] { 0.25f, 0.75f, 0f }, TriangleWeights(blend, 0.5f, -2f), new Near());
+            // Beyond a corner the projection stops at that corner.
+            Assert.Equal(new[] { 0f, 0f, 1f }, TriangleWeights(blend, 0f, 3f), new Near());
+            // Projected onto the middle of the edge, ClosestPoint picks the edge's start.
+            Assert.Equal(new[] { 0f, 1f, 0f }, TriangleWeights(blend, 1.5f, 0.5f, BlendAnimationMode.ClosestPoint));
+        }
+
+        [Fact]
+        public void Blend2DFallbackWeighsTheTriangleNodesByDistance()
+        {
+            // The default point (0, 0) lies outside, so a point beyond an edge fails the edge test.
+            var blend = Triangle(new Vector2(1f, 1f), new Vector2(2f, 1f), new Vector2(1f, 2f));
+
+            Assert.Equal(new[] { 5f / 11f, 5f / 11f, 1f / 11f }, TriangleWeights(blend, 1.5f, 0.5f), new Near());
+            // A hair below the second input, as an eased parameter ends up, counts as on it.
+            Assert.Equal(new[] { 0f, 1f, 0f }, TriangleWeights(blend, 2f, 0.9999999f));
+        }
+
+        private class Near : IEqualityComparer<float>
+        {
+            public bool Equals(float a, float b) => System.Math.Abs(a - b) < 1e-4f;
+            public int GetHashCode(float value) => 0;
+        }
+
         [Fact]
         public void LayeredAnimationStacksItsInputsWithModeAndMask()
         {
