@@ -1497,9 +1497,9 @@ namespace Moon
 
             public override void OnDestroy()
             {
-                for (var i = 0; i < m_activeBlendNodesCount; i++)
+                for (var i = 0; i < ValidInputCount; i++)
                 {
-                    m_inputInstances[m_currentBlendNodeIndices[i]].OnDestroy();
+                    m_inputInstances[i].OnDestroy();
                 }
             }
 
@@ -3846,6 +3846,7 @@ namespace Moon
             // update animation states
 
             StartedNewAnimation = false;
+            m_topologyChanged = false;
             m_parameterSet.Update(deltaTime);
             var layersUpdateResult = UpdateLayers(deltaTime);
 
@@ -4251,7 +4252,7 @@ namespace Moon
         /// <summary>
         /// Updates every layer in order, since a layer leaves to the layers below it what its
         /// clips do not animate.
-        /// m_topologyChanged is only ever set here, never cleared.
+        /// m_topologyChanged is set here and cleared at the start of each frame.
         /// </summary>
         private LayersUpdateResult UpdateLayers(float deltaTime)
         {
